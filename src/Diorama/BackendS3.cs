@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Diorama
+{
+	/// <summary>
+	/// Empty component with no members.
+	/// </summary>
+	public class BackendS3 : MonoBehaviour
+	{
+	}
+}

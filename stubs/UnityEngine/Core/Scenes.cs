@@ -1,0 +1,72 @@
+// Stand-in for the Unity engine: SceneManager (scenes are built in code by the host) and Resources
+// (Load reads <dataPath>/Resources/<name>.json into a new object).
+using System;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine.SceneManagement
+{
+	public struct Scene
+	{
+		public string name { get; internal set; }
+
+		public bool isLoaded
+		{
+			get { return name != null; }
+		}
+	}
+
+	public class SceneManager
+	{
+		/// <summary>Loads a scene the host registered under this name, at the start of the next frame.</summary>
+		public static void LoadScene(string sceneName)
+		{
+			Host.LoadScene(sceneName);
+		}
+
+		public static Scene GetActiveScene()
+		{
+			return new Scene { name = Host.ActiveScene };
+		}
+	}
+}
+
+namespace UnityEngine
+{
+	public sealed class Resources
+	{
+		/// <summary>Reads &lt;dataPath&gt;/Resources/&lt;path&gt;.json into a new T; null when there is none.</summary>
+		public static T Load<T>(string path) where T : Object
+		{
+			return (T)Load(path, typeof(T));
+		}
+
+		public static Object Load(string path, Type type)
+		{
+			var file = Path.Combine(Application.dataPath, "Resources", path + ".json");
+			if (!File.Exists(file))
+				return null;
+			var obj = typeof(ScriptableObject).IsAssignableFrom(type)
+				? ScriptableObject.CreateInstance(type)
+				: (Object)Activator.CreateInstance(type, true);
+			JsonUtility.FromJsonOverwrite(File.ReadAllText(file), obj);
+			obj.name = Path.GetFileName(path);
+			return obj;
+		}
+
+		/// <summary>Every object of the type, inactive ones and prefabs included.</summary>
+		public static Object[] FindObjectsOfTypeAll(Type type)
+		{
+			return Host.AllObjects()
+				.SelectMany(g => g.components.Cast<Object>().Prepend(g))
+				.Concat(Host.scriptableObjects)
+				.Where(o => type.IsInstanceOfType(o) && !o.destroyed)
+				.ToArray();
+		}
+
+		public static T[] FindObjectsOfTypeAll<T>() where T : Object
+		{
+			return FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray();
+		}
+	}
+}

@@ -1,0 +1,437 @@
+// Stand-in for the Unity engine: Matrix4x4 (column-major, OpenGL-style projection), with Unity's formulas.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+	[Serializable]
+	public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+	{
+		public float m00;
+		public float m10;
+		public float m20;
+		public float m30;
+		public float m01;
+		public float m11;
+		public float m21;
+		public float m31;
+		public float m02;
+		public float m12;
+		public float m22;
+		public float m32;
+		public float m03;
+		public float m13;
+		public float m23;
+		public float m33;
+
+		public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+		{
+			m00 = column0.x; m01 = column1.x; m02 = column2.x; m03 = column3.x;
+			m10 = column0.y; m11 = column1.y; m12 = column2.y; m13 = column3.y;
+			m20 = column0.z; m21 = column1.z; m22 = column2.z; m23 = column3.z;
+			m30 = column0.w; m31 = column1.w; m32 = column2.w; m33 = column3.w;
+		}
+
+		public float this[int row, int column]
+		{
+			get { return this[row + column * 4]; }
+			set { this[row + column * 4] = value; }
+		}
+
+		public float this[int index]
+		{
+			get
+			{
+				switch (index)
+				{
+					case 0: return m00;
+					case 1: return m10;
+					case 2: return m20;
+					case 3: return m30;
+					case 4: return m01;
+					case 5: return m11;
+					case 6: return m21;
+					case 7: return m31;
+					case 8: return m02;
+					case 9: return m12;
+					case 10: return m22;
+					case 11: return m32;
+					case 12: return m03;
+					case 13: return m13;
+					case 14: return m23;
+					case 15: return m33;
+					default: throw new IndexOutOfRangeException("Invalid matrix index!");
+				}
+			}
+			set
+			{
+				switch (index)
+				{
+					case 0: m00 = value; break;
+					case 1: m10 = value; break;
+					case 2: m20 = value; break;
+					case 3: m30 = value; break;
+					case 4: m01 = value; break;
+					case 5: m11 = value; break;
+					case 6: m21 = value; break;
+					case 7: m31 = value; break;
+					case 8: m02 = value; break;
+					case 9: m12 = value; break;
+					case 10: m22 = value; break;
+					case 11: m32 = value; break;
+					case 12: m03 = value; break;
+					case 13: m13 = value; break;
+					case 14: m23 = value; break;
+					case 15: m33 = value; break;
+					default: throw new IndexOutOfRangeException("Invalid matrix index!");
+				}
+			}
+		}
+
+		public static Matrix4x4 zero { get { return new Matrix4x4(); } }
+
+		public static Matrix4x4 identity
+		{
+			get
+			{
+				return new Matrix4x4(new Vector4(1, 0, 0, 0), new Vector4(0, 1, 0, 0), new Vector4(0, 0, 1, 0), new Vector4(0, 0, 0, 1));
+			}
+		}
+
+		public Vector4 GetColumn(int index) { return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]); }
+		public Vector4 GetRow(int index) { return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]); }
+
+		public void SetColumn(int index, Vector4 column)
+		{
+			this[0, index] = column.x;
+			this[1, index] = column.y;
+			this[2, index] = column.z;
+			this[3, index] = column.w;
+		}
+
+		public void SetRow(int index, Vector4 row)
+		{
+			this[index, 0] = row.x;
+			this[index, 1] = row.y;
+			this[index, 2] = row.z;
+			this[index, 3] = row.w;
+		}
+
+		public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
+		{
+			Matrix4x4 res = new Matrix4x4();
+			for (int r = 0; r < 4; r++)
+			{
+				for (int c = 0; c < 4; c++)
+				{
+					res[r, c] = lhs[r, 0] * rhs[0, c] + lhs[r, 1] * rhs[1, c] + lhs[r, 2] * rhs[2, c] + lhs[r, 3] * rhs[3, c];
+				}
+			}
+			return res;
+		}
+
+		public static Vector4 operator *(Matrix4x4 lhs, Vector4 vector)
+		{
+			Vector4 res;
+			res.x = lhs.m00 * vector.x + lhs.m01 * vector.y + lhs.m02 * vector.z + lhs.m03 * vector.w;
+			res.y = lhs.m10 * vector.x + lhs.m11 * vector.y + lhs.m12 * vector.z + lhs.m13 * vector.w;
+			res.z = lhs.m20 * vector.x + lhs.m21 * vector.y + lhs.m22 * vector.z + lhs.m23 * vector.w;
+			res.w = lhs.m30 * vector.x + lhs.m31 * vector.y + lhs.m32 * vector.z + lhs.m33 * vector.w;
+			return res;
+		}
+
+		public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs)
+		{
+			return lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1)
+				&& lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
+		}
+
+		public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) { return !(lhs == rhs); }
+
+		public Vector3 MultiplyPoint(Vector3 point)
+		{
+			Vector3 res;
+			res.x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
+			res.y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
+			res.z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
+			float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
+			w = 1F / w;
+			res.x *= w;
+			res.y *= w;
+			res.z *= w;
+			return res;
+		}
+
+		public Vector3 MultiplyPoint3x4(Vector3 point)
+		{
+			Vector3 res;
+			res.x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
+			res.y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
+			res.z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
+			return res;
+		}
+
+		public Vector3 MultiplyVector(Vector3 vector)
+		{
+			Vector3 res;
+			res.x = m00 * vector.x + m01 * vector.y + m02 * vector.z;
+			res.y = m10 * vector.x + m11 * vector.y + m12 * vector.z;
+			res.z = m20 * vector.x + m21 * vector.y + m22 * vector.z;
+			return res;
+		}
+
+		public Plane TransformPlane(Plane plane)
+		{
+			Matrix4x4 ittrans = inverse;
+			float x = plane.normal.x, y = plane.normal.y, z = plane.normal.z, w = plane.distance;
+			float xx = ittrans.m00 * x + ittrans.m10 * y + ittrans.m20 * z + ittrans.m30 * w;
+			float xy = ittrans.m01 * x + ittrans.m11 * y + ittrans.m21 * z + ittrans.m31 * w;
+			float xz = ittrans.m02 * x + ittrans.m12 * y + ittrans.m22 * z + ittrans.m32 * w;
+			float xw = ittrans.m03 * x + ittrans.m13 * y + ittrans.m23 * z + ittrans.m33 * w;
+			return new Plane(new Vector3(xx, xy, xz), xw);
+		}
+
+		public static Matrix4x4 Scale(Vector3 vector)
+		{
+			Matrix4x4 m = identity;
+			m.m00 = vector.x;
+			m.m11 = vector.y;
+			m.m22 = vector.z;
+			return m;
+		}
+
+		public static Matrix4x4 Translate(Vector3 vector)
+		{
+			Matrix4x4 m = identity;
+			m.m03 = vector.x;
+			m.m13 = vector.y;
+			m.m23 = vector.z;
+			return m;
+		}
+
+		public static Matrix4x4 Rotate(Quaternion q)
+		{
+			float x = q.x * 2.0F;
+			float y = q.y * 2.0F;
+			float z = q.z * 2.0F;
+			float xx = q.x * x;
+			float yy = q.y * y;
+			float zz = q.z * z;
+			float xy = q.x * y;
+			float xz = q.x * z;
+			float yz = q.y * z;
+			float wx = q.w * x;
+			float wy = q.w * y;
+			float wz = q.w * z;
+			Matrix4x4 m;
+			m.m00 = 1.0f - (yy + zz); m.m10 = xy + wz; m.m20 = xz - wy; m.m30 = 0.0F;
+			m.m01 = xy - wz; m.m11 = 1.0f - (xx + zz); m.m21 = yz + wx; m.m31 = 0.0F;
+			m.m02 = xz + wy; m.m12 = yz - wx; m.m22 = 1.0f - (xx + yy); m.m32 = 0.0F;
+			m.m03 = 0.0F; m.m13 = 0.0F; m.m23 = 0.0F; m.m33 = 1.0F;
+			return m;
+		}
+
+		public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+		{
+			Matrix4x4 m = Rotate(q);
+			m.m00 *= s.x; m.m10 *= s.x; m.m20 *= s.x;
+			m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y;
+			m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
+			m.m03 = pos.x;
+			m.m13 = pos.y;
+			m.m23 = pos.z;
+			return m;
+		}
+
+		public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
+
+		public static Matrix4x4 Inverse(Matrix4x4 m) { return m.inverse; }
+
+		public Matrix4x4 inverse
+		{
+			get
+			{
+				double[] a = new double[16];
+				for (int i = 0; i < 16; i++)
+					a[i] = this[i];
+				// Cofactors over the column-major array a[row + 4 * column].
+				double[] inv = new double[16];
+				inv[0] = a[5] * a[10] * a[15] - a[5] * a[11] * a[14] - a[9] * a[6] * a[15] + a[9] * a[7] * a[14] + a[13] * a[6] * a[11] - a[13] * a[7] * a[10];
+				inv[4] = -a[4] * a[10] * a[15] + a[4] * a[11] * a[14] + a[8] * a[6] * a[15] - a[8] * a[7] * a[14] - a[12] * a[6] * a[11] + a[12] * a[7] * a[10];
+				inv[8] = a[4] * a[9] * a[15] - a[4] * a[11] * a[13] - a[8] * a[5] * a[15] + a[8] * a[7] * a[13] + a[12] * a[5] * a[11] - a[12] * a[7] * a[9];
+				inv[12] = -a[4] * a[9] * a[14] + a[4] * a[10] * a[13] + a[8] * a[5] * a[14] - a[8] * a[6] * a[13] - a[12] * a[5] * a[10] + a[12] * a[6] * a[9];
+				inv[1] = -a[1] * a[10] * a[15] + a[1] * a[11] * a[14] + a[9] * a[2] * a[15] - a[9] * a[3] * a[14] - a[13] * a[2] * a[11] + a[13] * a[3] * a[10];
+				inv[5] = a[0] * a[10] * a[15] - a[0] * a[11] * a[14] - a[8] * a[2] * a[15] + a[8] * a[3] * a[14] + a[12] * a[2] * a[11] - a[12] * a[3] * a[10];
+				inv[9] = -a[0] * a[9] * a[15] + a[0] * a[11] * a[13] + a[8] * a[1] * a[15] - a[8] * a[3] * a[13] - a[12] * a[1] * a[11] + a[12] * a[3] * a[9];
+				inv[13] = a[0] * a[9] * a[14] - a[0] * a[10] * a[13] - a[8] * a[1] * a[14] + a[8] * a[2] * a[13] + a[12] * a[1] * a[10] - a[12] * a[2] * a[9];
+				inv[2] = a[1] * a[6] * a[15] - a[1] * a[7] * a[14] - a[5] * a[2] * a[15] + a[5] * a[3] * a[14] + a[13] * a[2] * a[7] - a[13] * a[3] * a[6];
+				inv[6] = -a[0] * a[6] * a[15] + a[0] * a[7] * a[14] + a[4] * a[2] * a[15] - a[4] * a[3] * a[14] - a[12] * a[2] * a[7] + a[12] * a[3] * a[6];
+				inv[10] = a[0] * a[5] * a[15] - a[0] * a[7] * a[13] - a[4] * a[1] * a[15] + a[4] * a[3] * a[13] + a[12] * a[1] * a[7] - a[12] * a[3] * a[5];
+				inv[14] = -a[0] * a[5] * a[14] + a[0] * a[6] * a[13] + a[4] * a[1] * a[14] - a[4] * a[2] * a[13] - a[12] * a[1] * a[6] + a[12] * a[2] * a[5];
+				inv[3] = -a[1] * a[6] * a[11] + a[1] * a[7] * a[10] + a[5] * a[2] * a[11] - a[5] * a[3] * a[10] - a[9] * a[2] * a[7] + a[9] * a[3] * a[6];
+				inv[7] = a[0] * a[6] * a[11] - a[0] * a[7] * a[10] - a[4] * a[2] * a[11] + a[4] * a[3] * a[10] + a[8] * a[2] * a[7] - a[8] * a[3] * a[6];
+				inv[11] = -a[0] * a[5] * a[11] + a[0] * a[7] * a[9] + a[4] * a[1] * a[11] - a[4] * a[3] * a[9] - a[8] * a[1] * a[7] + a[8] * a[3] * a[5];
+				inv[15] = a[0] * a[5] * a[10] - a[0] * a[6] * a[9] - a[4] * a[1] * a[10] + a[4] * a[2] * a[9] + a[8] * a[1] * a[6] - a[8] * a[2] * a[5];
+				double det = a[0] * inv[0] + a[1] * inv[4] + a[2] * inv[8] + a[3] * inv[12];
+				Matrix4x4 res = zero;
+				if (det == 0)
+					return res;
+				det = 1.0 / det;
+				for (int i = 0; i < 16; i++)
+					res[i] = (float)(inv[i] * det);
+				return res;
+			}
+		}
+
+		public static float Determinant(Matrix4x4 m) { return m.determinant; }
+
+		public float determinant
+		{
+			get
+			{
+				Matrix4x4 m = this;
+				float s0 = m.m00 * m.m11 - m.m10 * m.m01;
+				float s1 = m.m00 * m.m12 - m.m10 * m.m02;
+				float s2 = m.m00 * m.m13 - m.m10 * m.m03;
+				float s3 = m.m01 * m.m12 - m.m11 * m.m02;
+				float s4 = m.m01 * m.m13 - m.m11 * m.m03;
+				float s5 = m.m02 * m.m13 - m.m12 * m.m03;
+				float c5 = m.m22 * m.m33 - m.m32 * m.m23;
+				float c4 = m.m21 * m.m33 - m.m31 * m.m23;
+				float c3 = m.m21 * m.m32 - m.m31 * m.m22;
+				float c2 = m.m20 * m.m33 - m.m30 * m.m23;
+				float c1 = m.m20 * m.m32 - m.m30 * m.m22;
+				float c0 = m.m20 * m.m31 - m.m30 * m.m21;
+				return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
+			}
+		}
+
+		public static Matrix4x4 Transpose(Matrix4x4 m) { return m.transpose; }
+
+		public Matrix4x4 transpose
+		{
+			get
+			{
+				Matrix4x4 res = new Matrix4x4();
+				for (int r = 0; r < 4; r++)
+				{
+					for (int c = 0; c < 4; c++)
+						res[r, c] = this[c, r];
+				}
+				return res;
+			}
+		}
+
+		public bool isIdentity { get { return this == identity; } }
+
+		public Vector3 lossyScale
+		{
+			get
+			{
+				return new Vector3(
+					new Vector3(m00, m10, m20).magnitude,
+					new Vector3(m01, m11, m21).magnitude,
+					new Vector3(m02, m12, m22).magnitude);
+			}
+		}
+
+		public Quaternion rotation
+		{
+			get
+			{
+				Vector3 x = new Vector3(m00, m10, m20).normalized;
+				Vector3 y = new Vector3(m01, m11, m21).normalized;
+				Vector3 z = new Vector3(m02, m12, m22).normalized;
+				if (Vector3.Dot(Vector3.Cross(x, y), z) < 0)
+					x = -x;
+				return Quaternion.FromAxes(x, y, z);
+			}
+		}
+
+		public bool ValidTRS()
+		{
+			return m30 == 0 && m31 == 0 && m32 == 0 && m33 != 0;
+		}
+
+		public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+		{
+			float cotangent = 1.0f / Mathf.Tan(fov * Mathf.Deg2Rad * 0.5f);
+			float deltaZ = zNear - zFar;
+			Matrix4x4 m = zero;
+			m.m00 = cotangent / aspect;
+			m.m11 = cotangent;
+			m.m22 = (zFar + zNear) / deltaZ;
+			m.m23 = 2.0f * zNear * zFar / deltaZ;
+			m.m32 = -1.0f;
+			return m;
+		}
+
+		public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+		{
+			Matrix4x4 m = identity;
+			float deltax = right - left;
+			float deltay = top - bottom;
+			float deltaz = zFar - zNear;
+			m.m00 = 2.0f / deltax;
+			m.m03 = -(right + left) / deltax;
+			m.m11 = 2.0f / deltay;
+			m.m13 = -(top + bottom) / deltay;
+			m.m22 = -2.0f / deltaz;
+			m.m23 = -(zFar + zNear) / deltaz;
+			return m;
+		}
+
+		public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar)
+		{
+			Matrix4x4 m = zero;
+			m.m00 = 2.0f * zNear / (right - left);
+			m.m02 = (right + left) / (right - left);
+			m.m11 = 2.0f * zNear / (top - bottom);
+			m.m12 = (top + bottom) / (top - bottom);
+			m.m22 = -(zFar + zNear) / (zFar - zNear);
+			m.m23 = -2.0f * zFar * zNear / (zFar - zNear);
+			m.m32 = -1.0f;
+			return m;
+		}
+
+		// The matrix that puts an object at from, its +z axis towards to.
+		public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up)
+		{
+			Quaternion q = Quaternion.LookRotation(to - from, up);
+			Matrix4x4 m = Rotate(q);
+			m.m03 = from.x;
+			m.m13 = from.y;
+			m.m23 = from.z;
+			return m;
+		}
+
+		public override int GetHashCode()
+		{
+			return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
+		}
+
+		public override bool Equals(object other) { return other is Matrix4x4 m && Equals(m); }
+
+		public bool Equals(Matrix4x4 other)
+		{
+			return GetColumn(0).Equals(other.GetColumn(0)) && GetColumn(1).Equals(other.GetColumn(1))
+				&& GetColumn(2).Equals(other.GetColumn(2)) && GetColumn(3).Equals(other.GetColumn(3));
+		}
+
+		public override string ToString() { return ToString(null, null); }
+		public string ToString(string format) { return ToString(format, null); }
+
+		public string ToString(string format, IFormatProvider formatProvider)
+		{
+			if (string.IsNullOrEmpty(format))
+				format = "F5";
+			if (formatProvider == null)
+				formatProvider = CultureInfo.InvariantCulture.NumberFormat;
+			string row = "{0}\t{1}\t{2}\t{3}\n";
+			return string.Format(row, m00.ToString(format, formatProvider), m01.ToString(format, formatProvider), m02.ToString(format, formatProvider), m03.ToString(format, formatProvider))
+				+ string.Format(row, m10.ToString(format, formatProvider), m11.ToString(format, formatProvider), m12.ToString(format, formatProvider), m13.ToString(format, formatProvider))
+				+ string.Format(row, m20.ToString(format, formatProvider), m21.ToString(format, formatProvider), m22.ToString(format, formatProvider), m23.ToString(format, formatProvider))
+				+ string.Format(row, m30.ToString(format, formatProvider), m31.ToString(format, formatProvider), m32.ToString(format, formatProvider), m33.ToString(format, formatProvider));
+		}
+	}
+}

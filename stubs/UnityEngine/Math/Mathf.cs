@@ -273,19 +273,9 @@ namespace UnityEngine
 			return (next - value) <= (value - prev) ? next : prev;
 		}
 
-		// Time.deltaTime, as the overloads without a deltaTime use; Time is written beside the frame loop.
-		static Func<float> deltaTimeGetter;
-
 		internal static float DeltaTime()
 		{
-			if (deltaTimeGetter == null)
-			{
-				PropertyInfo p = typeof(Mathf).Assembly.GetType("UnityEngine.Time")?.GetProperty("deltaTime", BindingFlags.Public | BindingFlags.Static);
-				if (p == null)
-					return 0.02f;
-				deltaTimeGetter = (Func<float>)Delegate.CreateDelegate(typeof(Func<float>), p.GetGetMethod());
-			}
-			return deltaTimeGetter();
+			return Time.deltaTime;
 		}
 	}
 }

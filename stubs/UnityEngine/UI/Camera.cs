@@ -1,0 +1,187 @@
+// Stand-in for the Unity engine: Camera, a perspective (or orthographic) projection from fieldOfView,
+// the clip planes and the transform, over the screen or the camera's target; Camera.main by tag.
+using System.Linq;
+
+namespace UnityEngine
+{
+	public enum CameraClearFlags
+	{
+		Skybox = 1,
+		Color = 2,
+		SolidColor = 2,
+		Depth = 3,
+		Nothing = 4
+	}
+
+	public sealed partial class Camera : Behaviour
+	{
+		float m_Aspect = -1f;
+
+		public float fieldOfView { get; set; } = 60f;
+		public float nearClipPlane { get; set; } = 0.3f;
+		public float farClipPlane { get; set; } = 1000f;
+		public bool orthographic { get; set; }
+		public float orthographicSize { get; set; } = 5f;
+		public float depth { get; set; }
+		public int cullingMask { get; set; } = -1;
+		public int eventMask { get; set; } = -1;
+		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+		/// <summary>The viewport, normalized.</summary>
+		public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+
+		/// <summary>The enabled camera tagged MainCamera.</summary>
+		public static Camera main
+		{
+			get { return allCameras.FirstOrDefault(c => c.CompareTag("MainCamera")); }
+		}
+
+		public static Camera[] allCameras
+		{
+			get { return FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray(); }
+		}
+
+		public static int allCamerasCount
+		{
+			get { return allCameras.Length; }
+		}
+
+		/// <summary>Width over height of the target (the screen unless gfx gives the camera a target texture), unless set.</summary>
+		public float aspect
+		{
+			get { return m_Aspect > 0f ? m_Aspect : pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight; }
+			set { m_Aspect = value; }
+		}
+
+		public void ResetAspect()
+		{
+			m_Aspect = -1f;
+		}
+
+		/// <summary>A camera rendering to a texture is sized by it (Camera.Graphics.cs).</summary>
+		partial void TargetSize(ref int width, ref int height);
+
+		Vector2 TargetPixels
+		{
+			get
+			{
+				int w = Screen.width, h = Screen.height;
+				TargetSize(ref w, ref h);
+				return new Vector2(w, h);
+			}
+		}
+
+		public Rect pixelRect
+		{
+			get
+			{
+				var t = TargetPixels;
+				var r = rect;
+				return new Rect(r.x * t.x, r.y * t.y, r.width * t.x, r.height * t.y);
+			}
+		}
+
+		public int pixelWidth
+		{
+			get { return (int)pixelRect.width; }
+		}
+
+		public int pixelHeight
+		{
+			get { return (int)pixelRect.height; }
+		}
+
+		/// <summary>World to camera space: the camera looks down -z, as in Unity.</summary>
+		public Matrix4x4 worldToCameraMatrix
+		{
+			get { return Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse; }
+		}
+
+		public Matrix4x4 cameraToWorldMatrix
+		{
+			get { return worldToCameraMatrix.inverse; }
+		}
+
+		public Matrix4x4 projectionMatrix
+		{
+			get
+			{
+				if (!orthographic)
+					return Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+				float h = orthographicSize, w = h * aspect;
+				return Matrix4x4.Ortho(-w, w, -h, h, nearClipPlane, farClipPlane);
+			}
+		}
+
+		/// <summary>Half the view's width and height at one unit in front (perspective) or in world units (orthographic).</summary>
+		Vector2 HalfExtent
+		{
+			get
+			{
+				float h = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+				return new Vector2(h * aspect, h);
+			}
+		}
+
+		/// <summary>x, y in 0..1 across the view; z the distance in front of the camera in world units.</summary>
+		public Vector3 WorldToViewportPoint(Vector3 position)
+		{
+			var d = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+			var e = HalfExtent;
+			float k = orthographic ? 1f : (d.z == 0f ? 1e-6f : d.z);
+			return new Vector3(d.x / (k * e.x) * 0.5f + 0.5f, d.y / (k * e.y) * 0.5f + 0.5f, d.z);
+		}
+
+		public Vector3 ViewportToScreenPoint(Vector3 position)
+		{
+			var r = pixelRect;
+			return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
+		}
+
+		public Vector3 ScreenToViewportPoint(Vector3 position)
+		{
+			var r = pixelRect;
+			return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z);
+		}
+
+		public Vector3 WorldToScreenPoint(Vector3 position)
+		{
+			return ViewportToScreenPoint(WorldToViewportPoint(position));
+		}
+
+		/// <summary>The world point at viewport x, y and distance z in front of the camera.</summary>
+		public Vector3 ViewportToWorldPoint(Vector3 position)
+		{
+			var e = HalfExtent;
+			float k = orthographic ? 1f : position.z;
+			var local = new Vector3((position.x * 2f - 1f) * e.x * k, (position.y * 2f - 1f) * e.y * k, position.z);
+			return transform.position + transform.rotation * local;
+		}
+
+		public Vector3 ScreenToWorldPoint(Vector3 position)
+		{
+			return ViewportToWorldPoint(ScreenToViewportPoint(position));
+		}
+
+		/// <summary>A ray from the near plane through the viewport point.</summary>
+		public Ray ViewportPointToRay(Vector3 position)
+		{
+			var e = HalfExtent;
+			var across = new Vector3((position.x * 2f - 1f) * e.x, (position.y * 2f - 1f) * e.y, 0f);
+			var rot = transform.rotation;
+			if (orthographic)
+				return new Ray(transform.position + rot * (across + new Vector3(0f, 0f, nearClipPlane)), rot * Vector3.forward);
+			var dir = across + Vector3.forward;
+			return new Ray(transform.position + rot * (dir * nearClipPlane), rot * dir);
+		}
+
+		public Ray ScreenPointToRay(Vector3 pos)
+		{
+			return ViewportPointToRay(ScreenToViewportPoint(pos));
+		}
+
+		internal override string DumpInfo()
+		{
+			return (orthographic ? "ortho size=" + orthographicSize : "fov=" + fieldOfView) + " depth=" + depth + (CompareTag("MainCamera") ? " main" : "");
+		}
+	}
+}

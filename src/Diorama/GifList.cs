@@ -206,7 +206,7 @@ namespace Diorama
 
             if (previewType == PreviewType.Prop)
             {
-                if ( searchManager.mode == SearchManager.SearchMode.WebSearch )
+                if ( searchManager.mode == SearchManager.SearchMode.Prop )
                     Analytics.AddedProp(false);
                 else if ( searchManager.mode == SearchManager.SearchMode.WordArt )
                     Analytics.AddedWordart(false);
@@ -339,7 +339,7 @@ namespace Diorama
             ClearPreview();
 
             PreviewsParent.SetActive(false);
-            if (searchManager.mode == SearchManager.SearchMode.WebSearch)
+            if (searchManager.mode == SearchManager.SearchMode.Prop)
             {
                 Analytics.AddedProp(true);
             } else if (searchManager.mode == SearchManager.SearchMode.WordArt)
@@ -460,6 +460,9 @@ namespace Diorama
                 {
                     OnGIFClicked(resultSlotIndex);
                 });
+                webpAnimator.DidDragGIF += url => OnGIFDragged(resultSlotIndex);
+                webpAnimator.DidBeginDrag += () => OnGIFBeginDrag(resultSlotIndex);
+                webpAnimator.DidEndDrag += broken => OnGIFEndDrag(resultSlotIndex, broken);
 
                 var gif = gifs[resultSlotIndex];
                 var gifo = gif.images.original;
@@ -561,6 +564,9 @@ namespace Diorama
                 {
                     OnGIFClicked(resultSlotIndex);
                 });
+                newItem.DidDragGIF += url => OnGIFDragged(resultSlotIndex);
+                newItem.DidBeginDrag += () => OnGIFBeginDrag(resultSlotIndex);
+                newItem.DidEndDrag += broken => OnGIFEndDrag(resultSlotIndex, broken);
 
                 var url = new_urls[i];
                 urls[resultSlotIndex] = url;// note this could be a url or a filename... url.

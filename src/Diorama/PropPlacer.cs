@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using util;
 
 namespace Diorama
 {
@@ -441,9 +440,9 @@ namespace Diorama
                 } else {
                     // Clicking on an already selected item so we drag that again still, but
                     // pick the front most different item we can.
-                    var selectedPropToStick = NextPlaceablePropInStack(oldPlaceableProp);
-                    if(selectedPropToStick != null) {
-                        _SetSingleSelection(selectedPropToStick);
+                    var nextPropInStack = NextPlaceablePropInStack(oldPlaceableProp);
+                    if(nextPropInStack != null) {
+                        _SetSingleSelection(nextPropInStack);
                     } else {
                         // Only so many things you can do to pull the closest object toward you...
                         _ClearSelection();

@@ -179,7 +179,7 @@ namespace Diorama
 
 			// Only the first instance listens, and it starts listening before the secondary UI is
 			// launched.
-			IPC.ListenForMessages(OnIPCMessage, IPC.Mode.LKGDeviceScreen);
+			IPC.ListenForMessages(OnIPCMessage, IPC.Mode.WELRONORDeviceScreen);
 
 			// handle IPC messages from the secondary ui window
 			gameObject.AddComponent<IPCWindows>()

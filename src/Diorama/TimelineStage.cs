@@ -269,7 +269,7 @@ public class TimelineStage : MonoBehaviour {
                 var go = new GameObject("Preload Animator");
                 go.transform.parent = preloader.transform;
                 // The animator is only used to start the download; no renderer callback is needed.
-                go.AddComponent<WebPAnimator>().LoadURL(pwn.prop.videoURL, onRenderer: null);
+                go.AddComponent<WebPAnimator>().LoadURL(pwn.prop.videoURL, cb: null);
             }
 
         // Wait for the preloads - so on timeout need to destroy the preloader
@@ -299,6 +299,7 @@ public class TimelineStage : MonoBehaviour {
         _NotifyKeyframeChanged();
         // Loading resets the change flag, so a freshly loaded timeline reports no changes.
         hasChanges = false;
+        DidLoadTimeline?.Invoke(timelineGUID);
         // Publishing is delayed by 0.2 seconds so the loaded scene state is in place first; the
         // method is invoked by name, so renaming PublishSceneStateChanges breaks this call.
         Invoke("PublishSceneStateChanges", 0.2f);
@@ -324,7 +325,7 @@ public class TimelineStage : MonoBehaviour {
             SetAnimatorScale(animator, aspect, scaleMultiplier, clampScale);
             var rend = animator.GetComponent<MeshRenderer>();
             animator.enabled = true;
-            animator.LoadURL(prop.videoURL, onRenderer: (actualAspect) => {
+            animator.LoadURL(prop.videoURL, cb: (actualAspect) => {
                 SetAnimatorScale(animator, actualAspect, scaleMultiplier, clampScale);
             });
 
@@ -436,7 +437,7 @@ public class TimelineStage : MonoBehaviour {
         }
 
         // The set design is always loaded with animation, whatever animate says.
-        setDesign.LoadState(keyframe.setDesignState, animate: true);
+        setDesign.LoadState(keyframe.setDesignState, triggerOnChange: true);
 
         // Do trigger undo events
         squashUndo = false;
@@ -638,7 +639,7 @@ public class TimelineStage : MonoBehaviour {
 
         // With the second-screen UI, the path is converted for the LKG app.
         if(UIState.SecondScreenUI) {
-            localPathRoot = IPC.ConvertPathToLKGApp(localPathRoot);
+            localPathRoot = IPC.ConvertPathToWELRONORApp(localPathRoot);
         }
 
         return localPathRoot;

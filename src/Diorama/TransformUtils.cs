@@ -17,7 +17,7 @@ namespace Diorama
 			DestroyAllChildren(gameObject.transform);
 		}
 
-		public static bool IsAncestorOf(GameObject child, GameObject ancestor)
+		public static bool IsAncestorOf(this GameObject child, GameObject ancestor)
 		{
 			var t1 = child.transform;
 			var t2 = ancestor.transform;

@@ -1,0 +1,377 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+
+namespace Diorama
+{
+	/// <summary>
+	/// The app's state (which panel shows, whether the stage can be edited) and the bus for the ops
+	/// the panels send: in the 2D UI app an op goes to the device app as an IPC file message, in the
+	/// device app it is applied at once. The device app publishes its state back the same way.
+	/// </summary>
+	public class UIState : MonoBehaviour
+	{
+		/// <summary>The name the start registers the main scene under.</summary>
+		public const string MAIN_SCENE_NAME = "Main";
+
+		public enum State
+		{
+			Title,
+			NewSceneMenu,
+			Editing,
+			Editing_NoStickerPropSelected,
+			Browsing,
+			Autoplay,
+			Credits,
+			Publishing,
+			ConfirmPublish
+		}
+
+		public enum Op
+		{
+			AddProp,
+			SetBG,
+			SetRGBDImage,
+			ChangeSetDesign,
+			SceneManagement,
+			PrefsDidChange,
+			DeveloperSettings,
+			ChangeRGBDImageParams
+		}
+
+		/// <summary>
+		/// The payloads, one for each op, under the op's name.
+		/// </summary>
+		public static class Ops
+		{
+			[Serializable]
+			public struct AddProp
+			{
+				public string url;
+				public float aspect;
+				public string author;
+				public string searchTerm;
+			}
+
+			[Serializable]
+			public struct SetBG
+			{
+				public string url;
+				public string author;
+			}
+
+			[Serializable]
+			public struct SetRGBDImage
+			{
+				public string colorFilename;
+			}
+
+			[Serializable]
+			public struct ChangeSetDesign
+			{
+				public Filters.Type type;
+				public string id;
+			}
+
+			[Serializable]
+			public struct SceneManagement
+			{
+				public enum Mode
+				{
+					Save,
+					Load
+				}
+
+				public Mode mode;
+				public string scene_name;
+			}
+
+			[Serializable]
+			public struct PrefsDidChange
+			{
+			}
+
+			[Serializable]
+			public struct DeveloperSettings
+			{
+				public bool VerboseLogging;
+			}
+
+			[Serializable]
+			public struct ChangeRGBDImageParams
+			{
+				public float depthiness;
+				public float cutoffPoint;
+				public float focus;
+			}
+		}
+
+		public static class AppStates
+		{
+			[Serializable]
+			public struct DidLoadScene
+			{
+				public Ops.ChangeRGBDImageParams rgbdParams;
+				public SetDesign.State setDesignState;
+			}
+		}
+
+		/// <summary>The panel shown in a state.</summary>
+		[Serializable]
+		public class StatePanel
+		{
+			public State state;
+			public GameObject panel;
+		}
+
+		public State startState;
+		public List<StatePanel> panels = new List<StatePanel>();
+		public TimelineStage stage;
+		public PropPlacer placer;
+		public SearchManager searchManager;
+		public ConfirmDialog confirmDialog;
+		public bool remixingScene;
+		public Action<State> OnStateChanged;
+		bool registeredForDeviceApp;
+
+		public static UIState Instance { get; private set; }
+		public static bool VerboseLogging { get; private set; }
+		public static bool handlingMessageFromDesktopUI { get; private set; }
+
+		public static bool SecondScreenUI
+		{
+			get { return Application.productName == Startup.SecondaryUIProductName; }
+		}
+
+		public State state { get; private set; }
+
+		void OnEnable()
+		{
+			Instance = this;
+			SetupWebPPerformanceDefaults();
+			if (SecondScreenUI && !registeredForDeviceApp)
+			{
+				registeredForDeviceApp = true;
+				Startup.RegisterForIPCMessagesFromDeviceApp();
+			}
+		}
+
+		void Start()
+		{
+			ChangeState(startState, false);
+		}
+
+		/// <summary>
+		/// Shows the state's panel and lets the stage be edited only in the Editing states. With
+		/// animate, panels that have a PopupAnimator pop in and out; otherwise they switch at once.
+		/// </summary>
+		public void ChangeState(State newState, bool animate = true)
+		{
+			state = newState;
+			bool editing = newState == State.Editing || newState == State.Editing_NoStickerPropSelected;
+			foreach (var p in panels)
+			{
+				bool show = p.state == newState || (editing && p.state == State.Editing);
+				var popup = p.panel.GetComponent<PopupAnimator>();
+				if (animate && popup && show != p.panel.activeSelf)
+				{
+					if (show)
+						popup.Show();
+					else
+						popup.Hide();
+				}
+				else
+				{
+					p.panel.SetActive(show);
+				}
+			}
+			if (stage)
+				stage.IsEditing = editing;
+			if (placer)
+				placer.enabled = editing;
+			OnStateChanged?.Invoke(newState);
+		}
+
+		public void EditNewScene()
+		{
+			stage.StartNewTimeline();
+			ChangeState(State.Editing);
+		}
+
+		/// <summary>
+		/// Opens the locally saved scene of that guid on the stage.
+		/// </summary>
+		public void OnLoadTimeline(string guid)
+		{
+			var path = TimelineStage._getLocalPathRoot(guid) + ".json";
+			if (File.Exists(path))
+				stage.LoadFile(path);
+			else
+				Debug.LogWarning("no saved scene " + guid + " at " + path);
+		}
+
+		public void SearchProps(string search)
+		{
+			searchManager.SetSearchMode(SearchManager.SearchMode.Prop, search);
+		}
+
+		/// <summary>
+		/// Imports a depth photo through the file dialog and shows the newest one.
+		/// </summary>
+		public void ShowNewPhotoDialog()
+		{
+			RGBDImages.ShowFileDialogToSelectNewRGBDImage(succeeded => {
+				if (!succeeded)
+					return;
+				DidAddRGBDImages();
+				var newest = RGBDImages.GetImageEntries().Last();
+				Do(Op.SetRGBDImage, new Ops.SetRGBDImage { colorFilename = newest.colorImageFilename });
+			});
+		}
+
+		/// <summary>
+		/// Refreshes the depth photo list when it is showing.
+		/// </summary>
+		public void DidAddRGBDImages()
+		{
+			if (searchManager && searchManager.mode == SearchManager.SearchMode.RGBDFiles)
+				searchManager.SetSearchMode(SearchManager.SearchMode.RGBDFiles);
+		}
+
+		public static void SetupWebPPerformanceDefaults()
+		{
+			var performance = ServerConfig.Instance.performance;
+			WebPAnimator.UseTextureCompression = performance.compress_textures;
+			WebPAnimator.TextureCompressionHighQuality = performance.use_high_quality_compression;
+		}
+
+		/// <summary>
+		/// Opens the folder (path itself, or the one holding it) on the desktop.
+		/// </summary>
+		public static void OpenFolder(string path, bool isFolder, bool selectFile)
+		{
+			Application.OpenURL("file://" + (isFolder ? path : Path.GetDirectoryName(path)));
+		}
+
+		public static ConfirmDialog GetConfirmDialog()
+		{
+			return Instance && Instance.confirmDialog ? Instance.confirmDialog : null;
+		}
+
+		/// <summary>
+		/// Sends an op: over IPC from the 2D UI app, applied at once in the device app.
+		/// </summary>
+		public static void Do<T>(Op op, T args)
+		{
+			if (SecondScreenUI)
+				IPC.SendMessage("ui", op.ToString(), JsonUtility.ToJson(args), communicateWithMainApp: true);
+			else
+				Instance.Apply(op, args);
+		}
+
+		/// <summary>
+		/// The device app's side of Do: an op that came over IPC.
+		/// </summary>
+		public static void OnReceivedBridgeMessage(string type, string id)
+		{
+			if (!Enum.TryParse(type, out Op op))
+			{
+				Debug.LogWarning("unknown op " + type);
+				return;
+			}
+			var args = JsonUtility.FromJson(id, typeof(Ops).GetNestedType(type));
+			handlingMessageFromDesktopUI = true;
+			try
+			{
+				Instance.Apply(op, args);
+			}
+			finally
+			{
+				handlingMessageFromDesktopUI = false;
+			}
+		}
+
+		void Apply(Op op, object args)
+		{
+			var setDesign = FindObjectOfType<SetDesign>();
+			switch (args)
+			{
+				case Ops.AddProp a:
+					placer.AddGIFYStickerInRandomPosition(a.url, a.aspect, a.author, a.searchTerm);
+					break;
+				case Ops.SetBG b:
+					setDesign.SetBackgroundGIF(b.url);
+					stage.SetBackgroundAuthor(b.author);
+					break;
+				case Ops.SetRGBDImage r:
+					if (stage.RGBDPropState == null)
+						stage.AddRGBDMesh();
+					RGBDImages.Instance.SelectImage(r.colorFilename);
+					break;
+				case Ops.ChangeSetDesign c when string.IsNullOrEmpty(c.id):
+					switch (c.type)
+					{
+						case Filters.Type.Backdrop:
+							setDesign.NextBackdrop();
+							break;
+						case Filters.Type.Lighting:
+							setDesign.NextLightingSetup();
+							break;
+						case Filters.Type.Effect:
+							setDesign.NextEffect();
+							break;
+						case Filters.Type.ColorScheme:
+							setDesign.NextColorScheme();
+							break;
+					}
+					break;
+				case Ops.ChangeSetDesign c:
+					setDesign.Set(c.type, c.id);
+					break;
+				case Ops.SceneManagement s:
+					if (s.mode == Ops.SceneManagement.Mode.Save)
+						stage.SavePortrait(s.scene_name);
+					else
+						stage.LoadPortrait(s.scene_name);
+					break;
+				case Ops.PrefsDidChange _:
+					Prefs.LoadFromDisk();
+					break;
+				case Ops.DeveloperSettings d:
+					VerboseLogging = d.VerboseLogging;
+					break;
+				case Ops.ChangeRGBDImageParams p:
+					RGBDImages.Instance.SetDepth(p.depthiness, true);
+					RGBDImages.Instance.SetBGCutoff(p.cutoffPoint, true);
+					RGBDImages.Instance.SetFocus(p.focus, true);
+					break;
+			}
+		}
+
+		/// <summary>
+		/// The device app publishes its state to the 2D UI app.
+		/// </summary>
+		public static void PublishState<T>(T appState)
+		{
+			IPC.SendMessage("lkg_ui_state", typeof(T).Name, JsonUtility.ToJson(appState), extension: IPC.IPC_EXT_STATE_PUBLISH);
+		}
+
+		/// <summary>
+		/// The 2D UI app's side of PublishState: the effect toggles follow the device app's set design.
+		/// </summary>
+		public static void OnReceivedLKGUIState(string type, string id)
+		{
+			if (type != nameof(AppStates.DidLoadScene))
+			{
+				Debug.LogWarning("unknown app state " + type);
+				return;
+			}
+			var loaded = JsonUtility.FromJson<AppStates.DidLoadScene>(id);
+			var effects = FindObjectOfType<EffectsGUI>();
+			if (effects)
+				effects.UpdateForSetDesignState(loaded.setDesignState);
+		}
+	}
+}

@@ -45,7 +45,7 @@ namespace UnityEngine
 			get { return allCameras.Length; }
 		}
 
-		/// <summary>Width over height of the target (the screen unless gfx gives the camera a target texture), unless set.</summary>
+		/// <summary>Width over height of the target (its target texture, or the screen), unless set.</summary>
 		public float aspect
 		{
 			get { return m_Aspect > 0f ? m_Aspect : pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight; }
@@ -57,16 +57,12 @@ namespace UnityEngine
 			m_Aspect = -1f;
 		}
 
-		/// <summary>A camera rendering to a texture is sized by it (Camera.Graphics.cs).</summary>
-		partial void TargetSize(ref int width, ref int height);
-
 		Vector2 TargetPixels
 		{
 			get
 			{
-				int w = Screen.width, h = Screen.height;
-				TargetSize(ref w, ref h);
-				return new Vector2(w, h);
+				var t = targetTexture;
+				return t != null ? new Vector2(t.width, t.height) : new Vector2(Screen.width, Screen.height);
 			}
 		}
 

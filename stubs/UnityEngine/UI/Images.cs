@@ -1,0 +1,67 @@
+// Stand-in for the Unity engine: UnityEngine.UI Image (a sprite) and RawImage (a texture and its uvRect).
+using System.Globalization;
+
+namespace UnityEngine.UI
+{
+	public class Image : MaskableGraphic
+	{
+		public enum Type
+		{
+			Simple = 0,
+			Sliced = 1,
+			Tiled = 2,
+			Filled = 3
+		}
+
+		public Sprite sprite { get; set; }
+		public Sprite overrideSprite { get; set; }
+		public Type type { get; set; }
+		public bool preserveAspect { get; set; }
+		public float fillAmount { get; set; } = 1f;
+		public Material material { get; set; }
+		public float alphaHitTestMinimumThreshold { get; set; }
+
+		public Texture mainTexture
+		{
+			get { return (overrideSprite ?? sprite)?.texture; }
+		}
+
+		public override void SetNativeSize()
+		{
+			var s = overrideSprite ?? sprite;
+			if (s != null)
+				(transform as RectTransform).sizeDelta = s.rect.size;
+		}
+
+		internal override string DumpInfo()
+		{
+			var s = overrideSprite ?? sprite;
+			var t = s?.texture;
+			return ((t != null ? "sprite " + t.width + "x" + t.height : "no sprite") + " " + base.DumpInfo()).Trim();
+		}
+	}
+
+	public class RawImage : MaskableGraphic
+	{
+		public Texture texture { get; set; }
+		public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+		public Material material { get; set; }
+
+		public Texture mainTexture
+		{
+			get { return texture; }
+		}
+
+		public override void SetNativeSize()
+		{
+			if (texture != null)
+				(transform as RectTransform).sizeDelta = new Vector2(texture.width * uvRect.width, texture.height * uvRect.height);
+		}
+
+		internal override string DumpInfo()
+		{
+			var uv = uvRect == new Rect(0f, 0f, 1f, 1f) ? "" : string.Format(CultureInfo.InvariantCulture, " uv=({0:0.###},{1:0.###},{2:0.###},{3:0.###})", uvRect.x, uvRect.y, uvRect.width, uvRect.height);
+			return ((texture != null ? "texture " + texture.width + "x" + texture.height : "no texture") + uv + " " + base.DumpInfo()).Trim();
+		}
+	}
+}

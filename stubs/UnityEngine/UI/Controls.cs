@@ -801,3 +801,11 @@ namespace UnityEngine.UI
 		}
 	}
 }
+
+namespace UnityEngine.UI.Extensions
+{
+	/// <summary>The scripts import this namespace (the Unity UI Extensions package) but use nothing from it.</summary>
+	internal static class Imported
+	{
+	}
+}

@@ -1,0 +1,84 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Diorama;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Tests
+{
+	public class WebTests : EngineTest
+	{
+		readonly GiphyStandIn.Server giphy = GiphyStandIn.Server.Start(null, 0);
+		readonly string proxy = Environment.GetEnvironmentVariable("http_proxy");
+		readonly string company = Application.companyName;
+
+		public WebTests()
+		{
+			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
+			// temporaryCachePath is <tmp>/<company>/<product>: this puts the web cache in the test's folder.
+			Application.companyName = Path.GetRelativePath(Path.GetTempPath(), temp);
+		}
+
+		public override void Dispose()
+		{
+			Application.companyName = company;
+			Environment.SetEnvironmentVariable("http_proxy", proxy);
+			giphy.Dispose();
+			base.Dispose();
+		}
+
+		/// <summary>Runs frames, in real time, until the condition holds.</summary>
+		static void RunUntil(Func<bool> condition)
+		{
+			var clock = Stopwatch.StartNew();
+			while (!condition() && clock.Elapsed.TotalSeconds < 20)
+			{
+				Host.Frame();
+				Thread.Sleep(1);
+			}
+			Assert.True(condition());
+		}
+
+		/// <summary>Downloads url as WebPAnimator does: a cacheable request with a 10 KB scratch buffer.</summary>
+		static (long code, byte[] data) Download(string url)
+		{
+			(long, byte[])? result = null;
+			IEnumerator Load()
+			{
+				using (var www = UnityWebRequest.Get(url))
+				{
+					www.SetCacheable(new CacheableDownloadHandler(www, new byte[1024 * 10]));
+					var op = www.SendWebRequest();
+					yield return op;
+					result = (op.webRequest.isNetworkError ? -1 : op.webRequest.responseCode, op.webRequest.downloadHandler.data);
+				}
+			}
+			new GameObject("Loader").AddComponent<CoroutineStarter>().StartCoroutine(Load());
+			RunUntil(() => result != null);
+			return result.Value;
+		}
+
+		[Fact]
+		public void CacheableDownloadIsServedFromTheCacheOn304()
+		{
+			var entry = giphy.Catalogue.Entries.First(e => e.Webp.Length >= 10000);
+			var url = GiphyStandIn.Server.WebpUrl(entry.Id);
+			Assert.Null(CacheableDownloadHandler.GetCacheEtag(url));
+
+			var first = Download(url);
+			Assert.Equal(200, first.code);
+			Assert.Equal(entry.Webp, first.data);
+			Assert.Equal(entry.WebpETag, CacheableDownloadHandler.GetCacheEtag(url));
+
+			// The stored ETag goes out as If-None-Match; the stand-in answers 304 with no body.
+			var second = Download(url);
+			Assert.Equal(304, second.code);
+			Assert.Equal(entry.Webp, second.data);
+		}
+	}
+}

@@ -36,7 +36,7 @@ namespace UnityEngine.Networking
 		UnityWebRequestAsyncOperation operation;
 		ulong contentLength;
 		string reasonPhrase;
-		bool done;
+		bool done, pumping;
 
 		public string url { get; set; }
 		public string method { get; set; } = kHttpVerbGET;
@@ -184,8 +184,27 @@ namespace UnityEngine.Networking
 		/// <summary>Applies on the main thread what the transfer has queued.</summary>
 		void Pump()
 		{
-			while (!done && pending.TryDequeue(out var step))
-				step();
+			if (pumping)
+				return;
+			pumping = true;
+			try
+			{
+				while (!done && pending.TryDequeue(out var step))
+				{
+					try
+					{
+						step();
+					}
+					catch (Exception e)
+					{
+						Debug.LogException(e);
+					}
+				}
+			}
+			finally
+			{
+				pumping = false;
+			}
 		}
 
 		void Finish(string failure)

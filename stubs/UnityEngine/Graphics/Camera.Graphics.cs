@@ -33,6 +33,7 @@ namespace UnityEngine
 			return true;
 		}
 
+#pragma warning disable CA2255
 		[ModuleInitializer]
 		internal static void HookRender()
 		{

@@ -1,4 +1,3 @@
-using Ookii.Dialogs;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using Ookii.Dialogs;
 using UnityEngine;
 
 namespace Diorama

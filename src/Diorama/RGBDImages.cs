@@ -8,7 +8,6 @@ using UnityEngine.Networking;
 using System.Linq;
 using SFB;
 using UnityEngine.Events;
-using UnityEngine.Profiling;
 
 namespace Diorama {
 

@@ -1,4 +1,3 @@
-using Ookii.Dialogs;
 using System;
 using System.Collections;
 using System.Collections.Generic;

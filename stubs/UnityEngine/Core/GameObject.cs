@@ -126,6 +126,8 @@ namespace UnityEngine
 					if (required != null && GetComponent(required) == null && !required.IsAbstract)
 						AddComponent(required);
 			var c = (Component)Activator.CreateInstance(componentType, true);
+			if (componentType.Assembly != typeof(Object).Assembly)
+				Serializer.InitSerializedFields(c);
 			AttachRaw(c);
 			Host.ComponentAdded(c);
 			return c;

@@ -84,6 +84,23 @@ namespace UnityEngine
 				&& (t.Namespace == null || !t.Namespace.StartsWith("System"));
 		}
 
+		/// <summary>A new script's serialized fields hold no nulls, as after Unity loads it: empty strings, arrays and lists, and new plain objects.</summary>
+		public static void InitSerializedFields(object obj)
+		{
+			foreach (var f in SerializedFields(obj.GetType()))
+			{
+				var t = f.FieldType;
+				if (f.GetValue(obj) != null || t.IsValueType || typeof(Object).IsAssignableFrom(t))
+					continue;
+				if (t == typeof(string))
+					f.SetValue(obj, "");
+				else if (t.IsArray)
+					f.SetValue(obj, Array.CreateInstance(t.GetElementType(), 0));
+				else
+					f.SetValue(obj, JsonUtility.NewInstance(t));
+			}
+		}
+
 		/// <summary>A copy of a field's value for a clone: references into the copied hierarchy are remapped, containers and plain serializable objects copied.</summary>
 		public static object CopyValue(object value, Dictionary<object, object> map)
 		{

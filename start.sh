@@ -1,7 +1,20 @@
 #!/usr/bin/env bash
-# Starts the program: builds it, then runs the player with the arguments given here
-# (--input FILE for an input script; without one, commands are read from standard input).
+# Starts the program: builds it, starts the GIPHY stand-in on a free loopback port (stopped when the
+# app exits) with http_proxy pointing at it, lays out the player folder in out/player and runs the
+# device app there, which launches the 2D UI app (its log: out/player/ui.log). Arguments are passed
+# on: --input FILE (an input script; without one, commands are read from redirected standard input),
+# a deep link hashtagcontent://scene/<guid>, --2d.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
-dotnet build "$here/player/Player.csproj" -c Release -v q -nologo -clp:ErrorsOnly >&2
-exec dotnet "$here/player/bin/Release/net10.0/Player.dll" "$@"
+for p in player/Player.csproj stubs/giphy/Giphy.csproj; do
+	out="$(dotnet build "$here/$p" -c Release -v q -nologo)" || { echo "$out" >&2; exit 1; }
+done
+bin="$here/player/bin/Release/net10.0"
+fifo="$(mktemp -u)"; mkfifo "$fifo"
+dotnet "$here/stubs/giphy/bin/Release/net10.0/Giphy.dll" --port 0 --quiet </dev/null >"$fifo" &
+giphy=$!
+trap 'kill $giphy 2>/dev/null || true; rm -f "$fifo"' EXIT
+read -r line <"$fifo"
+export http_proxy="http://127.0.0.1:$(echo "$line" | sed 's|.*:\([0-9]*\)/$|\1|')"
+data="$(dotnet "$bin/Player.dll" --layout "$here/out/player")"
+dotnet "$bin/Player.dll" --product Diorama --data "$data" "$@"

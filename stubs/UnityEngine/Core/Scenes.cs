@@ -54,14 +54,17 @@ namespace UnityEngine
 			return obj;
 		}
 
-		/// <summary>Every object of the type, inactive ones and prefabs included.</summary>
+		/// <summary>Every object of the type, inactive ones and prefabs included; the array is of that type, as Unity's.</summary>
 		public static Object[] FindObjectsOfTypeAll(Type type)
 		{
-			return Host.AllObjects()
+			var found = Host.AllObjects()
 				.SelectMany(g => g.components.Cast<Object>().Prepend(g))
 				.Concat(Host.scriptableObjects)
 				.Where(o => type.IsInstanceOfType(o) && !o.destroyed)
 				.ToArray();
+			var typed = (Object[])Array.CreateInstance(type, found.Length);
+			Array.Copy(found, typed, found.Length);
+			return typed;
 		}
 
 		public static T[] FindObjectsOfTypeAll<T>() where T : Object

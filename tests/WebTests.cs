@@ -80,5 +80,30 @@ namespace Tests
 			Assert.Equal(304, second.code);
 			Assert.Equal(entry.Webp, second.data);
 		}
+
+		[Fact]
+		public void GifySearchFindsPagesAndLooksUpIds()
+		{
+			var search = new GameObject("Search").AddComponent<GIFYSearch>();
+			var results = new System.Collections.Generic.List<(int token, Diorama.GIFYAPI.SearchResult result)>();
+			search.onSearchResults = (token, term, result) => results.Add((token, result));
+
+			int first = search.Search("cat", GIFYSearch.SearchType.Stickers, 1, 0);
+			RunUntil(() => results.Count == 1);
+			Assert.Equal(-1, search.Search("cat", GIFYSearch.SearchType.Stickers, 1, 0));
+			int second = search.Search("cat", GIFYSearch.SearchType.Stickers, 1, 1);
+			RunUntil(() => results.Count == 2);
+
+			Assert.True(second > first);
+			Assert.Equal(new[] { first, second }, results.Select(r => r.token));
+			Assert.Equal(2, results[0].result.pagination.total_count);
+			Assert.Contains("/cat01/", results[0].result.data.Single().images.original.webp);
+			Assert.Contains("/catdog01/", results[1].result.data.Single().images.original.webp);
+
+			Diorama.GIFYAPI.SearchResult byIds = null;
+			search.StartCoroutine(search.RequestByIds(new[] { "dog01", "cat01" }, r => byIds = r));
+			RunUntil(() => byIds != null);
+			Assert.Equal(new[] { "dog01", "cat01" }, byIds.data.Select(g => g.images.original.webp.Split('/')[^2]));
+		}
 	}
 }

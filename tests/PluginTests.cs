@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
+using DoodleStudio95;
+using DoodleStudio95Examples;
 using UnityEngine;
 using Xunit;
 
@@ -53,6 +56,58 @@ namespace Tests
 			// the X scale runs 1.2 times as long as the others
 			Script("wait 30");
 			Near(Vector3.zero, item.localScale);
+		}
+	
+		static DoodleAnimationFile Doodle(string name, int frames)
+		{
+			var file = ScriptableObject.CreateInstance<DoodleAnimationFile>();
+			file.framesPerSecond = 10;
+			for (int i = 0; i < frames; i++)
+				file.frames.Add(new Texture2D(1, 1) { name = name + i });
+			return file;
+		}
+
+		/// <summary>The frames the renderer shows over n frames, each change once.</summary>
+		static string Shown(Renderer renderer, int n)
+		{
+			var seen = new List<string>();
+			var block = new MaterialPropertyBlock();
+			for (int i = 0; i < n; i++)
+			{
+				Host.Frame();
+				renderer.GetPropertyBlock(block);
+				var name = block.GetTexture("_MainTex")?.name;
+				if (name != null && (seen.Count == 0 || seen[seen.Count - 1] != name))
+					seen.Add(name);
+			}
+			return string.Join(" ", seen);
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void ChainAnimationsPlaysEachInTurn(bool loop)
+		{
+			Renderer renderer = null;
+			Host.Build(() =>
+			{
+				var go = new GameObject("Doodle");
+				renderer = go.AddComponent<MeshRenderer>();
+				var chain = go.AddComponent<ChainAnimations>();
+				chain.m_Loop = loop;
+				chain.m_Animations = new[] { Doodle("A", 2), Doodle("B", 3) };
+			});
+			// one run of A and B takes 0.5 s
+			var shown = Shown(renderer, 80);
+			var b = shown.IndexOf("B0 B1 B2");
+			Assert.True(shown.StartsWith("A0 A1") && b > 0, shown);
+			if (loop)
+				Assert.Contains("A0 A1", shown.Substring(b));
+			else
+			{
+				Assert.DoesNotContain("A1", shown.Substring(b));
+				Assert.EndsWith("B0", shown);
+			}
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using DoodleStudio95;
+using Diorama;
 using DoodleStudio95Examples;
 using UnityEngine;
 using Xunit;
@@ -43,6 +44,8 @@ namespace Tests
 			Script("wait 10");
 			Assert.True(popup.IsTweening);
 			Assert.True(Host.RunUntil(() => !popup.IsTweening, 120));
+			// the X scale runs 1.2 times as long as the others
+			Script("wait 30");
 			Near(new Vector3(0, 1, 0), item.localPosition);
 			Near(Vector3.one, item.localScale);
 			Assert.Equal(30f, item.localEulerAngles.z, 2);
@@ -53,7 +56,6 @@ namespace Tests
 			Assert.True(item.gameObject.activeSelf);
 			Assert.True(Host.RunUntil(() => !item.gameObject.activeSelf, 60));
 			Near(new Vector3(0, -1, 0), item.localPosition);
-			// the X scale runs 1.2 times as long as the others
 			Script("wait 30");
 			Near(Vector3.zero, item.localScale);
 		}
@@ -108,6 +110,94 @@ namespace Tests
 				Assert.DoesNotContain("A1", shown.Substring(b));
 				Assert.EndsWith("B0", shown);
 			}
+		}
+	
+		[Fact]
+		public void RespawnOnOppositeEndMirrorsTheTarget()
+		{
+			Transform target = null;
+			Host.Build(() =>
+			{
+				target = new GameObject("Target").transform;
+				var area = new GameObject("Area");
+				area.transform.localScale = new Vector3(10, 10, 10);
+				area.AddComponent<RespawnOnOppositeEnd>().target = target;
+			});
+			Script("wait 2");
+			target.position = new Vector3(3, 2, 0);
+			Script("wait 2");
+			Near(new Vector3(3, 2, 0), target.position);
+			target.position = new Vector3(6, 2, -7);
+			Script("wait 1");
+			Near(new Vector3(-5.94f, 2, 6.93f), target.position);
+		}
+
+		[Fact]
+		public void WormAreaSpawnsInsideTheBox()
+		{
+			Host.Build(() =>
+			{
+				var area = new GameObject("Area");
+				area.transform.position = new Vector3(100, 0, 0);
+				area.transform.localScale = new Vector3(4, 2, 4);
+				area.AddComponent<WormArea>().wormPrefab = Host.CreatePrefab("Worm");
+			});
+			// the first wait is 5 to 9 seconds
+			Script("wait 290");
+			Assert.Null(Host.FindPath("Worm(Clone)"));
+			Assert.True(Host.RunUntil(() => Host.FindPath("Worm(Clone)") != null, 300));
+			var p = Host.FindPath("Worm(Clone)").transform.position;
+			Assert.InRange(p.x, 98f, 102f);
+			Assert.InRange(p.y, -1f, 1f);
+			Assert.InRange(p.z, -2f, 2f);
+		}
+
+		[Fact]
+		public void AnimActiveFadesOutToInactive()
+		{
+			AnimActive anim = null;
+			CanvasGroup group = null;
+			Host.Build(() =>
+			{
+				var go = new GameObject("Panel");
+				group = go.AddComponent<CanvasGroup>();
+				anim = go.AddComponent<AnimActive>();
+			});
+			Script("wait 30");
+			Assert.Equal(1f, group.alpha, 3);
+			anim.FadeOutAndSetInactive();
+			Script("wait 9");
+			Assert.InRange(group.alpha, 0.2f, 0.8f);
+			Assert.True(anim.gameObject.activeSelf);
+			Script("wait 12");
+			Assert.Equal(0f, group.alpha, 3);
+			Assert.False(anim.gameObject.activeSelf);
+		}
+
+		[Fact]
+		public void OpenMenuOpensAndClosesOnRightClick()
+		{
+			GameObject menu = null;
+			Transform item = null;
+			Host.Build(() =>
+			{
+				menu = new GameObject("Menu");
+				// laid out open; the inactive menu's popups are not found when it opens, so they stay so
+				var popup = Popup("Popup", menu.transform, out item);
+				popup.startClosed = false;
+				popup.stateOpen[0].Apply();
+				new GameObject("Opener").AddComponent<OpenMenu>().menu = menu;
+			});
+			Script("wait 2");
+			Assert.False(menu.activeSelf);
+			Script("click 1", "wait 2");
+			Assert.True(menu.activeSelf);
+			Near(new Vector3(0, 1, 0), item.localPosition);
+			Script("click 1", "wait 2");
+			Assert.True(menu.activeSelf);
+			Assert.True(item.localPosition.y < 1f && item.localPosition.y > -1f);
+			Assert.True(Host.RunUntil(() => !menu.activeSelf, 60));
+			Near(new Vector3(0, -1, 0), item.localPosition);
 		}
 	}
 }

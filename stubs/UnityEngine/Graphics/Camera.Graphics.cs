@@ -10,9 +10,11 @@ namespace UnityEngine
 		/// <summary>Unity's default background colour for a new camera.</summary>
 		public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0.019607844f);
 
-		/// <summary>Renders into targetTexture (the screen when none): nothing is drawn, so the image is the background colour.</summary>
+		/// <summary>Renders into targetTexture (the screen when none): nothing is drawn, so the image is the background colour (unless the camera clears only depth or nothing).</summary>
 		public void Render()
 		{
+			if (clearFlags == CameraClearFlags.Depth || clearFlags == CameraClearFlags.Nothing)
+				return;
 			Color32 c = backgroundColor;
 			if (targetTexture != null)
 				targetTexture.Fill(c);

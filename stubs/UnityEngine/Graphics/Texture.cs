@@ -356,6 +356,16 @@ namespace UnityEngine
 		internal Color32[] pixels;
 		bool created;
 
+		static RenderTexture()
+		{
+			Host.Resetting += () =>
+			{
+				s_Active = null;
+				pool.Clear();
+				screenColor = new Color32(0, 0, 0, 255);
+			};
+		}
+
 		public int depth { get; set; }
 
 		public RenderTexture(int width, int height, int depth)

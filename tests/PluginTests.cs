@@ -1,8 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using DoodleStudio95;
 using Diorama;
 using DoodleStudio95Examples;
+using LookingGlass;
 using UnityEngine;
 using Xunit;
 
@@ -198,6 +201,37 @@ namespace Tests
 			Assert.True(item.localPosition.y < 1f && item.localPosition.y > -1f);
 			Assert.True(Host.RunUntil(() => !menu.activeSelf, 60));
 			Near(new Vector3(0, -1, 0), item.localPosition);
+		}
+	
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void Quilt2DModeFollowsThe2dArgument(bool twoD)
+		{
+			// Startup reads the process's own command line; the test gives it --2d as the player would get it
+			var field = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
+			var args = (string[])field.GetValue(null);
+			if (twoD)
+				field.SetValue(null, args.Append("--2D").ToArray());
+			try
+			{
+				Holoplay holoplay = null;
+				Camera ui = null;
+				Host.Build(() =>
+				{
+					var go = new GameObject("Capture");
+					holoplay = go.AddComponent<Holoplay>();
+					ui = new GameObject("UICamera").AddComponent<Camera>();
+					go.AddComponent<Quilt2DMode>().uiCam = ui;
+				});
+				Script("wait 3");
+				Assert.Equal(twoD, holoplay.preview2D);
+				Assert.Equal(twoD ? 10f : 0f, ui.depth);
+			}
+			finally
+			{
+				field.SetValue(null, args);
+			}
 		}
 	}
 }

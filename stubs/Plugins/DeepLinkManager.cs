@@ -1,6 +1,7 @@
 // Stand-in for ImaginationOverflow.UniversalDeepLinking: a URL argument (scheme://...) on the command line activates a link once.
 using System;
 using System.Linq;
+using UnityEngine;
 
 namespace ImaginationOverflow.UniversalDeepLinking
 {
@@ -27,6 +28,11 @@ namespace ImaginationOverflow.UniversalDeepLinking
 		static DeepLinkManager instance;
 		LinkActivationHandler handlers;
 		bool delivered;
+
+		static DeepLinkManager()
+		{
+			Host.Resetting += () => instance = null;
+		}
 
 		public static DeepLinkManager Instance
 		{

@@ -26,7 +26,7 @@ namespace FFmpegOut
 
 	public sealed class FFmpegPipe
 	{
-		/// <summary>The ffmpeg program; "ffmpeg" (found on the PATH) unless the program sets it.</summary>
+		/// <summary>The ffmpeg program; the one on the PATH when it is not set or not there.</summary>
 		public static string ExecutablePath { get; set; } = "ffmpeg";
 
 		readonly Process process;
@@ -38,7 +38,8 @@ namespace FFmpegOut
 			var args = string.Format(CultureInfo.InvariantCulture,
 				"-y -loglevel error -f rawvideo -pix_fmt rgba -s {0}x{1} -r {2} -i - -vf vflip {3} {4} \"{5}\"",
 				width, height, fps, preset.GetOptions(), extraOptions ?? "", outputPath);
-			var info = new ProcessStartInfo(string.IsNullOrEmpty(ExecutablePath) ? "ffmpeg" : ExecutablePath, args)
+			var exe = string.IsNullOrEmpty(ExecutablePath) || !File.Exists(ExecutablePath) ? "ffmpeg" : ExecutablePath;
+			var info = new ProcessStartInfo(exe, args)
 			{
 				UseShellExecute = false,
 				RedirectStandardInput = true,

@@ -25,7 +25,10 @@ namespace LookingGlass
 
 		void OnEnable()
 		{
-			recording = VideoFilenamePrefix + DateTime.Now.ToString("_yyyyMMdd_HHmmss") + preset.GetSuffix();
+			var stem = VideoFilenamePrefix + DateTime.Now.ToString("_yyyyMMdd_HHmmss");
+			recording = stem + preset.GetSuffix();
+			for (int i = 2; File.Exists(recording); i++)
+				recording = stem + "_" + i + preset.GetSuffix();
 			int fps = Time.captureFramerate > 0 ? Time.captureFramerate : Application.targetFrameRate > 0 ? Application.targetFrameRate : 30;
 			pipe = new FFmpegPipe(recording, width, height, fps, preset, extraFfmpegOptions);
 			frame = new RenderTexture(width, height, 24);

@@ -66,7 +66,7 @@ namespace UnityEngine
 		/// <summary>The pixels, row 0 at the bottom as Unity keeps them; null once no longer readable.</summary>
 		internal Color32[] pixels;
 		TextureFormat m_Format;
-		bool m_MipChain;
+		internal bool m_MipChain;
 
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false)
 		{

@@ -149,7 +149,23 @@ namespace Player
 			backdrop.transform.localPosition = new Vector3(0f, 0.5f, 2f);
 			backdrop.transform.localScale = new Vector3(6f, 3f, 1f);
 
-			GameObject Part(string name) => Obj(name, set.transform);
+			FillFilters(filters, name => Obj(name, set.transform));
+			foreach (var l in filters.lightingSetups)
+				Add<Light>("Light", l.parent.transform).transform.localRotation = Quaternion.Euler(50f, -30f, 0f);
+
+			var controls = UI("Set Design Controls", canvas.transform, 0f, 300f, 800f, 40f);
+			set.buttonNextStage = Button("Button Backdrop", controls, "Backdrop", -300f);
+			set.buttonNextLightingSetup = Button("Button Lighting", controls, "Lighting", -180f);
+			set.buttonNextEffect = Button("Button Effect", controls, "Effect", -60f);
+			set.buttonNextColorScheme = Button("Button Colors", controls, "Colors", 60f);
+			set.sliderEffectContribution = Slider("Slider Effect", controls, 220f);
+			set.sliderBackgroundHue = Slider("Slider Background Hue", controls, 220f, -30f);
+			set.sliderFloorHue = Slider("Slider Floor Hue", controls, 220f, -60f);
+		}
+
+		/// <summary>Filters' lists, a "default" entry and one more in each; part makes a lighting setup's or backdrop's parent (none in the 2D UI app).</summary>
+		static void FillFilters(Filters filters, System.Func<string, GameObject> part)
+		{
 			Texture2D blank = Blank();
 			Cubemap Sky() => new Cubemap(4, TextureFormat.RGBA32, false);
 			filters.filters = new[]
@@ -164,25 +180,14 @@ namespace Player
 			};
 			filters.lightingSetups = new[]
 			{
-				new Filters.LightingSetupInfo { id = "default", displayName = "Day", cubemap = Sky(), parent = Part("Lighting Day") },
-				new Filters.LightingSetupInfo { id = "night", displayName = "Night", cubemap = Sky(), ambientIntensity = 0.1f, parent = Part("Lighting Night") },
+				new Filters.LightingSetupInfo { id = "default", displayName = "Day", cubemap = Sky(), parent = part?.Invoke("Lighting Day") },
+				new Filters.LightingSetupInfo { id = "night", displayName = "Night", cubemap = Sky(), ambientIntensity = 0.1f, parent = part?.Invoke("Lighting Night") },
 			};
 			filters.backdrops = new[]
 			{
-				new Filters.BackdropInfo { id = "default", displayName = "Room", parent = Part("Backdrop Room") },
-				new Filters.BackdropInfo { id = "open", displayName = "Open", parent = Part("Backdrop Open"), hideDefaultGeometry = true },
+				new Filters.BackdropInfo { id = "default", displayName = "Room", parent = part?.Invoke("Backdrop Room") },
+				new Filters.BackdropInfo { id = "open", displayName = "Open", parent = part?.Invoke("Backdrop Open"), hideDefaultGeometry = true },
 			};
-			foreach (var l in filters.lightingSetups)
-				Add<Light>("Light", l.parent.transform).transform.localRotation = Quaternion.Euler(50f, -30f, 0f);
-
-			var controls = UI("Set Design Controls", canvas.transform, 0f, 300f, 800f, 40f);
-			set.buttonNextStage = Button("Button Backdrop", controls, "Backdrop", -300f);
-			set.buttonNextLightingSetup = Button("Button Lighting", controls, "Lighting", -180f);
-			set.buttonNextEffect = Button("Button Effect", controls, "Effect", -60f);
-			set.buttonNextColorScheme = Button("Button Colors", controls, "Colors", 60f);
-			set.sliderEffectContribution = Slider("Slider Effect", controls, 220f);
-			set.sliderBackgroundHue = Slider("Slider Background Hue", controls, 220f, -30f);
-			set.sliderFloorHue = Slider("Slider Floor Hue", controls, 220f, -60f);
 		}
 
 		/// <summary>A prop on the stage: the sticker quad, the RGBD mesh, the light, their icons and the hover UI.</summary>

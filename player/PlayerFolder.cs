@@ -1,5 +1,6 @@
 // The start: lays out the player folder so that Startup's own paths resolve: the device app's data,
 // the 2D UI app's launcher two folders above it and its data beside the device app's.
+using System;
 using System.IO;
 using Diorama;
 
@@ -22,7 +23,7 @@ namespace Player
 			var device = DataPath(root, Startup.PrimaryUIName);
 			foreach (var data in new[] { device, DataPath(root, Startup.SecondaryUIProductName) })
 				foreach (var dir in new[] { "StreamingAssets", "Resources" })
-					Copy(Path.Combine(System.AppContext.BaseDirectory, dir), Path.Combine(data, dir));
+					Copy(Path.Combine(AppContext.BaseDirectory, dir), Path.Combine(data, dir));
 			var plugins = Path.Combine(device, "Plugins");
 			Directory.CreateDirectory(plugins);
 			foreach (var tool in new[] { "ffmpeg", "gif2webp" })
@@ -36,7 +37,8 @@ namespace Player
 				"#!/bin/sh\n# The 2D UI app: the same player as product \"{0}\"; its log goes to ui.log.\necho $$ > \"{1}/ui.pid\"\n" +
 				"exec dotnet \"{2}\" --product \"{0}\" --data \"{3}\" \"$@\" </dev/null >>\"{1}/ui.log\" 2>&1\n",
 				Startup.SecondaryUIProductName, root, typeof(PlayerFolder).Assembly.Location, DataPath(root, Startup.SecondaryUIProductName)));
-			File.SetUnixFileMode(launcher, (UnixFileMode)0b111_101_101);
+			if (!OperatingSystem.IsWindows())
+				File.SetUnixFileMode(launcher, (UnixFileMode)0b111_101_101);
 			return device;
 		}
 

@@ -1,0 +1,79 @@
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Diorama;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>J1 and J2: the device app started from the player folder the start command lays out.</summary>
+	public class StartTests : EngineTest
+	{
+		string root, data;
+
+		/// <summary>Lays out the player folder and runs the device app from its first scene until the main scene shows.</summary>
+		void StartDevice()
+		{
+			root = Path.Combine(temp, "player");
+			data = PlayerFolder.LayOut(root);
+			Host.LoadSceneNow(Program.Start(Startup.PrimaryUIProductName, data));
+			Assert.True(Host.RunUntil(() => Host.ActiveScene == UIState.MAIN_SCENE_NAME && UIState.Instance && UIState.Instance.stage, 120));
+			Host.Frames(2);
+		}
+
+		static Process UIApp(string root)
+		{
+			var pidFile = Path.Combine(root, "ui.pid");
+			for (int i = 0; i < 200 && !File.Exists(pidFile); i++)
+				Thread.Sleep(50);
+			Thread.Sleep(100);
+			return Process.GetProcessById(int.Parse(File.ReadAllText(pidFile).Trim()));
+		}
+
+		[Fact]
+		public void J1TheDeviceAppHoldsTheLockLaunchesTheUIAppAndShowsTheTitle()
+		{
+			StartDevice();
+			Assert.Equal(UIState.State.Title, UIState.Instance.state);
+			Assert.True(IPC.IsInstanceAlreadyRunning());
+			var ui = UIApp(root);
+			Assert.False(ui.HasExited);
+			var log = Path.Combine(root, "ui.log");
+			for (int i = 0; i < 200 && !File.ReadAllText(log).Contains("watching *.dioramaipc_state"); i++)
+				Thread.Sleep(50);
+			Assert.Contains("watching *.dioramaipc_state", File.ReadAllText(log));
+		}
+
+		[Fact]
+		public void J2ASecondStartWithALinkHandsItToTheFirstAndQuits()
+		{
+			StartDevice();
+			var guid = "0f1e2d3c";
+			var scenes = Path.Combine(Application.persistentDataPath, "Scenes");
+			Directory.CreateDirectory(scenes);
+			File.Copy(Path.Combine(data, "StreamingAssets", "Templates", "stars.json"), Path.Combine(scenes, guid + ".json"));
+			var script = Path.Combine(temp, "second.txt");
+			File.WriteAllText(script, "wait 600\n");
+			var second = Process.Start("dotnet", new[] { typeof(Program).Assembly.Location, "--product", "Diorama", "--data", data, "--input", script, "hashtagcontent://scene/" + guid });
+			Assert.True(second.WaitForExit(20000));
+			var stage = UIState.Instance.stage;
+			Assert.True(Host.RunUntil(() => { Thread.Sleep(5); return stage.timeline.HasProp("star"); }, 1000));
+			Assert.True(stage.timeline.HasProp("heart"));
+			Assert.NotNull(stage.transform.Find("star-1"));
+		}
+
+		public override void Dispose()
+		{
+			if (root != null && File.Exists(Path.Combine(root, "ui.pid")))
+			{
+				var ui = UIApp(root);
+				ui.Kill();
+				ui.WaitForExit(5000);
+			}
+			base.Dispose();
+			Application.productName = "Player";
+		}
+	}
+}

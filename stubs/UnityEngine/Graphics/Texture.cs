@@ -66,7 +66,7 @@ namespace UnityEngine
 		/// <summary>The pixels, row 0 at the bottom as Unity keeps them; null once no longer readable.</summary>
 		internal Color32[] pixels;
 		TextureFormat m_Format;
-		bool m_MipChain;
+		internal bool m_MipChain;
 
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false)
 		{
@@ -355,6 +355,16 @@ namespace UnityEngine
 		internal static Color32 screenColor = new Color32(0, 0, 0, 255);
 		internal Color32[] pixels;
 		bool created;
+
+		static RenderTexture()
+		{
+			Host.Resetting += () =>
+			{
+				s_Active = null;
+				pool.Clear();
+				screenColor = new Color32(0, 0, 0, 255);
+			};
+		}
 
 		public int depth { get; set; }
 

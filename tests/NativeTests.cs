@@ -88,10 +88,10 @@ namespace Tests
 
 			var results = new List<bool>();
 			RGBDImages.TryImportingDepthImagePaths(new[] { plain }, results.Add);
-			Host.RunUntil(() => { System.Threading.Thread.Sleep(1); return results.Count == 1; });
+			Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return results.Count == 1; }, 4000);
 			Assert.StartsWith("Sorry", dialog.message.text);
 			RGBDImages.TryImportingDepthImagePaths(new[] { depthPhoto }, results.Add);
-			Host.RunUntil(() => results.Count == 2);
+			Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return results.Count == 2; }, 4000);
 
 			Assert.Equal(new[] { false, true }, results);
 			var pair = Assert.Single(RGBDImages.GetImageEntries());

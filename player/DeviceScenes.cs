@@ -187,6 +187,7 @@ namespace Player
 			{
 				new Filters.BackdropInfo { id = "default", displayName = "Room", parent = part?.Invoke("Backdrop Room") },
 				new Filters.BackdropInfo { id = "open", displayName = "Open", parent = part?.Invoke("Backdrop Open"), hideDefaultGeometry = true },
+				new Filters.BackdropInfo { id = "stage", displayName = "Stage", parent = part?.Invoke("Backdrop Stage") },
 			};
 		}
 

@@ -262,6 +262,7 @@ namespace Player
 			{
 				Label(names[i] + " Label", fx.transform, names[i], -300f + 300f * i, 240f);
 				groups[i] = UI<ToggleGroup>(names[i], fx.transform, -300f + 300f * i, 200f, 160f, 30f);
+				groups[i].allowSwitchOff = true;
 				groups[i].gameObject.AddComponent<Column>();
 			}
 			(fx.groupLighting, fx.groupBackdrops, fx.groupFilters) = (groups[0], groups[1], groups[2]);

@@ -6,6 +6,7 @@ using System.Threading;
 using Diorama;
 using Player;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 namespace Tests
@@ -16,25 +17,178 @@ namespace Tests
 		string data;
 
 		/// <summary>Builds an app's main scene (product Diorama or Diorama UI) from a laid-out player folder, as the player starts it.</summary>
-		void Open(string product)
+		void Open(string product, bool fromFirstScene = false)
 		{
 			data ??= PlayerFolder.LayOut(Path.Combine(temp, "player"));
 			Host.Reset();
-			Program.Start(product, Path.Combine(data, "..", product + "_Data"));
-			Host.LoadSceneNow(UIState.MAIN_SCENE_NAME);
+			var first = Program.Start(product, Path.Combine(data, "..", product + "_Data"));
+			Host.LoadSceneNow(fromFirstScene ? first : UIState.MAIN_SCENE_NAME);
+			RunUntil(() => Host.ActiveScene == UIState.MAIN_SCENE_NAME && UIState.Instance);
 			Host.Frames(3);
 		}
 
+		static readonly string Device = Startup.PrimaryUIProductName, UIApp = Startup.SecondaryUIProductName;
+
 		static TimelineStage Stage => UIState.Instance.stage;
+		static SetDesign.State Set => Object.FindObjectOfType<SetDesign>().GetCurrentState();
+
+		/// <summary>Every prop state of the first keyframe has its object on the stage, and there is one.</summary>
+		static void AssertSceneShown()
+		{
+			var states = Stage.timeline.keyframes[0].propStates;
+			Assert.NotEmpty(states);
+			Assert.All(states, p => Assert.NotNull(Stage.transform.Find(p.guid)));
+		}
+
+		/// <summary>Runs frames in real time (web requests, file watchers) until the condition holds.</summary>
+		static void RunUntil(Func<bool> condition)
+		{
+			var clock = Stopwatch.StartNew();
+			while (!condition() && clock.Elapsed.TotalSeconds < 20)
+			{
+				Host.Frame();
+				Thread.Sleep(5);
+			}
+			Assert.True(condition());
+		}
+
+		string DeviceIPC => Path.Combine(Path.GetDirectoryName(Application.persistentDataPath), Device, "IPC");
+
+		/// <summary>Takes the IPC file messages with that extension the other app wrote.</summary>
+		string[] TakeMessages(string extension)
+		{
+			var files = Directory.GetFiles(DeviceIPC, "*." + extension);
+			var texts = files.Select(File.ReadAllText).ToArray();
+			Array.ForEach(files, File.Delete);
+			return texts;
+		}
+
+		/// <summary>Writes messages again into the IPC folder, now that this app listens (both apps cannot run in one engine at once).</summary>
+		void Deliver(string extension, string[] messages)
+		{
+			for (int i = 0; i < messages.Length; i++)
+				File.WriteAllText(Path.Combine(DeviceIPC, "message-" + i + "." + extension), messages[i]);
+		}
+
+		void OpenTemplate()
+		{
+			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 10");
+		}
 
 		[Fact]
 		public void J17ATemplateOpensFromTheTemplateMenu()
 		{
-			Open(Startup.PrimaryUIProductName);
-			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 10", "ui Canvas/Editing/Button Stickers", "wait 60");
+			Open(Device);
+			OpenTemplate();
+			Script("ui Canvas/Editing/Button Stickers", "wait 60");
 			Assert.Equal(UIState.State.Editing, UIState.Instance.state);
-			Assert.True(Stage.timeline.HasProp("cat"));
-			Assert.NotNull(Stage.transform.Find("cat-1"));
+			AssertSceneShown();
+		}
+
+		[Fact]
+		public void J18ASceneIsSavedToSlot1AndLoadedBack()
+		{
+			Open(Device);
+			OpenTemplate();
+			var props = Stage.timeline.keyframes[0].propStates.Count;
+			Script("ui Canvas/Editing/Button Save", "ui Canvas/Editing/Save Load/Slots/Slot 1", "ui Canvas/Confirm Dialog/Button Yes", "wait 30",
+				"ui Canvas/Confirm Dialog/Button Cancel", "ui Canvas/Editing/Button New", "wait 60");
+			Assert.Empty(Stage.timeline.keyframes[0].propStates);
+			Assert.True(File.Exists(TimelineStage.GetPortraitThumbnailPath("save_slot_1")));
+			Script("ui Canvas/Editing/Button Load");
+			var thumbnail = Host.FindPath("Canvas/Editing/Save Load/Slots/Slot 1/Image").GetComponent<UnityEngine.UI.RawImage>();
+			RunUntil(() => thumbnail.texture);
+			Script("ui Canvas/Editing/Save Load/Slots/Slot 1", "ui Canvas/Confirm Dialog/Button Yes", "wait 30");
+			Assert.Equal(props, Stage.timeline.keyframes[0].propStates.Count);
+			AssertSceneShown();
+		}
+
+		[Fact]
+		public void ChangeSetDesignWithoutAnIdStepsToTheNextBackdropAndARightClickStepsBack()
+		{
+			Open(Device);
+			Script("ui Canvas/Title/Button Templates", "ui Canvas/New Scene/Button Start Empty", "wait 2");
+			UIState.Do(UIState.Op.ChangeSetDesign, new UIState.Ops.ChangeSetDesign { type = Filters.Type.Backdrop });
+			Assert.Equal("open", Set.backdropId);
+			Script("ui Canvas/Editing/Button Effects", "hover Canvas/Editing/Effects/Set Design Controls/Button Backdrop", "click 1", "wait 2");
+			Assert.Equal("default", Set.backdropId);
+		}
+
+		[Fact]
+		public void ChangeSetDesignWithAnIdSetsThatOne()
+		{
+			Open(Device);
+			UIState.Do(UIState.Op.ChangeSetDesign, new UIState.Ops.ChangeSetDesign { type = Filters.Type.Lighting, id = "night" });
+			Assert.Equal("night", Set.lightingSetupId);
+			Assert.Equal("default", Set.backdropId);
+		}
+
+		[Fact]
+		public void J4J6AStickerFoundInTheUIAppIsAddedToTheDeviceAppsStage()
+		{
+			using var giphy = GiphyStandIn.Server.Start(null, 0);
+			var proxy = Environment.GetEnvironmentVariable("http_proxy");
+			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
+			try
+			{
+				Open(UIApp);
+				Assert.True(UIState.SecondScreenUI);
+				Script("ui Canvas/Editing/Button Stickers", "ui Canvas/Editing/Search/Search Bar/Input Field");
+				for (int i = 0; i < 20; i++)
+					Script("key Backspace");
+				Script("type cat", "key Return");
+				var results = Host.FindPath("Canvas/Editing/Search/Results").transform;
+				RunUntil(() => results.childCount == 2 && results.GetChild(0).GetComponentInChildren<WebPAnimator>().LoadedFirstFrame);
+				Script("ui Canvas/Editing/Search/Results/Item(Clone)");
+				var message = TakeMessages("dioramaipc").Single();
+				var url = JsonUtility.FromJson<UIState.Ops.AddProp>(JsonUtility.FromJson<IPC.IPCMessage>(message).id).url;
+				Assert.Contains("/cat01/", url);
+
+				Open(Device, true);
+				Script("ui Canvas/Title/Button Templates", "ui Canvas/New Scene/Button Start Empty");
+				Deliver("dioramaipc", new[] { message });
+				RunUntil(() => Stage.timeline.keyframes[0].propStates.Count == 1);
+				Assert.Equal(url, Stage.timeline.GetProp(Stage.timeline.keyframes[0].propStates[0].propName).videoURL);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("http_proxy", proxy);
+			}
+		}
+
+		[Fact]
+		public void J3TheUIAppsEffectTogglesFollowTheSceneTheDeviceAppLoaded()
+		{
+			Open(Device);
+			var scene = File.ReadAllText(Path.Combine(data, "StreamingAssets", "Templates", "stars.json"))
+				.Replace("\"backdropId\":\"default\",\"lightingSetupId\":\"default\"", "\"backdropId\":\"open\",\"lightingSetupId\":\"night\"");
+			Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "Scenes"));
+			File.WriteAllText(Path.Combine(Application.persistentDataPath, "Scenes", "night.json"), scene);
+			UIState.Instance.OnLoadTimeline("night");
+			Script("wait 30");
+			var state = TakeMessages("dioramaipc_state");
+			Assert.NotEmpty(state);
+
+			Open(UIApp);
+			Script("ui Canvas/Editing/Button Effects", "wait 2");
+			Deliver("dioramaipc_state", state);
+			RunUntil(() => Object.FindObjectsOfType<UnityEngine.UI.Toggle>().Where(t => t.isOn).Select(t => t.name).ToHashSet().SetEquals(new[] { "open", "night", "default" }));
+		}
+
+		public override void Dispose()
+		{
+			var pid = Path.Combine(temp, "player", "ui.pid");
+			if (File.Exists(pid))
+				try
+				{
+					Process.GetProcessById(int.Parse(File.ReadAllText(pid).Trim())).Kill();
+				}
+				catch (ArgumentException)
+				{
+				}
+			IPC.StopListening();
+			base.Dispose();
+			Application.productName = "Player";
 		}
 	}
 }

@@ -95,10 +95,7 @@ namespace Tests
 				"ui Canvas/Confirm Dialog/Button Cancel", "ui Canvas/Editing/Button New", "wait 60");
 			Assert.Empty(Stage.timeline.keyframes[0].propStates);
 			Assert.True(File.Exists(TimelineStage.GetPortraitThumbnailPath("save_slot_1")));
-			Script("ui Canvas/Editing/Button Load");
-			var thumbnail = Host.FindPath("Canvas/Editing/Save Load/Slots/Slot 1/Image").GetComponent<UnityEngine.UI.RawImage>();
-			RunUntil(() => thumbnail.texture);
-			Script("ui Canvas/Editing/Save Load/Slots/Slot 1", "ui Canvas/Confirm Dialog/Button Yes", "wait 30");
+			Script("ui Canvas/Editing/Button Load", "ui Canvas/Editing/Save Load/Slots/Slot 1", "ui Canvas/Confirm Dialog/Button Yes", "wait 30");
 			Assert.Equal(props, Stage.timeline.keyframes[0].propStates.Count);
 			AssertSceneShown();
 		}

@@ -97,10 +97,6 @@ namespace UnityEngine
 	{
 	}
 
-	public class WaitForFixedUpdate : YieldInstruction
-	{
-	}
-
 	public partial class AsyncOperation : YieldInstruction
 	{
 		internal Func<bool> doneWhen;

@@ -59,21 +59,6 @@ namespace UnityEngine.Rendering.PostProcessing
 	}
 
 	[Serializable]
-	public sealed class IntParameter : ParameterOverride<int>
-	{
-	}
-
-	[Serializable]
-	public sealed class ColorParameter : ParameterOverride<Color>
-	{
-	}
-
-	[Serializable]
-	public sealed class Vector2Parameter : ParameterOverride<Vector2>
-	{
-	}
-
-	[Serializable]
 	public sealed class TextureParameter : ParameterOverride<Texture>
 	{
 	}
@@ -175,37 +160,6 @@ namespace UnityEngine.Rendering.PostProcessing
 		{
 			return m_InternalProfile != null;
 		}
-	}
-
-	[Serializable]
-	public sealed class ColorGrading : PostProcessEffectSettings
-	{
-		public FloatParameter saturation = new FloatParameter();
-		public FloatParameter contrast = new FloatParameter();
-		public FloatParameter postExposure = new FloatParameter();
-		public TextureParameter externalLut = new TextureParameter();
-	}
-
-	[Serializable]
-	public sealed class Bloom : PostProcessEffectSettings
-	{
-		public FloatParameter intensity = new FloatParameter();
-		public FloatParameter threshold = new FloatParameter { value = 1f };
-	}
-
-	[Serializable]
-	public sealed class Vignette : PostProcessEffectSettings
-	{
-		public FloatParameter intensity = new FloatParameter();
-		public ColorParameter color = new ColorParameter { value = Color.black };
-	}
-
-	[Serializable]
-	public sealed class DepthOfField : PostProcessEffectSettings
-	{
-		public FloatParameter focusDistance = new FloatParameter { value = 10f };
-		public FloatParameter aperture = new FloatParameter { value = 5.6f };
-		public FloatParameter focalLength = new FloatParameter { value = 50f };
 	}
 
 	public static class MeshUtilities

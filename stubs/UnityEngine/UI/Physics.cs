@@ -184,42 +184,6 @@ namespace UnityEngine
 		}
 	}
 
-	public sealed class SphereCollider : Collider
-	{
-		public Vector3 center { get; set; }
-		public float radius { get; set; } = 0.5f;
-
-		internal override Bounds LocalBounds
-		{
-			get { return new Bounds(center, Vector3.one * radius * 2f); }
-		}
-
-		internal override Vector3 LocalClosest(Vector3 p)
-		{
-			var d = p - center;
-			return d.magnitude <= radius ? p : center + d.normalized * radius;
-		}
-
-		internal override bool LocalRaycast(Vector3 origin, Vector3 dir, out float t, out Vector3 normal)
-		{
-			var dn = dir.normalized;
-			var oc = origin - center;
-			float b = Vector3.Dot(oc, dn), c = oc.sqrMagnitude - radius * radius, disc = b * b - c;
-			t = 0f;
-			normal = Vector3.zero;
-			if (disc < 0f)
-				return false;
-			float s = -b - Mathf.Sqrt(disc);
-			if (s < 0f)
-				s = c <= 0f ? 0f : -b + Mathf.Sqrt(disc);
-			if (s < 0f)
-				return false;
-			t = s / dir.magnitude;
-			normal = (origin + dn * s - center).normalized;
-			return true;
-		}
-	}
-
 	public class Physics
 	{
 		public const int IgnoreRaycastLayer = 1 << 2;

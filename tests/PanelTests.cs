@@ -95,7 +95,10 @@ namespace Tests
 				"ui Canvas/Confirm Dialog/Button Cancel", "ui Canvas/Editing/Button New", "wait 60");
 			Assert.Empty(Stage.timeline.keyframes[0].propStates);
 			Assert.True(File.Exists(TimelineStage.GetPortraitThumbnailPath("save_slot_1")));
-			Script("ui Canvas/Editing/Button Load", "ui Canvas/Editing/Save Load/Slots/Slot 1", "ui Canvas/Confirm Dialog/Button Yes", "wait 30");
+			Script("ui Canvas/Editing/Button Load");
+			var slot = Host.FindPath("Canvas/Editing/Save Load/Slots/Slot 1").GetComponent<AssetListItem>();
+			RunUntil(() => slot.thumbnail.enabled && slot.thumbnail.texture);
+			Script("ui Canvas/Editing/Save Load/Slots/Slot 1", "ui Canvas/Confirm Dialog/Button Yes", "wait 30");
 			Assert.Equal(props, Stage.timeline.keyframes[0].propStates.Count);
 			AssertSceneShown();
 		}

@@ -78,10 +78,7 @@ namespace Diorama
             foreach (var tb in tabs)
             {
                 if (tb.button)
-                    tb.button.onClick.AddListener(() =>
-                    {
-                        OpenTab(tb.tabType);
-                    });
+                    tb.button.onClick.RemoveAllListeners();
             }
         }
 

@@ -158,7 +158,7 @@ public class SaveLoadPopup : MonoBehaviour
 			thumbnail.thumbnail.enabled = false;
 			if (exists)
 			{
-				StartCoroutine(Diorama.TextureTools.loadLocalTexture(path, thumbnail.thumbnail));
+				StartCoroutine(Diorama.TextureTools.loadLocalTexture(path, thumbnail.thumbnail, true));
 			}
 			thumbnail.GetComponentInChildren<TextMeshProUGUI>().text = i.ToString();
 			i++;

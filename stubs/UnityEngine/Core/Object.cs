@@ -30,10 +30,17 @@ namespace UnityEngine
 		internal bool destroyed;
 		internal bool destroyPending;
 
+		/// <summary>A component's name is its game object's.</summary>
 		public string name
 		{
-			get { return m_Name; }
-			set { m_Name = value ?? ""; }
+			get { return this is Component c && c.m_GameObject != null ? c.m_GameObject.name : m_Name; }
+			set
+			{
+				if (this is Component c && c.m_GameObject != null)
+					c.m_GameObject.name = value;
+				else
+					m_Name = value ?? "";
+			}
 		}
 
 		public HideFlags hideFlags { get; set; }

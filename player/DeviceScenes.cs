@@ -130,6 +130,8 @@ namespace Player
 			debug.gameObject.AddComponent<DebugInfo>();
 			debug.enabled = false;
 			AddPanels(canvas, ui);
+			// Depth photos dropped on the window while the depth photo tab shows.
+			Add<FileDragAndDrop>("Depth Image Drop", ui.searchManager.rgbdSettingsSidebar.transform).gameObject.AddComponent<DepthImageDragAndDrop>();
 		}
 
 		/// <summary>The set: SetDesign with its controls, Filters with two entries in each list, backdrop and floor.</summary>

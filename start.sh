@@ -17,4 +17,5 @@ trap 'kill $giphy 2>/dev/null || true; rm -f "$fifo"' EXIT
 read -r line <"$fifo"
 export http_proxy="http://127.0.0.1:$(echo "$line" | sed 's|.*:\([0-9]*\)/$|\1|')"
 data="$(dotnet "$bin/Player.dll" --layout "$here/out/player")"
+mkdir -p "$HOME/Desktop" # where scene videos go (Diorama/VideoRecordings), a folder every Windows user has
 dotnet "$bin/Player.dll" --product Diorama --data "$data" "$@"

@@ -132,6 +132,19 @@ namespace Player
 			AddPanels(canvas, ui);
 			// Depth photos dropped on the window while the depth photo tab shows.
 			Add<FileDragAndDrop>("Depth Image Drop", ui.searchManager.rgbdSettingsSidebar.transform).gameObject.AddComponent<DepthImageDragAndDrop>();
+			ui.searchManager.rgbdSettingsSidebar.SetActive(false);
+			// Output: the scene video (to the Desktop) and the trailer of the templates (under persistentDataPath/Trailer).
+			var trailer = Add<TrailerRecorder>("Trailer Recorder");
+			trailer.mp4OutputFolder = System.IO.Path.Combine(Application.persistentDataPath, "Trailer");
+			trailer.outputFolderName = System.IO.Path.Combine(trailer.mp4OutputFolder, "Output");
+			(trailer.resultWidth, trailer.resultHeight) = (640, 360);
+			trailer.takes = new System.Collections.Generic.List<TrailerRecorder.Take>
+			{
+				new TrailerRecorder.Take { name = "cat", url = "Templates/cat.json", isStreamingAssetsPath = true, length = 1f },
+				new TrailerRecorder.Take { name = "stars", url = "Templates/stars.json", isStreamingAssetsPath = true, length = 1f },
+			};
+			var recorder = holo.GetComponent<QuiltVideoRecorder>();
+			Row(canvas.transform.Find("Editing"), 385f, -280f, ("Record Video", () => recorder.RecordCurrentSceneAndEncode()), ("Record Trailer", () => trailer.RecordAllAndEncode()));
 		}
 
 		/// <summary>The set: SetDesign with its controls, Filters with two entries in each list, backdrop and floor.</summary>

@@ -672,6 +672,7 @@ public class TimelineStage : MonoBehaviour {
 		}
         if (recordSceneVideo) {
           yield return sceneRecorder.Record();
+          yield return sceneRecorder.EncodeImagesToVideo();
         }
 
         // Store the JPG

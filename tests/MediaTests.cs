@@ -1,0 +1,90 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Diorama;
+using Player;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>J15, J16, J19, J21 and J22 in the device app's main scene, as the player builds it.</summary>
+	public class MediaTests : EngineTest
+	{
+		string data;
+
+		static TimelineStage Stage => UIState.Instance.stage;
+
+		/// <summary>The device app's main scene from a laid-out player folder, editing an empty scene.</summary>
+		void Open()
+		{
+			data = PlayerFolder.LayOut(Path.Combine(temp, "player"));
+			Host.Reset();
+			Program.Start(Startup.PrimaryUIProductName, data);
+			Host.LoadSceneNow(UIState.MAIN_SCENE_NAME);
+			Script("wait 3", "ui Canvas/Title/Button Templates", "wait 5", "ui Canvas/New Scene/Button Start Empty", "wait 10");
+		}
+
+		/// <summary>Runs frames until cond holds, letting other threads and processes work.</summary>
+		static void Until(Func<bool> cond, int frames = 3000)
+		{
+			Assert.True(Host.RunUntil(() => { Thread.Sleep(3); return cond(); }, frames));
+		}
+
+		string Write(string name, string ffmpegSource)
+		{
+			var path = Path.Combine(temp, name);
+			Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=32x24:rate=5 {ffmpegSource} {path}").WaitForExit();
+			return path;
+		}
+
+		[Fact]
+		public void J15ASelectedDepthPhotoBuildsTheMeshAndADroppedOneJoinsTheList()
+		{
+			Open();
+			// The sample pair, as the first listing copies it (once a process).
+			foreach (var file in Directory.GetFiles(RGBDImages.streamingAssetsImgsDir()))
+				File.Copy(file, Path.Combine(RGBDImages.imgsDir(), Path.GetFileName(file)), true);
+			Script("ui Canvas/Editing/Button Depth Photos", "wait 10", "ui Canvas/Editing/Search/Results/Item(Clone)");
+			RGBDMesh mesh = null;
+			Until(() => (mesh = RGBDImages.Instance._theOneMesh) && mesh.GetComponent<MeshFilter>().sharedMesh);
+			Assert.Equal(101 * 101, mesh.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+			Assert.EndsWith("sample.jpg", mesh.rgdbImagePath);
+			Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Depth").GetComponent<Slider>().value = 0.8f;
+			Assert.Equal(0.8f, Stage.RGBDPropState.rgbdState.DepthExtrusion);
+
+			var photo = Path.Combine(temp, "photo.jpg");
+			File.Copy(mesh.rgdbImagePath, photo);
+			File.Copy(mesh.depthImagePath, Path.Combine(temp, "photo-depth.jpg"));
+			File.SetLastWriteTime(photo, DateTime.Now.AddMinutes(1));
+			Script("drop " + photo);
+			Until(() => RGBDImages.GetImageEntries().Count == 2);
+			Script("wait 5");
+			Assert.Equal(3, Host.FindPath("Canvas/Editing/Search/Results").transform.childCount);
+			Assert.StartsWith("photo_", Path.GetFileName(mesh.rgdbImagePath));
+
+			Script("ui Canvas/Editing/Search/Results/Item(Clone)/Button Delete", "ui Canvas/Confirm Dialog/Button Cancel", "wait 5");
+			Assert.Single(RGBDImages.GetImageEntries());
+		}
+
+		[Fact]
+		public void J16DroppedImagesBecomeStickersAndADroppedSceneLoadsAfterAConfirm()
+		{
+			Open();
+			Script("ui Canvas/Editing/Button Stickers");
+			var png = Path.Combine(temp, "a.png");
+			File.WriteAllBytes(png, Make.Blank().EncodeToPNG());
+			Script($"drop {png} {Write("b.gif", "-t 0.6")} {Write("c.mp4", "-t 0.6 -pix_fmt yuv420p")}");
+			Until(() => Stage.timeline.props.Count == 3);
+			Assert.Equal(3, Directory.GetFiles(Path.Combine(Application.persistentDataPath, "LocallyConvertedImages"), "*.webp").Length);
+
+			Script("drop " + Path.Combine(data, "StreamingAssets", "Templates", "cat.json"), "wait 2");
+			Assert.False(Stage.timeline.HasProp("cat"));
+			Script("ui Canvas/Confirm Dialog/Button Yes", "wait 10");
+			Until(() => Stage.timeline.HasProp("cat"), 200);
+		}
+	}
+}

@@ -86,5 +86,70 @@ namespace Tests
 			Script("ui Canvas/Confirm Dialog/Button Yes", "wait 10");
 			Until(() => Stage.timeline.HasProp("cat"), 200);
 		}
+
+		static string Probe(string file)
+		{
+			var p = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -count_frames -show_entries stream=width,height,nb_read_frames -of csv=p=0 {file}") { RedirectStandardOutput = true });
+			return p.StandardOutput.ReadToEnd().Trim();
+		}
+
+		[Fact]
+		public void J19SavingLocallyWritesTheSceneItsScreenshotAndVideoAndARemixCreditsTheAuthor()
+		{
+			Open();
+			Stage.LoadFile(Path.Combine(data, "StreamingAssets", "Templates", "cat.json"));
+			Script("wait 10", "ui Canvas/Editing/Button Save Locally");
+			var scenes = Path.Combine(Application.persistentDataPath, "Scenes");
+			Until(() => Directory.GetFiles(scenes, "*.jpg").Length == 1);
+			var json = Assert.Single(Directory.GetFiles(scenes, "*.json"));
+			Assert.True(new FileInfo(Path.ChangeExtension(json, ".jpg")).Length > 1000);
+			Assert.Equal("800,450,45", Probe(Stage.GetComponent<SceneRecorder>().successfulOutputVideo));
+			Assert.StartsWith("Published by me.", Stage.timeline.GetCredits());
+
+			Stage.SaveTemp("temp");
+			Script("wait 2", "ui Canvas/Editing/Button New", "wait 2");
+			Stage.LoadTemp("temp");
+			Script("wait 5");
+			Assert.True(Stage.timeline.HasProp("cat"));
+			Stage.timeline.userId = "someone";
+			Stage.OnRemixScene();
+			Assert.StartsWith("Published by me, based on scenes by: someone.", Stage.timeline.GetCredits());
+		}
+
+		[Fact]
+		public void J21ARecordedVideoGoesToTheDesktopWithTheSetLengthAndSize()
+		{
+			var home = Environment.GetEnvironmentVariable("HOME");
+			try
+			{
+				Environment.SetEnvironmentVariable("HOME", temp);
+				Directory.CreateDirectory(Path.Combine(temp, "Desktop"));
+				Open();
+				File.WriteAllText(Path.Combine(data, "StreamingAssets", "video_config.json"), "{\"fps\":10,\"total_width\":64,\"total_height\":48}");
+				Prefs.Instance.video_duration_secs = 1;
+				Script("ui Canvas/Editing/Button Record Video");
+				Until(() => UIState.Instance.state == UIState.State.Publishing);
+				Until(() => UIState.Instance.state == UIState.State.Editing);
+				Assert.Equal("Recording finished", TooltipManager.Instance.label.text);
+				var video = Assert.Single(Directory.GetFiles(Path.Combine(temp, "Desktop", Startup.PrimaryUIName, "VideoRecordings")));
+				Assert.EndsWith(".webm", video);
+				Assert.Equal("64,48,11", Probe(video));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("HOME", home);
+			}
+		}
+
+		[Fact]
+		public void J22TheTrailerRecordsEachTakeAndEncodesThemToOneMP4()
+		{
+			Open();
+			var trailer = UnityEngine.Object.FindObjectOfType<TrailerRecorder>();
+			(trailer.framesPerSecond, trailer.resultWidth, trailer.resultHeight) = (5, 64, 36);
+			Script("ui Canvas/Editing/Button Record Trailer");
+			Until(() => Directory.Exists(trailer.mp4OutputFolder) && Directory.GetFiles(trailer.mp4OutputFolder, "*.mp4").Any(f => Probe(f) == "64,36,10"));
+			Assert.Equal(10, Directory.GetFiles(trailer.outputFolderName, "take00?_00??.png").Length);
+		}
 	}
 }

@@ -60,6 +60,11 @@ namespace Player
 
 		static void BuildDeviceMain()
 		{
+			// Made first, so that its Start subscribes before UIState's Start enters the Title state.
+			var song = Add<IntroSong>("Intro Song");
+			song.introClip = AudioClip.Create("intro", 4410, 1, 44100, false);
+			song.loopClip = AudioClip.Create("loop", 4410, 1, 44100, false);
+			song.filter = song.gameObject.AddComponent<AudioLowPassFilter>();
 			var ui = Add<UIState>("UIState");
 			ui.startState = UIState.State.Title;
 			EventSystem<CustomInputModule>();
@@ -120,10 +125,6 @@ namespace Player
 			drag.AddComponent<GIF2WebPRunner>();
 			drag.AddComponent<Mp4Converter>();
 			drag.AddComponent<DragImagesIntoScene>();
-			var song = Add<IntroSong>("Intro Song");
-			song.introClip = AudioClip.Create("intro", 4410, 1, 44100, false);
-			song.loopClip = AudioClip.Create("loop", 4410, 1, 44100, false);
-			song.filter = song.gameObject.AddComponent<AudioLowPassFilter>();
 			Add<SpeechController>("Speech");
 			var debug = Canvas("Debug Info");
 			UI<Text>("Text", debug.transform, 0f, 0f, 600f, 400f);

@@ -131,5 +131,172 @@ namespace Tests
 				Host.Output = output;
 			}
 		}
+
+		[Fact]
+		public void J28SelectableObjectsSendHoverEventsExceptWhileSelected()
+		{
+			var log = new System.Collections.Generic.List<string>();
+			Host.Build(() =>
+			{
+				var cam = new GameObject("Camera").AddComponent<Camera>();
+				cam.tag = "MainCamera";
+				cam.transform.position = new Vector3(0f, 0f, -10f);
+				foreach (var (name, x) in new[] { ("A", -2f), ("B", 2f) })
+				{
+					var go = new GameObject(name);
+					go.transform.position = new Vector3(x, 0f, 0f);
+					go.AddComponent<BoxCollider>();
+					var s = go.AddComponent<SelectableObject>();
+					(s.onHoverEnter, s.onHoverExit, s.onSelect, s.onUnselect) = (new(), new(), new(), new());
+					s.onHoverEnter.AddListener(() => log.Add("enter " + name));
+					s.onHoverExit.AddListener(() => log.Add("exit " + name));
+				}
+			});
+			Script("wait 1", "hover A", "wait 1", "hover B", "wait 1", "click 0", "wait 1", "hover A", "wait 1");
+			Assert.Equal(new[] { "enter A", "exit A", "enter B", "enter A" }, log);
+		}
+
+		[Fact]
+		public void J28GalleryThumbnailUnfoldsOnOAndFoldsOnP()
+		{
+			GameObject back = null, image = null;
+			Host.Build(() =>
+			{
+				var g = new GameObject("Thumbnail").AddComponent<GalleryThumbnail>();
+				(g.back, g.bottom, g.image) = (back = new GameObject("Back"), new GameObject("Bottom"), image = new GameObject("Image"));
+			});
+			Script("wait 1", "key O", "wait 1");
+			Assert.Equal(0.78f, back.transform.localScale.x, 2);
+			Script("wait 120");
+			Assert.Equal(Vector3.one, back.transform.localScale);
+			Assert.Equal(0f, Mathf.DeltaAngle(0f, image.transform.localEulerAngles.x), 2);
+			Script("key P", "wait 120");
+			Assert.Equal(-80f, Mathf.DeltaAngle(0f, back.transform.localEulerAngles.x), 2);
+			Assert.Equal(-87f, Mathf.DeltaAngle(0f, image.transform.localEulerAngles.x), 2);
+		}
+
+		[Fact]
+		public void J28ARightClickSubmitsAButtonMarkedAsARightClick()
+		{
+			var clicks = new System.Collections.Generic.List<bool>();
+			Host.Build(() =>
+			{
+				Make.EventSystem<CustomInputModule>();
+				var button = Make.Button("Button", Make.Canvas("Canvas").transform, "Next");
+				button.gameObject.AddComponent<ButtonOtherClicks>().RightClickAlsoClicks = true;
+				button.onClick.AddListener(() => clicks.Add(CustomInputModule.IsRightClick()));
+			});
+			Script("wait 1", "ui Canvas/Button", "wait 1", "hover Canvas/Button", "click 1", "wait 1");
+			Assert.Equal(new[] { false, true }, clicks);
+			Assert.False(CustomInputModule.IsRightClick());
+		}
+
+		[Fact]
+		public void J28OverlaysFollowTheirTargetTheMouseAndTheCamera()
+		{
+			RectTransform target = null, cursor = null;
+			Transform copy = null, floating = null;
+			Camera cam = null;
+			Host.Build(() =>
+			{
+				cam = new GameObject("Holoplay").AddComponent<Holoplay>().cam;
+				target = Make.UI("Target", null, 0f, 0f, 200f, 100f);
+				target.position = new Vector3(1f, 2f, 3f);
+				var c = new GameObject("Copy").AddComponent<CopyRectTransform>();
+				c.target = target;
+				copy = c.transform;
+				cursor = Make.UI("Cursor", Make.Canvas("Canvas").transform);
+				cursor.gameObject.AddComponent<CursorOverlay>();
+				floating = new GameObject("Floating").AddComponent<FloatingUIRotation>().transform;
+				floating.position = new Vector3(0f, 1f, 0f);
+			});
+			Script("mouse 100 50", "wait 2");
+			Assert.Equal(new Vector3(1f, 2f, 3f - 0.02f), copy.position);
+			Assert.Equal(new Vector3(2f, 1f, 1f), copy.localScale);
+			Assert.Equal(new Vector2(100f, 50f), cursor.anchoredPosition);
+			var toPoint = (cam.transform.TransformPoint(new Vector3(0f, -0.9f, -2.08f)) - floating.position).normalized;
+			Assert.Equal(-1f, Vector3.Dot(floating.forward, toPoint), 3);
+		}
+
+		[Fact]
+		public void J28TextureAnimatorsScrollWithTime()
+		{
+			RawImage raw = null;
+			MeshRenderer quad = null;
+			Host.Build(() =>
+			{
+				raw = Make.UI<RawImage>("Raw", Make.Canvas("Canvas").transform);
+				raw.gameObject.AddComponent<AnimateUVRect>();
+				quad = Make.Quad("Pattern", null);
+				quad.transform.localScale = new Vector3(3f, 2f, 1f);
+				quad.gameObject.AddComponent<PatternTexture>().animationOffset = new Vector2(1f, 0f);
+			});
+			Script("wait 30");
+			var first = raw.uvRect;
+			var block = new MaterialPropertyBlock();
+			quad.GetPropertyBlock(block);
+			Assert.Equal(new Vector4(3f, 2f, Time.time, 0f), block.GetVector("_MainTex_ST"));
+			Script("wait 30");
+			Assert.Equal(new Vector2(0.05f, 0.05f), raw.uvRect.size);
+			Assert.Equal(0.25f, raw.uvRect.center.x - first.center.x, 3);
+		}
+
+		[Fact]
+		public void J28DragTestListsDroppedFilesAndPerfTestShowsItsChildrenLate()
+		{
+			Text text = null;
+			GameObject child = null;
+			Host.Build(() =>
+			{
+				var go = new GameObject("Drag", typeof(FileDragAndDrop));
+				text = Make.UI<Text>("Text", Make.Canvas("Canvas").transform);
+				go.AddComponent<DragTest>().text = text;
+				var perf = new GameObject("Perf").AddComponent<PerfTest>();
+				child = new GameObject("Content");
+				child.transform.SetParent(perf.transform);
+				child.SetActive(false);
+			});
+			Assert.Contains("Dropped 1 files at: (1.00, 1.00)\nfoo", text.text);
+			Script("drop /x/a.png /x/b.gif", "wait 55");
+			Assert.Contains("Dropped 2 files at:", text.text);
+			Assert.EndsWith("/x/a.png\n/x/b.gif\n", text.text);
+			Assert.False(child.activeSelf);
+			Script("wait 10");
+			Assert.True(child.activeSelf);
+		}
+
+		[Fact]
+		public void J30GifySearchTestPlacesEveryResultOnASpiral()
+		{
+			Giphy();
+			Host.Build(() =>
+			{
+				var quad = Make.Quad("Search", null);
+				quad.gameObject.AddComponent<GIFYSearch>();
+				quad.gameObject.AddComponent<WebPAnimator>()._targetComponent = quad;
+				quad.gameObject.AddComponent<GIFYSearchTest>().searchTerm = "cat";
+			});
+			GIFYSearchTest[] placed = null;
+			RunUntil(() => (placed = UnityEngine.Object.FindObjectsOfType<GIFYSearchTest>()).Length == 2 && placed.All(p => p.GetComponent<MeshRenderer>().material.mainTexture));
+			Assert.Equal(new[] { "/cat01/", "/catdog01/" }, placed.OrderBy(p => p.transform.position.x).Select(p => "/" + p.singleURL.Split('/')[^2] + "/"));
+			Assert.Equal(new[] { 0f, 0.05f }, placed.Select(p => p.transform.position.x).OrderBy(x => x).Select(x => (float)Math.Round(x, 4)));
+		}
+
+		[Fact]
+		public void J30TimelineLocalDownloadsTheImagesAndRewritesTheTimeline()
+		{
+			Giphy();
+			var assets = Path.Combine(Application.dataPath, "StreamingAssets");
+			Directory.CreateDirectory(Path.Combine(assets, "Images"));
+			var json = Path.Combine(assets, "t.json");
+			File.WriteAllText(json, "{\"version\":2,\"props\":[{\"name\":\"cat\",\"prop\":{\"mode\":1,\"videoURL\":\"" + GiphyStandIn.Server.WebpUrl("cat01") + "\"}}],\"keyframes\":[]}");
+			Host.Build(() =>
+			{
+				var t = new GameObject("Local").AddComponent<TimelineLocal>();
+				(t.saPathToChange, t.saPathToSaveImages) = ("t.json", "Images");
+			});
+			RunUntil(() => File.ReadAllText(json).Contains("streamingassets://Images/giphy_cat01.webp"));
+			Assert.Equal(giphy.Catalogue.Entries.First(e => e.Id == "cat01").Webp, File.ReadAllBytes(Path.Combine(assets, "Images", "giphy_cat01.webp")));
+		}
 	}
 }

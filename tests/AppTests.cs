@@ -277,7 +277,13 @@ namespace Tests
 				quad.gameObject.AddComponent<GIFYSearchTest>().searchTerm = "cat";
 			});
 			GIFYSearchTest[] placed = null;
-			RunUntil(() => (placed = UnityEngine.Object.FindObjectsOfType<GIFYSearchTest>()).Length == 2 && placed.All(p => p.GetComponent<MeshRenderer>().material.mainTexture));
+			bool Shows(Renderer r)
+			{
+				var block = new MaterialPropertyBlock();
+				r.GetPropertyBlock(block);
+				return block.GetTexture("_MainTex");
+			}
+			RunUntil(() => (placed = UnityEngine.Object.FindObjectsOfType<GIFYSearchTest>()).Length == 2 && placed.All(p => Shows(p.GetComponent<MeshRenderer>())));
 			Assert.Equal(new[] { "/cat01/", "/catdog01/" }, placed.OrderBy(p => p.transform.position.x).Select(p => "/" + p.singleURL.Split('/')[^2] + "/"));
 			Assert.Equal(new[] { 0f, 0.05f }, placed.Select(p => p.transform.position.x).OrderBy(x => x).Select(x => (float)Math.Round(x, 4)));
 		}

@@ -65,10 +65,14 @@ namespace Tests
 			var stage = UIState.Instance.stage;
 			RunUntil(() => stage.timeline.props.Any(p => p.prop.videoURL.Contains("/cat01/")));
 			Assert.Single(stage.timeline.props);
-			Script("say search for dog");
+			// The placed prop's overlay canvas takes the sticker's size (ResizeCanvasToBounds, 100 pixels a unit).
+			var prop = stage.GetComponentInChildren<PlaceableProp>();
+			Script("wait 30");
+			var size = prop._propRenderer.bounds.size * 100f;
+			Assert.Equal(new Vector2(size.x, size.y), ((RectTransform)prop.transform.Find("Canvas")).sizeDelta);
+			Script("say search for puppy");
 			var results = Host.FindPath("Canvas/Editing/Search/Results").transform;
-			RunUntil(() => results.Cast<Transform>().Count(t => t.gameObject.activeSelf) == 2);
-			Assert.Equal("dog", UIState.Instance.searchManager.inputField.text);
+			RunUntil(() => UIState.Instance.searchManager.inputField.text == "puppy" && results.Cast<Transform>().Count(t => t.gameObject.activeSelf) == 1);
 		}
 
 		[Fact]

@@ -89,11 +89,23 @@ namespace Tests
 			Assert.NotEqual(yaw, rig.localEulerAngles.y);
 			Assert.True(Vector3.Distance(holo.cam.transform.position + new Vector3(0f, 0f, -holo.camDist), Host.FindPath("Camera Rig/Holoplay/UI Camera").transform.position) < 1e-4f);
 
+			GameObject hint = null;
+			Holoplay copy = null;
+			Host.Build(() =>
+			{
+				hint = new GameObject("Hint", typeof(HideOnFullscreen));
+				copy = new GameObject("Copy").AddComponent<Holoplay>();
+				copy.size = 9f;
+				copy.gameObject.AddComponent<CopyCapture>().holoplay = holo;
+			});
 			var ui = Find<CanvasGroup>("Canvas");
 			Assert.Equal(1f, ui.alpha);
 			Script("ui Canvas/Browse/Button Fullscreen", "wait 1");
 			Assert.Equal(0f, ui.alpha);
 			Assert.False(ui.blocksRaycasts);
+			Assert.False(hint.activeSelf);
+			Assert.Equal(holo.transform.position, copy.transform.position);
+			Assert.Equal(holo.size, copy.size);
 		}
 
 		[Fact]

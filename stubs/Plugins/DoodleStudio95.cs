@@ -24,11 +24,6 @@ namespace DoodleStudio95
 
 		public int CurrentFrame { get; private set; }
 
-		public bool IsPlaying
-		{
-			get { return playing != null; }
-		}
-
 		/// <summary>Switches to another animation, shown from its first frame.</summary>
 		public void ChangeAnimation(DoodleAnimationFile file)
 		{

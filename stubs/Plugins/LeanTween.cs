@@ -165,12 +165,6 @@ public class LeanTween : MonoBehaviour
 		return d;
 	}
 
-	public static LTDescr move(GameObject gameObject, Vector3 to, float time)
-	{
-		var t = gameObject.transform;
-		return Vector(gameObject, time, () => t.position, v => t.position = v, f => to);
-	}
-
 	public static LTDescr moveY(GameObject gameObject, float to, float time)
 	{
 		var t = gameObject.transform;

@@ -14,20 +14,9 @@ namespace UnityEngine.Networking
 			get { return GetData(); }
 		}
 
-		public string text
-		{
-			get { return GetText(); }
-		}
-
 		protected virtual byte[] GetData()
 		{
 			return null;
-		}
-
-		protected virtual string GetText()
-		{
-			var bytes = GetData();
-			return bytes == null ? null : Encoding.UTF8.GetString(bytes);
 		}
 
 		/// <summary>Called with each piece of the body as it arrives; false aborts the request.</summary>
@@ -92,21 +81,12 @@ namespace UnityEngine.Networking
 		{
 			return stream.ToArray();
 		}
-
-		public static string GetContent(UnityWebRequest www)
-		{
-			return www.downloadHandler.text;
-		}
 	}
 
 	/// <summary>A handler for scripts to derive from: ReceiveData gets the body piece by piece, in the preallocated buffer if one is given.</summary>
 	public class DownloadHandlerScript : DownloadHandler
 	{
 		readonly byte[] preallocated;
-
-		public DownloadHandlerScript()
-		{
-		}
 
 		public DownloadHandlerScript(byte[] preallocatedBuffer)
 		{

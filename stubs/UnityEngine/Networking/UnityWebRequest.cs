@@ -63,16 +63,6 @@ namespace UnityEngine.Networking
 			}
 		}
 
-		public float downloadProgress
-		{
-			get
-			{
-				if (isDone)
-					return 1f;
-				return contentLength > 0 ? (float)downloadedBytes / contentLength : 0f;
-			}
-		}
-
 		static UnityWebRequest()
 		{
 			Host.PreUpdate += () =>
@@ -93,15 +83,6 @@ namespace UnityEngine.Networking
 				return active.ToArray();
 		}
 
-		public UnityWebRequest()
-		{
-		}
-
-		public UnityWebRequest(string url)
-		{
-			this.url = url;
-		}
-
 		public UnityWebRequest(string url, string method)
 		{
 			this.url = url;
@@ -118,11 +99,6 @@ namespace UnityEngine.Networking
 			return s == null ? null : WebUtility.UrlEncode(s);
 		}
 
-		public static string UnEscapeURL(string s)
-		{
-			return s == null ? null : WebUtility.UrlDecode(s);
-		}
-
 		public void SetRequestHeader(string name, string value)
 		{
 			if (operation != null)
@@ -130,21 +106,10 @@ namespace UnityEngine.Networking
 			requestHeaders[name] = value;
 		}
 
-		public string GetRequestHeader(string name)
-		{
-			return requestHeaders.TryGetValue(name, out var v) ? v : null;
-		}
-
 		public string GetResponseHeader(string name)
 		{
 			Pump();
 			return responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
-		}
-
-		public Dictionary<string, string> GetResponseHeaders()
-		{
-			Pump();
-			return responseHeaders == null ? null : new Dictionary<string, string>(responseHeaders);
 		}
 
 		public UnityWebRequestAsyncOperation SendWebRequest()

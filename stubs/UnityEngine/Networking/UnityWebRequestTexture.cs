@@ -22,10 +22,6 @@ namespace UnityEngine.Networking
 		readonly bool readable;
 		Texture2D m_Texture;
 
-		public DownloadHandlerTexture() : this(true)
-		{
-		}
-
 		public DownloadHandlerTexture(bool readable)
 		{
 			this.readable = readable;

@@ -24,7 +24,6 @@ namespace UnityEngine
 		public float orthographicSize { get; set; } = 5f;
 		public float depth { get; set; }
 		public int cullingMask { get; set; } = -1;
-		public int eventMask { get; set; } = -1;
 		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 		/// <summary>The viewport, normalized.</summary>
 		public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
@@ -40,21 +39,11 @@ namespace UnityEngine
 			get { return FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray(); }
 		}
 
-		public static int allCamerasCount
-		{
-			get { return allCameras.Length; }
-		}
-
 		/// <summary>Width over height of the target (its target texture, or the screen), unless set.</summary>
 		public float aspect
 		{
 			get { return m_Aspect > 0f ? m_Aspect : pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight; }
 			set { m_Aspect = value; }
-		}
-
-		public void ResetAspect()
-		{
-			m_Aspect = -1f;
 		}
 
 		Vector2 TargetPixels
@@ -84,28 +73,6 @@ namespace UnityEngine
 		public int pixelHeight
 		{
 			get { return (int)pixelRect.height; }
-		}
-
-		/// <summary>World to camera space: the camera looks down -z, as in Unity.</summary>
-		public Matrix4x4 worldToCameraMatrix
-		{
-			get { return Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse; }
-		}
-
-		public Matrix4x4 cameraToWorldMatrix
-		{
-			get { return worldToCameraMatrix.inverse; }
-		}
-
-		public Matrix4x4 projectionMatrix
-		{
-			get
-			{
-				if (!orthographic)
-					return Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-				float h = orthographicSize, w = h * aspect;
-				return Matrix4x4.Ortho(-w, w, -h, h, nearClipPlane, farClipPlane);
-			}
 		}
 
 		/// <summary>Half the view's width and height at one unit in front (perspective) or in world units (orthographic).</summary>
@@ -142,20 +109,6 @@ namespace UnityEngine
 		public Vector3 WorldToScreenPoint(Vector3 position)
 		{
 			return ViewportToScreenPoint(WorldToViewportPoint(position));
-		}
-
-		/// <summary>The world point at viewport x, y and distance z in front of the camera.</summary>
-		public Vector3 ViewportToWorldPoint(Vector3 position)
-		{
-			var e = HalfExtent;
-			float k = orthographic ? 1f : position.z;
-			var local = new Vector3((position.x * 2f - 1f) * e.x * k, (position.y * 2f - 1f) * e.y * k, position.z);
-			return transform.position + transform.rotation * local;
-		}
-
-		public Vector3 ScreenToWorldPoint(Vector3 position)
-		{
-			return ViewportToWorldPoint(ScreenToViewportPoint(position));
 		}
 
 		/// <summary>A ray from the near plane through the viewport point.</summary>

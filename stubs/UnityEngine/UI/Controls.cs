@@ -39,34 +39,6 @@ namespace UnityEngine.UI
 			return isActiveAndEnabled && CanvasGroup.BlocksRaycasts(gameObject);
 		}
 
-		public virtual void SetAllDirty()
-		{
-		}
-
-		public virtual void SetVerticesDirty()
-		{
-		}
-
-		public virtual void SetMaterialDirty()
-		{
-		}
-
-		public virtual void SetNativeSize()
-		{
-		}
-
-		public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
-		{
-			var c = color;
-			c.a = alpha;
-			color = c;
-		}
-
-		public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
-		{
-			color = useAlpha ? targetColor : new Color(targetColor.r, targetColor.g, targetColor.b, color.a);
-		}
-
 		internal override string DumpInfo()
 		{
 			return color == Color.white ? null : "color=" + color;
@@ -75,7 +47,6 @@ namespace UnityEngine.UI
 
 	public abstract class MaskableGraphic : Graphic
 	{
-		public bool maskable { get; set; } = true;
 	}
 
 	public class Text : MaskableGraphic
@@ -87,9 +58,6 @@ namespace UnityEngine.UI
 			get { return m_Text; }
 			set { m_Text = value ?? ""; }
 		}
-
-		public int fontSize { get; set; } = 14;
-		public bool supportRichText { get; set; } = true;
 
 		internal override string DumpInfo()
 		{
@@ -200,7 +168,6 @@ namespace UnityEngine.UI
 		public ScreenMatchMode screenMatchMode { get; set; }
 		public float matchWidthOrHeight { get; set; }
 		public float referencePixelsPerUnit { get; set; } = 100f;
-		public float dynamicPixelsPerUnit { get; set; } = 1f;
 
 		internal float ScaleFor(RenderMode mode)
 		{
@@ -234,14 +201,8 @@ namespace UnityEngine.UI
 			EnvelopeParent = 4
 		}
 
-		AspectMode m_AspectMode;
+		AspectMode m_AspectMode = AspectMode.None;
 		float m_AspectRatio = 1f;
-
-		public AspectMode aspectMode
-		{
-			get { return m_AspectMode; }
-			set { m_AspectMode = value; Fit(); }
-		}
 
 		public float aspectRatio
 		{
@@ -295,8 +256,6 @@ namespace UnityEngine.UI
 	public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
 	{
 		bool m_Interactable = true;
-
-		public Graphic targetGraphic { get; set; }
 
 		public bool interactable
 		{
@@ -524,25 +483,6 @@ namespace UnityEngine.UI
 			return m_Toggles.Any(t => t.isOn);
 		}
 
-		public IEnumerable<Toggle> ActiveToggles()
-		{
-			return m_Toggles.Where(t => t.isOn);
-		}
-
-		public void SetAllTogglesOff(bool sendCallback = true)
-		{
-			bool old = allowSwitchOff;
-			allowSwitchOff = true;
-			foreach (var t in m_Toggles.ToArray())
-			{
-				if (sendCallback)
-					t.isOn = false;
-				else
-					t.SetIsOnWithoutNotify(false);
-			}
-			allowSwitchOff = old;
-		}
-
 		/// <summary>Without allowSwitchOff one toggle is on: the first, if none was.</summary>
 		protected virtual void Start()
 		{
@@ -559,33 +499,15 @@ namespace UnityEngine.UI
 		}
 
 		[SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
-		[SerializeField] float m_MinValue;
+		[SerializeField] float m_MinValue = 0f;
 		[SerializeField] float m_MaxValue = 1f;
-		[SerializeField] bool m_WholeNumbers;
+		[SerializeField] bool m_WholeNumbers = false;
 		[SerializeField] float m_Value;
 
 		public SliderEvent onValueChanged
 		{
 			get { return m_OnValueChanged; }
 			set { m_OnValueChanged = value; }
-		}
-
-		public float minValue
-		{
-			get { return m_MinValue; }
-			set { m_MinValue = value; Set(m_Value, true); }
-		}
-
-		public float maxValue
-		{
-			get { return m_MaxValue; }
-			set { m_MaxValue = value; Set(m_Value, true); }
-		}
-
-		public bool wholeNumbers
-		{
-			get { return m_WholeNumbers; }
-			set { m_WholeNumbers = value; Set(m_Value, true); }
 		}
 
 		public virtual float value
@@ -598,11 +520,6 @@ namespace UnityEngine.UI
 		{
 			get { return Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value); }
 			set { this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value); }
-		}
-
-		public virtual void SetValueWithoutNotify(float input)
-		{
-			Set(input, false);
 		}
 
 		void Set(float input, bool notify)
@@ -662,11 +579,6 @@ namespace UnityEngine.UI
 		{
 			get { return m_Text; }
 			set { SetText(value, true); }
-		}
-
-		public void SetTextWithoutNotify(string input)
-		{
-			SetText(input, false);
 		}
 
 		void SetText(string value, bool notify)
@@ -777,7 +689,6 @@ namespace UnityEngine.UI
 		public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 		public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
 		public Text textComponent { get; set; }
-		public Graphic placeholder { get; set; }
 
 		internal override void ValueChanged(string value)
 		{

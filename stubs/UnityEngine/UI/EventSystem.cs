@@ -31,11 +31,6 @@ namespace UnityEngine.EventSystems
 		{
 			return isActiveAndEnabled;
 		}
-
-		public bool IsDestroyed()
-		{
-			return destroyed;
-		}
 	}
 
 	public abstract class AbstractEventData
@@ -65,17 +60,6 @@ namespace UnityEngine.EventSystems
 		public BaseEventData(EventSystem eventSystem)
 		{
 			m_EventSystem = eventSystem;
-		}
-
-		public BaseInputModule currentInputModule
-		{
-			get { return m_EventSystem != null ? m_EventSystem.currentInputModule : null; }
-		}
-
-		public GameObject selectedObject
-		{
-			get { return m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null; }
-			set { m_EventSystem?.SetSelectedGameObject(value, this); }
 		}
 	}
 
@@ -130,16 +114,6 @@ namespace UnityEngine.EventSystems
 			}
 		}
 
-		public Camera enterEventCamera
-		{
-			get { return pointerCurrentRaycast.module != null ? pointerCurrentRaycast.module.eventCamera : null; }
-		}
-
-		public Camera pressEventCamera
-		{
-			get { return pointerPressRaycast.module != null ? pointerPressRaycast.module.eventCamera : null; }
-		}
-
 		public bool IsPointerMoving()
 		{
 			return delta.sqrMagnitude > 0f;
@@ -181,11 +155,6 @@ namespace UnityEngine.EventSystems
 		public bool isValid
 		{
 			get { return module != null && gameObject != null; }
-		}
-
-		public void Clear()
-		{
-			this = default(RaycastResult);
 		}
 
 		public override string ToString()
@@ -347,19 +316,9 @@ namespace UnityEngine.EventSystems
 		public int pixelDragThreshold { get; set; } = 10;
 		public bool alreadySelecting { get; private set; }
 
-		public bool isFocused
-		{
-			get { return true; }
-		}
-
 		public GameObject currentSelectedGameObject
 		{
 			get { return m_Selected; }
-		}
-
-		public BaseInputModule currentInputModule
-		{
-			get { return m_CurrentInputModule; }
 		}
 
 		protected virtual void OnEnable()
@@ -440,20 +399,6 @@ namespace UnityEngine.EventSystems
 			return a.index.CompareTo(b.index);
 		}
 
-		public bool IsPointerOverGameObject()
-		{
-			return IsPointerOverGameObject(PointerInputModule.kMouseLeftId);
-		}
-
-		public bool IsPointerOverGameObject(int pointerId)
-		{
-			return m_CurrentInputModule != null && m_CurrentInputModule.IsPointerOverGameObject(pointerId);
-		}
-
-		public void UpdateModules()
-		{
-		}
-
 		/// <summary>Once a frame before Update: updates the modules, picks the first active one and lets it process input.</summary>
 		internal void Tick()
 		{
@@ -519,11 +464,6 @@ namespace UnityEngine.EventSystems
 		{
 		}
 
-		public virtual bool IsPointerOverGameObject(int pointerId)
-		{
-			return false;
-		}
-
 		protected static RaycastResult FindFirstRaycast(List<RaycastResult> candidates)
 		{
 			foreach (var r in candidates)
@@ -584,17 +524,6 @@ namespace UnityEngine.EventSystems
 		{
 			GetPointerData(id, out var data, false);
 			return data;
-		}
-
-		protected void RemovePointerData(PointerEventData data)
-		{
-			m_PointerData.Remove(data.pointerId);
-		}
-
-		public override bool IsPointerOverGameObject(int pointerId)
-		{
-			var last = GetLastPointerEventData(pointerId);
-			return last != null && last.pointerEnter != null;
 		}
 
 		/// <summary>Brings the mouse's pointer data up to date: position, delta, scroll and what is under it.</summary>
@@ -710,9 +639,6 @@ namespace UnityEngine.EventSystems
 	/// <summary>Mouse and keyboard: the selected object gets its update event, then the pointer is processed, then submit (Return) or cancel (Escape) unless the update used the keys.</summary>
 	public class StandaloneInputModule : PointerInputModule
 	{
-		public string submitButton { get; set; } = "Submit";
-		public string cancelButton { get; set; } = "Cancel";
-
 		public override void Process()
 		{
 			var es = eventSystem;

@@ -8,7 +8,6 @@ namespace UnityEngine.Events
 {
 	public delegate void UnityAction();
 	public delegate void UnityAction<T0>(T0 arg0);
-	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
 	[Serializable]
 	public abstract class UnityEventBase : IInstantiateCopy
@@ -49,11 +48,6 @@ namespace UnityEngine.Events
 		public void RemoveAllListeners()
 		{
 			calls.RemoveAll(c => !c.persistent);
-		}
-
-		public int GetPersistentEventCount()
-		{
-			return calls.Count(c => c.persistent);
 		}
 
 		object IInstantiateCopy.CopyForInstantiate(Dictionary<object, object> map)
@@ -109,25 +103,6 @@ namespace UnityEngine.Events
 		public void Invoke(T0 arg0)
 		{
 			Call(arg0);
-		}
-	}
-
-	[Serializable]
-	public class UnityEvent<T0, T1> : UnityEventBase
-	{
-		public void AddListener(UnityAction<T0, T1> call)
-		{
-			Add(call);
-		}
-
-		public void RemoveListener(UnityAction<T0, T1> call)
-		{
-			Remove(call);
-		}
-
-		public void Invoke(T0 arg0, T1 arg1)
-		{
-			Call(arg0, arg1);
 		}
 	}
 }

@@ -15,23 +15,6 @@ namespace UnityEngine.UI
 
 		public Sprite sprite { get; set; }
 		public Sprite overrideSprite { get; set; }
-		public Type type { get; set; }
-		public bool preserveAspect { get; set; }
-		public float fillAmount { get; set; } = 1f;
-		public Material material { get; set; }
-		public float alphaHitTestMinimumThreshold { get; set; }
-
-		public Texture mainTexture
-		{
-			get { return (overrideSprite ?? sprite)?.texture; }
-		}
-
-		public override void SetNativeSize()
-		{
-			var s = overrideSprite ?? sprite;
-			if (s != null)
-				(transform as RectTransform).sizeDelta = s.rect.size;
-		}
 
 		internal override string DumpInfo()
 		{
@@ -45,18 +28,6 @@ namespace UnityEngine.UI
 	{
 		public Texture texture { get; set; }
 		public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-		public Material material { get; set; }
-
-		public Texture mainTexture
-		{
-			get { return texture; }
-		}
-
-		public override void SetNativeSize()
-		{
-			if (texture != null)
-				(transform as RectTransform).sizeDelta = new Vector2(texture.width * uvRect.width, texture.height * uvRect.height);
-		}
 
 		internal override string DumpInfo()
 		{

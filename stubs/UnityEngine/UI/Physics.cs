@@ -20,48 +20,11 @@ namespace UnityEngine
 		public Vector3 normal { get; set; }
 		public float distance { get; set; }
 		public Collider collider { get; internal set; }
-
-		public Transform transform
-		{
-			get { return collider != null ? collider.transform : null; }
-		}
-
-		public Rigidbody rigidbody
-		{
-			get { return collider != null ? collider.attachedRigidbody : null; }
-		}
 	}
 
 	/// <summary>Marks an object as moved by physics; nothing is simulated.</summary>
 	public sealed class Rigidbody : Component
 	{
-		public bool isKinematic { get; set; }
-		public bool useGravity { get; set; } = true;
-		public float mass { get; set; } = 1f;
-		public Vector3 velocity { get; set; }
-		public Vector3 angularVelocity { get; set; }
-
-		public Vector3 position
-		{
-			get { return transform.position; }
-			set { transform.position = value; }
-		}
-
-		public Quaternion rotation
-		{
-			get { return transform.rotation; }
-			set { transform.rotation = value; }
-		}
-
-		public void MovePosition(Vector3 position)
-		{
-			transform.position = position;
-		}
-
-		public void MoveRotation(Quaternion rot)
-		{
-			transform.rotation = rot;
-		}
 	}
 
 	/// <summary>A collider answers in its local space; the base class carries rays and points there and back.</summary>
@@ -69,11 +32,6 @@ namespace UnityEngine
 	{
 		public bool enabled { get; set; } = true;
 		public bool isTrigger { get; set; }
-
-		public Rigidbody attachedRigidbody
-		{
-			get { return gameObject.GetComponentInParent<Rigidbody>(true); }
-		}
 
 		internal abstract Bounds LocalBounds { get; }
 
@@ -213,36 +171,6 @@ namespace UnityEngine
 				if (c.Raycast(ray, out var hit, maxDistance))
 					hits.Add(hit);
 			return hits.OrderBy(h => h.distance).ToArray();
-		}
-
-		public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-		{
-			return RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
-		}
-
-		public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-		{
-			var all = RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction);
-			int n = Math.Min(all.Length, results.Length);
-			Array.Copy(all, results, n);
-			return n;
-		}
-
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-		{
-			var all = RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction);
-			hitInfo = all.FirstOrDefault();
-			return all.Length > 0;
-		}
-
-		public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-		{
-			return Raycast(ray, out _, maxDistance, layerMask, queryTriggerInteraction);
-		}
-
-		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-		{
-			return Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 		}
 
 		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

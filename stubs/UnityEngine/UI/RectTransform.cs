@@ -33,12 +33,6 @@ namespace UnityEngine
 			set { Relayout(() => m_AnchorMax = value); }
 		}
 
-		public Vector2 pivot
-		{
-			get { return m_Pivot; }
-			set { Relayout(() => m_Pivot = value); }
-		}
-
 		public Vector2 sizeDelta
 		{
 			get { return m_SizeDelta; }
@@ -56,38 +50,6 @@ namespace UnityEngine
 			{
 				m_AnchoredPosition = value;
 				Apply();
-			}
-		}
-
-		public Vector3 anchoredPosition3D
-		{
-			get { return new Vector3(anchoredPosition.x, anchoredPosition.y, m_LocalPosition.z); }
-			set
-			{
-				m_LocalPosition.z = value.z;
-				anchoredPosition = value;
-			}
-		}
-
-		public Vector2 offsetMin
-		{
-			get { return anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot); }
-			set
-			{
-				var d = value - offsetMin;
-				sizeDelta = m_SizeDelta - d;
-				anchoredPosition += Vector2.Scale(d, Vector2.one - m_Pivot);
-			}
-		}
-
-		public Vector2 offsetMax
-		{
-			get { return anchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot); }
-			set
-			{
-				var d = value - offsetMax;
-				sizeDelta = m_SizeDelta + d;
-				anchoredPosition += Vector2.Scale(d, m_Pivot);
 			}
 		}
 
@@ -257,8 +219,6 @@ namespace UnityEngine
 		public Camera worldCamera { get; set; }
 		public float planeDistance { get; set; } = 100f;
 		public int sortingOrder { get; set; }
-		public bool overrideSorting { get; set; }
-		public bool pixelPerfect { get; set; }
 		float m_ScaleFactor = 1f;
 
 		public float scaleFactor
@@ -357,23 +317,6 @@ namespace UnityEngine
 		public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
 		{
 			return RectangleContainsScreenPoint(rect, screenPoint);
-		}
-
-		public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
-		{
-			localPoint = Vector2.zero;
-			var canvas = rect.gameObject.GetComponentInParent<Canvas>(true)?.rootCanvas;
-			if (canvas == null || canvas.renderMode == RenderMode.ScreenSpaceOverlay || cam == null)
-			{
-				canvas?.Fit();
-				localPoint = rect.InverseTransformPoint(screenPoint);
-				return true;
-			}
-			var ray = cam.ScreenPointToRay(screenPoint);
-			if (!new Plane(rect.forward, rect.position).Raycast(ray, out var d))
-				return false;
-			localPoint = rect.InverseTransformPoint(ray.GetPoint(d));
-			return true;
 		}
 	}
 }

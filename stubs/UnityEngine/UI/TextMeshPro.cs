@@ -16,8 +16,6 @@ namespace TMPro
 			set { m_text = value ?? ""; }
 		}
 
-		public float fontSize { get; set; } = 36f;
-
 		public float alpha
 		{
 			get { return color.a; }
@@ -27,11 +25,6 @@ namespace TMPro
 				c.a = value;
 				color = c;
 			}
-		}
-
-		public void SetText(string sourceText)
-		{
-			text = sourceText;
 		}
 
 		internal override string DumpInfo()
@@ -60,7 +53,6 @@ namespace TMPro
 		public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 		public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
 		public TMP_Text textComponent { get; set; }
-		public Graphic placeholder { get; set; }
 
 		internal override void ValueChanged(string value)
 		{

@@ -21,8 +21,6 @@ namespace UnityEngine.Analytics
 	public static class Analytics
 	{
 		public static bool enabled { get; set; } = true;
-		public static bool deviceStatsEnabled { get; set; } = true;
-		public static bool limitUserTracking { get; set; }
 	}
 
 	public static class AnalyticsEvent

@@ -20,23 +20,21 @@ namespace UnityEngine
 		}
 	}
 
-	/// <summary>Plays nothing; isPlaying holds from Play until the clip's length has passed (in unscaled time, at pitch), or until Stop when looping.</summary>
+	/// <summary>Plays nothing; isPlaying holds from Play until the clip's length has passed (in unscaled time, at pitch), for good when looping.</summary>
 	public sealed class AudioSource : Behaviour
 	{
-		bool playing, paused;
-		float startedAt, pausedAt;
+		bool playing;
+		float startedAt;
 		float oneShotEnd = -1f;
 
 		public AudioClip clip { get; set; }
 		public float volume { get; set; } = 1f;
 		public float pitch { get; set; } = 1f;
 		public bool loop { get; set; }
-		public bool mute { get; set; }
-		public bool playOnAwake { get; set; } = true;
 
 		float Elapsed
 		{
-			get { return ((paused ? pausedAt : Time.unscaledTime) - startedAt) * Mathf.Abs(pitch); }
+			get { return (Time.unscaledTime - startedAt) * Mathf.Abs(pitch); }
 		}
 
 		public bool isPlaying
@@ -45,7 +43,7 @@ namespace UnityEngine
 			{
 				if (Time.unscaledTime < oneShotEnd)
 					return true;
-				if (!playing || paused)
+				if (!playing)
 					return false;
 				if (clip == null || (!loop && Elapsed >= clip.length))
 					return playing = false;
@@ -53,50 +51,10 @@ namespace UnityEngine
 			}
 		}
 
-		public float time
-		{
-			get
-			{
-				if (!playing || clip == null || clip.length <= 0f)
-					return 0f;
-				return loop ? Elapsed % clip.length : Mathf.Min(Elapsed, clip.length);
-			}
-			set
-			{
-				startedAt = (paused ? pausedAt : Time.unscaledTime) - value / Mathf.Max(Mathf.Abs(pitch), 1e-6f);
-			}
-		}
-
 		public void Play()
 		{
 			playing = true;
-			paused = false;
 			startedAt = Time.unscaledTime;
-		}
-
-		public void Stop()
-		{
-			playing = false;
-			paused = false;
-			oneShotEnd = -1f;
-		}
-
-		public void Pause()
-		{
-			if (playing && !paused)
-			{
-				paused = true;
-				pausedAt = Time.unscaledTime;
-			}
-		}
-
-		public void UnPause()
-		{
-			if (paused)
-			{
-				paused = false;
-				startedAt += Time.unscaledTime - pausedAt;
-			}
 		}
 
 		/// <summary>Plays a clip over whatever plays; the source counts as playing while it lasts.</summary>
@@ -114,7 +72,5 @@ namespace UnityEngine
 
 	public sealed class AudioLowPassFilter : Behaviour
 	{
-		public float cutoffFrequency { get; set; } = 5000f;
-		public float lowpassResonanceQ { get; set; } = 1f;
 	}
 }

@@ -22,19 +22,6 @@ namespace UnityEngine
 				RenderTexture.screenColor = c;
 		}
 
-		public bool RenderToCubemap(Cubemap cubemap)
-		{
-			return cubemap != null;
-		}
-
-		public bool RenderToCubemap(RenderTexture cubemap, int faceMask = 63)
-		{
-			if (cubemap == null)
-				return false;
-			cubemap.Fill(backgroundColor);
-			return true;
-		}
-
 #pragma warning disable CA2255
 		[ModuleInitializer]
 		internal static void HookRender()

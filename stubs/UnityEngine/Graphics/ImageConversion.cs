@@ -78,11 +78,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static byte[] EncodeToJPG(this Texture2D tex)
-		{
-			return EncodeToJPG(tex, 75);
-		}
-
 		public static byte[] EncodeToJPG(this Texture2D tex, int quality)
 		{
 			var data = TopDown(tex, false);

@@ -33,9 +33,6 @@ namespace UnityEngine
 		public float range { get; set; } = 10f;
 		public float spotAngle { get; set; } = 30f;
 		public float innerSpotAngle { get; set; } = 21.80208f;
-		public Color color { get; set; } = Color.white;
-		public LightShadows shadows { get; set; }
-		public float shadowStrength { get; set; } = 1f;
 
 		internal override string DumpInfo()
 		{
@@ -90,19 +87,11 @@ namespace UnityEngine
 			renderCount++;
 			return nextRender++;
 		}
-
-		public bool IsFinishedRendering(int renderId)
-		{
-			return true;
-		}
 	}
 
 	public sealed class Projector : Behaviour
 	{
 		public Material material { get; set; }
-		public float fieldOfView { get; set; } = 60f;
-		public float orthographicSize { get; set; } = 10f;
-		public bool orthographic { get; set; }
 	}
 
 	/// <summary>Quality levels named as Unity's defaults, plus "2D"; the setting UNITY_QUALITY (a level's name) picks the start level.</summary>
@@ -131,13 +120,5 @@ namespace UnityEngine
 			}
 			return level;
 		}
-
-		public static void SetQualityLevel(int index, bool applyExpensiveChanges = true)
-		{
-			level = Math.Clamp(index, 0, levelNames.Length - 1);
-		}
-
-		public static int vSyncCount { get; set; } = 1;
-		public static int antiAliasing { get; set; }
 	}
 }

@@ -21,7 +21,6 @@ namespace UnityEngine
 		Vector3[] m_Normals = new Vector3[0];
 		Vector4[] m_Tangents = new Vector4[0];
 		Vector2[] m_UV = new Vector2[0];
-		Color[] m_Colors = new Color[0];
 		int[] m_Triangles = new int[0];
 
 		public Bounds bounds { get; set; }
@@ -47,22 +46,10 @@ namespace UnityEngine
 			set { m_Normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
 		}
 
-		public Vector4[] tangents
-		{
-			get { return (Vector4[])m_Tangents.Clone(); }
-			set { m_Tangents = (Vector4[])(value ?? new Vector4[0]).Clone(); }
-		}
-
 		public Vector2[] uv
 		{
 			get { return (Vector2[])m_UV.Clone(); }
 			set { m_UV = (Vector2[])(value ?? new Vector2[0]).Clone(); }
-		}
-
-		public Color[] colors
-		{
-			get { return (Color[])m_Colors.Clone(); }
-			set { m_Colors = (Color[])(value ?? new Color[0]).Clone(); }
 		}
 
 		/// <summary>Setting triangles checks the indices against the vertices, as Unity does.</summary>
@@ -84,42 +71,6 @@ namespace UnityEngine
 				}
 				m_Triangles = (int[])t.Clone();
 			}
-		}
-
-		public void SetVertices(List<Vector3> inVertices)
-		{
-			vertices = inVertices.ToArray();
-		}
-
-		public void SetUVs(int channel, List<Vector2> uvs)
-		{
-			if (channel == 0)
-				uv = uvs.ToArray();
-		}
-
-		public void SetTriangles(int[] triangles, int submesh)
-		{
-			this.triangles = triangles;
-		}
-
-		public void SetTriangles(List<int> triangles, int submesh)
-		{
-			this.triangles = triangles.ToArray();
-		}
-
-		public void MarkDynamic()
-		{
-		}
-
-		public void Clear()
-		{
-			m_Vertices = new Vector3[0];
-			m_Normals = new Vector3[0];
-			m_Tangents = new Vector4[0];
-			m_UV = new Vector2[0];
-			m_Colors = new Color[0];
-			m_Triangles = new int[0];
-			bounds = default;
 		}
 
 		public void RecalculateBounds()

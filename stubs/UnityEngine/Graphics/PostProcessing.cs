@@ -20,10 +20,6 @@ namespace UnityEngine.Rendering.PostProcessing
 		{
 		}
 
-		public ParameterOverride(T value) : this(value, false)
-		{
-		}
-
 		public ParameterOverride(T value, bool overrideState)
 		{
 			this.value = value;
@@ -40,11 +36,6 @@ namespace UnityEngine.Rendering.PostProcessing
 		internal override ParameterOverride Copy()
 		{
 			return (ParameterOverride)MemberwiseClone();
-		}
-
-		public static implicit operator T(ParameterOverride<T> prop)
-		{
-			return prop.value;
 		}
 	}
 
@@ -94,17 +85,6 @@ namespace UnityEngine.Rendering.PostProcessing
 			return outSetting != null;
 		}
 
-		public T GetSetting<T>() where T : PostProcessEffectSettings
-		{
-			TryGetSettings(out T s);
-			return s;
-		}
-
-		public bool HasSettings<T>() where T : PostProcessEffectSettings
-		{
-			return settings.Any(s => s.GetType() == typeof(T));
-		}
-
 		public T AddSettings<T>() where T : PostProcessEffectSettings
 		{
 			return (T)AddSettings(CreateInstance<T>());
@@ -116,11 +96,6 @@ namespace UnityEngine.Rendering.PostProcessing
 				throw new InvalidOperationException("An effect of type " + effect.GetType() + " already exists in the stack");
 			settings.Add(effect);
 			return effect;
-		}
-
-		public void RemoveSettings<T>() where T : PostProcessEffectSettings
-		{
-			settings.RemoveAll(s => s.GetType() == typeof(T));
 		}
 
 		/// <summary>Instantiate copies the profile and each of its effect settings.</summary>
@@ -136,8 +111,6 @@ namespace UnityEngine.Rendering.PostProcessing
 	{
 		public PostProcessProfile sharedProfile;
 		public bool isGlobal;
-		public float weight = 1f;
-		public float priority;
 		PostProcessProfile m_InternalProfile;
 
 		/// <summary>The volume's own copy of sharedProfile, made on first access; setting it replaces it.</summary>
@@ -154,11 +127,6 @@ namespace UnityEngine.Rendering.PostProcessing
 				return m_InternalProfile;
 			}
 			set { m_InternalProfile = value; }
-		}
-
-		public bool HasInstantiatedProfile()
-		{
-			return m_InternalProfile != null;
 		}
 	}
 

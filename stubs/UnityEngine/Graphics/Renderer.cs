@@ -34,16 +34,6 @@ namespace UnityEngine
 			set { m_Enabled = value; }
 		}
 
-		public bool isVisible
-		{
-			get { return m_Enabled && gameObject.activeInHierarchy; }
-		}
-
-		public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-		public bool receiveShadows { get; set; } = true;
-		public int sortingOrder { get; set; }
-		public string sortingLayerName { get; set; } = "Default";
-
 		public Material sharedMaterial
 		{
 			get { return m_Materials.Length > 0 ? m_Materials[0] : null; }
@@ -55,45 +45,6 @@ namespace UnityEngine
 			}
 		}
 
-		public Material[] sharedMaterials
-		{
-			get { return (Material[])m_Materials.Clone(); }
-			set { m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
-		}
-
-		/// <summary>The renderer's own copy of its first material, made on first access, as Unity does.</summary>
-		public Material material
-		{
-			get
-			{
-				if (m_Materials.Length == 0 || m_Materials[0] == null)
-					return null;
-				return m_Materials[0] = Own(m_Materials[0]);
-			}
-			set { sharedMaterial = value; }
-		}
-
-		public Material[] materials
-		{
-			get
-			{
-				for (int i = 0; i < m_Materials.Length; i++)
-					if (m_Materials[i] != null)
-						m_Materials[i] = Own(m_Materials[i]);
-				return (Material[])m_Materials.Clone();
-			}
-			set { sharedMaterials = value; }
-		}
-
-		Material Own(Material m)
-		{
-			if (ReferenceEquals(m.owner, this))
-				return m;
-			var copy = new Material(m) { name = m.name + " (Instance)" };
-			copy.owner = this;
-			return copy;
-		}
-
 		public void GetPropertyBlock(MaterialPropertyBlock properties)
 		{
 			properties.props = block?.Copy() ?? new PropertyValues();
@@ -102,11 +53,6 @@ namespace UnityEngine
 		public void SetPropertyBlock(MaterialPropertyBlock properties)
 		{
 			block = properties == null ? null : properties.props.Copy();
-		}
-
-		public bool HasPropertyBlock()
-		{
-			return block != null && block.values.Count > 0;
 		}
 
 		/// <summary>The bounds of what it draws in local space; null when it draws nothing.</summary>
@@ -139,11 +85,6 @@ namespace UnityEngine
 			}
 		}
 
-		public Bounds localBounds
-		{
-			get { return LocalBounds() ?? default; }
-		}
-
 		internal override string DumpInfo()
 		{
 			var tex = sharedMaterial?.mainTexture ?? block?.Get<TextureRef>(Shader.PropertyToID("_MainTex"), null)?.texture;
@@ -158,9 +99,6 @@ namespace UnityEngine
 	public sealed class SpriteRenderer : Renderer
 	{
 		public Sprite sprite { get; set; }
-		public Color color { get; set; } = Color.white;
-		public bool flipX { get; set; }
-		public bool flipY { get; set; }
 
 		internal override Bounds? LocalBounds()
 		{

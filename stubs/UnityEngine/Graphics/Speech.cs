@@ -52,8 +52,6 @@ namespace UnityEngine.Windows.Speech
 		public event DictationErrorHandler DictationError;
 
 		public SpeechSystemStatus Status { get; private set; } = SpeechSystemStatus.Stopped;
-		public float AutoSilenceTimeoutSeconds { get; set; } = 20f;
-		public float InitialSilenceTimeoutSeconds { get; set; } = 5f;
 		bool disposed;
 
 		public void Start()

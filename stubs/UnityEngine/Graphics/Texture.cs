@@ -51,7 +51,6 @@ namespace UnityEngine
 
 		public TextureWrapMode wrapMode { get; set; }
 		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-		public int anisoLevel { get; set; } = 1;
 		public virtual int mipmapCount { get { return 1; } }
 
 		/// <summary>How the dump shows a texture: its name and size.</summary>
@@ -102,11 +101,6 @@ namespace UnityEngine
 			get { return m_Format; }
 		}
 
-		public bool isReadable
-		{
-			get { return pixels != null; }
-		}
-
 		public override int mipmapCount
 		{
 			get
@@ -150,21 +144,6 @@ namespace UnityEngine
 				for (int col = 0; col < blockWidth; col++)
 					result[row * blockWidth + col] = src[(y + row) * m_Width + x + col];
 			return result;
-		}
-
-		public Color GetPixel(int x, int y)
-		{
-			var src = Readable();
-			x = Math.Clamp(x, 0, m_Width - 1);
-			y = Math.Clamp(y, 0, m_Height - 1);
-			return src[y * m_Width + x];
-		}
-
-		public void SetPixel(int x, int y, Color color)
-		{
-			var dst = Readable();
-			if (x >= 0 && y >= 0 && x < m_Width && y < m_Height)
-				dst[y * m_Width + x] = color;
 		}
 
 		public void SetPixels(Color[] colors)
@@ -247,40 +226,6 @@ namespace UnityEngine
 			LoadRawTextureData(bytes);
 		}
 
-		public byte[] GetRawTextureData()
-		{
-			var src = Readable();
-			int bpp = BytesPerPixel(m_Format);
-			var data = new byte[src.Length * bpp];
-			for (int i = 0; i < src.Length; i++)
-			{
-				var c = src[i];
-				int o = i * bpp;
-				switch (m_Format)
-				{
-					case TextureFormat.RGB24:
-						data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b;
-						break;
-					case TextureFormat.ARGB32:
-						data[o] = c.a; data[o + 1] = c.r; data[o + 2] = c.g; data[o + 3] = c.b;
-						break;
-					case TextureFormat.BGRA32:
-						data[o] = c.b; data[o + 1] = c.g; data[o + 2] = c.r; data[o + 3] = c.a;
-						break;
-					case TextureFormat.Alpha8:
-						data[o] = c.a;
-						break;
-					case TextureFormat.R8:
-						data[o] = c.r;
-						break;
-					default:
-						data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; data[o + 3] = c.a;
-						break;
-				}
-			}
-			return data;
-		}
-
 		public void Apply()
 		{
 			Apply(true, false);
@@ -335,16 +280,6 @@ namespace UnityEngine
 			m_MipChain = hasMipMap;
 			return Reinitialize(width, height);
 		}
-
-		public bool Resize(int width, int height)
-		{
-			return Reinitialize(width, height);
-		}
-
-		public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
-		{
-			return Reinitialize(width, height, format, hasMipMap);
-		}
 	}
 
 	public class RenderTexture : Texture
@@ -354,7 +289,6 @@ namespace UnityEngine
 		/// <summary>What reading the screen gives (ReadPixels with no active render texture): the last render.</summary>
 		internal static Color32 screenColor = new Color32(0, 0, 0, 255);
 		internal Color32[] pixels;
-		bool created;
 
 		static RenderTexture()
 		{
@@ -393,28 +327,6 @@ namespace UnityEngine
 			return new RenderTexture(width, height, depthBuffer);
 		}
 
-		public static void ReleaseTemporary(RenderTexture temp)
-		{
-			if (temp != null && !pool.Contains(temp))
-				pool.Add(temp);
-		}
-
-		public bool IsCreated()
-		{
-			return created;
-		}
-
-		public bool Create()
-		{
-			created = true;
-			return true;
-		}
-
-		public void Release()
-		{
-			created = false;
-		}
-
 		/// <summary>Fills the whole texture with one colour (a camera clearing it).</summary>
 		internal void Fill(Color32 c)
 		{
@@ -441,11 +353,6 @@ namespace UnityEngine
 		public Bounds bounds
 		{
 			get { return new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f)); }
-		}
-
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-		{
-			return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
 		}
 	}
 }

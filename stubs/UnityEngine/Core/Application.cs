@@ -37,8 +37,6 @@ namespace UnityEngine
 
 		public static string companyName { get; set; } = "DefaultCompany";
 
-		public static string version { get; set; } = "1.0";
-
 		/// <summary>The player folder's &lt;Product&gt;_Data.</summary>
 		public static string dataPath
 		{
@@ -91,13 +89,6 @@ namespace UnityEngine
 			get { return true; }
 		}
 
-		public static bool isFocused
-		{
-			get { return true; }
-		}
-
-		public static bool runInBackground { get; set; }
-
 		public static int targetFrameRate { get; set; } = -1;
 
 		public static event LogCallback logMessageReceived;
@@ -116,11 +107,6 @@ namespace UnityEngine
 			Host.quitRequested = true;
 		}
 
-		public static void Quit(int exitCode)
-		{
-			Quit();
-		}
-
 		internal static void RaiseLog(string condition, string stackTrace, LogType type)
 		{
 			logMessageReceived?.Invoke(condition, stackTrace, type);
@@ -129,11 +115,6 @@ namespace UnityEngine
 
 	public class Debug
 	{
-		public static bool isDebugBuild
-		{
-			get { return false; }
-		}
-
 		static void Write(LogType type, string message)
 		{
 			var prefix = type == LogType.Log ? "" : type + ": ";
@@ -204,43 +185,11 @@ namespace UnityEngine
 		{
 			LogException(exception);
 		}
-
-		public static void Assert(bool condition)
-		{
-			if (!condition)
-				Write(LogType.Assert, "Assertion failed");
-		}
-
-		public static void Assert(bool condition, object message)
-		{
-			if (!condition)
-				Write(LogType.Assert, Text(message));
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end, Color color = default(Color), float duration = 0f)
-		{
-		}
-
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color = default(Color), float duration = 0f)
-		{
-		}
 	}
 
 	public sealed class Screen
 	{
 		public static int width { get; set; } = 1280;
 		public static int height { get; set; } = 720;
-		public static bool fullScreen { get; set; }
-		public static float dpi
-		{
-			get { return 96f; }
-		}
-
-		public static void SetResolution(int width, int height, bool fullscreen)
-		{
-			Screen.width = width;
-			Screen.height = height;
-			fullScreen = fullscreen;
-		}
 	}
 }

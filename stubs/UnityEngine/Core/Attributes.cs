@@ -59,10 +59,6 @@ namespace UnityEngine
 		public TextAreaAttribute()
 		{
 		}
-
-		public TextAreaAttribute(int minLines, int maxLines)
-		{
-		}
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -92,8 +88,6 @@ namespace UnityEngine
 	public sealed class CreateAssetMenuAttribute : Attribute
 	{
 		public string menuName { get; set; }
-		public string fileName { get; set; }
-		public int order { get; set; }
 	}
 }
 

@@ -38,24 +38,9 @@ namespace UnityEngine
 			return m_GameObject.GetComponent<T>();
 		}
 
-		public Component GetComponent(Type type)
-		{
-			return m_GameObject.GetComponent(type);
-		}
-
-		public bool TryGetComponent<T>(out T component)
-		{
-			return m_GameObject.TryGetComponent(out component);
-		}
-
 		public T[] GetComponents<T>()
 		{
 			return m_GameObject.GetComponents<T>();
-		}
-
-		public void GetComponents<T>(List<T> results)
-		{
-			m_GameObject.GetComponents(results);
 		}
 
 		public T GetComponentInChildren<T>()
@@ -78,11 +63,6 @@ namespace UnityEngine
 			return m_GameObject.GetComponentsInChildren<T>(includeInactive);
 		}
 
-		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-		{
-			m_GameObject.GetComponentsInChildren(includeInactive, results);
-		}
-
 		public T GetComponentInParent<T>()
 		{
 			return m_GameObject.GetComponentInParent<T>();
@@ -91,16 +71,6 @@ namespace UnityEngine
 		public T[] GetComponentsInParent<T>(bool includeInactive = false)
 		{
 			return m_GameObject.GetComponentsInParent<T>(includeInactive);
-		}
-
-		public void SendMessage(string methodName)
-		{
-			m_GameObject.SendMessage(methodName);
-		}
-
-		public void BroadcastMessage(string methodName)
-		{
-			m_GameObject.BroadcastMessage(methodName);
 		}
 
 		/// <summary>Copies the data of the component it is cloned from (Instantiate). Scripts copy their serialized fields; engine components all their state.</summary>
@@ -164,8 +134,6 @@ namespace UnityEngine
 	{
 		internal bool started;
 
-		public bool useGUILayout { get; set; }
-
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
 			if (routine == null)
@@ -179,12 +147,6 @@ namespace UnityEngine
 			Host.coroutines.Add(c);
 			c.Step();
 			return c;
-		}
-
-		public Coroutine StartCoroutine(string methodName)
-		{
-			var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-			return StartCoroutine((IEnumerator)m.Invoke(this, null));
 		}
 
 		public void StopCoroutine(Coroutine routine)
@@ -207,31 +169,6 @@ namespace UnityEngine
 		public void Invoke(string methodName, float time)
 		{
 			Host.invokes.Add(new Host.Invocation { owner = this, method = methodName, due = Time.time + time, repeat = -1 });
-		}
-
-		public void InvokeRepeating(string methodName, float time, float repeatRate)
-		{
-			Host.invokes.Add(new Host.Invocation { owner = this, method = methodName, due = Time.time + time, repeat = repeatRate });
-		}
-
-		public void CancelInvoke()
-		{
-			Host.invokes.RemoveAll(i => i.owner == this);
-		}
-
-		public void CancelInvoke(string methodName)
-		{
-			Host.invokes.RemoveAll(i => i.owner == this && i.method == methodName);
-		}
-
-		public bool IsInvoking(string methodName)
-		{
-			return Host.invokes.Any(i => i.owner == this && i.method == methodName);
-		}
-
-		public static void print(object message)
-		{
-			Debug.Log(message);
 		}
 	}
 

@@ -78,21 +78,6 @@ namespace UnityEngine
 		}
 	}
 
-	public sealed class WaitWhile : CustomYieldInstruction
-	{
-		readonly Func<bool> predicate;
-
-		public WaitWhile(Func<bool> predicate)
-		{
-			this.predicate = predicate;
-		}
-
-		public override bool keepWaiting
-		{
-			get { return predicate(); }
-		}
-	}
-
 	public sealed class WaitForEndOfFrame : YieldInstruction
 	{
 	}
@@ -114,15 +99,6 @@ namespace UnityEngine
 				return done;
 			}
 		}
-
-		public float progress
-		{
-			get { return isDone ? 1f : 0f; }
-		}
-
-		public bool allowSceneActivation { get; set; } = true;
-
-		public int priority { get; set; }
 
 		public event Action<AsyncOperation> completed;
 	}
@@ -148,11 +124,6 @@ namespace UnityEngine
 		{
 			done = true;
 			stack.Clear();
-		}
-
-		internal bool WaitsForEndOfFrame
-		{
-			get { return waitingOn is WaitForEndOfFrame; }
 		}
 
 		/// <summary>Whether what the coroutine yielded on lets it go on now.</summary>

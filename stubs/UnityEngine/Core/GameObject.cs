@@ -16,10 +16,6 @@ namespace UnityEngine
 		internal bool isPrefabRoot;
 		string m_Tag = "Untagged";
 
-		public GameObject() : this("New Game Object")
-		{
-		}
-
 		public GameObject(string name) : this(name, false)
 		{
 		}
@@ -149,26 +145,9 @@ namespace UnityEngine
 			return null;
 		}
 
-		public Component GetComponent(string type)
-		{
-			return components.FirstOrDefault(c => c.GetType().Name == type && !c.destroyed);
-		}
-
-		public bool TryGetComponent<T>(out T component)
-		{
-			component = GetComponent<T>();
-			return component != null;
-		}
-
 		public T[] GetComponents<T>()
 		{
 			return components.Where(c => !c.destroyed).OfType<T>().ToArray();
-		}
-
-		public void GetComponents<T>(List<T> results)
-		{
-			results.Clear();
-			results.AddRange(GetComponents<T>());
 		}
 
 		public T GetComponentInChildren<T>()
@@ -181,11 +160,6 @@ namespace UnityEngine
 			return GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 		}
 
-		public Component GetComponentInChildren(Type type, bool includeInactive = false)
-		{
-			return GetComponentsInChildren<Component>(includeInactive).FirstOrDefault(c => type.IsInstanceOfType(c));
-		}
-
 		public T[] GetComponentsInChildren<T>()
 		{
 			return GetComponentsInChildren<T>(false);
@@ -196,12 +170,6 @@ namespace UnityEngine
 			var found = new List<T>();
 			CollectInChildren(this, includeInactive, found);
 			return found.ToArray();
-		}
-
-		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-		{
-			results.Clear();
-			results.AddRange(GetComponentsInChildren<T>(includeInactive));
 		}
 
 		static void CollectInChildren<T>(GameObject go, bool includeInactive, List<T> found)
@@ -232,39 +200,9 @@ namespace UnityEngine
 			return found.ToArray();
 		}
 
-		public void SendMessage(string methodName)
-		{
-			foreach (var c in components.ToArray())
-				if (c is MonoBehaviour)
-					Host.Send(c, methodName);
-		}
-
-		public void BroadcastMessage(string methodName)
-		{
-			foreach (var c in GetComponentsInChildren<MonoBehaviour>())
-				Host.Send(c, methodName);
-		}
-
-		public static GameObject Find(string name)
-		{
-			foreach (var go in Host.SceneObjects())
-			{
-				if (!go.activeInHierarchy)
-					continue;
-				if (name.Contains('/') ? Host.PathOf(go).EndsWith(name.TrimStart('/')) : go.name == name)
-					return go;
-			}
-			return null;
-		}
-
 		public static GameObject FindGameObjectWithTag(string tag)
 		{
 			return FindGameObjectsWithTag(tag).FirstOrDefault();
-		}
-
-		public static GameObject FindWithTag(string tag)
-		{
-			return FindGameObjectWithTag(tag);
 		}
 
 		public static GameObject[] FindGameObjectsWithTag(string tag)

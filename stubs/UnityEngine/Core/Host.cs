@@ -148,11 +148,6 @@ namespace UnityEngine
 			}
 		}
 
-		internal static int RootIndex(GameObject go)
-		{
-			return roots.IndexOf(go);
-		}
-
 		/// <summary>Every object of the scene, roots in order, each followed by its children.</summary>
 		internal static IEnumerable<GameObject> SceneObjects()
 		{
@@ -357,11 +352,6 @@ namespace UnityEngine
 				Debug.LogException(e.InnerException);
 				return null;
 			}
-		}
-
-		internal static bool HasMessage(Type type, string message)
-		{
-			return FindMessage(type, message, 0) != null;
 		}
 
 		static MethodInfo FindMessage(Type type, string message, int argCount)

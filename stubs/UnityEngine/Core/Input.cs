@@ -23,21 +23,6 @@ namespace UnityEngine
 			get { return scroll; }
 		}
 
-		public static bool mousePresent
-		{
-			get { return true; }
-		}
-
-		public static bool anyKey
-		{
-			get { return keysHeld.Count > 0 || Array.IndexOf(held, true) >= 0; }
-		}
-
-		public static bool anyKeyDown
-		{
-			get { return keysDown.Count > 0 || Array.IndexOf(down, true) >= 0; }
-		}
-
 		public static string inputString { get; internal set; } = "";
 
 		public static bool GetMouseButton(int button)
@@ -65,21 +50,6 @@ namespace UnityEngine
 			return key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6 ? down[key - KeyCode.Mouse0] : keysDown.Contains(key);
 		}
 
-		public static bool GetKeyUp(KeyCode key)
-		{
-			return key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6 ? up[key - KeyCode.Mouse0] : keysUp.Contains(key);
-		}
-
-		public static bool GetKey(string name)
-		{
-			return GetKey(ParseKey(name));
-		}
-
-		public static bool GetKeyDown(string name)
-		{
-			return GetKeyDown(ParseKey(name));
-		}
-
 		public static float GetAxis(string axisName)
 		{
 			switch (axisName)
@@ -93,11 +63,6 @@ namespace UnityEngine
 				default:
 					return 0f;
 			}
-		}
-
-		public static float GetAxisRaw(string axisName)
-		{
-			return Mathf.Sign(GetAxis(axisName)) * (GetAxis(axisName) != 0f ? 1f : 0f);
 		}
 
 		internal static KeyCode ParseKey(string name)

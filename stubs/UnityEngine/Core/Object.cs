@@ -103,18 +103,6 @@ namespace UnityEngine
 			Host.pendingDestroy.Add(obj);
 		}
 
-		public static void DestroyImmediate(Object obj)
-		{
-			if (IsNull(obj))
-				return;
-			obj.DestroyNow();
-		}
-
-		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-		{
-			DestroyImmediate(obj);
-		}
-
 		/// <summary>Destroys the object itself; GameObject and Component send their messages first.</summary>
 		internal virtual void DestroyNow()
 		{

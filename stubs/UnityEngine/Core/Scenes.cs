@@ -6,27 +6,12 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-	public struct Scene
-	{
-		public string name { get; internal set; }
-
-		public bool isLoaded
-		{
-			get { return name != null; }
-		}
-	}
-
 	public class SceneManager
 	{
 		/// <summary>Loads a scene the host registered under this name, at the start of the next frame.</summary>
 		public static void LoadScene(string sceneName)
 		{
 			Host.LoadScene(sceneName);
-		}
-
-		public static Scene GetActiveScene()
-		{
-			return new Scene { name = Host.ActiveScene };
 		}
 	}
 }
@@ -65,11 +50,6 @@ namespace UnityEngine
 			var typed = (Object[])Array.CreateInstance(type, found.Length);
 			Array.Copy(found, typed, found.Length);
 			return typed;
-		}
-
-		public static T[] FindObjectsOfTypeAll<T>() where T : Object
-		{
-			return FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray();
 		}
 	}
 }

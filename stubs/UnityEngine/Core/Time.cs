@@ -17,24 +17,9 @@ namespace UnityEngine
 		public static float deltaTime { get; private set; }
 		public static float unscaledTime { get; private set; }
 		public static float unscaledDeltaTime { get; private set; }
-		public static float timeSinceLevelLoad
-		{
-			get { return time; }
-		}
 		public static float timeScale { get; set; } = 1f;
 		public static float maximumDeltaTime { get; set; } = 1f / 3f;
-		public static float fixedDeltaTime { get; set; } = 0.02f;
-		public static float smoothDeltaTime
-		{
-			get { return deltaTime; }
-		}
 		public static int captureFramerate { get; set; }
-
-		public static float captureDeltaTime
-		{
-			get { return captureFramerate > 0 ? 1f / captureFramerate : 0f; }
-			set { captureFramerate = value > 0f ? (int)Math.Round(1f / value) : 0; }
-		}
 
 		public static float realtimeSinceStartup
 		{

@@ -42,26 +42,11 @@ namespace UnityEngine
 			SetKeys(keys);
 		}
 
-		public AnimationCurve()
-		{
-			m_Keys = new Keyframe[0];
-		}
-
 		void SetKeys(Keyframe[] keys)
 		{
 			m_Keys = keys == null ? new Keyframe[0] : (Keyframe[])keys.Clone();
 			Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
 		}
-
-		public Keyframe[] keys
-		{
-			get { return (Keyframe[])m_Keys.Clone(); }
-			set { SetKeys(value); }
-		}
-
-		public Keyframe this[int index] { get { return m_Keys[index]; } }
-
-		public int length { get { return m_Keys.Length; } }
 
 		public float Evaluate(float time)
 		{
@@ -94,24 +79,12 @@ namespace UnityEngine
 			return a * k0.value + b * m0 + c * m1 + d * k1.value;
 		}
 
-		public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-		{
-			return Linear(timeStart, value, timeEnd, value);
-		}
-
 		public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
 		{
 			if (timeStart == timeEnd)
 				return new AnimationCurve(new Keyframe(timeStart, valueStart));
 			float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
 			return new AnimationCurve(new Keyframe(timeStart, valueStart, 0.0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0.0f));
-		}
-
-		public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-		{
-			if (timeStart == timeEnd)
-				return new AnimationCurve(new Keyframe(timeStart, valueStart));
-			return new AnimationCurve(new Keyframe(timeStart, valueStart, 0.0f, 0.0f), new Keyframe(timeEnd, valueEnd, 0.0f, 0.0f));
 		}
 
 		public override bool Equals(object o) { return o is AnimationCurve c && Equals(c); }

@@ -33,43 +33,9 @@ namespace UnityEngine
 			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 		}
 
-		public void Encapsulate(Bounds bounds)
-		{
-			Encapsulate(bounds.center - bounds.extents);
-			Encapsulate(bounds.center + bounds.extents);
-		}
-
-		public void Expand(float amount)
-		{
-			amount *= .5f;
-			extents += new Vector3(amount, amount, amount);
-		}
-
 		public void Expand(Vector3 amount)
 		{
 			extents += amount * .5f;
-		}
-
-		public bool Intersects(Bounds bounds)
-		{
-			return min.x <= bounds.max.x && max.x >= bounds.min.x
-				&& min.y <= bounds.max.y && max.y >= bounds.min.y
-				&& min.z <= bounds.max.z && max.z >= bounds.min.z;
-		}
-
-		public bool Contains(Vector3 point)
-		{
-			Vector3 lo = min;
-			Vector3 hi = max;
-			return point.x >= lo.x && point.x <= hi.x
-				&& point.y >= lo.y && point.y <= hi.y
-				&& point.z >= lo.z && point.z <= hi.z;
-		}
-
-		public float SqrDistance(Vector3 point)
-		{
-			Vector3 closest = ClosestPoint(point);
-			return (closest - point).sqrMagnitude;
 		}
 
 		public Vector3 ClosestPoint(Vector3 point)
@@ -82,62 +48,6 @@ namespace UnityEngine
 				Mathf.Clamp(point.z, lo.z, hi.z));
 		}
 
-		public bool IntersectRay(Ray ray)
-		{
-			float distance;
-			return IntersectRay(ray, out distance);
-		}
-
-		// Slab test; distance is where the ray enters the box (negative when it starts inside).
-		public bool IntersectRay(Ray ray, out float distance)
-		{
-			Vector3 o = ray.origin;
-			Vector3 d = ray.direction;
-			Vector3 lo = min;
-			Vector3 hi = max;
-			float tmin = float.NegativeInfinity;
-			float tmax = float.PositiveInfinity;
-			for (int i = 0; i < 3; i++)
-			{
-				if (Math.Abs(d[i]) < 1e-12f)
-				{
-					if (o[i] < lo[i] || o[i] > hi[i])
-					{
-						distance = 0;
-						return false;
-					}
-				}
-				else
-				{
-					float inv = 1f / d[i];
-					float t1 = (lo[i] - o[i]) * inv;
-					float t2 = (hi[i] - o[i]) * inv;
-					if (t1 > t2)
-					{
-						float t = t1;
-						t1 = t2;
-						t2 = t;
-					}
-					if (t1 > tmin)
-						tmin = t1;
-					if (t2 < tmax)
-						tmax = t2;
-					if (tmin > tmax)
-					{
-						distance = 0;
-						return false;
-					}
-				}
-			}
-			if (tmax < 0)
-			{
-				distance = 0;
-				return false;
-			}
-			distance = tmin;
-			return true;
-		}
-
 		public static bool operator ==(Bounds lhs, Bounds rhs) { return lhs.center == rhs.center && lhs.extents == rhs.extents; }
 		public static bool operator !=(Bounds lhs, Bounds rhs) { return !(lhs == rhs); }
 
@@ -146,7 +56,6 @@ namespace UnityEngine
 		public bool Equals(Bounds other) { return center.Equals(other.center) && extents.Equals(other.extents); }
 
 		public override string ToString() { return ToString(null, null); }
-		public string ToString(string format) { return ToString(format, null); }
 
 		public string ToString(string format, IFormatProvider formatProvider)
 		{

@@ -28,46 +28,12 @@ namespace UnityEngine
 			a = 1.0F;
 		}
 
-		public float this[int index]
-		{
-			get
-			{
-				switch (index)
-				{
-					case 0: return r;
-					case 1: return g;
-					case 2: return b;
-					case 3: return a;
-					default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
-				}
-			}
-			set
-			{
-				switch (index)
-				{
-					case 0: r = value; break;
-					case 1: g = value; break;
-					case 2: b = value; break;
-					case 3: a = value; break;
-					default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
-				}
-			}
-		}
-
 		public static Color red { get { return new Color(1F, 0F, 0F, 1F); } }
-		public static Color green { get { return new Color(0F, 1F, 0F, 1F); } }
-		public static Color blue { get { return new Color(0F, 0F, 1F, 1F); } }
 		public static Color white { get { return new Color(1F, 1F, 1F, 1F); } }
 		public static Color black { get { return new Color(0F, 0F, 0F, 1F); } }
-		public static Color yellow { get { return new Color(1F, 235F / 255F, 4F / 255F, 1F); } }
-		public static Color cyan { get { return new Color(0F, 1F, 1F, 1F); } }
-		public static Color magenta { get { return new Color(1F, 0F, 1F, 1F); } }
 		public static Color gray { get { return new Color(.5F, .5F, .5F, 1F); } }
-		public static Color grey { get { return new Color(.5F, .5F, .5F, 1F); } }
-		public static Color clear { get { return new Color(0F, 0F, 0F, 0F); } }
 
 		public float grayscale { get { return 0.299F * r + 0.587F * g + 0.114F * b; } }
-		public float maxColorComponent { get { return Mathf.Max(Mathf.Max(r, g), b); } }
 
 		public static Color Lerp(Color a, Color b, float t)
 		{
@@ -75,22 +41,10 @@ namespace UnityEngine
 			return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 		}
 
-		public static Color LerpUnclamped(Color a, Color b, float t)
-		{
-			return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-		}
-
-		public static Color operator +(Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
-		public static Color operator -(Color a, Color b) { return new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a); }
-		public static Color operator *(Color a, Color b) { return new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a); }
-		public static Color operator *(Color a, float b) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
-		public static Color operator *(float b, Color a) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
-		public static Color operator /(Color a, float b) { return new Color(a.r / b, a.g / b, a.b / b, a.a / b); }
 		public static bool operator ==(Color lhs, Color rhs) { return (Vector4)lhs == (Vector4)rhs; }
 		public static bool operator !=(Color lhs, Color rhs) { return !(lhs == rhs); }
 
 		public static implicit operator Vector4(Color c) { return new Vector4(c.r, c.g, c.b, c.a); }
-		public static implicit operator Color(Vector4 v) { return new Color(v.x, v.y, v.z, v.w); }
 
 		public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
 		{
@@ -200,7 +154,6 @@ namespace UnityEngine
 		public bool Equals(Color other) { return r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a); }
 
 		public override string ToString() { return ToString(null, null); }
-		public string ToString(string format) { return ToString(format, null); }
 
 		public string ToString(string format, IFormatProvider formatProvider)
 		{

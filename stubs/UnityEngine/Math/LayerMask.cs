@@ -16,8 +16,6 @@ namespace UnityEngine
 
 		int m_Mask;
 
-		public int value { get { return m_Mask; } set { m_Mask = value; } }
-
 		public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
 
 		public static implicit operator LayerMask(int intVal)
@@ -25,13 +23,6 @@ namespace UnityEngine
 			LayerMask mask;
 			mask.m_Mask = intVal;
 			return mask;
-		}
-
-		public static string LayerToName(int layer)
-		{
-			if (layer < 0 || layer >= layerNames.Length)
-				return "";
-			return layerNames[layer];
 		}
 
 		public static int NameToLayer(string layerName)

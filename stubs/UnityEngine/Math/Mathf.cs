@@ -10,28 +10,18 @@ namespace UnityEngine
 		public const float Deg2Rad = PI * 2f / 360f;
 		public const float Rad2Deg = 1f / Deg2Rad;
 		public static readonly float Infinity = float.PositiveInfinity;
-		public static readonly float NegativeInfinity = float.NegativeInfinity;
 		public static readonly float Epsilon = float.Epsilon;
 
 		public static float Sin(float f) { return (float)Math.Sin(f); }
 		public static float Cos(float f) { return (float)Math.Cos(f); }
 		public static float Tan(float f) { return (float)Math.Tan(f); }
-		public static float Asin(float f) { return (float)Math.Asin(f); }
 		public static float Acos(float f) { return (float)Math.Acos(f); }
-		public static float Atan(float f) { return (float)Math.Atan(f); }
-		public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
 		public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
 		public static float Abs(float f) { return Math.Abs(f); }
-		public static int Abs(int value) { return Math.Abs(value); }
 		public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
-		public static float Exp(float power) { return (float)Math.Exp(power); }
 		public static float Log(float f, float p) { return (float)Math.Log(f, p); }
-		public static float Log(float f) { return (float)Math.Log(f); }
-		public static float Log10(float f) { return (float)Math.Log10(f); }
-		public static float Ceil(float f) { return (float)Math.Ceiling(f); }
 		public static float Floor(float f) { return (float)Math.Floor(f); }
 		public static float Round(float f) { return (float)Math.Round(f); }
-		public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
 		public static int FloorToInt(float f) { return (int)Math.Floor(f); }
 		public static int RoundToInt(float f) { return (int)Math.Round(f); }
 
@@ -39,62 +29,6 @@ namespace UnityEngine
 		public static int Min(int a, int b) { return a < b ? a : b; }
 		public static float Max(float a, float b) { return a > b ? a : b; }
 		public static int Max(int a, int b) { return a > b ? a : b; }
-
-		public static float Min(params float[] values)
-		{
-			int len = values.Length;
-			if (len == 0)
-				return 0;
-			float m = values[0];
-			for (int i = 1; i < len; i++)
-			{
-				if (values[i] < m)
-					m = values[i];
-			}
-			return m;
-		}
-
-		public static int Min(params int[] values)
-		{
-			int len = values.Length;
-			if (len == 0)
-				return 0;
-			int m = values[0];
-			for (int i = 1; i < len; i++)
-			{
-				if (values[i] < m)
-					m = values[i];
-			}
-			return m;
-		}
-
-		public static float Max(params float[] values)
-		{
-			int len = values.Length;
-			if (len == 0)
-				return 0;
-			float m = values[0];
-			for (int i = 1; i < len; i++)
-			{
-				if (values[i] > m)
-					m = values[i];
-			}
-			return m;
-		}
-
-		public static int Max(params int[] values)
-		{
-			int len = values.Length;
-			if (len == 0)
-				return 0;
-			int m = values[0];
-			for (int i = 1; i < len; i++)
-			{
-				if (values[i] > m)
-					m = values[i];
-			}
-			return m;
-		}
 
 		public static float Sign(float f) { return f >= 0f ? 1f : -1f; }
 
@@ -136,22 +70,6 @@ namespace UnityEngine
 			return a + delta * Clamp01(t);
 		}
 
-		public static float MoveTowards(float current, float target, float maxDelta)
-		{
-			if (Abs(target - current) <= maxDelta)
-				return target;
-			return current + Sign(target - current) * maxDelta;
-		}
-
-		public static float MoveTowardsAngle(float current, float target, float maxDelta)
-		{
-			float deltaAngle = DeltaAngle(current, target);
-			if (-maxDelta < deltaAngle && deltaAngle < maxDelta)
-				return target;
-			target = current + deltaAngle;
-			return MoveTowards(current, target, maxDelta);
-		}
-
 		public static float SmoothStep(float from, float to, float t)
 		{
 			t = Clamp01(t);
@@ -159,24 +77,9 @@ namespace UnityEngine
 			return to * t + from * (1f - t);
 		}
 
-		public static float Gamma(float value, float absmax, float gamma)
-		{
-			bool negative = value < 0f;
-			float absval = Abs(value);
-			if (absval > absmax)
-				return negative ? -absval : absval;
-			float result = Pow(absval / absmax, gamma) * absmax;
-			return negative ? -result : result;
-		}
-
 		public static bool Approximately(float a, float b)
 		{
 			return Abs(b - a) < Max(0.000001f * Max(Abs(a), Abs(b)), Epsilon * 8);
-		}
-
-		public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed)
-		{
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, DeltaTime());
 		}
 
 		public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
@@ -206,31 +109,9 @@ namespace UnityEngine
 			return output;
 		}
 
-		public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed)
-		{
-			return SmoothDampAngle(current, target, ref currentVelocity, smoothTime, maxSpeed, DeltaTime());
-		}
-
-		public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime)
-		{
-			return SmoothDampAngle(current, target, ref currentVelocity, smoothTime, Infinity, DeltaTime());
-		}
-
-		public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-		{
-			target = current + DeltaAngle(current, target);
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, deltaTime);
-		}
-
 		public static float Repeat(float t, float length)
 		{
 			return Clamp(t - Floor(t / length) * length, 0.0f, length);
-		}
-
-		public static float PingPong(float t, float length)
-		{
-			t = Repeat(t, length * 2f);
-			return length - Abs(t - length);
 		}
 
 		public static float InverseLerp(float a, float b, float value)
@@ -246,31 +127,6 @@ namespace UnityEngine
 			if (delta > 180.0f)
 				delta -= 360.0f;
 			return delta;
-		}
-
-		public static bool IsPowerOfTwo(int value)
-		{
-			return (value & (value - 1)) == 0;
-		}
-
-		public static int NextPowerOfTwo(int value)
-		{
-			value -= 1;
-			value |= value >> 16;
-			value |= value >> 8;
-			value |= value >> 4;
-			value |= value >> 2;
-			value |= value >> 1;
-			return value + 1;
-		}
-
-		public static int ClosestPowerOfTwo(int value)
-		{
-			if (value <= 0)
-				return 0;
-			int next = NextPowerOfTwo(value);
-			int prev = next >> 1;
-			return (next - value) <= (value - prev) ? next : prev;
 		}
 
 		internal static float DeltaTime()

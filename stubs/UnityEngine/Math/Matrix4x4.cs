@@ -99,23 +99,6 @@ namespace UnityEngine
 		}
 
 		public Vector4 GetColumn(int index) { return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]); }
-		public Vector4 GetRow(int index) { return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]); }
-
-		public void SetColumn(int index, Vector4 column)
-		{
-			this[0, index] = column.x;
-			this[1, index] = column.y;
-			this[2, index] = column.z;
-			this[3, index] = column.w;
-		}
-
-		public void SetRow(int index, Vector4 row)
-		{
-			this[index, 0] = row.x;
-			this[index, 1] = row.y;
-			this[index, 2] = row.z;
-			this[index, 3] = row.w;
-		}
 
 		public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
 		{
@@ -127,38 +110,6 @@ namespace UnityEngine
 					res[r, c] = lhs[r, 0] * rhs[0, c] + lhs[r, 1] * rhs[1, c] + lhs[r, 2] * rhs[2, c] + lhs[r, 3] * rhs[3, c];
 				}
 			}
-			return res;
-		}
-
-		public static Vector4 operator *(Matrix4x4 lhs, Vector4 vector)
-		{
-			Vector4 res;
-			res.x = lhs.m00 * vector.x + lhs.m01 * vector.y + lhs.m02 * vector.z + lhs.m03 * vector.w;
-			res.y = lhs.m10 * vector.x + lhs.m11 * vector.y + lhs.m12 * vector.z + lhs.m13 * vector.w;
-			res.z = lhs.m20 * vector.x + lhs.m21 * vector.y + lhs.m22 * vector.z + lhs.m23 * vector.w;
-			res.w = lhs.m30 * vector.x + lhs.m31 * vector.y + lhs.m32 * vector.z + lhs.m33 * vector.w;
-			return res;
-		}
-
-		public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs)
-		{
-			return lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1)
-				&& lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-		}
-
-		public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) { return !(lhs == rhs); }
-
-		public Vector3 MultiplyPoint(Vector3 point)
-		{
-			Vector3 res;
-			res.x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-			res.y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-			res.z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-			float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-			w = 1F / w;
-			res.x *= w;
-			res.y *= w;
-			res.z *= w;
 			return res;
 		}
 
@@ -180,32 +131,12 @@ namespace UnityEngine
 			return res;
 		}
 
-		public Plane TransformPlane(Plane plane)
-		{
-			Matrix4x4 ittrans = inverse;
-			float x = plane.normal.x, y = plane.normal.y, z = plane.normal.z, w = plane.distance;
-			float xx = ittrans.m00 * x + ittrans.m10 * y + ittrans.m20 * z + ittrans.m30 * w;
-			float xy = ittrans.m01 * x + ittrans.m11 * y + ittrans.m21 * z + ittrans.m31 * w;
-			float xz = ittrans.m02 * x + ittrans.m12 * y + ittrans.m22 * z + ittrans.m32 * w;
-			float xw = ittrans.m03 * x + ittrans.m13 * y + ittrans.m23 * z + ittrans.m33 * w;
-			return new Plane(new Vector3(xx, xy, xz), xw);
-		}
-
 		public static Matrix4x4 Scale(Vector3 vector)
 		{
 			Matrix4x4 m = identity;
 			m.m00 = vector.x;
 			m.m11 = vector.y;
 			m.m22 = vector.z;
-			return m;
-		}
-
-		public static Matrix4x4 Translate(Vector3 vector)
-		{
-			Matrix4x4 m = identity;
-			m.m03 = vector.x;
-			m.m13 = vector.y;
-			m.m23 = vector.z;
 			return m;
 		}
 
@@ -243,10 +174,6 @@ namespace UnityEngine
 			return m;
 		}
 
-		public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
-
-		public static Matrix4x4 Inverse(Matrix4x4 m) { return m.inverse; }
-
 		public Matrix4x4 inverse
 		{
 			get
@@ -283,128 +210,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static float Determinant(Matrix4x4 m) { return m.determinant; }
-
-		public float determinant
-		{
-			get
-			{
-				Matrix4x4 m = this;
-				float s0 = m.m00 * m.m11 - m.m10 * m.m01;
-				float s1 = m.m00 * m.m12 - m.m10 * m.m02;
-				float s2 = m.m00 * m.m13 - m.m10 * m.m03;
-				float s3 = m.m01 * m.m12 - m.m11 * m.m02;
-				float s4 = m.m01 * m.m13 - m.m11 * m.m03;
-				float s5 = m.m02 * m.m13 - m.m12 * m.m03;
-				float c5 = m.m22 * m.m33 - m.m32 * m.m23;
-				float c4 = m.m21 * m.m33 - m.m31 * m.m23;
-				float c3 = m.m21 * m.m32 - m.m31 * m.m22;
-				float c2 = m.m20 * m.m33 - m.m30 * m.m23;
-				float c1 = m.m20 * m.m32 - m.m30 * m.m22;
-				float c0 = m.m20 * m.m31 - m.m30 * m.m21;
-				return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
-			}
-		}
-
-		public static Matrix4x4 Transpose(Matrix4x4 m) { return m.transpose; }
-
-		public Matrix4x4 transpose
-		{
-			get
-			{
-				Matrix4x4 res = new Matrix4x4();
-				for (int r = 0; r < 4; r++)
-				{
-					for (int c = 0; c < 4; c++)
-						res[r, c] = this[c, r];
-				}
-				return res;
-			}
-		}
-
-		public bool isIdentity { get { return this == identity; } }
-
-		public Vector3 lossyScale
-		{
-			get
-			{
-				return new Vector3(
-					new Vector3(m00, m10, m20).magnitude,
-					new Vector3(m01, m11, m21).magnitude,
-					new Vector3(m02, m12, m22).magnitude);
-			}
-		}
-
-		public Quaternion rotation
-		{
-			get
-			{
-				Vector3 x = new Vector3(m00, m10, m20).normalized;
-				Vector3 y = new Vector3(m01, m11, m21).normalized;
-				Vector3 z = new Vector3(m02, m12, m22).normalized;
-				if (Vector3.Dot(Vector3.Cross(x, y), z) < 0)
-					x = -x;
-				return Quaternion.FromAxes(x, y, z);
-			}
-		}
-
-		public bool ValidTRS()
-		{
-			return m30 == 0 && m31 == 0 && m32 == 0 && m33 != 0;
-		}
-
-		public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-		{
-			float cotangent = 1.0f / Mathf.Tan(fov * Mathf.Deg2Rad * 0.5f);
-			float deltaZ = zNear - zFar;
-			Matrix4x4 m = zero;
-			m.m00 = cotangent / aspect;
-			m.m11 = cotangent;
-			m.m22 = (zFar + zNear) / deltaZ;
-			m.m23 = 2.0f * zNear * zFar / deltaZ;
-			m.m32 = -1.0f;
-			return m;
-		}
-
-		public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-		{
-			Matrix4x4 m = identity;
-			float deltax = right - left;
-			float deltay = top - bottom;
-			float deltaz = zFar - zNear;
-			m.m00 = 2.0f / deltax;
-			m.m03 = -(right + left) / deltax;
-			m.m11 = 2.0f / deltay;
-			m.m13 = -(top + bottom) / deltay;
-			m.m22 = -2.0f / deltaz;
-			m.m23 = -(zFar + zNear) / deltaz;
-			return m;
-		}
-
-		public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar)
-		{
-			Matrix4x4 m = zero;
-			m.m00 = 2.0f * zNear / (right - left);
-			m.m02 = (right + left) / (right - left);
-			m.m11 = 2.0f * zNear / (top - bottom);
-			m.m12 = (top + bottom) / (top - bottom);
-			m.m22 = -(zFar + zNear) / (zFar - zNear);
-			m.m23 = -2.0f * zFar * zNear / (zFar - zNear);
-			m.m32 = -1.0f;
-			return m;
-		}
-
-		// The matrix that puts an object at from, its +z axis towards to.
-		public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up)
-		{
-			Quaternion q = Quaternion.LookRotation(to - from, up);
-			Matrix4x4 m = Rotate(q);
-			m.m03 = from.x;
-			m.m13 = from.y;
-			m.m23 = from.z;
-			return m;
-		}
-
 		public override int GetHashCode()
 		{
 			return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
@@ -419,7 +224,6 @@ namespace UnityEngine
 		}
 
 		public override string ToString() { return ToString(null, null); }
-		public string ToString(string format) { return ToString(format, null); }
 
 		public string ToString(string format, IFormatProvider formatProvider)
 		{

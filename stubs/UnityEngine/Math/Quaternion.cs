@@ -22,40 +22,6 @@ namespace UnityEngine
 			this.w = w;
 		}
 
-		public float this[int index]
-		{
-			get
-			{
-				switch (index)
-				{
-					case 0: return x;
-					case 1: return y;
-					case 2: return z;
-					case 3: return w;
-					default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-				}
-			}
-			set
-			{
-				switch (index)
-				{
-					case 0: x = value; break;
-					case 1: y = value; break;
-					case 2: z = value; break;
-					case 3: w = value; break;
-					default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-				}
-			}
-		}
-
-		public void Set(float newX, float newY, float newZ, float newW)
-		{
-			x = newX;
-			y = newY;
-			z = newZ;
-			w = newW;
-		}
-
 		public static Quaternion identity { get { return new Quaternion(0F, 0F, 0F, 1F); } }
 
 		public static Quaternion operator *(Quaternion lhs, Quaternion rhs)
@@ -95,12 +61,6 @@ namespace UnityEngine
 
 		public static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
 
-		public static float Angle(Quaternion a, Quaternion b)
-		{
-			float dot = Mathf.Min(Mathf.Abs(Dot(a, b)), 1.0F);
-			return IsEqualUsingDot(dot) ? 0.0f : Mathf.Acos(dot) * 2.0F * Mathf.Rad2Deg;
-		}
-
 		public static Quaternion Inverse(Quaternion rotation)
 		{
 			return new Quaternion(-rotation.x, -rotation.y, -rotation.z, rotation.w);
@@ -114,9 +74,6 @@ namespace UnityEngine
 			return new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
 		}
 
-		public void Normalize() { this = Normalize(this); }
-		public Quaternion normalized { get { return Normalize(this); } }
-
 		public static Quaternion AngleAxis(float angle, Vector3 axis)
 		{
 			float mag = axis.magnitude;
@@ -126,20 +83,6 @@ namespace UnityEngine
 			float half = angle * Mathf.Deg2Rad * 0.5F;
 			float s = Mathf.Sin(half);
 			return new Quaternion(axis.x * s, axis.y * s, axis.z * s, Mathf.Cos(half));
-		}
-
-		public void ToAngleAxis(out float angle, out Vector3 axis)
-		{
-			Quaternion q = Normalize(this);
-			if (q.w < 0)
-				q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-			float w = Mathf.Clamp(q.w, -1F, 1F);
-			angle = 2.0F * Mathf.Acos(w) * Mathf.Rad2Deg;
-			float s = Mathf.Sqrt(1F - w * w);
-			if (s < 0.00001F)
-				axis = Vector3.right;
-			else
-				axis = new Vector3(q.x / s, q.y / s, q.z / s);
 		}
 
 		public static Quaternion Euler(float x, float y, float z)
@@ -229,8 +172,6 @@ namespace UnityEngine
 			return AngleAxis(Mathf.Acos(dot) * Mathf.Rad2Deg, Vector3.Cross(from, to));
 		}
 
-		public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) { this = FromToRotation(fromDirection, toDirection); }
-
 		public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
 
 		public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -245,9 +186,6 @@ namespace UnityEngine
 			Vector3 y = Vector3.Cross(z, x);
 			return FromAxes(x, y, z);
 		}
-
-		public void SetLookRotation(Vector3 view) { this = LookRotation(view); }
-		public void SetLookRotation(Vector3 view, Vector3 up) { this = LookRotation(view, up); }
 
 		// The rotation whose matrix has the columns x, y and z (orthonormal).
 		internal static Quaternion FromAxes(Vector3 x, Vector3 y, Vector3 z)
@@ -280,55 +218,11 @@ namespace UnityEngine
 			return Normalize(q);
 		}
 
-		public static Quaternion Slerp(Quaternion a, Quaternion b, float t) { return SlerpUnclamped(a, b, Mathf.Clamp01(t)); }
-
-		public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-		{
-			float dot = Dot(a, b);
-			if (dot < 0F)
-			{
-				dot = -dot;
-				b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-			}
-			float ka, kb;
-			if (dot < 0.9995F)
-			{
-				float angle = Mathf.Acos(dot);
-				float sin = Mathf.Sin(angle);
-				ka = Mathf.Sin((1F - t) * angle) / sin;
-				kb = Mathf.Sin(t * angle) / sin;
-			}
-			else
-			{
-				ka = 1F - t;
-				kb = t;
-			}
-			return Normalize(new Quaternion(ka * a.x + kb * b.x, ka * a.y + kb * b.y, ka * a.z + kb * b.z, ka * a.w + kb * b.w));
-		}
-
-		public static Quaternion Lerp(Quaternion a, Quaternion b, float t) { return LerpUnclamped(a, b, Mathf.Clamp01(t)); }
-
-		public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-		{
-			if (Dot(a, b) < 0F)
-				b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-			return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-		}
-
-		public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-		{
-			float angle = Angle(from, to);
-			if (angle == 0.0f)
-				return to;
-			return SlerpUnclamped(from, to, Mathf.Min(1.0f, maxDegreesDelta / angle));
-		}
-
 		public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1); }
 		public override bool Equals(object other) { return other is Quaternion q && Equals(q); }
 		public bool Equals(Quaternion other) { return x == other.x && y == other.y && z == other.z && w == other.w; }
 
 		public override string ToString() { return ToString(null, null); }
-		public string ToString(string format) { return ToString(format, null); }
 
 		public string ToString(string format, IFormatProvider formatProvider)
 		{

@@ -22,7 +22,6 @@ namespace UnityEngine
 		public Vector3 GetPoint(float distance) { return m_Origin + m_Direction * distance; }
 
 		public override string ToString() { return ToString(null, null); }
-		public string ToString(string format) { return ToString(format, null); }
 
 		public string ToString(string format, IFormatProvider formatProvider)
 		{

@@ -28,41 +28,13 @@ namespace UnityEngine
 			m_Height = size.y;
 		}
 
-		public Rect(Rect source)
-		{
-			m_XMin = source.m_XMin;
-			m_YMin = source.m_YMin;
-			m_Width = source.m_Width;
-			m_Height = source.m_Height;
-		}
-
-		public static Rect zero { get { return new Rect(0.0f, 0.0f, 0.0f, 0.0f); } }
-
 		public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
 		{
 			return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 		}
 
-		public void Set(float x, float y, float width, float height)
-		{
-			m_XMin = x;
-			m_YMin = y;
-			m_Width = width;
-			m_Height = height;
-		}
-
 		public float x { get { return m_XMin; } set { m_XMin = value; } }
 		public float y { get { return m_YMin; } set { m_YMin = value; } }
-
-		public Vector2 position
-		{
-			get { return new Vector2(m_XMin, m_YMin); }
-			set
-			{
-				m_XMin = value.x;
-				m_YMin = value.y;
-			}
-		}
 
 		public Vector2 center
 		{
@@ -81,16 +53,6 @@ namespace UnityEngine
 			{
 				xMin = value.x;
 				yMin = value.y;
-			}
-		}
-
-		public Vector2 max
-		{
-			get { return new Vector2(xMax, yMax); }
-			set
-			{
-				xMax = value.x;
-				yMax = value.y;
 			}
 		}
 
@@ -142,62 +104,6 @@ namespace UnityEngine
 			return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 		}
 
-		public bool Contains(Vector3 point, bool allowInverse)
-		{
-			if (!allowInverse)
-				return Contains(point);
-			bool xAxis = width < 0f && point.x <= xMin && point.x > xMax || width >= 0f && point.x >= xMin && point.x < xMax;
-			bool yAxis = height < 0f && point.y <= yMin && point.y > yMax || height >= 0f && point.y >= yMin && point.y < yMax;
-			return xAxis && yAxis;
-		}
-
-		static Rect OrderMinMax(Rect rect)
-		{
-			if (rect.xMin > rect.xMax)
-			{
-				float temp = rect.xMin;
-				rect.xMin = rect.xMax;
-				rect.xMax = temp;
-			}
-			if (rect.yMin > rect.yMax)
-			{
-				float temp = rect.yMin;
-				rect.yMin = rect.yMax;
-				rect.yMax = temp;
-			}
-			return rect;
-		}
-
-		public bool Overlaps(Rect other)
-		{
-			return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-		}
-
-		public bool Overlaps(Rect other, bool allowInverse)
-		{
-			Rect self = this;
-			if (allowInverse)
-			{
-				self = OrderMinMax(self);
-				other = OrderMinMax(other);
-			}
-			return self.Overlaps(other);
-		}
-
-		public static Vector2 NormalizedToPoint(Rect rectangle, Vector2 normalizedRectCoordinates)
-		{
-			return new Vector2(
-				Mathf.Lerp(rectangle.x, rectangle.xMax, normalizedRectCoordinates.x),
-				Mathf.Lerp(rectangle.y, rectangle.yMax, normalizedRectCoordinates.y));
-		}
-
-		public static Vector2 PointToNormalized(Rect rectangle, Vector2 point)
-		{
-			return new Vector2(
-				Mathf.InverseLerp(rectangle.x, rectangle.xMax, point.x),
-				Mathf.InverseLerp(rectangle.y, rectangle.yMax, point.y));
-		}
-
 		public static bool operator !=(Rect lhs, Rect rhs) { return !(lhs == rhs); }
 
 		public static bool operator ==(Rect lhs, Rect rhs)
@@ -210,7 +116,6 @@ namespace UnityEngine
 		public bool Equals(Rect other) { return x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height); }
 
 		public override string ToString() { return ToString(null, null); }
-		public string ToString(string format) { return ToString(format, null); }
 
 		public string ToString(string format, IFormatProvider formatProvider)
 		{

@@ -8,7 +8,6 @@ namespace UnityEngine
 	public struct Vector3 : IEquatable<Vector3>, IFormattable
 	{
 		public const float kEpsilon = 0.00001f;
-		public const float kEpsilonNormalSqrt = 1e-15f;
 
 		public float x;
 		public float y;
@@ -19,13 +18,6 @@ namespace UnityEngine
 			this.x = x;
 			this.y = y;
 			this.z = z;
-		}
-
-		public Vector3(float x, float y)
-		{
-			this.x = x;
-			this.y = y;
-			z = 0f;
 		}
 
 		public float this[int index]
@@ -52,13 +44,6 @@ namespace UnityEngine
 			}
 		}
 
-		public void Set(float newX, float newY, float newZ)
-		{
-			x = newX;
-			y = newY;
-			z = newZ;
-		}
-
 		public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
 		{
 			t = Mathf.Clamp01(t);
@@ -68,125 +53,6 @@ namespace UnityEngine
 		public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t)
 		{
 			return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-		}
-
-		public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
-		{
-			return SlerpUnclamped(a, b, Mathf.Clamp01(t));
-		}
-
-		public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t)
-		{
-			float magA = a.magnitude;
-			float magB = b.magnitude;
-			if (magA < kEpsilon || magB < kEpsilon)
-				return LerpUnclamped(a, b, t);
-			Vector3 na = a / magA;
-			Vector3 nb = b / magB;
-			float dot = Mathf.Clamp(Dot(na, nb), -1f, 1f);
-			float angle = (float)Math.Acos(dot);
-			float mag = magA + (magB - magA) * t;
-			if (angle < 1e-6f)
-				return LerpUnclamped(na, nb, t).normalized * mag;
-			Vector3 axis;
-			if (dot < -1f + 1e-6f)
-			{
-				axis = Cross(na, Abs(na.x) < 0.9f ? right : up).normalized;
-			}
-			else
-			{
-				axis = Cross(na, nb).normalized;
-			}
-			Quaternion q = Quaternion.AngleAxis(angle * t * Mathf.Rad2Deg, axis);
-			return q * na * mag;
-		}
-
-		static float Abs(float f) { return Math.Abs(f); }
-
-		public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-		{
-			float toX = target.x - current.x;
-			float toY = target.y - current.y;
-			float toZ = target.z - current.z;
-			float sqdist = toX * toX + toY * toY + toZ * toZ;
-			if (sqdist == 0 || (maxDistanceDelta >= 0 && sqdist <= maxDistanceDelta * maxDistanceDelta))
-				return target;
-			float dist = (float)Math.Sqrt(sqdist);
-			return new Vector3(current.x + toX / dist * maxDistanceDelta, current.y + toY / dist * maxDistanceDelta, current.z + toZ / dist * maxDistanceDelta);
-		}
-
-		public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
-		{
-			float magCur = current.magnitude;
-			float magTar = target.magnitude;
-			if (magCur < kEpsilon || magTar < kEpsilon)
-				return MoveTowards(current, target, maxMagnitudeDelta);
-			float angle = Angle(current, target) * Mathf.Deg2Rad;
-			float mag = Mathf.MoveTowards(magCur, magTar, maxMagnitudeDelta);
-			if (angle < 1e-6f)
-				return target.normalized * mag;
-			float t = Mathf.Min(1f, maxRadiansDelta / angle);
-			return SlerpUnclamped(current / magCur, target / magTar, t).normalized * mag;
-		}
-
-		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed)
-		{
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Mathf.DeltaTime());
-		}
-
-		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
-		{
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, Mathf.Infinity, Mathf.DeltaTime());
-		}
-
-		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-		{
-			smoothTime = Mathf.Max(0.0001F, smoothTime);
-			float omega = 2F / smoothTime;
-			float x = omega * deltaTime;
-			float exp = 1F / (1F + x + 0.48F * x * x + 0.235F * x * x * x);
-			float changeX = current.x - target.x;
-			float changeY = current.y - target.y;
-			float changeZ = current.z - target.z;
-			Vector3 originalTo = target;
-			float maxChange = maxSpeed * smoothTime;
-			float maxChangeSq = maxChange * maxChange;
-			float sqrmag = changeX * changeX + changeY * changeY + changeZ * changeZ;
-			if (sqrmag > maxChangeSq)
-			{
-				float mag = (float)Math.Sqrt(sqrmag);
-				changeX = changeX / mag * maxChange;
-				changeY = changeY / mag * maxChange;
-				changeZ = changeZ / mag * maxChange;
-			}
-			target.x = current.x - changeX;
-			target.y = current.y - changeY;
-			target.z = current.z - changeZ;
-			float tempX = (currentVelocity.x + omega * changeX) * deltaTime;
-			float tempY = (currentVelocity.y + omega * changeY) * deltaTime;
-			float tempZ = (currentVelocity.z + omega * changeZ) * deltaTime;
-			currentVelocity.x = (currentVelocity.x - omega * tempX) * exp;
-			currentVelocity.y = (currentVelocity.y - omega * tempY) * exp;
-			currentVelocity.z = (currentVelocity.z - omega * tempZ) * exp;
-			float outputX = target.x + (changeX + tempX) * exp;
-			float outputY = target.y + (changeY + tempY) * exp;
-			float outputZ = target.z + (changeZ + tempZ) * exp;
-			float origMinusCurrentX = originalTo.x - current.x;
-			float origMinusCurrentY = originalTo.y - current.y;
-			float origMinusCurrentZ = originalTo.z - current.z;
-			float outMinusOrigX = outputX - originalTo.x;
-			float outMinusOrigY = outputY - originalTo.y;
-			float outMinusOrigZ = outputZ - originalTo.z;
-			if (origMinusCurrentX * outMinusOrigX + origMinusCurrentY * outMinusOrigY + origMinusCurrentZ * outMinusOrigZ > 0)
-			{
-				outputX = originalTo.x;
-				outputY = originalTo.y;
-				outputZ = originalTo.z;
-				currentVelocity.x = (outputX - originalTo.x) / deltaTime;
-				currentVelocity.y = (outputY - originalTo.y) / deltaTime;
-				currentVelocity.z = (outputZ - originalTo.z) / deltaTime;
-			}
-			return new Vector3(outputX, outputY, outputZ);
 		}
 
 		public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
@@ -210,27 +76,12 @@ namespace UnityEngine
 		public override bool Equals(object other) { return other is Vector3 v && Equals(v); }
 		public bool Equals(Vector3 other) { return x == other.x && y == other.y && z == other.z; }
 
-		public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal)
-		{
-			float factor = -2F * Dot(inNormal, inDirection);
-			return new Vector3(factor * inNormal.x + inDirection.x, factor * inNormal.y + inDirection.y, factor * inNormal.z + inDirection.z);
-		}
-
 		public static Vector3 Normalize(Vector3 value)
 		{
 			float mag = Magnitude(value);
 			if (mag > kEpsilon)
 				return value / mag;
 			return zero;
-		}
-
-		public void Normalize()
-		{
-			float mag = Magnitude(this);
-			if (mag > kEpsilon)
-				this = this / mag;
-			else
-				this = zero;
 		}
 
 		public Vector3 normalized { get { return Normalize(this); } }
@@ -246,34 +97,6 @@ namespace UnityEngine
 			return new Vector3(onNormal.x * dot / sqrMag, onNormal.y * dot / sqrMag, onNormal.z * dot / sqrMag);
 		}
 
-		public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
-		{
-			float sqrMag = Dot(planeNormal, planeNormal);
-			if (sqrMag < Mathf.Epsilon)
-				return vector;
-			float dot = Dot(vector, planeNormal);
-			return new Vector3(vector.x - planeNormal.x * dot / sqrMag, vector.y - planeNormal.y * dot / sqrMag, vector.z - planeNormal.z * dot / sqrMag);
-		}
-
-		public static float Angle(Vector3 from, Vector3 to)
-		{
-			float denominator = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-			if (denominator < kEpsilonNormalSqrt)
-				return 0F;
-			float dot = Mathf.Clamp(Dot(from, to) / denominator, -1F, 1F);
-			return ((float)Math.Acos(dot)) * Mathf.Rad2Deg;
-		}
-
-		public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-		{
-			float unsignedAngle = Angle(from, to);
-			float crossX = from.y * to.z - from.z * to.y;
-			float crossY = from.z * to.x - from.x * to.z;
-			float crossZ = from.x * to.y - from.y * to.x;
-			float sign = Mathf.Sign(axis.x * crossX + axis.y * crossY + axis.z * crossZ);
-			return unsignedAngle * sign;
-		}
-
 		public static float Distance(Vector3 a, Vector3 b)
 		{
 			float diffX = a.x - b.x;
@@ -282,48 +105,24 @@ namespace UnityEngine
 			return (float)Math.Sqrt(diffX * diffX + diffY * diffY + diffZ * diffZ);
 		}
 
-		public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-		{
-			float sqrmag = vector.sqrMagnitude;
-			if (sqrmag > maxLength * maxLength)
-			{
-				float mag = (float)Math.Sqrt(sqrmag);
-				return new Vector3(vector.x / mag * maxLength, vector.y / mag * maxLength, vector.z / mag * maxLength);
-			}
-			return vector;
-		}
-
 		public static float Magnitude(Vector3 vector) { return (float)Math.Sqrt(vector.x * vector.x + vector.y * vector.y + vector.z * vector.z); }
 		public float magnitude { get { return (float)Math.Sqrt(x * x + y * y + z * z); } }
-		public static float SqrMagnitude(Vector3 vector) { return vector.x * vector.x + vector.y * vector.y + vector.z * vector.z; }
 		public float sqrMagnitude { get { return x * x + y * y + z * z; } }
 
 		public static Vector3 Min(Vector3 lhs, Vector3 rhs) { return new Vector3(Mathf.Min(lhs.x, rhs.x), Mathf.Min(lhs.y, rhs.y), Mathf.Min(lhs.z, rhs.z)); }
 		public static Vector3 Max(Vector3 lhs, Vector3 rhs) { return new Vector3(Mathf.Max(lhs.x, rhs.x), Mathf.Max(lhs.y, rhs.y), Mathf.Max(lhs.z, rhs.z)); }
-
-		public static void OrthoNormalize(ref Vector3 normal, ref Vector3 tangent)
-		{
-			normal = Normalize(normal);
-			tangent = ProjectOnPlane(tangent, normal);
-			tangent = Normalize(tangent);
-		}
 
 		public static Vector3 zero { get { return new Vector3(0F, 0F, 0F); } }
 		public static Vector3 one { get { return new Vector3(1F, 1F, 1F); } }
 		public static Vector3 forward { get { return new Vector3(0F, 0F, 1F); } }
 		public static Vector3 back { get { return new Vector3(0F, 0F, -1F); } }
 		public static Vector3 up { get { return new Vector3(0F, 1F, 0F); } }
-		public static Vector3 down { get { return new Vector3(0F, -1F, 0F); } }
-		public static Vector3 left { get { return new Vector3(-1F, 0F, 0F); } }
 		public static Vector3 right { get { return new Vector3(1F, 0F, 0F); } }
-		public static Vector3 positiveInfinity { get { return new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity); } }
-		public static Vector3 negativeInfinity { get { return new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity); } }
 
 		public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
 		public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
 		public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
 		public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
-		public static Vector3 operator *(float d, Vector3 a) { return new Vector3(a.x * d, a.y * d, a.z * d); }
 		public static Vector3 operator /(Vector3 a, float d) { return new Vector3(a.x / d, a.y / d, a.z / d); }
 
 		public static bool operator ==(Vector3 lhs, Vector3 rhs)
@@ -338,7 +137,6 @@ namespace UnityEngine
 		public static bool operator !=(Vector3 lhs, Vector3 rhs) { return !(lhs == rhs); }
 
 		public override string ToString() { return ToString(null, null); }
-		public string ToString(string format) { return ToString(format, null); }
 
 		public string ToString(string format, IFormatProvider formatProvider)
 		{

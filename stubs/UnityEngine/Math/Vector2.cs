@@ -42,12 +42,6 @@ namespace UnityEngine
 
 		public static Vector2 Scale(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
 
-		public void Scale(Vector2 scale)
-		{
-			x *= scale.x;
-			y *= scale.y;
-		}
-
 		public override string ToString() { return ToString(null, null); }
 
 		public string ToString(string format, IFormatProvider formatProvider)

@@ -19,14 +19,6 @@ namespace UnityEngine
 			m_Y = y;
 		}
 
-		public static Vector2Int Scale(Vector2Int a, Vector2Int b) { return new Vector2Int(a.x * b.x, a.y * b.y); }
-
-		public void Scale(Vector2Int scale)
-		{
-			x *= scale.x;
-			y *= scale.y;
-		}
-
 		public static bool operator ==(Vector2Int lhs, Vector2Int rhs) { return lhs.x == rhs.x && lhs.y == rhs.y; }
 		public static bool operator !=(Vector2Int lhs, Vector2Int rhs) { return !(lhs == rhs); }
 

@@ -166,6 +166,14 @@ namespace UnityEngine
 			return children[index];
 		}
 
+		public void SetAsLastSibling()
+		{
+			if (m_Parent == null)
+				return;
+			m_Parent.children.Remove(this);
+			m_Parent.children.Add(this);
+		}
+
 		public bool IsChildOf(Transform parent)
 		{
 			for (var t = this; t != null; t = t.m_Parent)

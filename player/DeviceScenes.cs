@@ -60,6 +60,11 @@ namespace Player
 
 		static void BuildDeviceMain()
 		{
+			// Made first, so that its Start subscribes before UIState's Start enters the Title state.
+			var song = Add<IntroSong>("Intro Song");
+			song.introClip = AudioClip.Create("intro", 4410, 1, 44100, false);
+			song.loopClip = AudioClip.Create("loop", 4410, 1, 44100, false);
+			song.filter = song.gameObject.AddComponent<AudioLowPassFilter>();
 			var ui = Add<UIState>("UIState");
 			ui.startState = UIState.State.Title;
 			EventSystem<CustomInputModule>();
@@ -120,16 +125,27 @@ namespace Player
 			drag.AddComponent<GIF2WebPRunner>();
 			drag.AddComponent<Mp4Converter>();
 			drag.AddComponent<DragImagesIntoScene>();
-			var song = Add<IntroSong>("Intro Song");
-			song.introClip = AudioClip.Create("intro", 4410, 1, 44100, false);
-			song.loopClip = AudioClip.Create("loop", 4410, 1, 44100, false);
-			song.filter = song.gameObject.AddComponent<AudioLowPassFilter>();
 			Add<SpeechController>("Speech");
 			var debug = Canvas("Debug Info");
 			UI<Text>("Text", debug.transform, 0f, 0f, 600f, 400f);
 			debug.gameObject.AddComponent<DebugInfo>();
 			debug.enabled = false;
 			AddPanels(canvas, ui);
+			// Depth photos dropped on the window while the depth photo tab shows.
+			Add<FileDragAndDrop>("Depth Image Drop", ui.searchManager.rgbdSettingsSidebar.transform).gameObject.AddComponent<DepthImageDragAndDrop>();
+			ui.searchManager.rgbdSettingsSidebar.SetActive(false);
+			// Output: the scene video (to the Desktop) and the trailer of the templates (under persistentDataPath/Trailer).
+			var trailer = Add<TrailerRecorder>("Trailer Recorder");
+			trailer.mp4OutputFolder = System.IO.Path.Combine(Application.persistentDataPath, "Trailer");
+			trailer.outputFolderName = System.IO.Path.Combine(trailer.mp4OutputFolder, "Output");
+			(trailer.resultWidth, trailer.resultHeight) = (640, 360);
+			trailer.takes = new System.Collections.Generic.List<TrailerRecorder.Take>
+			{
+				new TrailerRecorder.Take { name = "cat", url = "Templates/cat.json", isStreamingAssetsPath = true, length = 1f },
+				new TrailerRecorder.Take { name = "stars", url = "Templates/stars.json", isStreamingAssetsPath = true, length = 1f },
+			};
+			var recorder = holo.GetComponent<QuiltVideoRecorder>();
+			Row(canvas.transform.Find("Editing"), 385f, -280f, ("Record Video", () => recorder.RecordCurrentSceneAndEncode()), ("Record Trailer", () => trailer.RecordAllAndEncode()));
 		}
 
 		/// <summary>The set: SetDesign with its controls, Filters with two entries in each list, backdrop and floor.</summary>

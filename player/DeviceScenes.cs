@@ -168,6 +168,7 @@ namespace Player
 			FillFilters(filters, name => Obj(name, set.transform));
 			foreach (var l in filters.lightingSetups)
 				Add<Light>("Light", l.parent.transform).transform.localRotation = Quaternion.Euler(50f, -30f, 0f);
+			filters.lightingSetups[1].parent.AddComponent<Fog>().settings = new Fog.FogSettings { enabled = true, density = 0.05f, color = new Color(0.1f, 0.1f, 0.2f), fogEndDistance = 10f };
 
 			var controls = UI("Set Design Controls", canvas.transform, 0f, 300f, 800f, 40f);
 			set.buttonNextStage = Button("Button Backdrop", controls, "Backdrop", -300f);

@@ -141,6 +141,8 @@ namespace Tests
 			var state = SetDesign.GetCurrentState();
 			Assert.Equal(("night", "warm", "warm", "open"), (state.lightingSetupId, state.filterId, state.colorSchemeId, state.backdropId));
 			Assert.Equal(0.1f, RenderSettings.ambientIntensity);
+			Assert.True(RenderSettings.fog);
+			Assert.True(Host.FindPath("Canvas/Editing/Effects/Lighting/night").GetComponent<Toggle>().isOn);
 			Assert.True(Host.FindPath("Set Design/Backdrop Open").activeSelf);
 			Assert.False(Host.FindPath("Set Design/Backdrop Room").activeSelf);
 			var block = new MaterialPropertyBlock();
@@ -156,6 +158,7 @@ namespace Tests
 			Script("ui Canvas/Editing/Effects/Lighting/default", "ui Canvas/Editing/Effects/Filters/default", "wait 2");
 			Assert.Equal(("default", "default"), (SetDesign.GetCurrentState().lightingSetupId, SetDesign.GetCurrentState().filterId));
 			Assert.False(lut.enabled.value);
+			Assert.False(RenderSettings.fog);
 		}
 
 		[Fact]
@@ -187,9 +190,9 @@ namespace Tests
 			Script("ui Canvas/Editing/Button Settings", "ui Canvas/Editing/Settings/Toggle Low Quality", "ui Canvas/Editing/Settings/Video Length");
 			for (int i = 0; i < 6; i++)
 				Script("key Backspace");
-			Script("type x", "key Backspace", "type 0", "keydown LeftShift", "wait 1", "ui Canvas/Editing/Settings/Developer Settings/Button Verbose Logging", "keyup LeftShift");
+			Script("type 9999999", "type x", "keydown LeftShift", "wait 1", "ui Canvas/Editing/Settings/Developer Settings/Button Verbose Logging", "keyup LeftShift");
 			var prefs = JsonUtility.FromJson<Prefs>(File.ReadAllText(Path.Combine(Startup.persistentDataPathOfDeviceApp(), "prefs.json")));
-			Assert.Equal((1, 1), (prefs.low_quality_graphics, prefs.video_duration_secs));
+			Assert.Equal((1, 999999), (prefs.low_quality_graphics, prefs.video_duration_secs));
 			var messages = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Application.persistentDataPath), Device, "IPC"), "*.dioramaipc")
 				.Select(File.ReadAllText).ToArray();
 

@@ -351,15 +351,17 @@ namespace Diorama
 		}
 
 		/// <summary>
-		/// The device app publishes its state to the 2D UI app.
+		/// The device app publishes its state to the 2D UI app, and to its own panels.
 		/// </summary>
 		public static void PublishState<T>(T appState)
 		{
 			IPC.SendMessage("lkg_ui_state", typeof(T).Name, JsonUtility.ToJson(appState), extension: IPC.IPC_EXT_STATE_PUBLISH);
+			if (!SecondScreenUI)
+				OnReceivedLKGUIState(typeof(T).Name, JsonUtility.ToJson(appState));
 		}
 
 		/// <summary>
-		/// The 2D UI app's side of PublishState: the effect toggles follow the device app's set design.
+		/// The panels' side of PublishState: the effect toggles follow the device app's set design.
 		/// </summary>
 		public static void OnReceivedLKGUIState(string type, string id)
 		{

@@ -177,10 +177,14 @@ namespace Tests
 			Script("ui Canvas/Browse/Button Fullscreen");
 			Assert.True(Object.FindObjectOfType<FadeOutUI>().fullscreen);
 			Object.FindObjectOfType<FadeOutUI>().SetFullscreen(false);
+			var props = Props.Length;
+			Script("ui Canvas/Browse/Button Back", "ui Canvas/Title/Button Autoplay", "wait 600");
+			Assert.Equal((props, ""), (Props.Length, Host.FindPath("Canvas/Autoplay/Author").GetComponent<TMPro.TMP_Text>().text));
+			Script("ui Canvas/Autoplay/Button Back", "ui Canvas/Title/Button Browse", "wait 2");
 			Script("ui Canvas/Browse/Button Edit", "wait 2");
 			Assert.Equal(UIState.State.Editing, UIState.Instance.state);
 			Assert.True(UIState.Instance.remixingScene);
-			Assert.NotEmpty(Props);
+			Assert.Equal(props, Props.Length);
 		}
 
 		[Fact]

@@ -176,7 +176,8 @@ namespace Tests
 			Assert.False(UIState.Instance.confirmDialog.gameObject.activeSelf);
 			Script("ui Canvas/Browse/Button Fullscreen");
 			Assert.True(Object.FindObjectOfType<FadeOutUI>().fullscreen);
-			Object.FindObjectOfType<FadeOutUI>().SetFullscreen(false);
+			Script("key Escape");
+			Assert.False(Object.FindObjectOfType<FadeOutUI>().fullscreen);
 			var props = Props.Length;
 			Script("ui Canvas/Browse/Button Back", "ui Canvas/Title/Button Autoplay", "wait 600");
 			Assert.Equal((props, ""), (Props.Length, Host.FindPath("Canvas/Autoplay/Author").GetComponent<TMPro.TMP_Text>().text));

@@ -81,9 +81,24 @@ namespace Diorama
 			OnFullscreenModeChange?.Invoke(fullscreen);
 		}
 
+		/// <summary>
+		/// Fullscreen asked for by the user (the scene browser's button); Escape ends it.
+		/// </summary>
 		public void ForceFullscreen()
 		{
 			SetFullscreen(true, true);
+			forced = true;
+		}
+
+		bool forced;
+
+		void Update()
+		{
+			if (forced && Input.GetKeyDown(KeyCode.Escape))
+			{
+				forced = false;
+				SetFullscreen(false);
+			}
 		}
 	}
 

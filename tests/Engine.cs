@@ -10,12 +10,14 @@ namespace Tests
 	/// <summary>Starts each test on a fresh engine: no objects, time at zero, fixed frame steps, its own data folders.</summary>
 	public abstract class EngineTest : IDisposable
 	{
+		static readonly string root = Path.Combine(Path.GetTempPath(), "program-tests");
 		protected readonly string temp;
 
 		protected EngineTest()
 		{
-			temp = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(temp);
+			temp = Path.Combine(root, Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(temp, "tmp"));
+			Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(temp, "tmp"));
 			Environment.SetEnvironmentVariable("UNITY_PERSISTENT_ROOT", Path.Combine(temp, "persistent"));
 			Application.dataPath = Path.Combine(temp, "Player_Data");
 			Directory.CreateDirectory(Application.dataPath);

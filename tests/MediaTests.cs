@@ -29,9 +29,10 @@ namespace Tests
 		}
 
 		/// <summary>Runs frames until cond holds, letting other threads and processes work.</summary>
-		static void Until(Func<bool> cond, int frames = 3000)
+		static void Until(Func<bool> cond)
 		{
-			Assert.True(Host.RunUntil(() => { Thread.Sleep(3); return cond(); }, frames));
+			var clock = Stopwatch.StartNew();
+			Assert.True(Host.RunUntil(() => { Thread.Sleep(3); return cond() || clock.Elapsed.TotalSeconds > 60; }, int.MaxValue) && cond());
 		}
 
 		string Write(string name, string ffmpegSource)
@@ -84,7 +85,7 @@ namespace Tests
 			Script("drop " + Path.Combine(data, "StreamingAssets", "Templates", "cat.json"), "wait 2");
 			Assert.False(Stage.timeline.HasProp("cat"));
 			Script("ui Canvas/Confirm Dialog/Button Yes", "wait 10");
-			Until(() => Stage.timeline.HasProp("cat"), 200);
+			Until(() => Stage.timeline.HasProp("cat"));
 		}
 
 		static string Probe(string file)

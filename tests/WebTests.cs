@@ -15,18 +15,14 @@ namespace Tests
 	{
 		readonly GiphyStandIn.Server giphy = GiphyStandIn.Server.Start(null, 0);
 		readonly string proxy = Environment.GetEnvironmentVariable("http_proxy");
-		readonly string company = Application.companyName;
 
 		public WebTests()
 		{
 			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
-			// temporaryCachePath is <tmp>/<company>/<product>: this puts the web cache in the test's folder.
-			Application.companyName = Path.GetRelativePath(Path.GetTempPath(), temp);
 		}
 
 		public override void Dispose()
 		{
-			Application.companyName = company;
 			Environment.SetEnvironmentVariable("http_proxy", proxy);
 			giphy.Dispose();
 			base.Dispose();

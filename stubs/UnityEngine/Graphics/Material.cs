@@ -109,6 +109,7 @@ namespace UnityEngine
 		public void SetColor(string name, Color value) { props.values[Shader.PropertyToID(name)] = value; }
 		public void SetVector(string name, Vector4 value) { props.values[Shader.PropertyToID(name)] = value; }
 		public Vector4 GetVector(string name) { return props.Get(Shader.PropertyToID(name), default(Vector4)); }
+		public Color GetColor(string name) { return props.Get(Shader.PropertyToID(name), default(Color)); }
 		public void SetTexture(string name, Texture value) { props.values[Shader.PropertyToID(name)] = new TextureRef(value); }
 		public Texture GetTexture(string name) { return props.Get<TextureRef>(Shader.PropertyToID(name), null)?.texture; }
 	}

@@ -75,6 +75,7 @@ namespace Player
 			holo.fov = rig.defaultFov;
 			holo.transform.localPosition = new Vector3(0f, 0f, -holo.camDist);
 			holo.tag = "MainCamera";
+			holo.gameObject.AddComponent<UnityEngine.EventSystems.PhysicsRaycaster>().eventMask = 1 << PropLayer;
 			rig.cameraParent = rig.transform;
 			rig.capture = holo;
 			var volume = holo.gameObject.AddComponent<PostProcessVolume>();

@@ -216,16 +216,23 @@ namespace Player
 			prop._light.gameObject.SetActive(false);
 
 			var canvas = Canvas("Canvas", root.transform, RenderMode.WorldSpace);
+			canvas.transform.localPosition = new Vector3(0f, 0f, -0.05f);
 			canvas.transform.localScale = Vector3.one * 0.01f;
 			canvas.gameObject.AddComponent<ResizeCanvasToBounds>();
 			hover.canvasGroup = canvas.gameObject.AddComponent<CanvasGroup>();
 			hover.UI = (RectTransform)canvas.transform;
-			hover.UIParent = UI("UI Parent", canvas.transform);
+			hover.UIParent = Stretch(UI("UI Parent", canvas.transform));
 			prop._lightIcon = Icon("Light Icon", canvas.transform, "Light");
 			prop._lightIconDisabled = UI<Image>("Disabled", prop._lightIcon.transform, 0f, 0f, 40f, 40f).gameObject;
 			prop._rgbdIcon = Icon("Depth Icon", canvas.transform, "Depth photo");
 			hover.UIPrefab = PropUIPrefab();
 			return root;
+		}
+
+		static RectTransform Stretch(RectTransform rt)
+		{
+			(rt.anchorMin, rt.anchorMax, rt.sizeDelta) = (Vector2.zero, Vector2.one, Vector2.zero);
+			return rt;
 		}
 
 		static GameObject Icon(string name, Transform parent, string tooltip)
@@ -241,14 +248,18 @@ namespace Player
 		{
 			var root = Host.CreatePrefab("PropUI", true);
 			var ui = root.AddComponent<PropUI>();
-			ui.buttonsParent = UI("Buttons", root.transform, 0f, 0f, 100f, 100f);
+			Stretch((RectTransform)root.transform);
+			ui.buttonsParent = UI("Buttons", root.transform, 0f, 0f, 0f, 0f);
 			ui.buttonsParentCanvasGroup = ui.buttonsParent.gameObject.AddComponent<CanvasGroup>();
 			ui.visibilityCheckTop = UI("Top", root.transform, 0f, 50f, 1f, 1f);
 			ui.visibilityCheckBottom = UI("Bottom", root.transform, 0f, -50f, 1f, 1f);
-			ui.ScaleButton = Button("Button Scale", ui.buttonsParent, "", 50f, 50f, 30f, 30f).gameObject;
-			ui.MoveButton = Button("Button Move", ui.buttonsParent, "", -50f, 50f, 30f, 30f).gameObject;
-			ui.buttonLock = Button("Button Lock", ui.buttonsParent, "", 0f, 50f, 30f, 30f);
-			ui.buttonToggle = Button("Button Toggle", ui.buttonsParent, "", 0f, 50f, 30f, 30f);
+			// The scale handle on the top left corner (Dragging scales from it, the lower right one staying), the move handle top right.
+			ui.ScaleButton = Button("Button Scale", ui.buttonsParent, "", 0f, 0f, 30f, 30f).gameObject;
+			ui.MoveButton = Button("Button Move", ui.buttonsParent, "", 0f, 0f, 30f, 30f).gameObject;
+			((RectTransform)ui.ScaleButton.transform).anchorMin = ((RectTransform)ui.ScaleButton.transform).anchorMax = new Vector2(0f, 0.5f);
+			((RectTransform)ui.MoveButton.transform).anchorMin = ((RectTransform)ui.MoveButton.transform).anchorMax = new Vector2(1f, 0.5f);
+			ui.buttonLock = Button("Button Lock", ui.buttonsParent, "", 0f, 0f, 30f, 30f);
+			ui.buttonToggle = Button("Button Toggle", ui.buttonsParent, "", 0f, 0f, 30f, 30f);
 			ui.ScaleButton.AddComponent<ShowTooltip>().text = "Scale";
 			ui.MoveButton.AddComponent<ShowTooltip>().text = "Move";
 			return root;

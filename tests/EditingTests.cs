@@ -1,41 +1,109 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Diorama;
 using Player;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 using Xunit.Abstractions;
 
 namespace Tests
 {
+	/// <summary>J10, J11, J12, J14: editing the stage of the device app with the mouse and keys.</summary>
 	public class EditingTests : EngineTest
 	{
 		readonly ITestOutputHelper log;
 		public EditingTests(ITestOutputHelper log) { this.log = log; }
 
-		[Fact]
-		public void Explore()
+		TimelineStage stage;
+		PropPlacer placer;
+
+		/// <summary>The device app's main scene, a template opened from the template menu, the camera settled.</summary>
+		void Edit()
 		{
 			var data = PlayerFolder.LayOut(Path.Combine(temp, "player"));
 			Host.Reset();
-			Program.Start(Startup.PrimaryUIProductName, Path.Combine(data, "..", "Diorama_Data"));
+			Program.Start(Startup.PrimaryUIProductName, data);
 			Host.LoadSceneNow(UIState.MAIN_SCENE_NAME);
-			Host.Frames(3);
-			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 900");
-			var stage = UIState.Instance.stage;
-			var cat = stage.transform.Find("cat-1");
-			var sp = Camera.main.WorldToScreenPoint(cat.position);
-			log.WriteLine("cat at " + sp + " state " + UIState.Instance.state + " placer " + UIState.Instance.placer.enabled);
-			Script($"mouse {sp.x} {sp.y}", "wait 2");
-			var res = new List<RaycastResult>();
-			CustomInputModule.RaycastMouse(res);
-			foreach (var r in res) log.WriteLine("hit " + r.gameObject.name + " " + r.gameObject.IsAncestorOf(stage.gameObject));
-			var pd = CustomInputModule.current.GetPointerData();
-			log.WriteLine("pd " + (pd == null ? "null" : pd.pointerPress + " used " + pd.used));
-			Script("down 0", "wait 2", "up 0", "wait 2");
-			log.WriteLine("selected " + string.Join(",", UIState.Instance.placer.SelectedProps.Select(p => p.name)));
+			Script("wait 3", "ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 900");
+			stage = UIState.Instance.stage;
+			placer = UIState.Instance.placer;
+		}
+
+		PlaceableProp[] Props => stage.GetComponentsInChildren<PlaceableProp>();
+
+		static string At(Transform t)
+		{
+			var p = Camera.main.WorldToScreenPoint(t.position);
+			return $"mouse {p.x} {p.y}";
+		}
+
+		static string At(string path) => At(GameObject.Find(path).transform);
+
+		/// <summary>A press at the mouse, a move by (dx, dy) and a release, with button b.</summary>
+		static void Drag(int b, float dx, float dy)
+		{
+			var p = Input.mousePosition;
+			Script($"down {b}", "wait 2", $"mouse {p.x + dx} {p.y + dy}", "wait 2", $"up {b}", "wait 2");
+		}
+
+		[Fact]
+		public void J10SelectMoveScaleCopyFlipLockCycleAndDelete()
+		{
+			Edit();
+			var cat = Props.Single();
+			Script(At(cat.transform), "click 0", "wait 2");
+			Assert.Equal(new[] { cat }, placer.SelectedProps);
+			var p = cat.transform.position;
+			Drag(0, 250f, -120f);
+			Assert.Equal(p + new Vector3(0.78f, -0.37f, 0f), cat.transform.position, new V(0.02f));
+			Drag(1, 0f, 100f);
+			Assert.Equal(p.z + 0.28f, cat.transform.position.z, 0.02f);
+			Script("keydown LeftShift");
+			Drag(0, 0f, -100f);
+			Script("keyup LeftShift", At("PropUI(Clone)/Buttons/Button Move"));
+			Assert.Equal(p.z, cat.transform.position.z, 0.02f);
+			Drag(0, 0f, 50f);
+			Assert.Equal(p.z + 0.14f, cat.transform.position.z, 0.02f);
+			Script(At("PropUI(Clone)/Buttons/Button Scale"));
+			Drag(0, -40f, 40f);
+			Assert.True(cat.PropScale.x > 1.1f && cat.PropScale.x == cat.PropScale.y);
+			var s = cat.PropScale.x;
+			Script(At(cat.transform), "down 0", "wait 2", "scroll 1", "wait 1", "keydown UpArrow", "wait 5", "keyup UpArrow", "up 0", "wait 2");
+			Assert.Equal(s * 1.1f * Mathf.Pow(1f + 1f / 60f, 5), cat.PropScale.x, 0.01f);
+			Script("ui Canvas/Editing/Button Lock", "wait 2");
+			Assert.True(stage.IsLocked(cat));
+			Script(At("PropUI(Clone)/Buttons/Button Lock"), "click 0", "wait 2");
+			Assert.False(stage.IsLocked(cat));
+			Script(At(cat.transform), "click 0", "wait 2", "keydown LeftAlt");
+			Drag(0, -150f, 0f);
+			Script("keyup LeftAlt");
+			Drag(2, 0f, -150f);
+			Assert.Equal(3, Props.Length);
+			var copy = placer.SelectedProps.Single();
+			Assert.NotEqual(cat, copy);
+			Script("ui Canvas/Editing/Button Flip", "wait 30");
+			Assert.True(copy.PropScale.x < 0f);
+			Script("key Delete", "wait 2");
+			Assert.Equal(2, Props.Length);
+			// Two props stacked under the mouse: each click selects the next one.
+			Script(At(cat.transform), "click 0", "wait 2");
+			var first = placer.SelectedProps.Single();
+			Script("click 0", "wait 2");
+			var second = placer.SelectedProps.Single();
+			Script("click 0", "wait 2");
+			Assert.NotEqual(first, second);
+			Assert.Equal(first, placer.SelectedProps.Single());
+			var trash = ((RectTransform)placer.TrashHover.transform).position;
+			Drag(0, trash.x - Input.mousePosition.x, trash.y - Input.mousePosition.y);
+			Assert.Equal(new[] { second }, Props);
+		}
+
+		class V : System.Collections.Generic.IEqualityComparer<Vector3>
+		{
+			readonly float e;
+			public V(float e) { this.e = e; }
+			public bool Equals(Vector3 a, Vector3 b) => (a - b).magnitude < e;
+			public int GetHashCode(Vector3 v) => 0;
 		}
 	}
 }

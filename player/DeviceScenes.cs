@@ -109,7 +109,7 @@ namespace Player
 			placer.SelectableLayerMask = 1 << PropLayer;
 			stage.gameObject.AddComponent<SceneRecorder>();
 			stage.gameObject.AddComponent<TimelineUndo>();
-			stage.gameObject.AddComponent<TimelinePlayer>();
+			stage.gameObject.AddComponent<TimelinePlayer>().Animate = true;
 			ui.stage = stage;
 			ui.placer = placer;
 
@@ -131,6 +131,7 @@ namespace Player
 			debug.gameObject.AddComponent<DebugInfo>();
 			debug.enabled = false;
 			AddPanels(canvas, ui);
+			EditingControls(canvas, ui);
 		}
 
 		/// <summary>The set: SetDesign with its controls, Filters with two entries in each list, backdrop and floor.</summary>

@@ -98,6 +98,28 @@ namespace Tests
 			Assert.Equal(new[] { second }, Props);
 		}
 
+		[Fact]
+		public void J11KeyframesSwitchTweenAndPlayInALoop()
+		{
+			Edit();
+			var cat = Props.Single();
+			var p = cat.transform.position;
+			Script("ui Canvas/Editing/Button Keyframe 2", "wait 2", At(cat.transform));
+			Drag(0, 200f, 0f);
+			var q = cat.transform.position;
+			Assert.Equal(2, stage.GetNumKeyframes());
+			Script("ui Canvas/Editing/Button Keyframe 1", "wait 2");
+			Assert.Equal(p, cat.transform.position, new V(0.01f));
+			Script("ui Canvas/Editing/Toggle Play", "wait 80");
+			Assert.Equal(1, stage.CurrentKeyframeIndex());
+			Assert.InRange(cat.transform.position.x, p.x + 0.1f, q.x - 0.1f);
+			Script("wait 30");
+			Assert.Equal(q, cat.transform.position, new V(0.01f));
+			Script("wait 60");
+			Assert.Equal(p, cat.transform.position, new V(0.01f));
+			Assert.Equal(0, stage.CurrentKeyframeIndex());
+		}
+
 		class V : System.Collections.Generic.IEqualityComparer<Vector3>
 		{
 			readonly float e;

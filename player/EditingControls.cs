@@ -20,7 +20,7 @@ namespace Player
 			Row(editing, 55f, -280f, ("Add Light", () =>
 			{
 				var light = Add<Light>("light-" + System.Guid.NewGuid().ToString("N").Substring(0, 12));
-				stage.AddLight(light, new Vector3(0f, 1f, 0f));
+				stage.AddLight(light, new Vector3(0.8f, 0.3f, 0f));
 				Object.Destroy(light.gameObject);
 			}));
 		}

@@ -120,6 +120,42 @@ namespace Tests
 			Assert.Equal(0, stage.CurrentKeyframeIndex());
 		}
 
+		[Fact]
+		public void J12UndoAndRedoWithTheKeys()
+		{
+			Edit();
+			var cat = Props.Single();
+			Script(At(cat.transform), "click 0", "wait 2");
+			Drag(0, 200f, 0f);
+			var q = cat.transform.position;
+			Drag(0, 0f, -100f);
+			var r = cat.transform.position;
+			Vector3 Cat() => stage.transform.Find("cat-1").position;
+			Script("keydown LeftControl", "key Z", "wait 2");
+			Assert.Equal(q, Cat(), new V(0.01f));
+			Script("key Y", "wait 2");
+			Assert.Equal(r, Cat(), new V(0.01f));
+			Script("key Z", "wait 2");
+			Assert.Equal(q, Cat(), new V(0.01f));
+			Script("keydown LeftShift", "key Z", "wait 2", "keyup LeftShift", "keyup LeftControl");
+			Assert.Equal(r, Cat(), new V(0.01f));
+		}
+
+		[Fact]
+		public void J14ALightIsAddedAndSwitchedOnAndOff()
+		{
+			Edit();
+			Script("ui Canvas/Editing/Button Add Light", "wait 2");
+			var light = Props.Single(x => x.prop.mode == Diorama.Prop.Mode.Light);
+			Assert.True(light._light.enabled && light._light.gameObject.activeInHierarchy);
+			Script(At(light.transform));
+			Script("click 0", "wait 2");
+			Script(At("PropUI(Clone)/Buttons/Button Toggle"), "click 0", "wait 2");
+			Assert.False(light._light.enabled);
+			Script("click 0", "wait 2");
+			Assert.True(light._light.enabled);
+		}
+
 		class V : System.Collections.Generic.IEqualityComparer<Vector3>
 		{
 			readonly float e;

@@ -226,6 +226,7 @@ namespace Player
 			prop._lightIcon = Icon("Light Icon", canvas.transform, "Light");
 			prop._lightIconDisabled = UI<Image>("Disabled", prop._lightIcon.transform, 0f, 0f, 40f, 40f).gameObject;
 			prop._rgbdIcon = Icon("Depth Icon", canvas.transform, "Depth photo");
+			hover.UIParent.SetAsLastSibling();
 			hover.UIPrefab = PropUIPrefab();
 			return root;
 		}

@@ -4,16 +4,12 @@ using Diorama;
 using Player;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Tests
 {
 	/// <summary>J10, J11, J12, J14: editing the stage of the device app with the mouse and keys.</summary>
 	public class EditingTests : EngineTest
 	{
-		readonly ITestOutputHelper log;
-		public EditingTests(ITestOutputHelper log) { this.log = log; }
-
 		TimelineStage stage;
 		PropPlacer placer;
 
@@ -148,10 +144,9 @@ namespace Tests
 			Script("ui Canvas/Editing/Button Add Light", "wait 2");
 			var light = Props.Single(x => x.prop.mode == Diorama.Prop.Mode.Light);
 			Assert.True(light._light.enabled && light._light.gameObject.activeInHierarchy);
-			Script(At(light.transform));
-			Script("click 0", "wait 2");
+			Script(At(light.transform), "click 0", "wait 2");
 			Script(At("PropUI(Clone)/Buttons/Button Toggle"), "click 0", "wait 2");
-			Assert.False(light._light.enabled);
+			Assert.False(light._light.enabled || stage.PropStateForObj(light).lightState.enabled);
 			Script("click 0", "wait 2");
 			Assert.True(light._light.enabled);
 		}

@@ -222,11 +222,10 @@ namespace Player
 			canvas.gameObject.AddComponent<ResizeCanvasToBounds>();
 			hover.canvasGroup = canvas.gameObject.AddComponent<CanvasGroup>();
 			hover.UI = (RectTransform)canvas.transform;
-			hover.UIParent = Stretch(UI("UI Parent", canvas.transform));
 			prop._lightIcon = Icon("Light Icon", canvas.transform, "Light");
 			prop._lightIconDisabled = UI<Image>("Disabled", prop._lightIcon.transform, 0f, 0f, 40f, 40f).gameObject;
 			prop._rgbdIcon = Icon("Depth Icon", canvas.transform, "Depth photo");
-			hover.UIParent.SetAsLastSibling();
+			hover.UIParent = Stretch(UI("UI Parent", canvas.transform)); // after the icons: the buttons take the clicks over them
 			hover.UIPrefab = PropUIPrefab();
 			return root;
 		}

@@ -30,10 +30,17 @@ namespace UnityEngine
 		internal bool destroyed;
 		internal bool destroyPending;
 
+		/// <summary>A component's name is its game object's.</summary>
 		public string name
 		{
-			get { return m_Name; }
-			set { m_Name = value ?? ""; }
+			get { return this is Component c && c.m_GameObject != null ? c.m_GameObject.name : m_Name; }
+			set
+			{
+				if (this is Component c && c.m_GameObject != null)
+					c.m_GameObject.name = value;
+				else
+					m_Name = value ?? "";
+			}
 		}
 
 		public HideFlags hideFlags { get; set; }
@@ -101,18 +108,6 @@ namespace UnityEngine
 				return;
 			obj.destroyPending = true;
 			Host.pendingDestroy.Add(obj);
-		}
-
-		public static void DestroyImmediate(Object obj)
-		{
-			if (IsNull(obj))
-				return;
-			obj.DestroyNow();
-		}
-
-		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-		{
-			DestroyImmediate(obj);
 		}
 
 		/// <summary>Destroys the object itself; GameObject and Component send their messages first.</summary>

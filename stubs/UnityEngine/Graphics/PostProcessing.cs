@@ -20,10 +20,6 @@ namespace UnityEngine.Rendering.PostProcessing
 		{
 		}
 
-		public ParameterOverride(T value) : this(value, false)
-		{
-		}
-
 		public ParameterOverride(T value, bool overrideState)
 		{
 			this.value = value;
@@ -41,11 +37,6 @@ namespace UnityEngine.Rendering.PostProcessing
 		{
 			return (ParameterOverride)MemberwiseClone();
 		}
-
-		public static implicit operator T(ParameterOverride<T> prop)
-		{
-			return prop.value;
-		}
 	}
 
 	[Serializable]
@@ -55,21 +46,6 @@ namespace UnityEngine.Rendering.PostProcessing
 
 	[Serializable]
 	public sealed class FloatParameter : ParameterOverride<float>
-	{
-	}
-
-	[Serializable]
-	public sealed class IntParameter : ParameterOverride<int>
-	{
-	}
-
-	[Serializable]
-	public sealed class ColorParameter : ParameterOverride<Color>
-	{
-	}
-
-	[Serializable]
-	public sealed class Vector2Parameter : ParameterOverride<Vector2>
 	{
 	}
 
@@ -109,17 +85,6 @@ namespace UnityEngine.Rendering.PostProcessing
 			return outSetting != null;
 		}
 
-		public T GetSetting<T>() where T : PostProcessEffectSettings
-		{
-			TryGetSettings(out T s);
-			return s;
-		}
-
-		public bool HasSettings<T>() where T : PostProcessEffectSettings
-		{
-			return settings.Any(s => s.GetType() == typeof(T));
-		}
-
 		public T AddSettings<T>() where T : PostProcessEffectSettings
 		{
 			return (T)AddSettings(CreateInstance<T>());
@@ -131,11 +96,6 @@ namespace UnityEngine.Rendering.PostProcessing
 				throw new InvalidOperationException("An effect of type " + effect.GetType() + " already exists in the stack");
 			settings.Add(effect);
 			return effect;
-		}
-
-		public void RemoveSettings<T>() where T : PostProcessEffectSettings
-		{
-			settings.RemoveAll(s => s.GetType() == typeof(T));
 		}
 
 		/// <summary>Instantiate copies the profile and each of its effect settings.</summary>
@@ -151,8 +111,6 @@ namespace UnityEngine.Rendering.PostProcessing
 	{
 		public PostProcessProfile sharedProfile;
 		public bool isGlobal;
-		public float weight = 1f;
-		public float priority;
 		PostProcessProfile m_InternalProfile;
 
 		/// <summary>The volume's own copy of sharedProfile, made on first access; setting it replaces it.</summary>
@@ -170,42 +128,6 @@ namespace UnityEngine.Rendering.PostProcessing
 			}
 			set { m_InternalProfile = value; }
 		}
-
-		public bool HasInstantiatedProfile()
-		{
-			return m_InternalProfile != null;
-		}
-	}
-
-	[Serializable]
-	public sealed class ColorGrading : PostProcessEffectSettings
-	{
-		public FloatParameter saturation = new FloatParameter();
-		public FloatParameter contrast = new FloatParameter();
-		public FloatParameter postExposure = new FloatParameter();
-		public TextureParameter externalLut = new TextureParameter();
-	}
-
-	[Serializable]
-	public sealed class Bloom : PostProcessEffectSettings
-	{
-		public FloatParameter intensity = new FloatParameter();
-		public FloatParameter threshold = new FloatParameter { value = 1f };
-	}
-
-	[Serializable]
-	public sealed class Vignette : PostProcessEffectSettings
-	{
-		public FloatParameter intensity = new FloatParameter();
-		public ColorParameter color = new ColorParameter { value = Color.black };
-	}
-
-	[Serializable]
-	public sealed class DepthOfField : PostProcessEffectSettings
-	{
-		public FloatParameter focusDistance = new FloatParameter { value = 10f };
-		public FloatParameter aperture = new FloatParameter { value = 5.6f };
-		public FloatParameter focalLength = new FloatParameter { value = 50f };
 	}
 
 	public static class MeshUtilities

@@ -33,7 +33,8 @@ namespace Tests
 			return $"mouse {p.x} {p.y}";
 		}
 
-		static string At(string path) => At(GameObject.Find(path).transform);
+		/// <summary>The mouse onto a button of the selected prop's PropUI.</summary>
+		static string At(System.Func<PropUI, Component> button) => At(button(Object.FindObjectOfType<PropUI>()).transform);
 
 		/// <summary>A press at the mouse, a move by (dx, dy) and a release, with button b.</summary>
 		static void Drag(int b, float dx, float dy)
@@ -56,11 +57,11 @@ namespace Tests
 			Assert.Equal(p.z + 0.28f, cat.transform.position.z, 0.02f);
 			Script("keydown LeftShift");
 			Drag(0, 0f, -100f);
-			Script("keyup LeftShift", At("PropUI(Clone)/Buttons/Button Move"));
+			Script("keyup LeftShift", At(u => u.MoveButton.transform));
 			Assert.Equal(p.z, cat.transform.position.z, 0.02f);
 			Drag(0, 0f, 50f);
 			Assert.Equal(p.z + 0.14f, cat.transform.position.z, 0.02f);
-			Script(At("PropUI(Clone)/Buttons/Button Scale"));
+			Script(At(u => u.ScaleButton.transform));
 			Drag(0, -40f, 40f);
 			Assert.True(cat.PropScale.x > 1.1f && cat.PropScale.x == cat.PropScale.y);
 			var s = cat.PropScale.x;
@@ -68,7 +69,7 @@ namespace Tests
 			Assert.Equal(s * 1.1f * Mathf.Pow(1f + 1f / 60f, 5), cat.PropScale.x, 0.01f);
 			Script("ui Canvas/Editing/Button Lock", "wait 2");
 			Assert.True(stage.IsLocked(cat));
-			Script(At("PropUI(Clone)/Buttons/Button Lock"), "click 0", "wait 2");
+			Script(At(u => u.buttonLock), "click 0", "wait 2");
 			Assert.False(stage.IsLocked(cat));
 			Script(At(cat.transform), "click 0", "wait 2", "keydown LeftAlt");
 			Drag(0, -150f, 0f);
@@ -145,7 +146,7 @@ namespace Tests
 			var light = Props.Single(x => x.prop.mode == Diorama.Prop.Mode.Light);
 			Assert.True(light._light.enabled && light._light.gameObject.activeInHierarchy);
 			Script(At(light.transform), "click 0", "wait 2");
-			Script(At("PropUI(Clone)/Buttons/Button Toggle"), "click 0", "wait 2");
+			Script(At(u => u.buttonToggle), "click 0", "wait 2");
 			Assert.False(light._light.enabled || stage.PropStateForObj(light).lightState.enabled);
 			Script("click 0", "wait 2");
 			Assert.True(light._light.enabled);

@@ -80,6 +80,7 @@ namespace Player
 			holo.fov = rig.defaultFov;
 			holo.transform.localPosition = new Vector3(0f, 0f, -holo.camDist);
 			holo.tag = "MainCamera";
+			holo.gameObject.AddComponent<UnityEngine.EventSystems.PhysicsRaycaster>().eventMask = 1 << PropLayer;
 			rig.cameraParent = rig.transform;
 			rig.capture = holo;
 			var volume = holo.gameObject.AddComponent<PostProcessVolume>();
@@ -113,7 +114,7 @@ namespace Player
 			placer.SelectableLayerMask = 1 << PropLayer;
 			stage.gameObject.AddComponent<SceneRecorder>();
 			stage.gameObject.AddComponent<TimelineUndo>();
-			stage.gameObject.AddComponent<TimelinePlayer>();
+			stage.gameObject.AddComponent<TimelinePlayer>().Animate = true;
 			ui.stage = stage;
 			ui.placer = placer;
 
@@ -131,6 +132,7 @@ namespace Player
 			debug.gameObject.AddComponent<DebugInfo>();
 			debug.enabled = false;
 			AddPanels(canvas, ui);
+			EditingControls(canvas, ui);
 			// Depth photos dropped on the window while the depth photo tab shows.
 			Add<FileDragAndDrop>("Depth Image Drop", ui.searchManager.rgbdSettingsSidebar.transform).gameObject.AddComponent<DepthImageDragAndDrop>();
 			ui.searchManager.rgbdSettingsSidebar.SetActive(false);
@@ -233,16 +235,23 @@ namespace Player
 			prop._light.gameObject.SetActive(false);
 
 			var canvas = Canvas("Canvas", root.transform, RenderMode.WorldSpace);
+			canvas.transform.localPosition = new Vector3(0f, 0f, -0.05f);
 			canvas.transform.localScale = Vector3.one * 0.01f;
 			canvas.gameObject.AddComponent<ResizeCanvasToBounds>();
 			hover.canvasGroup = canvas.gameObject.AddComponent<CanvasGroup>();
 			hover.UI = (RectTransform)canvas.transform;
-			hover.UIParent = UI("UI Parent", canvas.transform);
 			prop._lightIcon = Icon("Light Icon", canvas.transform, "Light");
 			prop._lightIconDisabled = UI<Image>("Disabled", prop._lightIcon.transform, 0f, 0f, 40f, 40f).gameObject;
 			prop._rgbdIcon = Icon("Depth Icon", canvas.transform, "Depth photo");
+			hover.UIParent = Stretch(UI("UI Parent", canvas.transform)); // after the icons: the buttons take the clicks over them
 			hover.UIPrefab = PropUIPrefab();
 			return root;
+		}
+
+		static RectTransform Stretch(RectTransform rt)
+		{
+			(rt.anchorMin, rt.anchorMax, rt.sizeDelta) = (Vector2.zero, Vector2.one, Vector2.zero);
+			return rt;
 		}
 
 		static GameObject Icon(string name, Transform parent, string tooltip)
@@ -258,14 +267,18 @@ namespace Player
 		{
 			var root = Host.CreatePrefab("PropUI", true);
 			var ui = root.AddComponent<PropUI>();
-			ui.buttonsParent = UI("Buttons", root.transform, 0f, 0f, 100f, 100f);
+			Stretch((RectTransform)root.transform);
+			ui.buttonsParent = UI("Buttons", root.transform, 0f, 0f, 0f, 0f);
 			ui.buttonsParentCanvasGroup = ui.buttonsParent.gameObject.AddComponent<CanvasGroup>();
 			ui.visibilityCheckTop = UI("Top", root.transform, 0f, 50f, 1f, 1f);
 			ui.visibilityCheckBottom = UI("Bottom", root.transform, 0f, -50f, 1f, 1f);
-			ui.ScaleButton = Button("Button Scale", ui.buttonsParent, "", 50f, 50f, 30f, 30f).gameObject;
-			ui.MoveButton = Button("Button Move", ui.buttonsParent, "", -50f, 50f, 30f, 30f).gameObject;
-			ui.buttonLock = Button("Button Lock", ui.buttonsParent, "", 0f, 50f, 30f, 30f);
-			ui.buttonToggle = Button("Button Toggle", ui.buttonsParent, "", 0f, 50f, 30f, 30f);
+			// The scale handle on the top left corner (Dragging scales from it, the lower right one staying), the move handle top right.
+			ui.ScaleButton = Button("Button Scale", ui.buttonsParent, "", 0f, 0f, 30f, 30f).gameObject;
+			ui.MoveButton = Button("Button Move", ui.buttonsParent, "", 0f, 0f, 30f, 30f).gameObject;
+			((RectTransform)ui.ScaleButton.transform).anchorMin = ((RectTransform)ui.ScaleButton.transform).anchorMax = new Vector2(0f, 0.5f);
+			((RectTransform)ui.MoveButton.transform).anchorMin = ((RectTransform)ui.MoveButton.transform).anchorMax = new Vector2(1f, 0.5f);
+			ui.buttonLock = Button("Button Lock", ui.buttonsParent, "", 0f, 0f, 30f, 30f);
+			ui.buttonToggle = Button("Button Toggle", ui.buttonsParent, "", 0f, 0f, 30f, 30f);
 			ui.ScaleButton.AddComponent<ShowTooltip>().text = "Scale";
 			ui.MoveButton.AddComponent<ShowTooltip>().text = "Move";
 			return root;

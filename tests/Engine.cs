@@ -22,6 +22,8 @@ namespace Tests
 			Application.dataPath = Path.Combine(temp, "Player_Data");
 			Directory.CreateDirectory(Application.dataPath);
 			Host.Reset();
+			// The program's own cache outlives a scene; a test starts like a new process.
+			Diorama.ImageCache.Clear();
 			Host.RealTime = false;
 			Host.RegisterScene("Test", () => { });
 			Host.LoadSceneNow("Test");

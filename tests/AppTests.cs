@@ -32,35 +32,13 @@ namespace Tests
 			base.Dispose();
 		}
 
-		/// <summary>The device app's main scene from a laid-out player folder, as the player builds it.</summary>
-		static void Open(string temp)
-		{
-			var data = PlayerFolder.LayOut(Path.Combine(temp, "player"));
-			Host.Reset();
-			Program.Start(Startup.PrimaryUIProductName, data);
-			Host.LoadSceneNow(UIState.MAIN_SCENE_NAME);
-			Host.Frames(3);
-		}
-
-		/// <summary>Runs frames in real time until the condition holds (web work runs on other threads).</summary>
-		static void RunUntil(Func<bool> condition)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed.TotalSeconds < 20)
-			{
-				Host.Frame();
-				Thread.Sleep(1);
-			}
-			Assert.True(condition());
-		}
-
 		static T Find<T>(string path) => Host.FindPath(path).GetComponent<T>();
 
 		[Fact]
 		public void J9VoiceAddsTheFirstResultAndOpensASearch()
 		{
 			Giphy();
-			Open(temp);
+			Open(Device);
 			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "say add a random cat");
 			var stage = UIState.Instance.stage;
 			RunUntil(() => stage.timeline.props.Any(p => p.prop.videoURL.Contains("/cat01/")));
@@ -78,7 +56,7 @@ namespace Tests
 		[Fact]
 		public void J24TheCameraLeavesTheTitlePoseAndFullscreenHidesTheUI()
 		{
-			Open(temp);
+			Open(Device);
 			var rig = UnityEngine.Object.FindObjectOfType<CameraManager>().transform;
 			var holo = UnityEngine.Object.FindObjectOfType<Holoplay>();
 			Assert.Equal(new Vector3(0f, 4f, 0f), rig.localPosition);
@@ -111,7 +89,7 @@ namespace Tests
 		[Fact]
 		public void J25MusicPlaysTheIntroThenLoopsAndFollowsTheState()
 		{
-			Open(temp);
+			Open(Device);
 			var song = UnityEngine.Object.FindObjectOfType<IntroSong>();
 			var source = song.GetComponent<AudioSource>();
 			Assert.Null(source.clip);
@@ -134,7 +112,7 @@ namespace Tests
 			Host.Output = log;
 			try
 			{
-				Open(temp);
+				Open(Device);
 				Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "ui Canvas/Editing/Button Stickers", "wait 10");
 				Script("ui Canvas/Editing/Search/Search Bar/Button Search", "wait 1");
 				Assert.DoesNotContain("Analytics event", log.ToString());

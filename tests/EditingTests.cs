@@ -16,11 +16,8 @@ namespace Tests
 		/// <summary>The device app's main scene, a template opened from the template menu, the camera settled.</summary>
 		void Edit()
 		{
-			var data = PlayerFolder.LayOut(Path.Combine(temp, "player"));
-			Host.Reset();
-			Program.Start(Startup.PrimaryUIProductName, data);
-			Host.LoadSceneNow(UIState.MAIN_SCENE_NAME);
-			Script("wait 3", "ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 900");
+			Open(Device);
+			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 900");
 			stage = UIState.Instance.stage;
 			placer = UIState.Instance.placer;
 		}

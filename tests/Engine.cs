@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using Diorama;
+using Player;
 using UnityEngine;
 using Xunit;
 
@@ -27,6 +31,34 @@ namespace Tests
 			Host.RealTime = false;
 			Host.RegisterScene("Test", () => { });
 			Host.LoadSceneNow("Test");
+		}
+
+		protected static readonly string Device = Startup.PrimaryUIProductName, UIApp = Startup.SecondaryUIProductName;
+
+		/// <summary>The device app's data path in the player folder laid out in the test's folder, as the start lays it out.</summary>
+		protected string data;
+
+		/// <summary>Starts an app (product Diorama or Diorama UI) from the player folder and opens its main scene, or its first scene, as the player does.</summary>
+		protected void Open(string product, bool fromFirstScene = false)
+		{
+			data ??= PlayerFolder.LayOut(Path.Combine(temp, "player"));
+			Host.Reset();
+			var first = Program.Start(product, Path.Combine(data, "..", product + "_Data"));
+			Host.LoadSceneNow(fromFirstScene ? first : UIState.MAIN_SCENE_NAME);
+			RunUntil(() => Host.ActiveScene == UIState.MAIN_SCENE_NAME && UIState.Instance);
+			Host.Frames(3);
+		}
+
+		/// <summary>Runs frames in real time, so web requests, processes and file watchers work meanwhile, until the condition holds; fails after a minute.</summary>
+		protected static void RunUntil(Func<bool> condition)
+		{
+			var clock = Stopwatch.StartNew();
+			while (!condition() && clock.Elapsed.TotalSeconds < 60)
+			{
+				Host.Frame();
+				Thread.Sleep(3);
+			}
+			Assert.True(condition());
 		}
 
 		/// <summary>Applies input-script lines, as the player does.</summary>

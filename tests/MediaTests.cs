@@ -14,25 +14,13 @@ namespace Tests
 	/// <summary>J15, J16, J19, J21 and J22 in the device app's main scene, as the player builds it.</summary>
 	public class MediaTests : EngineTest
 	{
-		string data;
-
 		static TimelineStage Stage => UIState.Instance.stage;
 
-		/// <summary>The device app's main scene from a laid-out player folder, editing an empty scene.</summary>
-		void Open()
+		/// <summary>The device app's main scene from the player folder, editing an empty scene.</summary>
+		void OpenEmpty()
 		{
-			data = PlayerFolder.LayOut(Path.Combine(temp, "player"));
-			Host.Reset();
-			Program.Start(Startup.PrimaryUIProductName, data);
-			Host.LoadSceneNow(UIState.MAIN_SCENE_NAME);
-			Script("wait 3", "ui Canvas/Title/Button Templates", "wait 5", "ui Canvas/New Scene/Button Start Empty", "wait 10");
-		}
-
-		/// <summary>Runs frames until cond holds, letting other threads and processes work.</summary>
-		static void Until(Func<bool> cond)
-		{
-			var clock = Stopwatch.StartNew();
-			Assert.True(Host.RunUntil(() => { Thread.Sleep(3); return cond() || clock.Elapsed.TotalSeconds > 60; }, int.MaxValue) && cond());
+			Open(Device);
+			Script("ui Canvas/Title/Button Templates", "wait 5", "ui Canvas/New Scene/Button Start Empty", "wait 10");
 		}
 
 		string Write(string name, string ffmpegSource)
@@ -45,13 +33,13 @@ namespace Tests
 		[Fact]
 		public void J15ASelectedDepthPhotoBuildsTheMeshAndADroppedOneJoinsTheList()
 		{
-			Open();
+			OpenEmpty();
 			// The sample pair, as the first listing copies it (once a process).
 			foreach (var file in Directory.GetFiles(RGBDImages.streamingAssetsImgsDir()))
 				File.Copy(file, Path.Combine(RGBDImages.imgsDir(), Path.GetFileName(file)), true);
 			Script("ui Canvas/Editing/Button Depth Photos", "wait 10", "ui Canvas/Editing/Search/Results/Item(Clone)");
 			RGBDMesh mesh = null;
-			Until(() => (mesh = RGBDImages.Instance._theOneMesh) && mesh.GetComponent<MeshFilter>().sharedMesh);
+			RunUntil(() => (mesh = RGBDImages.Instance._theOneMesh) && mesh.GetComponent<MeshFilter>().sharedMesh);
 			Assert.Equal(101 * 101, mesh.GetComponent<MeshFilter>().sharedMesh.vertexCount);
 			Assert.EndsWith("sample.jpg", mesh.rgdbImagePath);
 			Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Depth").GetComponent<Slider>().value = 0.8f;
@@ -62,7 +50,7 @@ namespace Tests
 			File.Copy(mesh.depthImagePath, Path.Combine(temp, "photo-depth.jpg"));
 			File.SetLastWriteTime(photo, DateTime.Now.AddMinutes(1));
 			Script("drop " + photo);
-			Until(() => RGBDImages.GetImageEntries().Count == 2);
+			RunUntil(() => RGBDImages.GetImageEntries().Count == 2);
 			Script("wait 5");
 			Assert.Equal(3, Host.FindPath("Canvas/Editing/Search/Results").transform.childCount);
 			Assert.StartsWith("photo_", Path.GetFileName(mesh.rgdbImagePath));
@@ -74,18 +62,18 @@ namespace Tests
 		[Fact]
 		public void J16DroppedImagesBecomeStickersAndADroppedSceneLoadsAfterAConfirm()
 		{
-			Open();
+			OpenEmpty();
 			Script("ui Canvas/Editing/Button Stickers");
 			var png = Path.Combine(temp, "a.png");
 			File.WriteAllBytes(png, Make.Blank().EncodeToPNG());
 			Script($"drop {png} {Write("b.gif", "-t 0.6")} {Write("c.mp4", "-t 0.6 -pix_fmt yuv420p")}");
-			Until(() => Stage.timeline.props.Count == 3);
+			RunUntil(() => Stage.timeline.props.Count == 3);
 			Assert.Equal(3, Directory.GetFiles(Path.Combine(Application.persistentDataPath, "LocallyConvertedImages"), "*.webp").Length);
 
 			Script("drop " + Path.Combine(data, "StreamingAssets", "Templates", "cat.json"), "wait 2");
 			Assert.False(Stage.timeline.HasProp("cat"));
 			Script("ui Canvas/Confirm Dialog/Button Yes", "wait 10");
-			Until(() => Stage.timeline.HasProp("cat"));
+			RunUntil(() => Stage.timeline.HasProp("cat"));
 		}
 
 		static string Probe(string file)
@@ -97,11 +85,11 @@ namespace Tests
 		[Fact]
 		public void J19SavingLocallyWritesTheSceneItsScreenshotAndVideoAndARemixCreditsTheAuthor()
 		{
-			Open();
+			OpenEmpty();
 			Stage.LoadFile(Path.Combine(data, "StreamingAssets", "Templates", "cat.json"));
 			Script("wait 10", "ui Canvas/Editing/Button Save Locally");
 			var scenes = Path.Combine(Application.persistentDataPath, "Scenes");
-			Until(() => Directory.GetFiles(scenes, "*.jpg").Length == 1);
+			RunUntil(() => Directory.GetFiles(scenes, "*.jpg").Length == 1);
 			var json = Assert.Single(Directory.GetFiles(scenes, "*.json"));
 			Assert.True(new FileInfo(Path.ChangeExtension(json, ".jpg")).Length > 1000);
 			Assert.Equal("800,450,45", Probe(Stage.GetComponent<SceneRecorder>().successfulOutputVideo));
@@ -125,12 +113,12 @@ namespace Tests
 			{
 				Environment.SetEnvironmentVariable("HOME", temp);
 				Directory.CreateDirectory(Path.Combine(temp, "Desktop"));
-				Open();
+				OpenEmpty();
 				File.WriteAllText(Path.Combine(data, "StreamingAssets", "video_config.json"), "{\"fps\":10,\"total_width\":64,\"total_height\":48}");
 				Prefs.Instance.video_duration_secs = 1;
 				Script("ui Canvas/Editing/Button Record Video");
-				Until(() => UIState.Instance.state == UIState.State.Publishing);
-				Until(() => UIState.Instance.state == UIState.State.Editing);
+				RunUntil(() => UIState.Instance.state == UIState.State.Publishing);
+				RunUntil(() => UIState.Instance.state == UIState.State.Editing);
 				Assert.Equal("Recording finished", TooltipManager.Instance.label.text);
 				var video = Assert.Single(Directory.GetFiles(Path.Combine(temp, "Desktop", Startup.PrimaryUIName, "VideoRecordings")));
 				Assert.EndsWith(".webm", video);
@@ -145,11 +133,11 @@ namespace Tests
 		[Fact]
 		public void J22TheTrailerRecordsEachTakeAndEncodesThemToOneMP4()
 		{
-			Open();
+			OpenEmpty();
 			var trailer = UnityEngine.Object.FindObjectOfType<TrailerRecorder>();
 			(trailer.framesPerSecond, trailer.resultWidth, trailer.resultHeight) = (5, 64, 36);
 			Script("ui Canvas/Editing/Button Record Trailer");
-			Until(() => Directory.Exists(trailer.mp4OutputFolder) && Directory.GetFiles(trailer.mp4OutputFolder, "*.mp4").Any(f => Probe(f) == "64,36,10"));
+			RunUntil(() => Directory.Exists(trailer.mp4OutputFolder) && Directory.GetFiles(trailer.mp4OutputFolder, "*.mp4").Any(f => Probe(f) == "64,36,10"));
 			Assert.Equal(10, Directory.GetFiles(trailer.outputFolderName, "take00?_00??.png").Length);
 		}
 	}

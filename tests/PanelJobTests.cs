@@ -16,37 +16,14 @@ namespace Tests
 	/// <summary>J5, J7, J8, J13, J20, J23, J27 through the panels of the player's scenes.</summary>
 	public class PanelJobTests : EngineTest
 	{
-		string data;
 		GiphyStandIn.Server giphy;
 		readonly string proxy = Environment.GetEnvironmentVariable("http_proxy");
-		static readonly string Device = Startup.PrimaryUIProductName, UIApp = Startup.SecondaryUIProductName;
 		const string Results = "Canvas/Editing/Search/Results";
-
-		void Open(string product, bool fromFirstScene = false)
-		{
-			data ??= PlayerFolder.LayOut(Path.Combine(temp, "player"));
-			Host.Reset();
-			var first = Program.Start(product, Path.Combine(data, "..", product + "_Data"));
-			Host.LoadSceneNow(fromFirstScene ? first : UIState.MAIN_SCENE_NAME);
-			RunUntil(() => Host.ActiveScene == UIState.MAIN_SCENE_NAME && UIState.Instance);
-			Host.Frames(3);
-		}
 
 		void OpenEmptyStage()
 		{
 			Open(Device);
 			Script("ui Canvas/Title/Button Templates", "ui Canvas/New Scene/Button Start Empty", "wait 2");
-		}
-
-		static void RunUntil(Func<bool> condition)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed.TotalSeconds < 20)
-			{
-				Host.Frame();
-				Thread.Sleep(5);
-			}
-			Assert.True(condition());
 		}
 
 		void StartGiphy()

@@ -14,21 +14,6 @@ namespace Tests
 	/// <summary>J3, J4, J6, J17, J18 and the set design ops, through the panels of the player's scenes.</summary>
 	public class PanelTests : EngineTest
 	{
-		string data;
-
-		/// <summary>Builds an app's main scene (product Diorama or Diorama UI) from a laid-out player folder, as the player starts it.</summary>
-		void Open(string product, bool fromFirstScene = false)
-		{
-			data ??= PlayerFolder.LayOut(Path.Combine(temp, "player"));
-			Host.Reset();
-			var first = Program.Start(product, Path.Combine(data, "..", product + "_Data"));
-			Host.LoadSceneNow(fromFirstScene ? first : UIState.MAIN_SCENE_NAME);
-			RunUntil(() => Host.ActiveScene == UIState.MAIN_SCENE_NAME && UIState.Instance);
-			Host.Frames(3);
-		}
-
-		static readonly string Device = Startup.PrimaryUIProductName, UIApp = Startup.SecondaryUIProductName;
-
 		static TimelineStage Stage => UIState.Instance.stage;
 		static SetDesign.State Set => Object.FindObjectOfType<SetDesign>().GetCurrentState();
 
@@ -38,18 +23,6 @@ namespace Tests
 			var states = Stage.timeline.keyframes[0].propStates;
 			Assert.NotEmpty(states);
 			Assert.All(states, p => Assert.NotNull(Stage.transform.Find(p.guid)));
-		}
-
-		/// <summary>Runs frames in real time (web requests, file watchers) until the condition holds.</summary>
-		static void RunUntil(Func<bool> condition)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed.TotalSeconds < 20)
-			{
-				Host.Frame();
-				Thread.Sleep(5);
-			}
-			Assert.True(condition());
 		}
 
 		string DeviceIPC => Path.Combine(Path.GetDirectoryName(Application.persistentDataPath), Device, "IPC");

@@ -11,19 +11,15 @@ namespace Tests
 	/// <summary>J1 and J2: the device app started from the player folder the start command lays out.</summary>
 	public class StartTests : EngineTest
 	{
-		string root, data;
+		string root => Path.Combine(temp, "player");
 
-		/// <summary>Lays out the player folder and runs the device app from its first scene until the main scene shows.</summary>
+		/// <summary>Runs the device app from its first scene until the main scene shows.</summary>
 		void StartDevice()
 		{
-			root = Path.Combine(temp, "player");
-			data = PlayerFolder.LayOut(root);
-			Host.LoadSceneNow(Program.Start(Startup.PrimaryUIProductName, data));
-			Assert.True(Host.RunUntil(() => Host.ActiveScene == UIState.MAIN_SCENE_NAME && UIState.Instance && UIState.Instance.stage, 120));
-			Host.Frames(2);
+			Open(Device, true);
 		}
 
-		static Process UIApp(string root)
+		static Process UIAppProcess(string root)
 		{
 			var pidFile = Path.Combine(root, "ui.pid");
 			for (int i = 0; i < 200 && !File.Exists(pidFile); i++)
@@ -38,7 +34,7 @@ namespace Tests
 			StartDevice();
 			Assert.Equal(UIState.State.Title, UIState.Instance.state);
 			Assert.True(IPC.IsInstanceAlreadyRunning());
-			var ui = UIApp(root);
+			var ui = UIAppProcess(root);
 			Assert.False(ui.HasExited);
 			var log = Path.Combine(root, "ui.log");
 			for (int i = 0; i < 200 && !File.ReadAllText(log).Contains("watching *.dioramaipc_state"); i++)
@@ -59,7 +55,7 @@ namespace Tests
 			var second = Process.Start("dotnet", new[] { typeof(Program).Assembly.Location, "--product", "Diorama", "--data", data, "--input", script, "hashtagcontent://scene/" + guid });
 			Assert.True(second.WaitForExit(20000));
 			var stage = UIState.Instance.stage;
-			Assert.True(Host.RunUntil(() => { Thread.Sleep(5); return stage.timeline.HasProp("star"); }, 1000));
+			RunUntil(() => stage.timeline.HasProp("star"));
 			Assert.True(stage.timeline.HasProp("heart"));
 			Assert.NotNull(stage.transform.Find("star-1"));
 		}
@@ -68,7 +64,7 @@ namespace Tests
 		{
 			if (root != null && File.Exists(Path.Combine(root, "ui.pid")))
 			{
-				var ui = UIApp(root);
+				var ui = UIAppProcess(root);
 				ui.Kill();
 				ui.WaitForExit(5000);
 			}

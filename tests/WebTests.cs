@@ -28,18 +28,6 @@ namespace Tests
 			base.Dispose();
 		}
 
-		/// <summary>Runs frames, in real time, until the condition holds.</summary>
-		static void RunUntil(Func<bool> condition)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed.TotalSeconds < 20)
-			{
-				Host.Frame();
-				Thread.Sleep(1);
-			}
-			Assert.True(condition());
-		}
-
 		/// <summary>Downloads url as WebPAnimator does: a cacheable request with a 10 KB scratch buffer.</summary>
 		static (long code, byte[] data) Download(string url)
 		{

@@ -594,9 +594,35 @@ namespace UnityEngine.UI
 				ValueChanged(value);
 		}
 
-		internal abstract void ValueChanged(string value);
-		internal abstract void EndEdit(string value);
-		internal abstract void Submitted(string value);
+		[Serializable]
+		public class OnChangeEvent : UnityEvent<string>
+		{
+		}
+
+		[Serializable]
+		public class SubmitEvent : UnityEvent<string>
+		{
+		}
+
+		public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+		public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+		public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+
+		internal void ValueChanged(string value)
+		{
+			onValueChanged.Invoke(value);
+		}
+
+		internal void EndEdit(string value)
+		{
+			onEndEdit.Invoke(value);
+		}
+
+		internal void Submitted(string value)
+		{
+			onSubmit.Invoke(value);
+		}
+
 		internal abstract void ShowText(string value);
 
 		public void ActivateInputField()
@@ -675,35 +701,7 @@ namespace UnityEngine.UI
 
 	public class InputField : TextEntry
 	{
-		[Serializable]
-		public class OnChangeEvent : UnityEvent<string>
-		{
-		}
-
-		[Serializable]
-		public class SubmitEvent : UnityEvent<string>
-		{
-		}
-
-		public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-		public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-		public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
 		public Text textComponent { get; set; }
-
-		internal override void ValueChanged(string value)
-		{
-			onValueChanged.Invoke(value);
-		}
-
-		internal override void EndEdit(string value)
-		{
-			onEndEdit.Invoke(value);
-		}
-
-		internal override void Submitted(string value)
-		{
-			onSubmit.Invoke(value);
-		}
 
 		internal override void ShowText(string value)
 		{

@@ -39,35 +39,7 @@ namespace TMPro
 
 	public class TMP_InputField : TextEntry
 	{
-		[Serializable]
-		public class OnChangeEvent : UnityEvent<string>
-		{
-		}
-
-		[Serializable]
-		public class SubmitEvent : UnityEvent<string>
-		{
-		}
-
-		public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-		public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-		public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
 		public TMP_Text textComponent { get; set; }
-
-		internal override void ValueChanged(string value)
-		{
-			onValueChanged.Invoke(value);
-		}
-
-		internal override void EndEdit(string value)
-		{
-			onEndEdit.Invoke(value);
-		}
-
-		internal override void Submitted(string value)
-		{
-			onSubmit.Invoke(value);
-		}
 
 		internal override void ShowText(string value)
 		{

@@ -15,29 +15,12 @@ namespace Tests
 	/// <summary>J9, J24, J25, J26, J28 and J30: voice, camera and fullscreen, music, analytics, scene components, GIPHY tools.</summary>
 	public class AppTests : EngineTest
 	{
-		GiphyStandIn.Server giphy;
-		readonly string proxy = Environment.GetEnvironmentVariable("http_proxy");
-
-		/// <summary>Serves http requests from the GIPHY stand-in.</summary>
-		void Giphy()
-		{
-			giphy = GiphyStandIn.Server.Start(null, 0);
-			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
-		}
-
-		public override void Dispose()
-		{
-			Environment.SetEnvironmentVariable("http_proxy", proxy);
-			giphy?.Dispose();
-			base.Dispose();
-		}
-
 		static T Find<T>(string path) => Host.FindPath(path).GetComponent<T>();
 
 		[Fact]
 		public void J9VoiceAddsTheFirstResultAndOpensASearch()
 		{
-			Giphy();
+			var giphy = StartGiphy();
 			Open(Device);
 			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "say add a random cat");
 			var stage = UIState.Instance.stage;
@@ -262,7 +245,7 @@ namespace Tests
 		[Fact]
 		public void J30GifySearchTestPlacesEveryResultOnASpiral()
 		{
-			Giphy();
+			StartGiphy();
 			Host.Build(() =>
 			{
 				var quad = Make.Quad("Search", null);
@@ -285,7 +268,7 @@ namespace Tests
 		[Fact]
 		public void J30TimelineLocalDownloadsTheImagesAndRewritesTheTimeline()
 		{
-			Giphy();
+			var giphy = StartGiphy();
 			var assets = Path.Combine(Application.dataPath, "StreamingAssets");
 			Directory.CreateDirectory(Path.Combine(assets, "Images"));
 			var json = Path.Combine(assets, "t.json");

@@ -68,9 +68,36 @@ namespace Tests
 				Host.Execute(line);
 		}
 
+		GiphyStandIn.Server giphy;
+		readonly string proxy = Environment.GetEnvironmentVariable("http_proxy");
+
+		/// <summary>Starts the GIPHY stand-in on a free loopback port and points the app's web requests at it.</summary>
+		protected GiphyStandIn.Server StartGiphy()
+		{
+			giphy = GiphyStandIn.Server.Start(null, 0);
+			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
+			return giphy;
+		}
+
 		public virtual void Dispose()
 		{
+			// The 2D UI app a started device app launched, the IPC watcher and the stand-in go with the test.
+			var pid = Path.Combine(temp, "player", "ui.pid");
+			if (File.Exists(pid))
+				try
+				{
+					var ui = Process.GetProcessById(int.Parse(File.ReadAllText(pid).Trim()));
+					ui.Kill();
+					ui.WaitForExit(5000);
+				}
+				catch (ArgumentException)
+				{
+				}
+			IPC.StopListening();
+			giphy?.Dispose();
+			Environment.SetEnvironmentVariable("http_proxy", proxy);
 			Host.Reset();
+			Application.productName = "Player";
 			try
 			{
 				Directory.Delete(temp, true);

@@ -16,20 +16,12 @@ namespace Tests
 	/// <summary>J5, J7, J8, J13, J20, J23, J27 through the panels of the player's scenes.</summary>
 	public class PanelJobTests : EngineTest
 	{
-		GiphyStandIn.Server giphy;
-		readonly string proxy = Environment.GetEnvironmentVariable("http_proxy");
 		const string Results = "Canvas/Editing/Search/Results";
 
 		void OpenEmptyStage()
 		{
 			Open(Device);
 			Script("ui Canvas/Title/Button Templates", "ui Canvas/New Scene/Button Start Empty", "wait 2");
-		}
-
-		void StartGiphy()
-		{
-			giphy = GiphyStandIn.Server.Start(null, 0);
-			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
 		}
 
 		/// <summary>Opens a tab, searches for the term (none: the tab's own search) and waits for the first result's thumbnail.</summary>
@@ -205,24 +197,6 @@ namespace Tests
 				if (mode != null)
 					Assert.Equal(mode.Value, search.mode);
 			}
-		}
-
-		public override void Dispose()
-		{
-			var pid = Path.Combine(temp, "player", "ui.pid");
-			if (File.Exists(pid))
-				try
-				{
-					Process.GetProcessById(int.Parse(File.ReadAllText(pid).Trim())).Kill();
-				}
-				catch (ArgumentException)
-				{
-				}
-			IPC.StopListening();
-			giphy?.Dispose();
-			Environment.SetEnvironmentVariable("http_proxy", proxy);
-			base.Dispose();
-			Application.productName = "Player";
 		}
 	}
 }

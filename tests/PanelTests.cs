@@ -99,34 +99,25 @@ namespace Tests
 		[Fact]
 		public void J4J6AStickerFoundInTheUIAppIsAddedToTheDeviceAppsStage()
 		{
-			using var giphy = GiphyStandIn.Server.Start(null, 0);
-			var proxy = Environment.GetEnvironmentVariable("http_proxy");
-			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
-			try
-			{
-				Open(UIApp);
-				Assert.True(UIState.SecondScreenUI);
-				Script("ui Canvas/Editing/Button Stickers", "ui Canvas/Editing/Search/Search Bar/Input Field");
-				for (int i = 0; i < 20; i++)
-					Script("key Backspace");
-				Script("type cat", "key Return");
-				var results = Host.FindPath("Canvas/Editing/Search/Results").transform;
-				RunUntil(() => results.childCount == 2 && results.GetChild(0).GetComponentInChildren<WebPAnimator>().LoadedFirstFrame);
-				Script("ui Canvas/Editing/Search/Results/Item(Clone)");
-				var message = TakeMessages("dioramaipc").Single();
-				var url = JsonUtility.FromJson<UIState.Ops.AddProp>(JsonUtility.FromJson<IPC.IPCMessage>(message).id).url;
-				Assert.Contains("/cat01/", url);
+			StartGiphy();
+			Open(UIApp);
+			Assert.True(UIState.SecondScreenUI);
+			Script("ui Canvas/Editing/Button Stickers", "ui Canvas/Editing/Search/Search Bar/Input Field");
+			for (int i = 0; i < 20; i++)
+				Script("key Backspace");
+			Script("type cat", "key Return");
+			var results = Host.FindPath("Canvas/Editing/Search/Results").transform;
+			RunUntil(() => results.childCount == 2 && results.GetChild(0).GetComponentInChildren<WebPAnimator>().LoadedFirstFrame);
+			Script("ui Canvas/Editing/Search/Results/Item(Clone)");
+			var message = TakeMessages("dioramaipc").Single();
+			var url = JsonUtility.FromJson<UIState.Ops.AddProp>(JsonUtility.FromJson<IPC.IPCMessage>(message).id).url;
+			Assert.Contains("/cat01/", url);
 
-				Open(Device, true);
-				Script("ui Canvas/Title/Button Templates", "ui Canvas/New Scene/Button Start Empty");
-				Deliver("dioramaipc", new[] { message });
-				RunUntil(() => Stage.timeline.keyframes[0].propStates.Count == 1);
-				Assert.Equal(url, Stage.timeline.GetProp(Stage.timeline.keyframes[0].propStates[0].propName).videoURL);
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("http_proxy", proxy);
-			}
+			Open(Device, true);
+			Script("ui Canvas/Title/Button Templates", "ui Canvas/New Scene/Button Start Empty");
+			Deliver("dioramaipc", new[] { message });
+			RunUntil(() => Stage.timeline.keyframes[0].propStates.Count == 1);
+			Assert.Equal(url, Stage.timeline.GetProp(Stage.timeline.keyframes[0].propStates[0].propName).videoURL);
 		}
 
 		[Fact]
@@ -146,22 +137,6 @@ namespace Tests
 			Script("ui Canvas/Editing/Button Effects", "wait 2");
 			Deliver("dioramaipc_state", state);
 			RunUntil(() => Object.FindObjectsOfType<UnityEngine.UI.Toggle>().Where(t => t.isOn).Select(t => t.name).ToHashSet().SetEquals(new[] { "open", "night", "default" }));
-		}
-
-		public override void Dispose()
-		{
-			var pid = Path.Combine(temp, "player", "ui.pid");
-			if (File.Exists(pid))
-				try
-				{
-					Process.GetProcessById(int.Parse(File.ReadAllText(pid).Trim())).Kill();
-				}
-				catch (ArgumentException)
-				{
-				}
-			IPC.StopListening();
-			base.Dispose();
-			Application.productName = "Player";
 		}
 	}
 }

@@ -59,17 +59,5 @@ namespace Tests
 			Assert.True(stage.timeline.HasProp("heart"));
 			Assert.NotNull(stage.transform.Find("star-1"));
 		}
-
-		public override void Dispose()
-		{
-			if (root != null && File.Exists(Path.Combine(root, "ui.pid")))
-			{
-				var ui = UIAppProcess(root);
-				ui.Kill();
-				ui.WaitForExit(5000);
-			}
-			base.Dispose();
-			Application.productName = "Player";
-		}
 	}
 }

@@ -13,19 +13,11 @@ namespace Tests
 {
 	public class WebTests : EngineTest
 	{
-		readonly GiphyStandIn.Server giphy = GiphyStandIn.Server.Start(null, 0);
-		readonly string proxy = Environment.GetEnvironmentVariable("http_proxy");
+		readonly GiphyStandIn.Server giphy;
 
 		public WebTests()
 		{
-			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
-		}
-
-		public override void Dispose()
-		{
-			Environment.SetEnvironmentVariable("http_proxy", proxy);
-			giphy.Dispose();
-			base.Dispose();
+			giphy = StartGiphy();
 		}
 
 		/// <summary>Downloads url as WebPAnimator does: a cacheable request with a 10 KB scratch buffer.</summary>

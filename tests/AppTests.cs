@@ -20,7 +20,7 @@ namespace Tests
 		[Fact]
 		public void J9VoiceAddsTheFirstResultAndOpensASearch()
 		{
-			var giphy = StartGiphy();
+			StartGiphy();
 			Open(Device);
 			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "say add a random cat");
 			var stage = UIState.Instance.stage;

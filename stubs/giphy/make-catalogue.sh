@@ -29,17 +29,17 @@ text()
 }
 
 rm -f "$out"/*.webp "$out"/*.gif
-make cat01__cat_cats_kitten_animal "testsrc=s=48x48:r=4,drawtext=fontfile=$font:text=CAT:fontcolor=black:fontsize=14:x=(w-tw)/2:y=(h-th)/2" -lossy -q 60
-make catdog01__cat_dog_pets_animal "testsrc2=s=48x48:r=4" -lossy -q 60
-make dog01__dog_dogs_puppy_puppies_animal "rgbtestsrc=s=48x48:r=4,drawtext=fontfile=$font:text=DOG:fontcolor=white:fontsize=14:x=(w-tw)/2+3*sin(t*6):y=(h-th)/2" -lossy -q 60
-make heart01__heart_love_red "$(text pink 40x40 '♥' red)" -lossy -q 60
-make star01__star_sparkle_yellow "$(text navy 40x40 '★' yellow)" -lossy -q 60
-make hello01__hello_hi_greeting_wordart_text "$(text white 64x32 HELLO purple)" -lossy -q 60
-make wow01__wow_amazing_wordart_text "$(text black 64x32 WOW orange)" -lossy -q 60
-make love01__love_heart_wordart_text "$(text white 64x32 LOVE red)" -lossy -q 60
-make beach01__beach_sand_sea_summer_background "gradients=s=48x48:r=4:c0=0xf4d9a0:c1=0x2a7fd4:speed=0.05" -lossy -q 60
+make cat01__cat_cats_kitten_animal_animated "testsrc=s=48x48:r=4,drawtext=fontfile=$font:text=CAT:fontcolor=black:fontsize=14:x=(w-tw)/2:y=(h-th)/2" -lossy -q 60
+make catdog01__cat_dog_pets_animal_animated "testsrc2=s=48x48:r=4" -lossy -q 60
+make dog01__dog_dogs_puppy_puppies_animal_animated "rgbtestsrc=s=48x48:r=4,drawtext=fontfile=$font:text=DOG:fontcolor=white:fontsize=14:x=(w-tw)/2+3*sin(t*6):y=(h-th)/2" -lossy -q 60
+make heart01__heart_love_red_animated "$(text pink 40x40 '♥' red)" -lossy -q 60
+make star01__star_sparkle_yellow_animated "$(text navy 40x40 '★' yellow)" -lossy -q 60
+make hello01__hello_hi_greeting_wordart_text_animated "$(text white 64x32 HELLO purple)" -lossy -q 60
+make wow01__wow_amazing_wordart_text_animated "$(text black 64x32 WOW orange)" -lossy -q 60
+make love01__love_heart_wordart_text_animated "$(text white 64x32 LOVE red)" -lossy -q 60
+make beach01__beach_sand_sea_summer_background_animated "gradients=s=48x48:r=4:c0=0xf4d9a0:c1=0x2a7fd4:speed=0.05" -lossy -q 60
 # The big one (10000 bytes or more: a lossless, slightly noisy 64x36 sky) with its still GIF beside it.
-make sky01__sky_clouds_blue_background "gradients=s=64x36:r=4:c0=0x87ceeb:c1=0xffffff:speed=0.05,format=yuv444p,noise=alls=4:allf=t+u" -lossless
-ffmpeg -hide_banner -loglevel error -f lavfi -i "gradients=s=64x36:r=4:c0=0x87ceeb:c1=0xffffff:speed=0.05,format=yuv444p,noise=alls=4:allf=t+u" -frames:v 1 "$out/sky01__sky_clouds_blue_background.gif"
+make sky01__sky_clouds_blue_background_animated "gradients=s=64x36:r=4:c0=0x87ceeb:c1=0xffffff:speed=0.05,format=yuv444p,noise=alls=4:allf=t+u" -lossless
+ffmpeg -hide_banner -loglevel error -f lavfi -i "gradients=s=64x36:r=4:c0=0x87ceeb:c1=0xffffff:speed=0.05,format=yuv444p,noise=alls=4:allf=t+u" -frames:v 1 "$out/sky01__sky_clouds_blue_background_animated.gif"
 ls -l "$out"
 du -cb "$out"/* | tail -1

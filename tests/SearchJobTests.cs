@@ -1,0 +1,101 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Diorama;
+using Player;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>J4, J6 (backgrounds) and J17 (start empty, random template, hover preview) through the device app's panels.</summary>
+	public class SearchJobTests : EngineTest
+	{
+		readonly GiphyStandIn.Server giphy = GiphyStandIn.Server.Start(null, 0);
+		readonly string proxy = Environment.GetEnvironmentVariable("http_proxy");
+		const string Panel = "Canvas/Editing/Search/", Item = Panel + "Results/Item(Clone)";
+
+		public SearchJobTests()
+		{
+			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
+			var data = PlayerFolder.LayOut(Path.Combine(temp, "player"));
+			Host.Reset();
+			Program.Start(Startup.PrimaryUIProductName, Path.Combine(data, "..", Startup.PrimaryUIProductName + "_Data"));
+			Host.LoadSceneNow(UIState.MAIN_SCENE_NAME);
+			RunUntil(() => UIState.Instance);
+			Script("wait 3", "ui Canvas/Title/Button Templates");
+		}
+
+		static void RunUntil(Func<bool> condition)
+		{
+			var clock = Stopwatch.StartNew();
+			while (!condition() && clock.Elapsed.TotalSeconds < 20)
+			{
+				Host.Frame();
+				Thread.Sleep(5);
+			}
+			Assert.True(condition());
+		}
+
+		static Transform Results => Host.FindPath(Panel + "Results").transform;
+		static bool Shown(string path) => Host.FindPath(Panel + path)?.activeInHierarchy == true;
+		static PropState[] Props => UIState.Instance.stage.timeline.keyframes[0].propStates.ToArray();
+
+		/// <summary>Waits for n results, every thumbnail loaded.</summary>
+		static void Wait(int n)
+		{
+			RunUntil(() => Results.childCount == n && Results.Cast<Transform>().All(t => t.GetComponent<AssetListItem>().webpAnimator.LoadedFirstFrame));
+		}
+
+		static void Type(string term)
+		{
+			Script("ui " + Panel + "Search Bar/Input Field");
+			for (int i = 0; i < 20; i++)
+				Script("key Backspace");
+			Script("type " + term, "key Return");
+		}
+
+		[Fact]
+		public void J4AStickerSearchShowsAnimatedThumbnailsAndPagesForwardAndBack()
+		{
+			Script("ui Canvas/New Scene/Button Start Empty", "ui Canvas/Editing/Button Stickers");
+			Type("animated");
+			Wait(8);
+			var thumb = Results.GetChild(0).GetComponentInChildren<RawImage>();
+			var first = thumb.texture;
+			Script("wait 20");
+			Assert.NotSame(first, thumb.texture);
+			Assert.Equal((true, false), (Shown("Button Next"), Shown("Button Previous")));
+			Script("ui " + Panel + "Button Next");
+			Wait(2);
+			Assert.Equal((false, true), (Shown("Button Next"), Shown("Button Previous")));
+			Script("ui " + Panel + "Button Previous");
+			Wait(8);
+			Assert.Equal((true, false), (Shown("Button Next"), Shown("Button Previous")));
+
+			Script("ui " + Panel + "Search Bar/Button Random");
+			var terms = File.ReadAllLines(Path.Combine(Application.streamingAssetsPath, "Internal", "searches_props.txt"));
+			Assert.Contains(UIState.Instance.searchManager.inputField.text, terms);
+			RunUntil(() => Results.childCount > 0 && Results.GetChild(0).GetComponent<AssetListItem>().webpAnimator.LoadedFirstFrame);
+			Assert.False(Shown("Search Bar/Button Suggestion 1"));
+		}
+
+		[Fact]
+		public void J4WordArtGivesThePackOrWordArtForATermAndAnUnknownTermNoResults()
+		{
+			Script("ui Canvas/New Scene/Button Start Empty", "ui Canvas/Editing/Button Words");
+			Wait(3);
+			Type("love");
+			Wait(1);
+			Assert.Equal("Add Word Art", Host.FindPath(Panel + "Header").GetComponent<TMPro.TMP_Text>().text);
+			Assert.False(Shown("No Results"));
+			Type("zzzz");
+			RunUntil(() => Shown("No Results"));
+			Assert.Equal(0, Results.childCount);
+		}
+	}
+}

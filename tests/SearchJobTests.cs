@@ -97,5 +97,41 @@ namespace Tests
 			RunUntil(() => Shown("No Results"));
 			Assert.Equal(0, Results.childCount);
 		}
+
+		[Fact]
+		public void J6ABackgroundResultSetsTheAnimatedBackgroundAndItsAuthor()
+		{
+			Script("ui Canvas/New Scene/Button Start Empty", "ui Canvas/Editing/Button Backgrounds");
+			Wait(2);
+			Script("ui " + Item, "wait 2", "mouse 5 5", "wait 2");
+			var set = Object.FindObjectOfType<SetDesign>();
+			Assert.Equal("http://media.giphy.com/media/beach01/giphy.webp", set.GetCurrentState().backgroundURL);
+			var stage = UIState.Instance.stage;
+			Assert.Equal("standin", stage.timeline.keyframes[stage.CurrentKeyframeIndex()].backgroundAuthor);
+			RunUntil(() => set.backgroundAnimator.gameObject.activeSelf && set.backgroundAnimator.LoadedFirstFrame);
+		}
+
+		[Fact]
+		public void J17HoverPreviewsATemplateStartEmptyAndRandomTemplates()
+		{
+			Script("hover Canvas/New Scene/Templates/Template(Clone)", "wait 2");
+			Assert.NotEmpty(Props);
+			Script("mouse 5 5", "wait 2");
+			Assert.Empty(Props);
+			Script("hover Canvas/New Scene/Button Random", "wait 10");
+			Assert.NotEmpty(Props);
+			Script("mouse 5 5", "wait 2");
+			Assert.Empty(Props);
+			Script("ui Canvas/New Scene/Button Start Empty", "wait 2");
+			Assert.Equal(UIState.State.Editing, UIState.Instance.state);
+			Assert.Empty(Props);
+			Script("ui Canvas/Editing/Button Random Template", "wait 30");
+			Assert.NotEmpty(Props);
+
+			UIState.Instance.ChangeState(UIState.State.NewSceneMenu);
+			Script("wait 2", "ui Canvas/New Scene/Button Random", "wait 30");
+			Assert.Equal(UIState.State.Editing, UIState.Instance.state);
+			Assert.NotEmpty(Props);
+		}
 	}
 }

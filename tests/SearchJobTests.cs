@@ -1,10 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Diorama;
-using Player;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -22,23 +19,8 @@ namespace Tests
 		public SearchJobTests()
 		{
 			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
-			var data = PlayerFolder.LayOut(Path.Combine(temp, "player"));
-			Host.Reset();
-			Program.Start(Startup.PrimaryUIProductName, Path.Combine(data, "..", Startup.PrimaryUIProductName + "_Data"));
-			Host.LoadSceneNow(UIState.MAIN_SCENE_NAME);
-			RunUntil(() => UIState.Instance);
-			Script("wait 3", "ui Canvas/Title/Button Templates");
-		}
-
-		static void RunUntil(Func<bool> condition)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed.TotalSeconds < 20)
-			{
-				Host.Frame();
-				Thread.Sleep(5);
-			}
-			Assert.True(condition());
+			Open(Device);
+			Script("ui Canvas/Title/Button Templates");
 		}
 
 		static Transform Results => Host.FindPath(Panel + "Results").transform;
@@ -132,6 +114,15 @@ namespace Tests
 			Script("wait 2", "ui Canvas/New Scene/Button Random", "wait 30");
 			Assert.Equal(UIState.State.Editing, UIState.Instance.state);
 			Assert.NotEmpty(Props);
+		}
+
+		public override void Dispose()
+		{
+			IPC.StopListening();
+			giphy.Dispose();
+			Environment.SetEnvironmentVariable("http_proxy", proxy);
+			base.Dispose();
+			Application.productName = "Player";
 		}
 	}
 }

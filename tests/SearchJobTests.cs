@@ -12,13 +12,11 @@ namespace Tests
 	/// <summary>J4, J6 (backgrounds) and J17 (start empty, random template, hover preview) through the device app's panels.</summary>
 	public class SearchJobTests : EngineTest
 	{
-		readonly GiphyStandIn.Server giphy = GiphyStandIn.Server.Start(null, 0);
-		readonly string proxy = Environment.GetEnvironmentVariable("http_proxy");
 		const string Panel = "Canvas/Editing/Search/", Item = Panel + "Results/Item(Clone)";
 
 		public SearchJobTests()
 		{
-			Environment.SetEnvironmentVariable("http_proxy", giphy.ProxyUrl);
+			StartGiphy();
 			Open(Device);
 			Script("ui Canvas/Title/Button Templates");
 		}
@@ -118,15 +116,6 @@ namespace Tests
 			Script("wait 2", "ui Canvas/New Scene/Button Random", "wait 30");
 			Assert.Equal(UIState.State.Editing, UIState.Instance.state);
 			Assert.NotEmpty(Props);
-		}
-
-		public override void Dispose()
-		{
-			IPC.StopListening();
-			giphy.Dispose();
-			Environment.SetEnvironmentVariable("http_proxy", proxy);
-			base.Dispose();
-			Application.productName = "Player";
 		}
 	}
 }

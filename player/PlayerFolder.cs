@@ -11,6 +11,9 @@ namespace Player
 		/// <summary>The environment variable holding the device app's process id, watched by the 2D UI app.</summary>
 		public const string DevicePidVariable = "DIORAMA_DEVICE_PID";
 
+		/// <summary>The environment variable holding the 2D UI app's input script (start.sh --ui-input), which its launcher passes as --input.</summary>
+		public const string UiInputVariable = "DIORAMA_UI_INPUT";
+
 		public static string DataPath(string root, string product)
 		{
 			return Path.Combine(root, "app", product + "_Data");
@@ -35,8 +38,8 @@ namespace Player
 			var launcher = Path.Combine(root, Startup.SecondaryUIPathInBuild);
 			File.WriteAllText(launcher, string.Format(
 				"#!/bin/sh\n# The 2D UI app: the same player as product \"{0}\"; its log goes to ui.log.\necho $$ > \"{1}/ui.pid\"\n" +
-				"exec dotnet \"{2}\" --product \"{0}\" --data \"{3}\" \"$@\" </dev/null >>\"{1}/ui.log\" 2>&1\n",
-				Startup.SecondaryUIProductName, root, typeof(PlayerFolder).Assembly.Location, DataPath(root, Startup.SecondaryUIProductName)));
+				"exec dotnet \"{2}\" --product \"{0}\" --data \"{3}\" ${{{4}:+--input \"${4}\"}} \"$@\" </dev/null >>\"{1}/ui.log\" 2>&1\n",
+				Startup.SecondaryUIProductName, root, typeof(PlayerFolder).Assembly.Location, DataPath(root, Startup.SecondaryUIProductName), UiInputVariable));
 			if (!OperatingSystem.IsWindows())
 				File.SetUnixFileMode(launcher, (UnixFileMode)0b111_101_101);
 			return device;

@@ -1,9 +1,10 @@
 // The start: runs one of the program's apps in the engine stand-in's frame loop. Arguments:
 // --product NAME (Diorama, the device app, or Diorama UI, the 2D UI app), --data DIR (its _Data
 // folder), --input FILE (an input script; without one, standard input when redirected). The device
-// app runs the script and quits at its end (with none, in real time until it quits); the 2D UI app
-// runs in real time until the device app that launched it is gone. --layout ROOT lays out the player
-// folder and prints the device app's data folder.
+// app runs the script and quits at its end, but not before its first frames have run (with no script,
+// in real time until it quits); the 2D UI app runs its script, then in real time until the device app
+// that launched it is gone. --layout ROOT lays out the player folder and prints the device app's data
+// folder.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -35,11 +36,32 @@ namespace Player
 			Host.LoadSceneNow(first);
 			if (product == Startup.SecondaryUIProductName)
 			{
+				RunScript(input != null ? File.OpenText(input) : null);
 				RunWhileAlive(Environment.GetEnvironmentVariable(PlayerFolder.DevicePidVariable));
 				return 0;
 			}
-			Host.Run(input != null ? File.OpenText(input) : Console.IsInputRedirected ? Console.In : null);
+			var script = input != null ? File.OpenText(input) : Console.IsInputRedirected ? Console.In : null;
+			if (script == null)
+			{
+				Host.Run(null);
+				return 0;
+			}
+			RunScript(script);
+			// An empty or ended script still lets Startup's Start run: a second start hands its link over.
+			Host.Frames(FirstFrames - Time.frameCount);
+			Host.Quit();
 			return 0;
+		}
+
+		/// <summary>The frames the device app runs at least, whatever its script: Startup's Start and the frame after it.</summary>
+		const int FirstFrames = 2;
+
+		/// <summary>Applies the input script's lines until it ends or the app quits.</summary>
+		static void RunScript(TextReader script)
+		{
+			string line;
+			while (script != null && !Host.quitRequested && (line = script.ReadLine()) != null)
+				Host.Execute(line);
 		}
 
 		/// <summary>Sets the product and its data folder and registers its scenes; returns the first scene's name.</summary>

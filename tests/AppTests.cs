@@ -67,6 +67,14 @@ namespace Tests
 			Assert.False(hint.activeSelf);
 			Assert.Equal(holo.transform.position, copy.transform.position);
 			Assert.Equal(holo.size, copy.size);
+
+			// 3D by default; the "2D" quality level shows the stage in 2D, the UI camera in front
+			Assert.False(holo.preview2D);
+			Environment.SetEnvironmentVariable("UNITY_QUALITY", "2D");
+			Open(Device);
+			Environment.SetEnvironmentVariable("UNITY_QUALITY", null);
+			Assert.True(UnityEngine.Object.FindObjectOfType<Holoplay>().preview2D);
+			Assert.Equal(10f, Find<Camera>("Camera Rig/Holoplay/UI Camera").depth);
 		}
 
 		[Fact]
@@ -110,9 +118,10 @@ namespace Tests
 		}
 
 		[Fact]
-		public void J28SelectableObjectsSendHoverEventsExceptWhileSelected()
+		public void J28SelectableObjectsAreSelectedOneAtATimeAndSendHoverEventsExceptWhileSelected()
 		{
 			var log = new System.Collections.Generic.List<string>();
+			SelectableObject a = null, b = null;
 			Host.Build(() =>
 			{
 				var cam = new GameObject("Camera").AddComponent<Camera>();
@@ -127,10 +136,23 @@ namespace Tests
 					(s.onHoverEnter, s.onHoverExit, s.onSelect, s.onUnselect) = (new(), new(), new(), new());
 					s.onHoverEnter.AddListener(() => log.Add("enter " + name));
 					s.onHoverExit.AddListener(() => log.Add("exit " + name));
+					s.onSelect.AddListener(() => log.Add("select " + name));
+					s.onUnselect.AddListener(() => log.Add("unselect " + name));
+					if (name == "A")
+						a = s;
+					else
+						b = s;
 				}
+				b.toggle = true;
 			});
-			Script("wait 1", "hover A", "wait 1", "hover B", "wait 1", "click 0", "wait 1", "hover A", "wait 1");
-			Assert.Equal(new[] { "enter A", "exit A", "enter B", "enter A" }, log);
+			// a click off every collider selects nothing; a click on one selects it and unselects the other
+			Script("wait 1", "mouse 5 5", "click 0", "wait 1", "hover A", "wait 1", "click 0", "wait 1", "hover B", "wait 1", "click 0", "wait 1");
+			Assert.Equal(new[] { "enter A", "select A", "enter B", "select B", "unselect A" }, log);
+			Assert.Same(b, SelectableObjectManager.instance.currentSelectedObject);
+			// a click on a selected toggle unselects it
+			Script("hover A", "wait 1", "hover B", "wait 1", "click 0", "wait 1");
+			Assert.Equal(new[] { "enter A", "exit A", "unselect B" }, log.Skip(5));
+			Assert.Null(SelectableObjectManager.instance.currentSelectedObject);
 		}
 
 		[Fact]

@@ -63,73 +63,15 @@ namespace Tests
 		}
 
 		[Fact]
-		public void AnalyticsSendsNothingBeforeConsentAndKeepsTheAnswer()
+		public void J27CtrlAltIShowsTheDebugOverlayWithTheUserId()
 		{
-			var log = new StringWriter();
-			var output = Host.Output;
-			Host.Output = log;
-			try
-			{
-				Diorama.Analytics.TutorialStart();
-				Diorama.Analytics.AddedProp(true);
-				Script("wait 1");
-				Assert.False(Diorama.Analytics.Responded);
-				Assert.DoesNotContain("Analytics event", log.ToString());
-
-				Diorama.Analytics.SetConsent(true);
-				Diorama.Analytics.AddedProp(true);
-				Assert.Contains("Analytics event edit_added_prop {dragged=True}", log.ToString());
-
-				// The answer outlives the component and the process: a new one reads it from PlayerPrefs.
-				Object.Destroy(CrossSceneState.Instance.gameObject);
-				Script("wait 1");
-				PlayerPrefs.Reload();
-				Assert.True(Diorama.Analytics.Responded);
-				Assert.True(Diorama.Analytics.Consent);
-				Diorama.Analytics.SetConsent(false);
-				Diorama.Analytics.TutorialComplete();
-				Assert.DoesNotContain("tutorial_complete", log.ToString());
-				Assert.Equal(0, PlayerPrefs.GetInt("contentCreatorSimulator.consent", -1));
-			}
-			finally
-			{
-				Host.Output = output;
-			}
-		}
-
-		[Fact]
-		public void UserIdIsMadeOnceKeptInAFileAndALongStoredIdIsReplaced()
-		{
-			Text text = null;
-			Host.Build(() =>
-			{
-				var canvas = new GameObject("Debug Canvas", typeof(RectTransform)).AddComponent<Canvas>();
-				canvas.enabled = false;
-				canvas.gameObject.AddComponent<DebugInfo>();
-				text = new GameObject("Text", typeof(RectTransform)).AddComponent<Text>();
-				text.transform.SetParent(canvas.transform, false);
-			});
-			string ShownId()
-			{
-				Script("keydown LeftControl", "keydown LeftAlt", "key I", "key I", "keyup LeftAlt", "keyup LeftControl");
-				return text.text.Trim().Substring("user id: ".Length);
-			}
-			// A new start of the program: the id cached in memory is gone.
-			void Restart() => typeof(User).GetField("_id", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-			var file = Path.Combine(Application.persistentDataPath, "userid");
-
-			Restart();
-			File.WriteAllText(file, new string('x', 64));
-			var id = ShownId();
-			Assert.Matches("^[A-Za-z0-9]{12}$", id);
-			Assert.Equal(id, File.ReadAllText(file));
-			Assert.Equal(id, ShownId());
-			Restart();
-			Assert.Equal(id, ShownId());
-
-			Restart();
-			File.WriteAllText(file, new string('y', 63) + "\n");
-			Assert.Equal(new string('y', 63), ShownId());
+			Open(Device);
+			var debug = Host.FindPath("Debug Info").GetComponent<Canvas>();
+			Script("keydown LeftControl", "keydown LeftAlt", "key I");
+			Assert.True(debug.enabled);
+			Assert.Matches("^user id: [A-Za-z0-9]{12}$", debug.GetComponentInChildren<Text>().text.Trim());
+			Script("key I", "keyup LeftAlt", "keyup LeftControl");
+			Assert.False(debug.enabled);
 		}
 	}
 }

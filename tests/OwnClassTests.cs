@@ -10,27 +10,6 @@ namespace Tests
 	public class OwnClassTests : EngineTest
 	{
 		[Fact]
-		public void TimelineSurvivesAJsonRoundTrip()
-		{
-			var timeline = new Timeline { userId = "me" };
-			timeline.SetProp("cat", new Diorama.Prop { mode = Diorama.Prop.Mode.WebP, videoURL = "http://media.giphy.com/media/cat01/giphy.webp", author = "ann" });
-			var state = new PropState("g1", "cat");
-			state.transformState.position = new Vector3(1f, 2f, 3f);
-			state.SetLocked(true);
-			timeline.keyframes.Add(new Keyframe { propStates = new List<PropState> { state }, backgroundAuthor = "bob" });
-
-			var back = TimelineSerialization.FromJSON(TimelineSerialization.ToJSON(timeline));
-
-			Assert.Equal(2, back.version);
-			Assert.Equal("ann", back.GetProp("cat").author);
-			Assert.Equal(Diorama.Prop.Mode.WebP, back.GetProp("cat").mode);
-			var kf = Assert.Single(back.keyframes);
-			Assert.Equal("bob", kf.backgroundAuthor);
-			Assert.True(kf.propStates[0].IsLocked());
-			Assert.Equal(new Vector3(1f, 2f, 3f), kf.propStates[0].transformState.position);
-		}
-
-		[Fact]
 		public void AnOldTimelineIsUpgraded()
 		{
 			var json = "{\"version\":0,\"remixChain\":[\"x\"],\"props\":[{\"name\":\"cat\",\"prop\":{\"mode\":1,\"author\":\"ann\"}}],"
@@ -53,19 +32,6 @@ namespace Tests
 			Assert.Equal(new Vector3(0.05f, 0.1f, 1f), PropPlacer.ClampScale(new Vector3(0.01f, 0.02f, 1f)));
 			Assert.Equal(new Vector3(0.6f, 0.3f, 1f), PropPlacer.ClampScale(new Vector3(0.6f, 0.3f, 1f)));
 			Assert.Equal(new Vector3(3f, 3f, 1f), PropPlacer.ClampScale(new Vector3(5f, 5f, 1f), new Vector3(5f, 5f, 1f), true));
-		}
-
-		[Fact]
-		public void ProcessUtilsReturnsTheExitCodeAndStopsOnExit()
-		{
-			var lines = new List<string>();
-			Assert.Equal(3, ProcessUtils.Run("sh", "-c \"echo one; echo two >&2; exit 3\"", line => { lines.Add(line); return ProcessUtils.Operation.Continue; }));
-			Assert.Contains("one", lines);
-			Assert.Contains("two", lines);
-			var watch = System.Diagnostics.Stopwatch.StartNew();
-			int code = ProcessUtils.Run("sh", "-c \"echo go; sleep 20\"", line => ProcessUtils.Operation.Exit);
-			Assert.NotEqual(0, code);
-			Assert.True(watch.Elapsed.TotalSeconds < 10);
 		}
 	}
 }

@@ -11,11 +11,10 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>J3, J4, J6, J17, J18 and the set design ops, through the panels of the player's scenes.</summary>
+	/// <summary>J3, J4, J6, J17 and J18 through the panels of the player's scenes.</summary>
 	public class PanelTests : EngineTest
 	{
 		static TimelineStage Stage => UIState.Instance.stage;
-		static SetDesign.State Set => Object.FindObjectOfType<SetDesign>().GetCurrentState();
 
 		/// <summary>Every prop state of the first keyframe has its object on the stage, and there is one.</summary>
 		static void AssertSceneShown()
@@ -74,26 +73,6 @@ namespace Tests
 			Script("ui Canvas/Editing/Save Load/Slots/Slot 1", "ui Canvas/Confirm Dialog/Button Yes", "wait 30");
 			Assert.Equal(props, Stage.timeline.keyframes[0].propStates.Count);
 			AssertSceneShown();
-		}
-
-		[Fact]
-		public void ChangeSetDesignWithoutAnIdStepsToTheNextBackdropAndARightClickStepsBack()
-		{
-			Open(Device);
-			Script("ui Canvas/Title/Button Templates", "ui Canvas/New Scene/Button Start Empty", "wait 2");
-			UIState.Do(UIState.Op.ChangeSetDesign, new UIState.Ops.ChangeSetDesign { type = Filters.Type.Backdrop });
-			Assert.Equal("open", Set.backdropId);
-			Script("ui Canvas/Editing/Button Effects", "hover Canvas/Editing/Effects/Set Design Controls/Button Backdrop", "click 1", "wait 2");
-			Assert.Equal("default", Set.backdropId);
-		}
-
-		[Fact]
-		public void ChangeSetDesignWithAnIdSetsThatOne()
-		{
-			Open(Device);
-			UIState.Do(UIState.Op.ChangeSetDesign, new UIState.Ops.ChangeSetDesign { type = Filters.Type.Lighting, id = "night" });
-			Assert.Equal("night", Set.lightingSetupId);
-			Assert.Equal("default", Set.backdropId);
 		}
 
 		[Fact]

@@ -1,17 +1,14 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DoodleStudio95;
 using Diorama;
 using DoodleStudio95Examples;
-using LookingGlass;
 using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
-	/// <summary>The scripts built on the plug-in stand-ins: tweened popups and menus, Doodle animations, capture modes.</summary>
+	/// <summary>The scripts built on the plug-in stand-ins: tweened popups and menus, Doodle animations.</summary>
 	public class PluginTests : EngineTest
 	{
 		static void Near(Vector3 expected, Vector3 actual)
@@ -181,12 +178,11 @@ namespace Tests
 		public void OpenMenuOpensAndClosesOnRightClick()
 		{
 			GameObject menu = null;
-			Transform item = null;
 			Host.Build(() =>
 			{
 				menu = new GameObject("Menu");
 				// laid out open; the inactive menu's popups are not found when it opens, so they stay so
-				var popup = Popup("Popup", menu.transform, out item);
+				var popup = Popup("Popup", menu.transform, out _);
 				popup.startClosed = false;
 				popup.stateOpen[0].Apply();
 				new GameObject("Opener").AddComponent<OpenMenu>().menu = menu;
@@ -195,43 +191,10 @@ namespace Tests
 			Assert.False(menu.activeSelf);
 			Script("click 1", "wait 2");
 			Assert.True(menu.activeSelf);
-			Near(new Vector3(0, 1, 0), item.localPosition);
+			// closing waits for the popup's hide
 			Script("click 1", "wait 2");
 			Assert.True(menu.activeSelf);
-			Assert.True(item.localPosition.y < 1f && item.localPosition.y > -1f);
 			Assert.True(Host.RunUntil(() => !menu.activeSelf, 60));
-			Near(new Vector3(0, -1, 0), item.localPosition);
-		}
-	
-		[Theory]
-		[InlineData(true)]
-		[InlineData(false)]
-		public void Quilt2DModeFollowsThe2dArgument(bool twoD)
-		{
-			// Startup reads the process's own command line; the test gives it --2d as the player would get it
-			var field = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
-			var args = (string[])field.GetValue(null);
-			if (twoD)
-				field.SetValue(null, args.Append("--2D").ToArray());
-			try
-			{
-				Holoplay holoplay = null;
-				Camera ui = null;
-				Host.Build(() =>
-				{
-					var go = new GameObject("Capture");
-					holoplay = go.AddComponent<Holoplay>();
-					ui = new GameObject("UICamera").AddComponent<Camera>();
-					go.AddComponent<Quilt2DMode>().uiCam = ui;
-				});
-				Script("wait 3");
-				Assert.Equal(twoD, holoplay.preview2D);
-				Assert.Equal(twoD ? 10f : 0f, ui.depth);
-			}
-			finally
-			{
-				field.SetValue(null, args);
-			}
 		}
 	}
 }

@@ -10,53 +10,6 @@ namespace Tests
 {
 	public class UiTests : EngineTest
 	{
-		static void MainCamera()
-		{
-			var cam = new GameObject("Camera").AddComponent<Camera>();
-			cam.tag = "MainCamera";
-			cam.transform.position = new Vector3(0f, 0f, -10f);
-		}
-
-		static SelectableObject Selectable(string name, float x, List<string> log)
-		{
-			var go = new GameObject(name);
-			go.transform.position = new Vector3(x, 0f, 0f);
-			go.AddComponent<BoxCollider>();
-			var s = go.AddComponent<SelectableObject>();
-			s.onHoverEnter = new UnityEvent();
-			s.onHoverExit = new UnityEvent();
-			s.onSelect = new UnityEvent();
-			s.onUnselect = new UnityEvent();
-			s.onSelect.AddListener(() => log.Add("select " + name));
-			s.onUnselect.AddListener(() => log.Add("unselect " + name));
-			return s;
-		}
-
-		[Fact]
-		public void SelectableObjectIsSelectedByAClickOnItsColliderOneAtATime()
-		{
-			var log = new List<string>();
-			SelectableObject a = null, b = null;
-			Host.Build(() =>
-			{
-				MainCamera();
-				a = Selectable("A", -2f, log);
-				b = Selectable("B", 2f, log);
-				b.toggle = true;
-			});
-			Script("wait 1", "mouse 5 5", "click 0", "wait 1");
-			Assert.Empty(log);
-			Script("hover A", "click 0", "wait 1");
-			Assert.Equal(new[] { "select A" }, log);
-			Assert.Same(a, SelectableObjectManager.instance.currentSelectedObject);
-			Script("hover B", "click 0", "wait 1");
-			Assert.Equal(new[] { "select A", "select B", "unselect A" }, log);
-			Assert.Same(b, SelectableObjectManager.instance.currentSelectedObject);
-			Script("click 0", "wait 1");
-			Assert.Equal("unselect B", log[^1]);
-			Assert.Null(SelectableObjectManager.instance.currentSelectedObject);
-		}
-
 		[Fact]
 		public void PinchMoveCarriesTheNearObjectWhileEnabled()
 		{

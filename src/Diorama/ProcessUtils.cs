@@ -36,7 +36,7 @@ namespace Diorama
 					lock (gate)
 					{
 						if (onOutputLine(e.Data) == Operation.Exit && !process.HasExited)
-							process.Kill(true);
+							process.Kill();
 					}
 				};
 				process.OutputDataReceived += handler;

@@ -1,6 +1,8 @@
-// The GIPHY API's answers as GIFYSearch reads them with JsonUtility: only the fields the program uses.
 namespace Diorama.GIFYAPI
 {
+	/// <summary>
+	/// The GIPHY API's answers as GIFYSearch reads them with JsonUtility: only the fields the program uses.
+	/// </summary>
 	[System.Serializable]
 	public class SearchResult
 	{

@@ -1,4 +1,3 @@
-// Keeps each web answer and its ETag on disk, so a repeated request can be answered 304 and served from the cache.
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -9,7 +8,8 @@ using UnityEngine.Networking;
 namespace Diorama
 {
 	/// <summary>
-	/// Set on a request with SetCacheable, which sends the stored ETag as If-None-Match. A 200 answer
+	/// Keeps each web answer and its ETag on disk, so a repeated request can be answered 304 and
+	/// served from the cache. Set on a request with SetCacheable, which sends the stored ETag as If-None-Match. A 200 answer
 	/// with an ETag is stored under temporaryCachePath; a 304 answer hands back the stored bytes as data.
 	/// </summary>
 	public class CacheableDownloadHandler : DownloadHandlerScript
@@ -35,14 +35,11 @@ namespace Diorama
 		{
 			var dir = Path.Combine(Application.temporaryCachePath, "WebCache");
 			Directory.CreateDirectory(dir);
-			var hash = SHA1.HashData(Encoding.UTF8.GetBytes(url ?? ""));
-			return Path.Combine(dir, Convert.ToHexString(hash));
-		}
-
-		protected override void ReceiveContentLengthHeader(ulong contentLength)
-		{
-			if (contentLength < int.MaxValue)
-				received.Capacity = Math.Max(received.Capacity, (int)contentLength);
+			using (var sha1 = SHA1.Create())
+			{
+				var hash = sha1.ComputeHash(Encoding.UTF8.GetBytes(url ?? ""));
+				return Path.Combine(dir, BitConverter.ToString(hash).Replace("-", ""));
+			}
 		}
 
 		protected override bool ReceiveData(byte[] buffer, int dataLength)

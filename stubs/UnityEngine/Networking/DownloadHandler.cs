@@ -25,15 +25,6 @@ namespace UnityEngine.Networking
 			return true;
 		}
 
-		protected virtual void ReceiveContentLengthHeader(ulong contentLength)
-		{
-			ReceiveContentLength((int)Math.Min(contentLength, int.MaxValue));
-		}
-
-		protected virtual void ReceiveContentLength(int contentLength)
-		{
-		}
-
 		/// <summary>Called once the whole body has arrived.</summary>
 		protected virtual void CompleteContent()
 		{
@@ -48,11 +39,6 @@ namespace UnityEngine.Networking
 		internal bool Receive(byte[] chunk, int length)
 		{
 			return ReceiveData(chunk, length);
-		}
-
-		internal void ContentLength(ulong length)
-		{
-			ReceiveContentLengthHeader(length);
 		}
 
 		internal void Complete()

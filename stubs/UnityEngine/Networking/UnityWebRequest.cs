@@ -34,7 +34,6 @@ namespace UnityEngine.Networking
 		Dictionary<string, string> responseHeaders;
 		CancellationTokenSource cancel;
 		UnityWebRequestAsyncOperation operation;
-		ulong contentLength;
 		string reasonPhrase;
 		bool done, pumping;
 
@@ -193,18 +192,13 @@ namespace UnityEngine.Networking
 				active.Remove(this);
 		}
 
-		void Headers(long code, string reason, Dictionary<string, string> headers, long? length)
+		void Headers(long code, string reason, Dictionary<string, string> headers)
 		{
 			pending.Enqueue(() =>
 			{
 				responseCode = code;
 				reasonPhrase = reason;
 				responseHeaders = headers;
-				if (length.HasValue)
-				{
-					contentLength = (ulong)length.Value;
-					downloadHandler?.ContentLength(contentLength);
-				}
 			});
 		}
 
@@ -249,7 +243,7 @@ namespace UnityEngine.Networking
 				End("Cannot connect to destination host");
 				return;
 			}
-			Headers(200, "OK", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["Content-Length"] = bytes.Length.ToString() }, bytes.Length);
+			Headers(200, "OK", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["Content-Length"] = bytes.Length.ToString() });
 			if (bytes.Length > 0)
 				Body(bytes);
 			End(null);
@@ -267,7 +261,7 @@ namespace UnityEngine.Networking
 					var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 					foreach (var h in response.Headers.Concat(response.Content.Headers))
 						headers[h.Key] = string.Join(", ", h.Value);
-					Headers((long)response.StatusCode, response.ReasonPhrase, headers, response.Content.Headers.ContentLength);
+					Headers((long)response.StatusCode, response.ReasonPhrase, headers);
 					using (var stream = await response.Content.ReadAsStreamAsync(token))
 					{
 						var buffer = new byte[64 * 1024];

@@ -461,7 +461,6 @@ namespace Diorama
                     OnGIFClicked(resultSlotIndex);
                 });
                 webpAnimator.DidDragGIF += url => OnGIFDragged(resultSlotIndex);
-                webpAnimator.DidBeginDrag += () => OnGIFBeginDrag(resultSlotIndex);
                 webpAnimator.DidEndDrag += broken => OnGIFEndDrag(resultSlotIndex, broken);
 
                 var gif = gifs[resultSlotIndex];
@@ -565,7 +564,6 @@ namespace Diorama
                     OnGIFClicked(resultSlotIndex);
                 });
                 newItem.DidDragGIF += url => OnGIFDragged(resultSlotIndex);
-                newItem.DidBeginDrag += () => OnGIFBeginDrag(resultSlotIndex);
                 newItem.DidEndDrag += broken => OnGIFEndDrag(resultSlotIndex, broken);
 
                 var url = new_urls[i];

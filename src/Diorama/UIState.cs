@@ -164,29 +164,15 @@ namespace Diorama
 		}
 
 		/// <summary>
-		/// Shows the state's panel and lets the stage be edited only in the Editing states. With
-		/// animate, panels that have a PopupAnimator pop in and out; otherwise they switch at once.
+		/// Shows the state's panel and lets the stage be edited only in the Editing states. Panels
+		/// switch at once, whatever animate says: none of them animates.
 		/// </summary>
 		public void ChangeState(State newState, bool animate = true)
 		{
 			state = newState;
 			bool editing = newState == State.Editing || newState == State.Editing_NoStickerPropSelected;
 			foreach (var p in panels)
-			{
-				bool show = p.state == newState || (editing && p.state == State.Editing);
-				var popup = p.panel.GetComponent<PopupAnimator>();
-				if (animate && popup && show != p.panel.activeSelf)
-				{
-					if (show)
-						popup.Show();
-					else
-						popup.Hide();
-				}
-				else
-				{
-					p.panel.SetActive(show);
-				}
-			}
+				p.panel.SetActive(p.state == newState || (editing && p.state == State.Editing));
 			if (stage)
 				stage.IsEditing = editing;
 			if (placer)

@@ -43,20 +43,10 @@ namespace FFmpegOut
 			{
 				UseShellExecute = false,
 				RedirectStandardInput = true,
-				RedirectStandardError = true,
 			};
 			process = Process.Start(info);
-			process.ErrorDataReceived += (s, e) =>
-			{
-				if (!string.IsNullOrEmpty(e.Data))
-					Error += e.Data + "\n";
-			};
-			process.BeginErrorReadLine();
 			input = process.StandardInput.BaseStream;
 		}
-
-		/// <summary>What ffmpeg reported on its error output.</summary>
-		public string Error { get; private set; } = "";
 
 		public void Write(byte[] data)
 		{

@@ -42,8 +42,6 @@ namespace LookingGlass
 			if (pipe == null)
 				return;
 			pipe.Close();
-			if (pipe.Error.Length > 0)
-				Debug.LogError("ffmpeg: " + pipe.Error);
 			pipe = null;
 			outputPath = recording;
 		}
@@ -78,7 +76,7 @@ namespace LookingGlass
 			}
 			catch (IOException e)
 			{
-				Debug.LogError("ffmpeg stopped: " + e.Message + " " + pipe.Error);
+				Debug.LogError("ffmpeg stopped: " + e.Message);
 				Cancel();
 			}
 		}

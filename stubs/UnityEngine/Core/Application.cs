@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: Application (the player folder's paths, product name, platform,
 // Quit, OpenURL, the log callback), Debug (to standard output) and Screen.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -93,12 +92,8 @@ namespace UnityEngine
 
 		public static event LogCallback logMessageReceived;
 
-		/// <summary>Every URL the program asked the desktop to open, in order.</summary>
-		public static readonly List<string> openedURLs = new List<string>();
-
 		public static void OpenURL(string url)
 		{
-			openedURLs.Add(url);
 			Debug.Log("OpenURL: " + url);
 		}
 

@@ -18,11 +18,6 @@ namespace UnityEngine
 
 		public static Vector3 mousePosition { get; internal set; }
 
-		public static Vector2 mouseScrollDelta
-		{
-			get { return scroll; }
-		}
-
 		public static string inputString { get; internal set; } = "";
 
 		public static bool GetMouseButton(int button)

@@ -31,7 +31,8 @@ namespace UnityEngine
 			}
 			// As Unity: a JPEG loads as RGB24, other images as ARGB32.
 			bool jpeg = data.Length > 1 && data[0] == 0xFF && data[1] == 0xD8;
-			tex.Reinitialize(image.Width, image.Height, jpeg ? TextureFormat.RGB24 : TextureFormat.ARGB32, tex.m_MipChain);
+			tex.m_Format = jpeg ? TextureFormat.RGB24 : TextureFormat.ARGB32;
+			tex.Reinitialize(image.Width, image.Height);
 			var px = tex.pixels;
 			int w = image.Width, h = image.Height;
 			for (int y = 0; y < h; y++)

@@ -12,13 +12,6 @@ namespace UnityEngine
 		Area = 3
 	}
 
-	public enum LightShadows
-	{
-		None = 0,
-		Hard = 1,
-		Soft = 2
-	}
-
 	public enum FogMode
 	{
 		Linear = 1,
@@ -58,8 +51,6 @@ namespace UnityEngine
 			fogStartDistance = 0f;
 			fogEndDistance = 300f;
 			ambientIntensity = 1f;
-			ambientLight = new Color(0.212f, 0.227f, 0.259f, 1f);
-			reflectionIntensity = 1f;
 		}
 
 		public static Material skybox { get; set; }
@@ -70,8 +61,6 @@ namespace UnityEngine
 		public static float fogStartDistance { get; set; }
 		public static float fogEndDistance { get; set; }
 		public static float ambientIntensity { get; set; }
-		public static Color ambientLight { get; set; }
-		public static float reflectionIntensity { get; set; }
 	}
 
 	public sealed class ReflectionProbe : Behaviour
@@ -79,12 +68,10 @@ namespace UnityEngine
 		static int nextRender = 1;
 
 		public Rendering.ReflectionProbeRefreshMode refreshMode { get; set; }
-		public int renderCount { get; private set; }
 
 		/// <summary>Starts a render of the probe; returns its id (it finishes at once: nothing is drawn).</summary>
 		public int RenderProbe(RenderTexture targetTexture = null)
 		{
-			renderCount++;
 			return nextRender++;
 		}
 	}

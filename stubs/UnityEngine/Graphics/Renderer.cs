@@ -4,14 +4,6 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-	public enum ShadowCastingMode
-	{
-		Off = 0,
-		On = 1,
-		TwoSided = 2,
-		ShadowsOnly = 3
-	}
-
 	public enum ReflectionProbeRefreshMode
 	{
 		OnAwake = 0,

@@ -64,8 +64,8 @@ namespace UnityEngine
 	{
 		/// <summary>The pixels, row 0 at the bottom as Unity keeps them; null once no longer readable.</summary>
 		internal Color32[] pixels;
-		TextureFormat m_Format;
-		internal bool m_MipChain;
+		internal TextureFormat m_Format;
+		bool m_MipChain;
 
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false)
 		{
@@ -272,13 +272,6 @@ namespace UnityEngine
 		{
 			Allocate(width, height);
 			return true;
-		}
-
-		public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-		{
-			m_Format = format;
-			m_MipChain = hasMipMap;
-			return Reinitialize(width, height);
 		}
 	}
 

@@ -148,43 +148,12 @@ namespace UnityEngine.UI
 
 	public class CanvasScaler : UIBehaviour
 	{
-		public enum ScaleMode
-		{
-			ConstantPixelSize = 0,
-			ScaleWithScreenSize = 1,
-			ConstantPhysicalSize = 2
-		}
-
-		public enum ScreenMatchMode
-		{
-			MatchWidthOrHeight = 0,
-			Expand = 1,
-			Shrink = 2
-		}
-
-		public ScaleMode uiScaleMode { get; set; }
 		public float scaleFactor { get; set; } = 1f;
-		public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-		public ScreenMatchMode screenMatchMode { get; set; }
-		public float matchWidthOrHeight { get; set; }
 		public float referencePixelsPerUnit { get; set; } = 100f;
 
 		internal float ScaleFor(RenderMode mode)
 		{
-			if (mode == RenderMode.WorldSpace)
-				return 1f;
-			if (uiScaleMode != ScaleMode.ScaleWithScreenSize)
-				return scaleFactor;
-			float w = Screen.width / referenceResolution.x, h = Screen.height / referenceResolution.y;
-			switch (screenMatchMode)
-			{
-				case ScreenMatchMode.Expand:
-					return Mathf.Min(w, h);
-				case ScreenMatchMode.Shrink:
-					return Mathf.Max(w, h);
-				default:
-					return Mathf.Pow(2f, Mathf.Lerp(Mathf.Log(w, 2f), Mathf.Log(h, 2f), matchWidthOrHeight));
-			}
+			return mode == RenderMode.WorldSpace ? 1f : scaleFactor;
 		}
 	}
 
@@ -708,13 +677,5 @@ namespace UnityEngine.UI
 			if (textComponent != null)
 				textComponent.text = value;
 		}
-	}
-}
-
-namespace UnityEngine.UI.Extensions
-{
-	/// <summary>The scripts import this namespace (the Unity UI Extensions package) but use nothing from it.</summary>
-	internal static class Imported
-	{
 	}
 }

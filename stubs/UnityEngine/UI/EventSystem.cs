@@ -17,13 +17,10 @@ namespace UnityEngine.EventSystems
 	public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
 	public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
 	public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-	public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
-	public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 	public interface IUpdateSelectedHandler : IEventSystemHandler { void OnUpdateSelected(BaseEventData eventData); }
 	public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
 	public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 	public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-	public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
 	public abstract class UIBehaviour : MonoBehaviour
 	{
@@ -96,7 +93,6 @@ namespace UnityEngine.EventSystems
 		public Vector2 pressPosition { get; set; }
 		public float clickTime { get; set; }
 		public int clickCount { get; set; }
-		public Vector2 scrollDelta { get; set; }
 		public bool useDragThreshold { get; set; }
 		public bool dragging { get; set; }
 		public InputButton button { get; set; }
@@ -117,11 +113,6 @@ namespace UnityEngine.EventSystems
 		public bool IsPointerMoving()
 		{
 			return delta.sqrMagnitude > 0f;
-		}
-
-		public bool IsScrolling()
-		{
-			return scrollDelta.sqrMagnitude > 0f;
 		}
 
 		public override string ToString()
@@ -179,13 +170,10 @@ namespace UnityEngine.EventSystems
 		public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag(Data<PointerEventData>(d));
 		public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag(Data<PointerEventData>(d));
 		public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag(Data<PointerEventData>(d));
-		public static EventFunction<IDropHandler> dropHandler { get; } = (h, d) => h.OnDrop(Data<PointerEventData>(d));
-		public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(Data<PointerEventData>(d));
 		public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler { get; } = (h, d) => h.OnUpdateSelected(d);
 		public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
 		public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
 		public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
-		public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
 
 		static List<T> Handlers<T>(GameObject go) where T : IEventSystemHandler
 		{
@@ -524,7 +512,7 @@ namespace UnityEngine.EventSystems
 			return data;
 		}
 
-		/// <summary>Brings the mouse's pointer data up to date: position, delta, scroll and what is under it.</summary>
+		/// <summary>Brings the mouse's pointer data up to date: position, delta and what is under it.</summary>
 		protected PointerEventData UpdateMousePointer(int id, PointerEventData.InputButton button, List<RaycastResult> hits)
 		{
 			bool created = GetPointerData(id, out var data, true);
@@ -532,7 +520,6 @@ namespace UnityEngine.EventSystems
 			Vector2 pos = Input.mousePosition;
 			data.delta = created ? Vector2.zero : pos - data.position;
 			data.position = pos;
-			data.scrollDelta = Input.mouseScrollDelta;
 			data.button = button;
 			data.pointerCurrentRaycast = FindFirstRaycast(hits);
 			return data;
@@ -568,8 +555,6 @@ namespace UnityEngine.EventSystems
 				ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
 				if (data.eligibleForClick && data.pointerPress != null && data.pointerPress == ExecuteEvents.GetEventHandler<IPointerClickHandler>(over))
 					ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
-				else if (data.dragging && data.pointerDrag != null)
-					ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.dropHandler);
 				data.eligibleForClick = false;
 				data.pointerPress = null;
 				data.rawPointerPress = null;
@@ -602,7 +587,7 @@ namespace UnityEngine.EventSystems
 			ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
 		}
 
-		/// <summary>The mouse: hover with the left button's data, then each button's press and drag, then scroll.</summary>
+		/// <summary>The mouse: hover with the left button's data, then each button's press and drag.</summary>
 		protected virtual void ProcessMouseEvent()
 		{
 			eventSystem.RaycastAll(GetPointerDataForRaycast(), m_RaycastResultCache);
@@ -617,8 +602,6 @@ namespace UnityEngine.EventSystems
 			ProcessDrag(right, 1);
 			ProcessButton(middle, 2);
 			ProcessDrag(middle, 2);
-			if (left.IsScrolling())
-				ExecuteEvents.ExecuteHierarchy(left.pointerCurrentRaycast.gameObject, left, ExecuteEvents.scrollHandler);
 		}
 
 		PointerEventData GetPointerDataForRaycast()
@@ -634,7 +617,7 @@ namespace UnityEngine.EventSystems
 		}
 	}
 
-	/// <summary>Mouse and keyboard: the selected object gets its update event, then the pointer is processed, then submit (Return) or cancel (Escape) unless the update used the keys.</summary>
+	/// <summary>Mouse and keyboard: the selected object gets its update event, then the pointer is processed, then submit (Return) unless the update used the keys.</summary>
 	public class StandaloneInputModule : PointerInputModule
 	{
 		public override void Process()
@@ -652,8 +635,6 @@ namespace UnityEngine.EventSystems
 			{
 				if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
 					ExecuteEvents.Execute(es.currentSelectedGameObject, GetBaseEventData(), ExecuteEvents.submitHandler);
-				if (Input.GetKeyDown(KeyCode.Escape))
-					ExecuteEvents.Execute(es.currentSelectedGameObject, GetBaseEventData(), ExecuteEvents.cancelHandler);
 			}
 		}
 	}

@@ -63,7 +63,7 @@ namespace Tests
 			Assert.Contains("one", lines);
 			Assert.Contains("two", lines);
 			var watch = System.Diagnostics.Stopwatch.StartNew();
-			int code = ProcessUtils.Run("sh", "-c \"echo go; sleep 20\"", line => ProcessUtils.Operation.Exit);
+			int code = ProcessUtils.Run("sh", "-c \"echo go; exec sleep 20\"", line => ProcessUtils.Operation.Exit);
 			Assert.NotEqual(0, code);
 			Assert.True(watch.Elapsed.TotalSeconds < 10);
 		}

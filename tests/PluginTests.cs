@@ -115,13 +115,18 @@ namespace Tests
 			}
 		}
 	
-		[Fact]
-		public void RespawnOnOppositeEndMirrorsTheTarget()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void RespawnOnOppositeEndMirrorsTheTarget(bool rigidbody)
 		{
 			Transform target = null;
 			Host.Build(() =>
 			{
 				target = new GameObject("Target").transform;
+				target.gameObject.AddComponent<BoxCollider>();
+				if (rigidbody)
+					target.gameObject.AddComponent<Rigidbody>();
 				var area = new GameObject("Area");
 				area.transform.localScale = new Vector3(10, 10, 10);
 				area.AddComponent<RespawnOnOppositeEnd>().target = target;

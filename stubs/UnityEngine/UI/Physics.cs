@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: colliders, Rigidbody (a marker), RaycastHit and Physics queries with
-// layer masks; OnMouseEnter/Over/Exit/Down/Drag/Up/UpAsButton from Camera.main's ray under the pointer.
+// layer masks; OnMouseEnter/Over/Exit/Down/Drag/Up/UpAsButton from Camera.main's ray under the pointer;
+// OnTriggerExit when a collider of an object with a Rigidbody leaves a trigger's bounds.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -229,6 +230,32 @@ namespace UnityEngine
 				if (pressed == over)
 					SendMouse(pressed, "OnMouseUpAsButton");
 			}
+		}
+
+		static HashSet<(Collider trigger, Collider other)> touching = new HashSet<(Collider, Collider)>();
+
+		/// <summary>OnTriggerExit(other), once a frame before Update, to a trigger's object when a collider of an object with a Rigidbody stops touching its bounds.</summary>
+		internal static void SendTriggerMessages()
+		{
+			var all = Candidates(AllLayers, QueryTriggerInteraction.Collide).ToList();
+			var now = new HashSet<(Collider, Collider)>();
+			foreach (var t in all.Where(c => c.isTrigger))
+				foreach (var o in all.Where(c => c != t && c.GetComponentInParent<Rigidbody>() != null))
+					if (Touch(t.bounds, o.bounds))
+						now.Add((t, o));
+			foreach (var (t, o) in touching)
+				if (!now.Contains((t, o)) && t.Live && o.Live)
+					foreach (var mb in t.GetComponents<MonoBehaviour>())
+						Host.Send(mb, "OnTriggerExit", o);
+			touching = now;
+		}
+
+		static bool Touch(Bounds a, Bounds b)
+		{
+			for (int i = 0; i < 3; i++)
+				if (a.min[i] > b.max[i] || b.min[i] > a.max[i])
+					return false;
+			return true;
 		}
 
 		static void SendMouse(GameObject go, string message)

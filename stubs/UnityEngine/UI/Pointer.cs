@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: the UI part's frame hooks (canvases fit the screen, OnMouse messages,
-// the event system's input) and the input-script commands ui, hover and type.
+// Stand-in for the Unity engine: the UI part's frame hooks (canvases fit the screen, OnMouse and
+// OnTriggerExit messages, the event system's input) and the input-script commands ui, hover and type.
 #pragma warning disable CA2255 // the UI hooks must be in place before the first frame
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,6 +28,7 @@ namespace UnityEngine
 		{
 			Canvas.FitAll();
 			Physics.SendMouseMessages();
+			Physics.SendTriggerMessages();
 			var es = EventSystem.current;
 			if (es != null && es.isActiveAndEnabled)
 				es.Tick();

@@ -89,7 +89,7 @@ public class TimelineUndo : MonoBehaviour {
         // If LoadTimeline raised DidUndoableChange, SaveState would push a state and clear redo.
         // These counts detect that.
         int undoStateCount = undoStates.Count, redoStateCount = redoStates.Count;
-        timelineStage.LoadTimeline(to, false, false, null, true);
+        timelineStage.LoadTimeline(CloneTimeline(to), false, false, null, true);
         if (undoStates.Count != undoStateCount) {
             Debug.LogError("undo state count changed during LoadTimeline");
         }
@@ -109,7 +109,7 @@ public class TimelineUndo : MonoBehaviour {
         redoStates.RemoveAt(redoStates.Count - 1);
         // The redone state becomes the current top of the undo list again.
         undoStates.Add(to);
-        timelineStage.LoadTimeline(to, false, false, null, true);
+        timelineStage.LoadTimeline(CloneTimeline(to), false, false, null, true);
         UpdateUndoState();
         return true;
     }

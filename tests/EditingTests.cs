@@ -119,6 +119,7 @@ namespace Tests
 		{
 			Edit();
 			var cat = Props.Single();
+			var p = cat.transform.position;
 			Script(At(cat.transform), "click 0", "wait 2");
 			Drag(0, 200f, 0f);
 			var q = cat.transform.position;
@@ -133,6 +134,13 @@ namespace Tests
 			Assert.Equal(q, Cat(), new V(0.01f));
 			Script("keydown LeftShift", "key Z", "wait 2", "keyup LeftShift", "keyup LeftControl");
 			Assert.Equal(r, Cat(), new V(0.01f));
+			// A move after an undo changes no stored state; the opened template is the first state.
+			Script("keydown LeftControl", "key Z", "wait 2", "keyup LeftControl", At(stage.transform.Find("cat-1")), "click 0", "wait 2");
+			Drag(0, 0f, 100f);
+			Script("keydown LeftControl", "key Z", "wait 2");
+			Assert.Equal(q, Cat(), new V(0.01f));
+			Script("key Z", "wait 2", "keyup LeftControl");
+			Assert.Equal(p, Cat(), new V(0.01f));
 		}
 
 		[Fact]

@@ -145,7 +145,7 @@ namespace Diorama
 
 		void OnGIFClicked(int n) {
 			Analytics.ChoseTemplate(urls[n]);
-			stage.LoadTimeline(timelines[n], false, false, null, true);
+			stage.LoadTimelineAndSaveUndoState(timelines[n]);
 			uiState.ChangeState(UIState.State.Editing, false);
 		}
 

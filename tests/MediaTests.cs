@@ -33,7 +33,8 @@ namespace Tests
 		[Fact]
 		public void J15ASelectedDepthPhotoBuildsTheMeshAndADroppedOneJoinsTheList()
 		{
-			OpenEmpty();
+			Open(Device);
+			Script("ui Canvas/Title/Button Templates", "wait 5", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 10");
 			// The sample pair, as the first listing copies it (once a process).
 			foreach (var file in Directory.GetFiles(RGBDImages.streamingAssetsImgsDir()))
 				File.Copy(file, Path.Combine(RGBDImages.imgsDir(), Path.GetFileName(file)), true);
@@ -44,6 +45,10 @@ namespace Tests
 			Assert.EndsWith("sample.jpg", mesh.rgdbImagePath);
 			Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Depth").GetComponent<Slider>().value = 0.8f;
 			Assert.Equal(0.8f, Stage.RGBDPropState.rgbdState.DepthExtrusion);
+			var prop = mesh.GetComponentInParent<PlaceableProp>();
+			Assert.Equal(Stage.RGBDPropState.guid, prop.name);
+			Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Focus").GetComponent<Slider>().value = 0.9f;
+			Assert.Equal(0.9f, PropPlacer.Instance.GetZRatio(prop), 0.01f);
 
 			var photo = Path.Combine(temp, "photo.jpg");
 			File.Copy(mesh.rgdbImagePath, photo);

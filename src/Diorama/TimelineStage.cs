@@ -330,8 +330,7 @@ public class TimelineStage : MonoBehaviour {
 
             prp._propRenderer = rend;
         } else if(prop.mode == Prop.Mode.RGBD) {
-            // This searches the stage's children, not the new object.
-            RGBDMesh rgbdMesh = GetComponentInChildren<RGBDMesh>();
+            RGBDMesh rgbdMesh = newGO.GetComponentInChildren<RGBDMesh>();
             rgbdMesh.enabled = true;
             rgbdMesh.gameObject.GetComponent<MeshRenderer>().enabled = true;
             prp._propRenderer = rgbdMesh.gameObject.GetComponent<MeshRenderer>();

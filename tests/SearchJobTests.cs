@@ -91,7 +91,7 @@ namespace Tests
 			var set = Object.FindObjectOfType<SetDesign>();
 			Assert.Equal("http://media.giphy.com/media/beach01/giphy.webp", set.GetCurrentState().backgroundURL);
 			var stage = UIState.Instance.stage;
-			Assert.Equal("standin", stage.timeline.keyframes[stage.CurrentKeyframeIndex()].backgroundAuthor);
+			Assert.Equal("sunnyside", stage.timeline.keyframes[stage.CurrentKeyframeIndex()].backgroundAuthor);
 			RunUntil(() => set.backgroundAnimator.gameObject.activeSelf && set.backgroundAnimator.LoadedFirstFrame);
 		}
 

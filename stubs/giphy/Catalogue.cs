@@ -8,17 +8,18 @@ using System.Security.Cryptography;
 namespace GiphyStandIn
 {
 	/// <summary>
-	/// One catalogue file. Its id and tags come from the file name, its size from the WebP header.
+	/// One catalogue file. Its id and tags come from the file name, its author from authors.txt, its
+	/// size from the WebP header.
 	/// </summary>
 	public sealed class CatalogueEntry
 	{
 		public string Id;
 		public string[] Tags;
+		public string Author;
 		public string FileName;
 		public byte[] Webp;
 		public int Width;
 		public int Height;
-		public int Frames;
 		public string WebpETag;
 
 		// The still frame (<same name>.gif beside the webp), or null when there is none.
@@ -26,19 +27,16 @@ namespace GiphyStandIn
 		public int StillWidth;
 		public int StillHeight;
 		public string StillETag;
-
-		public string Title
-		{
-			get { return string.Join(" ", Tags); }
-		}
 	}
 
 	/// <summary>
 	/// The catalogue folder: every <c>&lt;id&gt;__&lt;tag&gt;_&lt;tag&gt;_....webp</c> file, where the id
 	/// is letters and digits only (TimelineLocal reads it back with <c>(\w+)</c> and GetIdFromURL
 	/// takes it as a path segment) and the tags are lower-case letters and digits separated by
-	/// single underscores. A <c>.gif</c> with the same name beside it is the still frame. Other
-	/// files are ignored; a badly named or unreadable .webp is an error.
+	/// single underscores. A <c>.gif</c> with the same name beside it is the still frame. authors.txt
+	/// names each id's author (the GIPHY user who posted it), one "id author" a line, "#" lines
+	/// left out. Other files are ignored; a badly named or unreadable .webp, or one with no author,
+	/// is an error.
 	/// </summary>
 	public sealed class Catalogue
 	{
@@ -52,10 +50,13 @@ namespace GiphyStandIn
 			{
 				throw new DirectoryNotFoundException("GIPHY stand-in: no catalogue folder " + dir);
 			}
+			Dictionary<string, string> authors = File.ReadLines(Path.Combine(dir, "authors.txt")).Where(l => !l.StartsWith("#"))
+				.Select(l => l.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)).Where(p => p.Length == 2)
+				.ToDictionary(p => p[0], p => p[1], StringComparer.Ordinal);
 			var entries = new List<CatalogueEntry>();
 			foreach (string path in Directory.GetFiles(dir, "*.webp").OrderBy(p => Path.GetFileName(p), StringComparer.Ordinal))
 			{
-				CatalogueEntry e = Load(path);
+				CatalogueEntry e = Load(path, authors);
 				if (byId.ContainsKey(e.Id))
 				{
 					throw new InvalidDataException("GIPHY stand-in: id " + e.Id + " used twice in " + dir);
@@ -119,7 +120,7 @@ namespace GiphyStandIn
 			return words.ToArray();
 		}
 
-		static CatalogueEntry Load(string path)
+		static CatalogueEntry Load(string path, Dictionary<string, string> authors)
 		{
 			string name = Path.GetFileNameWithoutExtension(path);
 			int sep = name.IndexOf("__", StringComparison.Ordinal);
@@ -137,9 +138,13 @@ namespace GiphyStandIn
 			var e = new CatalogueEntry();
 			e.Id = id;
 			e.Tags = tags;
+			if (!authors.TryGetValue(id, out e.Author))
+			{
+				throw new InvalidDataException("GIPHY stand-in: no author for " + id + " in authors.txt");
+			}
 			e.FileName = Path.GetFileName(path);
 			e.Webp = File.ReadAllBytes(path);
-			ReadWebPSize(e.Webp, path, out e.Width, out e.Height, out e.Frames);
+			ReadWebPSize(e.Webp, path, out e.Width, out e.Height);
 			e.WebpETag = ETagOf(e.Webp);
 
 			string still = Path.ChangeExtension(path, ".gif");
@@ -165,13 +170,11 @@ namespace GiphyStandIn
 
 		/// <summary>
 		/// Canvas size from a WebP file: the VP8X chunk (extended and animated files), else the
-		/// VP8 (lossy) or VP8L (lossless) bitstream header. Frames counts the ANMF chunks (1 when
-		/// not animated).
+		/// VP8 (lossy) or VP8L (lossless) bitstream header.
 		/// </summary>
-		static void ReadWebPSize(byte[] b, string path, out int width, out int height, out int frames)
+		static void ReadWebPSize(byte[] b, string path, out int width, out int height)
 		{
 			width = height = 0;
-			frames = 0;
 			if (b.Length < 30 || Ascii(b, 0) != "RIFF" || Ascii(b, 8) != "WEBP")
 			{
 				throw new InvalidDataException("GIPHY stand-in: " + path + " is not a WebP file");
@@ -206,20 +209,12 @@ namespace GiphyStandIn
 					height = 1 + ((bits >> 14) & 0x3fff);
 					sized = true;
 				}
-				if (fourcc == "ANMF")
-				{
-					frames++;
-				}
 				// Chunks are padded to an even length.
 				pos = data + size + (size & 1);
 			}
 			if (!sized || width <= 0 || height <= 0)
 			{
 				throw new InvalidDataException("GIPHY stand-in: no canvas size in WebP file " + path);
-			}
-			if (frames == 0)
-			{
-				frames = 1;
 			}
 		}
 

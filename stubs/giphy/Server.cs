@@ -37,7 +37,7 @@ namespace GiphyStandIn
 	/// <item>GET /v1/gifs?ids=a,b,c: those files in the order asked, unknown ids left out; no ids: 400.</item>
 	/// <item>GET /media/&lt;id&gt;/giphy.webp: the WebP file; /media/&lt;id&gt;/giphy_s.gif: its still
 	/// GIF, when the catalogue has one. Both carry an ETag; a matching If-None-Match gets 304.</item>
-	/// <item>Anything else: 404; a method other than GET or HEAD: 405.</item>
+	/// <item>Anything else: 404.</item>
 	/// </list>
 	/// </summary>
 	public sealed class Server : IDisposable
@@ -168,11 +168,6 @@ namespace GiphyStandIn
 		Task Route(HttpContext context)
 		{
 			HttpRequest request = context.Request;
-			if (request.Method != "GET" && request.Method != "HEAD")
-			{
-				context.Response.Headers["Allow"] = "GET, HEAD";
-				return Text(context, 405, "Method Not Allowed");
-			}
 			string[] seg = request.Path.Value.Split('/', StringSplitOptions.RemoveEmptyEntries);
 			IQueryCollection query = request.Query;
 
@@ -196,7 +191,7 @@ namespace GiphyStandIn
 					return Json(context, 400, Error(400, "ids is required"));
 				}
 				List<CatalogueEntry> found = ids.Split(',').Select(id => Catalogue.Find(id.Trim())).Where(e => e != null).ToList();
-				return Json(context, 200, Answer(found, found.Count, 0));
+				return Json(context, 200, Answer(found, found.Count));
 			}
 			if (seg.Length == 3 && seg[0] == "media")
 			{
@@ -227,7 +222,7 @@ namespace GiphyStandIn
 				offset = 0;
 			}
 			List<CatalogueEntry> page = matches.Skip(offset).Take(limit).ToList();
-			return Json(context, 200, Answer(page, matches.Count, offset));
+			return Json(context, 200, Answer(page, matches.Count));
 		}
 
 		static int IntParam(string value, int fallback)
@@ -237,10 +232,10 @@ namespace GiphyStandIn
 		}
 
 		/// <summary>
-		/// The answer body, in GIPHY's shape: {data: [...], pagination: {total_count, count, offset},
-		/// meta: {status, msg, response_id}}. Sizes are JSON numbers (the client's fields are ints).
+		/// The answer body, in GIPHY's shape with the fields the app reads: {data: [...], pagination:
+		/// {total_count}, meta: {status, msg}}. Sizes are JSON numbers (the client's fields are ints).
 		/// </summary>
-		static byte[] Answer(List<CatalogueEntry> page, int total, int offset)
+		static byte[] Answer(List<CatalogueEntry> page, int total)
 		{
 			var stream = new MemoryStream();
 			using (var w = new Utf8JsonWriter(stream))
@@ -254,13 +249,10 @@ namespace GiphyStandIn
 				w.WriteEndArray();
 				w.WriteStartObject("pagination");
 				w.WriteNumber("total_count", total);
-				w.WriteNumber("count", page.Count);
-				w.WriteNumber("offset", offset);
 				w.WriteEndObject();
 				w.WriteStartObject("meta");
 				w.WriteNumber("status", 200);
 				w.WriteString("msg", "OK");
-				w.WriteString("response_id", "standin");
 				w.WriteEndObject();
 				w.WriteEndObject();
 			}
@@ -270,25 +262,17 @@ namespace GiphyStandIn
 		static void WriteObject(Utf8JsonWriter w, CatalogueEntry e)
 		{
 			w.WriteStartObject();
-			w.WriteString("type", "gif");
 			w.WriteString("id", e.Id);
-			w.WriteString("url", "http://giphy.com/gifs/" + e.Id);
-			w.WriteString("slug", string.Join("-", e.Tags) + "-" + e.Id);
-			w.WriteString("title", e.Title);
-			w.WriteString("rating", "g");
-			w.WriteString("username", "standin");
+			w.WriteString("username", e.Author);
 			w.WriteString("source_tld", "");
 			w.WriteStartObject("user");
-			w.WriteString("username", "standin");
-			w.WriteString("display_name", "GIPHY stand-in");
+			w.WriteString("username", e.Author);
 			w.WriteEndObject();
 			w.WriteStartObject("images");
 			w.WriteStartObject("original");
 			w.WriteString("url", WebpUrl(e.Id));
 			w.WriteNumber("width", e.Width);
 			w.WriteNumber("height", e.Height);
-			w.WriteNumber("size", e.Webp.Length);
-			w.WriteNumber("frames", e.Frames);
 			w.WriteString("webp", WebpUrl(e.Id));
 			w.WriteNumber("webp_size", e.Webp.Length);
 			w.WriteEndObject();
@@ -298,7 +282,6 @@ namespace GiphyStandIn
 				w.WriteString("url", StillUrl(e.Id));
 				w.WriteNumber("width", e.StillWidth);
 				w.WriteNumber("height", e.StillHeight);
-				w.WriteNumber("size", e.Still.Length);
 				w.WriteEndObject();
 			}
 			w.WriteEndObject();
@@ -316,7 +299,6 @@ namespace GiphyStandIn
 				w.WriteStartObject("meta");
 				w.WriteNumber("status", status);
 				w.WriteString("msg", message);
-				w.WriteString("response_id", "standin");
 				w.WriteEndObject();
 				w.WriteEndObject();
 			}
@@ -326,35 +308,12 @@ namespace GiphyStandIn
 		static Task Media(HttpContext context, byte[] body, string etag, string contentType)
 		{
 			context.Response.Headers["ETag"] = etag;
-			context.Response.Headers["Cache-Control"] = "public, max-age=86400";
-			if (Matches(context.Request.Headers["If-None-Match"], etag))
+			if (context.Request.Headers["If-None-Match"] == etag)
 			{
 				context.Response.StatusCode = 304;
 				return Task.CompletedTask;
 			}
 			return Send(context, 200, contentType, body);
-		}
-
-		/// <summary>If-None-Match: "*" or a comma-separated list of tags, weak (W/) ones compared weakly.</summary>
-		static bool Matches(string ifNoneMatch, string etag)
-		{
-			if (string.IsNullOrEmpty(ifNoneMatch))
-			{
-				return false;
-			}
-			foreach (string part in ifNoneMatch.Split(','))
-			{
-				string tag = part.Trim();
-				if (tag.StartsWith("W/", StringComparison.Ordinal))
-				{
-					tag = tag.Substring(2);
-				}
-				if (tag == "*" || tag == etag)
-				{
-					return true;
-				}
-			}
-			return false;
 		}
 
 		static Task Json(HttpContext context, int status, byte[] body)
@@ -372,10 +331,6 @@ namespace GiphyStandIn
 			context.Response.StatusCode = status;
 			context.Response.ContentType = contentType;
 			context.Response.ContentLength = body.Length;
-			if (context.Request.Method == "HEAD")
-			{
-				return Task.CompletedTask;
-			}
 			return context.Response.Body.WriteAsync(body, 0, body.Length);
 		}
 	}

@@ -6,6 +6,7 @@
 #
 # File names: <id>__<tag>_<tag>_....webp, id [A-Za-z0-9]+, tags [a-z0-9]+ (see Catalogue.cs).
 # A <same name>.gif beside a webp is its still frame (fixed_height_still).
+# catalogue/authors.txt (kept, not remade here) names each id's author: a new id needs a line there.
 set -eu
 cd "$(dirname "$0")"
 out=catalogue

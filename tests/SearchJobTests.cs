@@ -44,6 +44,8 @@ namespace Tests
 		{
 			Script("ui Canvas/New Scene/Button Start Empty", "ui Canvas/Editing/Button Stickers");
 			Type("animated");
+			// Search after the field's end-edit already searched the same term.
+			Script("ui " + Panel + "Search Bar/Button Search");
 			Wait(8);
 			var thumb = Results.GetChild(0).GetComponentInChildren<RawImage>();
 			var first = thumb.texture;

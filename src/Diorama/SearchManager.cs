@@ -280,7 +280,11 @@ namespace Diorama {
 				type = GIFYSearch.SearchType.Stickers;
 				search += " wordart";
 			}
-			lastSearchToken = gifySearch.Search(search, type, gifList.MaxResultsToShow, CurrentSearch.lastOffset);
+			int token = gifySearch.Search(search, type, gifList.MaxResultsToShow, CurrentSearch.lastOffset);
+			// -1: nothing changed, so the search already sent stays the one whose results show.
+			if (token != -1) {
+				lastSearchToken = token;
+			}
 
 			UpdatePrevNextButtons();
 			inputField.ActivateInputField();

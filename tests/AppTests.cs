@@ -251,7 +251,7 @@ namespace Tests
 				var quad = Make.Quad("Search", null);
 				quad.gameObject.AddComponent<GIFYSearch>();
 				quad.gameObject.AddComponent<WebPAnimator>()._targetComponent = quad;
-				quad.gameObject.AddComponent<GIFYSearchTest>().searchTerm = "cat";
+				quad.gameObject.AddComponent<GIFYSearchTest>().searchTerm = "cat animal";
 			});
 			GIFYSearchTest[] placed = null;
 			bool Shows(Renderer r)

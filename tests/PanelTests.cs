@@ -107,7 +107,7 @@ namespace Tests
 				Script("key Backspace");
 			Script("type cat", "key Return");
 			var results = Host.FindPath("Canvas/Editing/Search/Results").transform;
-			RunUntil(() => results.childCount == 2 && results.GetChild(0).GetComponentInChildren<WebPAnimator>().LoadedFirstFrame);
+			RunUntil(() => results.childCount == 8 && results.GetChild(0).GetComponentInChildren<WebPAnimator>().LoadedFirstFrame);
 			Script("ui Canvas/Editing/Search/Results/Item(Clone)");
 			var message = TakeMessages("dioramaipc").Single();
 			var url = JsonUtility.FromJson<UIState.Ops.AddProp>(JsonUtility.FromJson<IPC.IPCMessage>(message).id).url;

@@ -59,14 +59,14 @@ namespace Tests
 			Wait(8);
 			Assert.Equal((true, false), (Shown("Button Next"), Shown("Button Previous")));
 
-			// A random term starts at its first page, wherever the last term was.
+			// A random term stays on the current page; each term of searches_props.txt has a second one.
 			Script("ui " + Panel + "Button Next");
 			Wait(2);
 			Script("ui " + Panel + "Search Bar/Button Random");
 			var terms = File.ReadAllLines(Path.Combine(Application.streamingAssetsPath, "Internal", "searches_props.txt"));
 			Assert.Contains(UIState.Instance.searchManager.inputField.text, terms);
 			RunUntil(() => Results.childCount > 0 && Results.GetChild(0).GetComponent<AssetListItem>().webpAnimator.LoadedFirstFrame);
-			Assert.False(Shown("Button Previous"));
+			Assert.True(Shown("Button Previous"));
 			Assert.False(Shown("Search Bar/Button Suggestion 1"));
 		}
 

@@ -72,7 +72,7 @@ namespace Tests
 
 			Assert.True(second > first);
 			Assert.Equal(new[] { first, second }, results.Select(r => r.token));
-			Assert.Equal(2, results[0].result.pagination.total_count);
+			Assert.Equal(10, results[0].result.pagination.total_count);
 			Assert.Contains("/cat01/", results[0].result.data.Single().images.original.webp);
 			Assert.Contains("/catdog01/", results[1].result.data.Single().images.original.webp);
 

@@ -39,6 +39,10 @@ make hello01__hello_hi_greeting_wordart_text_animated "$(text white 64x32 HELLO 
 make wow01__wow_amazing_wordart_text_animated "$(text black 64x32 WOW orange)" -lossy -q 60
 make love01__love_heart_wordart_text_animated "$(text white 64x32 LOVE red)" -lossy -q 60
 make beach01__beach_sand_sea_summer_background_animated "gradients=s=48x48:r=4:c0=0xf4d9a0:c1=0x2a7fd4:speed=0.05" -lossy -q 60
+# Eight small numbered ones that every sticker term of searches_props.txt finds, so a random term has a second page.
+for n in 1 2 3 4 5 6 7 8; do
+	make mix0${n}__cat_dog_star_heart_mix "color=c=teal:s=24x24:r=4,drawtext=fontfile=$font:text=$n:fontcolor=white:fontsize=16:x=(w-tw)/2+3*sin(t*6):y=(h-th)/2" -lossy -q 60
+done
 # The big one (10000 bytes or more: a lossless, slightly noisy 64x36 sky) with its still GIF beside it.
 make sky01__sky_clouds_blue_background_animated "gradients=s=64x36:r=4:c0=0x87ceeb:c1=0xffffff:speed=0.05,format=yuv444p,noise=alls=4:allf=t+u" -lossless
 ffmpeg -hide_banner -loglevel error -f lavfi -i "gradients=s=64x36:r=4:c0=0x87ceeb:c1=0xffffff:speed=0.05,format=yuv444p,noise=alls=4:allf=t+u" -frames:v 1 "$out/sky01__sky_clouds_blue_background_animated.gif"

@@ -212,7 +212,7 @@ namespace Diorama
                     Analytics.AddedWordart(false);
 
                 // Aspect falls back to 1 and author to empty when those arrays are shorter than
-                // urls. _CreateThumbnailsCoro sets aspects but never authors.
+                // urls. _CreateThumbnailsCoro leaves a local item's author null.
                 UIState.Do( UIState.Op.AddProp, new UIState.Ops.AddProp{
                     url = url, 
                     aspect = aspects != null && n < aspects.Length ? aspects[n] : 1.0f,
@@ -548,6 +548,7 @@ namespace Diorama
             int numResults = new_urls.Length;
             urls = new string[numResults];
             aspects = new float[numResults];
+            authors = new string[numResults];
             // One extra entry for the new-photo item. It is filled only in RGBDImage mode and
             // stays null otherwise.
             items = new AssetListItem[numResults+1];

@@ -22,7 +22,8 @@ namespace Tests
 		{
 			StartGiphy();
 			Open(Device);
-			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "say add a random cat");
+			// The lookup searches stickers even after the Words tab searched the word-art pack.
+			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "ui Canvas/Editing/Button Words", "say add a random cat");
 			var stage = UIState.Instance.stage;
 			RunUntil(() => stage.timeline.props.Any(p => p.prop.videoURL.Contains("/cat01/")));
 			Assert.Single(stage.timeline.props);

@@ -66,6 +66,7 @@ namespace Diorama
 			// Token 0 is never returned by Search, so callers can tell this lookup apart from a
 			// numbered search.
 			const int token = 0;
+			m_SearchType = type;
 			requestCoroutine = CoroutineStarter.StartCoro(DoRequest(token, term, 1, 0, false, cb));
 		}
 
@@ -126,8 +127,7 @@ namespace Diorama
 			}
 
 			string path = PATH_GIF;
-			// Reads the m_SearchType field, not the type argument; GetOneSearchResult never sets
-			// it, so that path uses whatever type was last searched.
+			// Search and GetOneSearchResult set m_SearchType to the type they are given.
 			switch (m_SearchType)
 			{
 				case SearchType.Stickers:

@@ -32,9 +32,10 @@ namespace Tests
 			Script("wait 30");
 			var size = prop._propRenderer.bounds.size * 100f;
 			Assert.Equal(new Vector2(size.x, size.y), ((RectTransform)prop.transform.Find("Canvas")).sizeDelta);
-			Script("say search for puppy");
+			// From the Effects tab, the sticker search opens with the results.
+			Script("ui Canvas/Editing/Button Effects", "say search for puppy");
 			var results = Host.FindPath("Canvas/Editing/Search/Results").transform;
-			RunUntil(() => UIState.Instance.searchManager.inputField.text == "puppy" && results.Cast<Transform>().Count(t => t.gameObject.activeSelf) == 1);
+			RunUntil(() => UIState.Instance.searchManager.inputField.text == "puppy" && results.Cast<Transform>().Count(t => t.gameObject.activeInHierarchy) == 1);
 		}
 
 		[Fact]

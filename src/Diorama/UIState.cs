@@ -214,7 +214,14 @@ namespace Diorama
 
 		public void SearchProps(string search)
 		{
-			searchManager.SetSearchMode(SearchManager.SearchMode.Prop, search);
+			var desktop = FindObjectOfType<DesktopUIState>();
+			if (desktop)
+			{
+				desktop.OpenTab(DesktopUIState.Tab.Stickers);
+				searchManager.Search(search);
+			}
+			else
+				searchManager.SetSearchMode(SearchManager.SearchMode.Prop, search);
 		}
 
 		/// <summary>

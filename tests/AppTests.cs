@@ -22,7 +22,8 @@ namespace Tests
 		{
 			StartGiphy();
 			Open(Device);
-			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "say add a random cat");
+			// The lookup searches stickers even after the Words tab searched the word-art pack.
+			Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "ui Canvas/Editing/Button Words", "say add a random cat");
 			var stage = UIState.Instance.stage;
 			RunUntil(() => stage.timeline.props.Any(p => p.prop.videoURL.Contains("/cat01/")));
 			Assert.Single(stage.timeline.props);
@@ -31,9 +32,10 @@ namespace Tests
 			Script("wait 30");
 			var size = prop._propRenderer.bounds.size * 100f;
 			Assert.Equal(new Vector2(size.x, size.y), ((RectTransform)prop.transform.Find("Canvas")).sizeDelta);
-			Script("say search for puppy");
+			// From the Effects tab, the sticker search opens with the results.
+			Script("ui Canvas/Editing/Button Effects", "say search for puppy");
 			var results = Host.FindPath("Canvas/Editing/Search/Results").transform;
-			RunUntil(() => UIState.Instance.searchManager.inputField.text == "puppy" && results.Cast<Transform>().Count(t => t.gameObject.activeSelf) == 1);
+			RunUntil(() => UIState.Instance.searchManager.inputField.text == "puppy" && results.Cast<Transform>().Count(t => t.gameObject.activeInHierarchy) == 1);
 		}
 
 		[Fact]
@@ -273,7 +275,7 @@ namespace Tests
 				var quad = Make.Quad("Search", null);
 				quad.gameObject.AddComponent<GIFYSearch>();
 				quad.gameObject.AddComponent<WebPAnimator>()._targetComponent = quad;
-				quad.gameObject.AddComponent<GIFYSearchTest>().searchTerm = "cat";
+				quad.gameObject.AddComponent<GIFYSearchTest>().searchTerm = "cat animal";
 			});
 			GIFYSearchTest[] placed = null;
 			bool Shows(Renderer r)

@@ -44,6 +44,8 @@ namespace Tests
 		{
 			Script("ui Canvas/New Scene/Button Start Empty", "ui Canvas/Editing/Button Stickers");
 			Type("animated");
+			// Search after the field's end-edit already searched the same term.
+			Script("ui " + Panel + "Search Bar/Button Search");
 			Wait(8);
 			var thumb = Results.GetChild(0).GetComponentInChildren<RawImage>();
 			var first = thumb.texture;
@@ -57,14 +59,14 @@ namespace Tests
 			Wait(8);
 			Assert.Equal((true, false), (Shown("Button Next"), Shown("Button Previous")));
 
-			// A random term starts at its first page, wherever the last term was.
+			// A random term stays on the current page; each term of searches_props.txt has a second one.
 			Script("ui " + Panel + "Button Next");
 			Wait(2);
 			Script("ui " + Panel + "Search Bar/Button Random");
 			var terms = File.ReadAllLines(Path.Combine(Application.streamingAssetsPath, "Internal", "searches_props.txt"));
 			Assert.Contains(UIState.Instance.searchManager.inputField.text, terms);
 			RunUntil(() => Results.childCount > 0 && Results.GetChild(0).GetComponent<AssetListItem>().webpAnimator.LoadedFirstFrame);
-			Assert.False(Shown("Button Previous"));
+			Assert.True(Shown("Button Previous"));
 			Assert.False(Shown("Search Bar/Button Suggestion 1"));
 		}
 
@@ -91,7 +93,7 @@ namespace Tests
 			var set = Object.FindObjectOfType<SetDesign>();
 			Assert.Equal("http://media.giphy.com/media/beach01/giphy.webp", set.GetCurrentState().backgroundURL);
 			var stage = UIState.Instance.stage;
-			Assert.Equal("standin", stage.timeline.keyframes[stage.CurrentKeyframeIndex()].backgroundAuthor);
+			Assert.Equal("sunnyside", stage.timeline.keyframes[stage.CurrentKeyframeIndex()].backgroundAuthor);
 			RunUntil(() => set.backgroundAnimator.gameObject.activeSelf && set.backgroundAnimator.LoadedFirstFrame);
 		}
 

@@ -68,7 +68,7 @@ namespace Diorama {
 				.Add(doSearchButton, () => { Analytics.UsedButtonEditSearch(mode.ToString()); Search(inputField.text, 0); })
 				.Add(nextResultsButton, () => ChangeResultsPage(1))
 				.Add(previousResultsButton, () => ChangeResultsPage(-1))
-				.Add(randomSearchButton, () => { Analytics.UsedButtonEditSearchRandom(mode.ToString()); Search(ArrayUtils.Pick(searchTerms[mode]), 0); })
+				.Add(randomSearchButton, () => { Analytics.UsedButtonEditSearchRandom(mode.ToString()); Search(ArrayUtils.Pick(searchTerms[mode]), -1); })
 				.Add(localFilesButton, () => { Analytics.UsedButtonEditBrowseLocalFolders(); SetSearchMode(SearchMode.LocalProps); });
 
 			inputField.onEndEdit.AddListener(OnEndEdit);
@@ -280,7 +280,11 @@ namespace Diorama {
 				type = GIFYSearch.SearchType.Stickers;
 				search += " wordart";
 			}
-			lastSearchToken = gifySearch.Search(search, type, gifList.MaxResultsToShow, CurrentSearch.lastOffset);
+			int token = gifySearch.Search(search, type, gifList.MaxResultsToShow, CurrentSearch.lastOffset);
+			// -1: nothing changed, so the search already sent stays the one whose results show.
+			if (token != -1) {
+				lastSearchToken = token;
+			}
 
 			UpdatePrevNextButtons();
 			inputField.ActivateInputField();

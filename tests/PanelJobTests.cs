@@ -90,15 +90,20 @@ namespace Tests
 		[Fact]
 		public void J8TheLocalFilesButtonListsTheStickerFilesAndAClickAddsOne()
 		{
+			StartGiphy();
 			OpenEmptyStage();
-			Script("ui Canvas/Editing/Button Stickers", "ui Canvas/Editing/Search/Button Local Files", "wait 2");
+			// after a search with one result, whose author a local file must not take
+			Find("Stickers", "puppy");
+			Script("ui Canvas/Editing/Search/Button Local Files", "wait 2");
 			var results = Host.FindPath(Results).transform;
 			var files = Directory.GetFiles(SearchManager.PathToLocalProps(), "*.webp");
 			Assert.Equal(3, files.Length);
 			Assert.Equal(files.Length, results.childCount);
 			RunUntil(() => results.GetChild(0).GetComponent<AssetListItem>().webpAnimator.LoadedFirstFrame);
 			Script("ui " + Results + "/Item(Clone)", "wait 30");
-			Assert.Equal("streamingassets://Props/" + Path.GetFileName(files[0]), UrlOf(Assert.Single(Props)));
+			var prop = Assert.Single(Props);
+			Assert.Equal("streamingassets://Props/" + Path.GetFileName(files[0]), UrlOf(prop));
+			Assert.Null(Stage.timeline.GetProp(prop.propName).author);
 		}
 
 		[Fact]

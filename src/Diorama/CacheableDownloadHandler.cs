@@ -9,8 +9,9 @@ namespace Diorama
 {
 	/// <summary>
 	/// Keeps each web answer and its ETag on disk, so a repeated request can be answered 304 and
-	/// served from the cache. Set on a request with SetCacheable, which sends the stored ETag as If-None-Match. A 200 answer
-	/// with an ETag is stored under temporaryCachePath; a 304 answer hands back the stored bytes as data.
+	/// served from the cache. Set on a request with SetCacheable, which sends the stored ETag as
+	/// If-None-Match. A 200 answer with an ETag is stored under temporaryCachePath; a 304 answer
+	/// hands back the stored bytes as data.
 	/// </summary>
 	public class CacheableDownloadHandler : DownloadHandlerScript
 	{

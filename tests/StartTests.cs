@@ -49,7 +49,7 @@ namespace Tests
 			var guid = "0f1e2d3c";
 			var scenes = Path.Combine(Application.persistentDataPath, "Scenes");
 			Directory.CreateDirectory(scenes);
-			File.Copy(Path.Combine(data, "StreamingAssets", "Templates", "stars.json"), Path.Combine(scenes, guid + ".json"));
+			File.WriteAllText(Path.Combine(scenes, guid + ".json"), File.ReadAllText(Path.Combine(data, "StreamingAssets", "Templates", "stars.json")).Replace("{\"version\":2,", "{\"version\":2,\"userId\":\"alice\","));
 			var script = Path.Combine(temp, "second.txt");
 			File.WriteAllText(script, "wait 600\n");
 			var second = Process.Start("dotnet", new[] { typeof(Program).Assembly.Location, "--product", "Diorama", "--data", data, "--input", script, "hashtagcontent://scene/" + guid });
@@ -58,6 +58,10 @@ namespace Tests
 			RunUntil(() => stage.timeline.HasProp("star"));
 			Assert.True(stage.timeline.HasProp("heart"));
 			Assert.NotNull(stage.transform.Find("star-1"));
+			// Shown in the scene browser, with its credits.
+			Assert.Equal(UIState.State.Browsing, UIState.Instance.state);
+			Script("ui Canvas/Browse/Button Credits");
+			Assert.StartsWith("Published by alice.", Host.FindPath("Canvas/Browse/Credits Dialog/Text").GetComponent<TMPro.TMP_Text>().text);
 		}
 	}
 }

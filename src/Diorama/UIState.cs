@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -201,15 +202,24 @@ namespace Diorama
 		}
 
 		/// <summary>
-		/// Opens the locally saved scene of that guid on the stage.
+		/// Opens the locally saved scene of that guid on the stage and shows it in the scene browser.
 		/// </summary>
 		public void OnLoadTimeline(string guid)
 		{
 			var path = TimelineStage._getLocalPathRoot(guid) + ".json";
 			if (File.Exists(path))
-				stage.LoadFile(path);
+				StartCoroutine(LoadInBrowser(path));
 			else
 				Debug.LogWarning("no saved scene " + guid + " at " + path);
+		}
+
+		IEnumerator LoadInBrowser(string path)
+		{
+			ChangeState(State.Browsing);
+			// SceneBrowser takes the stage's DidLoadTimeline (the credits) a frame after it shows: load after that frame.
+			yield return null;
+			yield return null;
+			stage.LoadFile(path);
 		}
 
 		public void SearchProps(string search)

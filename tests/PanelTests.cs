@@ -133,9 +133,11 @@ namespace Tests
 			var state = TakeMessages("dioramaipc_state");
 			Assert.NotEmpty(state);
 
+			// Received while the Effects tab is closed (editing opens on Depth Photos), shown when it opens.
 			Open(UIApp);
-			Script("ui Canvas/Editing/Button Effects", "wait 2");
 			Deliver("dioramaipc_state", state);
+			RunUntil(() => Directory.GetFiles(DeviceIPC, "*.dioramaipc_state").Length == 0);
+			Script("wait 2", "ui Canvas/Editing/Button Effects", "wait 2");
 			RunUntil(() => Object.FindObjectsOfType<UnityEngine.UI.Toggle>().Where(t => t.isOn).Select(t => t.name).ToHashSet().SetEquals(new[] { "open", "night", "default" }));
 		}
 	}

@@ -371,7 +371,8 @@ namespace Diorama
 		}
 
 		/// <summary>
-		/// The panels' side of PublishState: the effect toggles follow the device app's set design.
+		/// The panels' side of PublishState: the effect toggles follow the device app's set design (their
+		/// tab open or not).
 		/// </summary>
 		public static void OnReceivedLKGUIState(string type, string id)
 		{
@@ -381,7 +382,7 @@ namespace Diorama
 				return;
 			}
 			var loaded = JsonUtility.FromJson<AppStates.DidLoadScene>(id);
-			var effects = FindObjectOfType<EffectsGUI>();
+			var effects = ((EffectsGUI[])Resources.FindObjectsOfTypeAll(typeof(EffectsGUI))).FirstOrDefault();
 			if (effects)
 				effects.UpdateForSetDesignState(loaded.setDesignState);
 		}

@@ -95,13 +95,18 @@ namespace Tests
 			Host.Output = log;
 			try
 			{
-				Open(Device);
-				Script("ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "ui Canvas/Editing/Button Stickers", "wait 10");
+				// The first start asks; No keeps events out of the log.
+				Open(Device, askConsent: true);
+				Script("ui Canvas/Confirm Dialog/Button Cancel", "ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "ui Canvas/Editing/Button Stickers", "wait 10");
 				Script("ui Canvas/Editing/Search/Search Bar/Button Search", "wait 1");
 				Assert.DoesNotContain("Analytics event", log.ToString());
-				Diorama.Analytics.SetConsent(true);
-				Script("ui Canvas/Editing/Search/Search Bar/Button Search", "wait 1");
-				Assert.Single(log.ToString().Split('\n'), l => l.Contains("Analytics event ui_used_button_edit_search {mode=Prop}"));
+				// Asked again once the answer is gone; Yes lets them in, and the next start does not ask.
+				Diorama.Analytics.Clear();
+				Open(Device, askConsent: true);
+				Script("ui Canvas/Confirm Dialog/Button Yes", "ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 10");
+				Assert.Single(log.ToString().Split('\n'), l => l.Contains("Analytics event edit_used_template"));
+				Open(Device, askConsent: true);
+				Assert.False(UIState.Instance.confirmDialog.gameObject.activeSelf);
 			}
 			finally
 			{

@@ -38,12 +38,15 @@ namespace Tests
 		/// <summary>The device app's data path in the player folder laid out in the test's folder, as the start lays it out.</summary>
 		protected string data;
 
-		/// <summary>Starts an app (product Diorama or Diorama UI) from the player folder and opens its main scene, or its first scene, as the player does.</summary>
-		protected void Open(string product, bool fromFirstScene = false)
+		/// <summary>Starts an app (product Diorama or Diorama UI) from the player folder and opens its main scene, or its first scene, as the player does;
+		/// unless askConsent, analytics consent is answered (no) beforehand, as on a later start.</summary>
+		protected void Open(string product, bool fromFirstScene = false, bool askConsent = false)
 		{
 			data ??= PlayerFolder.LayOut(Path.Combine(temp, "player"));
 			Host.Reset();
 			var first = Program.Start(product, Path.Combine(data, "..", product + "_Data"));
+			if (!askConsent)
+				Diorama.Analytics.SetConsent(false);
 			Host.LoadSceneNow(fromFirstScene ? first : UIState.MAIN_SCENE_NAME);
 			RunUntil(() => Host.ActiveScene == UIState.MAIN_SCENE_NAME && UIState.Instance);
 			Host.Frames(3);

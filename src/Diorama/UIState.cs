@@ -162,6 +162,15 @@ namespace Diorama
 		void Start()
 		{
 			ChangeState(startState, false);
+			// The device app asks for analytics consent until it has an answer.
+			if (!SecondScreenUI && !Analytics.Responded)
+				confirmDialog.Show("Send anonymous usage statistics to help improve the app?", "No", () => AnswerConsent(false), "Yes", () => AnswerConsent(true));
+		}
+
+		void AnswerConsent(bool consent)
+		{
+			Analytics.SetConsent(consent);
+			confirmDialog.Hide();
 		}
 
 		/// <summary>

@@ -242,9 +242,8 @@ namespace Player
 
 			var side = UI("Depth Sidebar", panel, 540f, -120f, 200f, 200f);
 			sm.rgbdSettingsSidebar = side.gameObject;
-			Slider depth = null, cutoff = null, focus = null;
-			void Send(float _) => UIState.Do(UIState.Op.ChangeRGBDImageParams, new UIState.Ops.ChangeRGBDImageParams { depthiness = depth.value, cutoffPoint = cutoff.value, focus = focus.value });
-			(depth, cutoff, focus) = (LabelledSlider("Slider Depth", side, "Depth", 0f, 60f, Send), LabelledSlider("Slider Cutoff", side, "Cutoff", 0f, 20f, Send), LabelledSlider("Slider Focus", side, "Focus", 0f, -20f, Send));
+			void Send(float _) => UIState.Do(UIState.Op.ChangeRGBDImageParams, new UIState.Ops.ChangeRGBDImageParams { depthiness = ui.depthSlider.value, cutoffPoint = ui.cutoffSlider.value, focus = ui.focusSlider.value });
+			(ui.depthSlider, ui.cutoffSlider, ui.focusSlider) = (LabelledSlider("Slider Depth", side, "Depth", 0f, 60f, Send), LabelledSlider("Slider Cutoff", side, "Cutoff", 0f, 20f, Send), LabelledSlider("Slider Focus", side, "Focus", 0f, -20f, Send));
 			var rgbd = Object.FindObjectOfType<RGBDImages>();
 			if (rgbd)
 				Row(side, -55f, -70f, ("Previous Photo", () => rgbd.SwitchImages(-1)), ("Next Photo", () => rgbd.SwitchImages(1)));

@@ -42,8 +42,11 @@ namespace Tests
 			RunUntil(() => (mesh = RGBDImages.Instance._theOneMesh) && mesh.GetComponent<MeshFilter>().sharedMesh);
 			Assert.Equal(101 * 101, mesh.GetComponent<MeshFilter>().sharedMesh.vertexCount);
 			Assert.EndsWith("sample.jpg", mesh.rgdbImagePath);
+			var (cutoff, focus) = (mesh.GetBGCutoff(), RGBDImages.Instance.GetFocus());
 			Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Depth").GetComponent<Slider>().value = 0.8f;
 			Assert.Equal(0.8f, Stage.RGBDPropState.rgbdState.DepthExtrusion);
+			Assert.Equal(cutoff, mesh.GetBGCutoff());
+			Assert.Equal(focus, RGBDImages.Instance.GetFocus(), 3);
 
 			var photo = Path.Combine(temp, "photo.jpg");
 			File.Copy(mesh.rgdbImagePath, photo);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Diorama
 {
@@ -133,6 +134,7 @@ namespace Diorama
 		public PropPlacer placer;
 		public SearchManager searchManager;
 		public ConfirmDialog confirmDialog;
+		public Slider depthSlider, cutoffSlider, focusSlider;
 		public bool remixingScene;
 		public Action<State> OnStateChanged;
 		bool registeredForDeviceApp;
@@ -328,6 +330,7 @@ namespace Diorama
 					if (stage.RGBDPropState == null)
 						stage.AddRGBDMesh();
 					RGBDImages.Instance.SelectImage(r.colorFilename);
+					StartCoroutine(PublishOnceBuilt(RGBDImages.Instance.GetTheOneRGBDMesh().GetComponent<MeshFilter>()));
 					break;
 				case Ops.ChangeSetDesign c when string.IsNullOrEmpty(c.id):
 					switch (c.type)
@@ -370,6 +373,17 @@ namespace Diorama
 		}
 
 		/// <summary>
+		/// Publishes the scene's state, so the depth sliders show the selected photo's values, once its
+		/// mesh is built from the loaded images (the focus is measured against the mesh).
+		/// </summary>
+		IEnumerator PublishOnceBuilt(MeshFilter mesh)
+		{
+			var built = mesh.sharedMesh;
+			yield return new WaitUntil(() => mesh.sharedMesh != built);
+			stage.PublishSceneStateChanges();
+		}
+
+		/// <summary>
 		/// The device app publishes its state to the 2D UI app, and to its own panels.
 		/// </summary>
 		public static void PublishState<T>(T appState)
@@ -381,7 +395,7 @@ namespace Diorama
 
 		/// <summary>
 		/// The panels' side of PublishState: the effect toggles follow the device app's set design (their
-		/// tab open or not).
+		/// tab open or not), the depth sliders show the depth photo's values.
 		/// </summary>
 		public static void OnReceivedLKGUIState(string type, string id)
 		{
@@ -394,6 +408,9 @@ namespace Diorama
 			var effects = ((EffectsGUI[])Resources.FindObjectsOfTypeAll(typeof(EffectsGUI))).FirstOrDefault();
 			if (effects)
 				effects.UpdateForSetDesignState(loaded.setDesignState);
+			Instance.depthSlider.SetValueWithoutNotify(loaded.rgbdParams.depthiness);
+			Instance.cutoffSlider.SetValueWithoutNotify(loaded.rgbdParams.cutoffPoint);
+			Instance.focusSlider.SetValueWithoutNotify(loaded.rgbdParams.focus);
 		}
 	}
 }

@@ -516,6 +516,11 @@ namespace UnityEngine.UI
 			set { Set(value, true); }
 		}
 
+		public virtual void SetValueWithoutNotify(float input)
+		{
+			Set(input, false);
+		}
+
 		public float normalizedValue
 		{
 			get { return Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value); }

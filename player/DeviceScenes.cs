@@ -75,10 +75,13 @@ namespace Player
 
 			// The camera rig: CameraManager moves the rig, Holoplay's camera is the main camera.
 			var rig = Add<CameraManager>("Camera Rig");
+			rig.titlePosition = new Vector3(0f, 6f, 0f); // high enough that the tilted camera sees none of the stage
 			var holo = Obj("Holoplay", rig.transform, typeof(Camera)).AddComponent<Holoplay>();
 			holo.size = rig.defaultSize;
 			holo.fov = rig.defaultFov;
-			holo.transform.localPosition = new Vector3(0f, 0f, -holo.camDist);
+			// Tilted down about the rig, at the floor's centre: the stage is seen from above, and the pointer's ray anywhere over the results meets the floor.
+			holo.transform.localRotation = Quaternion.Euler(30f, 0f, 0f);
+			holo.transform.localPosition = holo.transform.localRotation * new Vector3(0f, 0f, -holo.camDist);
 			holo.tag = "MainCamera";
 			holo.gameObject.AddComponent<UnityEngine.EventSystems.PhysicsRaycaster>().eventMask = 1 << PropLayer;
 			rig.cameraParent = rig.transform;
@@ -160,7 +163,6 @@ namespace Player
 			set.backgroundGeometry = Obj("Background Geometry", set.transform);
 			var floor = Quad("Floor", set.backgroundGeometry.transform).gameObject.AddComponent<BackdropElement>();
 			floor.type = BackdropElement.Type.Floor;
-			floor.transform.localPosition = new Vector3(0f, -1f, 0f);
 			floor.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
 			floor.transform.localScale = new Vector3(6f, 4f, 1f);
 			var backdrop = Quad("Backdrop", set.backgroundGeometry.transform).gameObject.AddComponent<BackdropElement>();

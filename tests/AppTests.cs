@@ -42,9 +42,9 @@ namespace Tests
 			Open(Device);
 			var rig = UnityEngine.Object.FindObjectOfType<CameraManager>().transform;
 			var holo = UnityEngine.Object.FindObjectOfType<Holoplay>();
-			Assert.Equal(new Vector3(0f, 4f, 0f), rig.localPosition);
+			Assert.Equal(new Vector3(0f, 6f, 0f), rig.localPosition);
 			Script("ui Canvas/Title/Button Browse", "wait 600");
-			Assert.InRange(rig.localPosition.y, 0f, 0.05f);
+			Assert.InRange(rig.localPosition.y, 0f, 0.1f);
 			var yaw = rig.localEulerAngles.y;
 			Script("wait 30");
 			Assert.NotEqual(yaw, rig.localEulerAngles.y);

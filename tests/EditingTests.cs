@@ -49,7 +49,7 @@ namespace Tests
 			Assert.Equal(new[] { cat }, placer.SelectedProps);
 			var p = cat.transform.position;
 			Drag(0, 250f, -120f);
-			Assert.Equal(p + new Vector3(0.78f, -0.37f, 0f), cat.transform.position, new V(0.02f));
+			Assert.Equal(p + new Vector3(0.79f, -0.42f, 0f), cat.transform.position, new V(0.02f));
 			Drag(1, 0f, 100f);
 			Assert.Equal(p.z + 0.28f, cat.transform.position.z, 0.02f);
 			Script("keydown LeftShift");
@@ -60,7 +60,7 @@ namespace Tests
 			Assert.Equal(p.z + 0.14f, cat.transform.position.z, 0.02f);
 			Script(At(u => u.ScaleButton.transform));
 			Drag(0, -40f, 40f);
-			Assert.True(cat.PropScale.x > 1.1f && cat.PropScale.x == cat.PropScale.y);
+			Assert.True(cat.PropScale.x > 1.1f && Mathf.Abs(cat.PropScale.x - cat.PropScale.y) < 1e-5f);
 			var s = cat.PropScale.x;
 			Script(At(cat.transform), "down 0", "wait 2", "scroll 1", "wait 1", "keydown UpArrow", "wait 5", "keyup UpArrow", "up 0", "wait 2");
 			Assert.Equal(s * 1.1f * Mathf.Pow(1f + 1f / 60f, 5), cat.PropScale.x, 0.01f);

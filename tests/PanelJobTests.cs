@@ -71,13 +71,22 @@ namespace Tests
 			StartGiphy();
 			OpenEmptyStage();
 			Find("Stickers", "cat");
+			Script("wait 600"); // the camera settles from the title pose
 			Script("hover " + Results + "/Item(Clone)", "down 0");
 			var start = Input.mousePosition;
-			for (int i = 1; i <= 5; i++)
+			for (int i = 1; i <= 5 && Props.Length == 0; i++)
 				Script($"mouse {start.x} {start.y - 20 * i}", "wait 1");
 			var prop = Assert.Single(Props);
 			Assert.Contains("/cat01/", UrlOf(prop));
 			var sticker = Stage.transform.Find(prop.guid);
+			// It stands on the drawn floor (by the placer's measure), under the pointer.
+			var floor = Host.FindPath("Set Design/Background Geometry/Floor").GetComponent<Renderer>().bounds;
+			var ray = Camera.main.ScreenPointToRay(Input.mousePosition);
+			Assert.True(new Plane(Vector3.up, floor.center).Raycast(ray, out var distance));
+			var foot = new Vector3(sticker.position.x, PropPlacer.GetPropBounds(sticker.gameObject).min.y, sticker.position.z);
+			Assert.True(Vector3.Distance(ray.GetPoint(distance), foot) < 0.01f);
+			Assert.InRange(foot.x, floor.min.x, floor.max.x);
+			Assert.InRange(foot.z, floor.min.z, floor.max.z);
 			Script("mouse 640 300", "wait 2");
 			var at = sticker.position;
 			Script("mouse 900 300", "wait 2");

@@ -136,9 +136,11 @@ namespace Player
 			debug.enabled = false;
 			AddPanels(canvas, ui);
 			EditingControls(canvas, ui);
-			// Depth photos dropped on the window while the depth photo tab shows.
-			Add<FileDragAndDrop>("Depth Image Drop", ui.searchManager.rgbdSettingsSidebar.transform).gameObject.AddComponent<DepthImageDragAndDrop>();
+			// Depth photos dropped on the window while the depth photo tab shows; every other drop goes to DragImagesIntoScene.
+			var depthDrop = Add<FileDragAndDrop>("Depth Image Drop", ui.searchManager.rgbdSettingsSidebar.transform).gameObject;
+			depthDrop.AddComponent<DepthImageDragAndDrop>();
 			ui.searchManager.rgbdSettingsSidebar.SetActive(false);
+			depthDrop.AddComponent<DropHandOver>().other = drag;
 			// Output: the scene video (to the Desktop) and the trailer of the templates (under persistentDataPath/Trailer).
 			var trailer = Add<TrailerRecorder>("Trailer Recorder");
 			trailer.mp4OutputFolder = System.IO.Path.Combine(Application.persistentDataPath, "Trailer");
@@ -284,6 +286,23 @@ namespace Player
 			ui.ScaleButton.AddComponent<ShowTooltip>().text = "Scale";
 			ui.MoveButton.AddComponent<ShowTooltip>().text = "Move";
 			return root;
+		}
+	}
+
+	/// <summary>Stands for the scene's hand-over of file drops: while this object's drop hook is active, the other one is off.</summary>
+	public class DropHandOver : MonoBehaviour
+	{
+		public GameObject other;
+
+		void OnEnable()
+		{
+			other.SetActive(false);
+		}
+
+		void OnDisable()
+		{
+			if (other)
+				other.SetActive(true);
 		}
 	}
 }

@@ -77,6 +77,13 @@ namespace Tests
 			Assert.False(Stage.timeline.HasProp("cat"));
 			Script("ui Canvas/Confirm Dialog/Button Yes", "wait 10");
 			RunUntil(() => Stage.timeline.HasProp("cat"));
+
+			// On the Depth Photos tab a drop goes to the depth importer alone, which cannot read a scene.
+			Script("ui Canvas/Editing/Button Depth Photos", "wait 2", "drop " + Path.Combine(data, "StreamingAssets", "Templates", "stars.json"));
+			var message = UIState.Instance.confirmDialog.message;
+			RunUntil(() => message.text.StartsWith("Sorry"));
+			Script("wait 10");
+			Assert.False(Stage.timeline.HasProp("star"));
 		}
 
 		static string Probe(string file)

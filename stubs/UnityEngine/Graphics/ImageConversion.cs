@@ -8,6 +8,9 @@ namespace UnityEngine
 {
 	public static class ImageConversion
 	{
+		/// <summary>The question mark, top row first.</summary>
+		static readonly string[] QuestionMark = { "..####..", ".##..##.", ".....##.", "....##..", "...##...", "...##...", "........", "...##..." };
+
 		/// <summary>Decodes a PNG, JPEG or GIF (its first frame) into the texture, resizing it; rows flipped to Unity's bottom-up order.</summary>
 		public static bool LoadImage(this Texture2D tex, byte[] data)
 		{
@@ -27,6 +30,8 @@ namespace UnityEngine
 			{
 				// Unity shows a red question mark texture (8x8) for data it cannot decode.
 				tex.Reinitialize(8, 8);
+				for (int i = 0; i < 64; i++)
+					tex.pixels[i] = QuestionMark[7 - i / 8][i % 8] == '#' ? new Color32(255, 0, 0, 255) : new Color32(255, 255, 255, 255);
 				return false;
 			}
 			// As Unity: a JPEG loads as RGB24, other images as ARGB32.

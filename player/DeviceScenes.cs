@@ -75,10 +75,13 @@ namespace Player
 
 			// The camera rig: CameraManager moves the rig, Holoplay's camera is the main camera.
 			var rig = Add<CameraManager>("Camera Rig");
+			rig.titlePosition = new Vector3(0f, 6f, 0f); // high enough that the tilted camera sees none of the stage
 			var holo = Obj("Holoplay", rig.transform, typeof(Camera)).AddComponent<Holoplay>();
 			holo.size = rig.defaultSize;
 			holo.fov = rig.defaultFov;
-			holo.transform.localPosition = new Vector3(0f, 0f, -holo.camDist);
+			// Tilted down about the rig, at the floor's centre: the stage is seen from above, and the pointer's ray anywhere over the results meets the floor.
+			holo.transform.localRotation = Quaternion.Euler(30f, 0f, 0f);
+			holo.transform.localPosition = holo.transform.localRotation * new Vector3(0f, 0f, -holo.camDist);
 			holo.tag = "MainCamera";
 			holo.gameObject.AddComponent<UnityEngine.EventSystems.PhysicsRaycaster>().eventMask = 1 << PropLayer;
 			rig.cameraParent = rig.transform;
@@ -133,9 +136,11 @@ namespace Player
 			debug.enabled = false;
 			AddPanels(canvas, ui);
 			EditingControls(canvas, ui);
-			// Depth photos dropped on the window while the depth photo tab shows.
-			Add<FileDragAndDrop>("Depth Image Drop", ui.searchManager.rgbdSettingsSidebar.transform).gameObject.AddComponent<DepthImageDragAndDrop>();
+			// Depth photos dropped on the window while the depth photo tab shows; every other drop goes to DragImagesIntoScene.
+			var depthDrop = Add<FileDragAndDrop>("Depth Image Drop", ui.searchManager.rgbdSettingsSidebar.transform).gameObject;
+			depthDrop.AddComponent<DepthImageDragAndDrop>();
 			ui.searchManager.rgbdSettingsSidebar.SetActive(false);
+			depthDrop.AddComponent<DropHandOver>().other = drag;
 			// Output: the scene video (to the Desktop) and the trailer of the templates (under persistentDataPath/Trailer).
 			var trailer = Add<TrailerRecorder>("Trailer Recorder");
 			trailer.mp4OutputFolder = System.IO.Path.Combine(Application.persistentDataPath, "Trailer");
@@ -160,7 +165,6 @@ namespace Player
 			set.backgroundGeometry = Obj("Background Geometry", set.transform);
 			var floor = Quad("Floor", set.backgroundGeometry.transform).gameObject.AddComponent<BackdropElement>();
 			floor.type = BackdropElement.Type.Floor;
-			floor.transform.localPosition = new Vector3(0f, -1f, 0f);
 			floor.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
 			floor.transform.localScale = new Vector3(6f, 4f, 1f);
 			var backdrop = Quad("Backdrop", set.backgroundGeometry.transform).gameObject.AddComponent<BackdropElement>();
@@ -282,6 +286,23 @@ namespace Player
 			ui.ScaleButton.AddComponent<ShowTooltip>().text = "Scale";
 			ui.MoveButton.AddComponent<ShowTooltip>().text = "Move";
 			return root;
+		}
+	}
+
+	/// <summary>Stands for the scene's hand-over of file drops: while this object's drop hook is active, the other one is off.</summary>
+	public class DropHandOver : MonoBehaviour
+	{
+		public GameObject other;
+
+		void OnEnable()
+		{
+			other.SetActive(false);
+		}
+
+		void OnDisable()
+		{
+			if (other)
+				other.SetActive(true);
 		}
 	}
 }

@@ -43,8 +43,11 @@ namespace Tests
 			RunUntil(() => (mesh = RGBDImages.Instance._theOneMesh) && mesh.GetComponent<MeshFilter>().sharedMesh);
 			Assert.Equal(101 * 101, mesh.GetComponent<MeshFilter>().sharedMesh.vertexCount);
 			Assert.EndsWith("sample.jpg", mesh.rgdbImagePath);
+			var (cutoff, focus) = (mesh.GetBGCutoff(), RGBDImages.Instance.GetFocus());
 			Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Depth").GetComponent<Slider>().value = 0.8f;
 			Assert.Equal(0.8f, Stage.RGBDPropState.rgbdState.DepthExtrusion);
+			Assert.Equal(cutoff, mesh.GetBGCutoff());
+			Assert.Equal(focus, RGBDImages.Instance.GetFocus(), 3);
 			var prop = mesh.GetComponentInParent<PlaceableProp>();
 			Assert.Equal(Stage.RGBDPropState.guid, prop.name);
 			Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Focus").GetComponent<Slider>().value = 0.9f;
@@ -79,6 +82,13 @@ namespace Tests
 			Assert.False(Stage.timeline.HasProp("cat"));
 			Script("ui Canvas/Confirm Dialog/Button Yes", "wait 10");
 			RunUntil(() => Stage.timeline.HasProp("cat"));
+
+			// On the Depth Photos tab a drop goes to the depth importer alone, which cannot read a scene.
+			Script("ui Canvas/Editing/Button Depth Photos", "wait 2", "drop " + Path.Combine(data, "StreamingAssets", "Templates", "stars.json"));
+			var message = UIState.Instance.confirmDialog.message;
+			RunUntil(() => message.text.StartsWith("Sorry"));
+			Script("wait 10");
+			Assert.False(Stage.timeline.HasProp("star"));
 		}
 
 		static string Probe(string file)

@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Diorama
 {
@@ -132,6 +134,7 @@ namespace Diorama
 		public PropPlacer placer;
 		public SearchManager searchManager;
 		public ConfirmDialog confirmDialog;
+		public Slider depthSlider, cutoffSlider, focusSlider;
 		public bool remixingScene;
 		public Action<State> OnStateChanged;
 		bool registeredForDeviceApp;
@@ -161,6 +164,15 @@ namespace Diorama
 		void Start()
 		{
 			ChangeState(startState, false);
+			// The device app asks for analytics consent until it has an answer.
+			if (!SecondScreenUI && !Analytics.Responded)
+				confirmDialog.Show("Send anonymous usage statistics to help improve the app?", "No", () => AnswerConsent(false), "Yes", () => AnswerConsent(true));
+		}
+
+		void AnswerConsent(bool consent)
+		{
+			Analytics.SetConsent(consent);
+			confirmDialog.Hide();
 		}
 
 		/// <summary>
@@ -187,15 +199,24 @@ namespace Diorama
 		}
 
 		/// <summary>
-		/// Opens the locally saved scene of that guid on the stage.
+		/// Opens the locally saved scene of that guid on the stage and shows it in the scene browser.
 		/// </summary>
 		public void OnLoadTimeline(string guid)
 		{
 			var path = TimelineStage._getLocalPathRoot(guid) + ".json";
 			if (File.Exists(path))
-				stage.LoadFile(path);
+				StartCoroutine(LoadInBrowser(path));
 			else
 				Debug.LogWarning("no saved scene " + guid + " at " + path);
+		}
+
+		IEnumerator LoadInBrowser(string path)
+		{
+			ChangeState(State.Browsing);
+			// SceneBrowser takes the stage's DidLoadTimeline (the credits) a frame after it shows: load after that frame.
+			yield return null;
+			yield return null;
+			stage.LoadFile(path);
 		}
 
 		public void SearchProps(string search)
@@ -302,6 +323,7 @@ namespace Diorama
 					if (stage.RGBDPropState == null)
 						stage.AddRGBDMesh();
 					RGBDImages.Instance.SelectImage(r.colorFilename);
+					StartCoroutine(PublishOnceBuilt(RGBDImages.Instance.GetTheOneRGBDMesh().GetComponent<MeshFilter>()));
 					break;
 				case Ops.ChangeSetDesign c when string.IsNullOrEmpty(c.id):
 					switch (c.type)
@@ -344,6 +366,17 @@ namespace Diorama
 		}
 
 		/// <summary>
+		/// Publishes the scene's state, so the depth sliders show the selected photo's values, once its
+		/// mesh is built from the loaded images (the focus is measured against the mesh).
+		/// </summary>
+		IEnumerator PublishOnceBuilt(MeshFilter mesh)
+		{
+			var built = mesh.sharedMesh;
+			yield return new WaitUntil(() => mesh.sharedMesh != built);
+			stage.PublishSceneStateChanges();
+		}
+
+		/// <summary>
 		/// The device app publishes its state to the 2D UI app, and to its own panels.
 		/// </summary>
 		public static void PublishState<T>(T appState)
@@ -354,7 +387,8 @@ namespace Diorama
 		}
 
 		/// <summary>
-		/// The panels' side of PublishState: the effect toggles follow the device app's set design.
+		/// The panels' side of PublishState: the effect toggles follow the device app's set design (their
+		/// tab open or not), the depth sliders show the depth photo's values.
 		/// </summary>
 		public static void OnReceivedLKGUIState(string type, string id)
 		{
@@ -364,9 +398,12 @@ namespace Diorama
 				return;
 			}
 			var loaded = JsonUtility.FromJson<AppStates.DidLoadScene>(id);
-			var effects = FindObjectOfType<EffectsGUI>();
+			var effects = ((EffectsGUI[])Resources.FindObjectsOfTypeAll(typeof(EffectsGUI))).FirstOrDefault();
 			if (effects)
 				effects.UpdateForSetDesignState(loaded.setDesignState);
+			Instance.depthSlider.SetValueWithoutNotify(loaded.rgbdParams.depthiness);
+			Instance.cutoffSlider.SetValueWithoutNotify(loaded.rgbdParams.cutoffPoint);
+			Instance.focusSlider.SetValueWithoutNotify(loaded.rgbdParams.focus);
 		}
 	}
 }

@@ -30,6 +30,17 @@ namespace Tests
 			return path;
 		}
 
+		/// <summary>A JPEG whose XMP carries a JPEG depth map, as phone cameras write it.</summary>
+		static byte[] WithEmbeddedDepth(byte[] jpeg, byte[] depth)
+		{
+			var xmp = "http://ns.adobe.com/xap/1.0/\0<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">"
+				+ "<rdf:Description xmlns:GDepth=\"http://ns.google.com/photos/1.0/depthmap/\" GDepth:Mime=\"image/jpeg\" GDepth:Data=\""
+				+ Convert.ToBase64String(depth) + "\"/></rdf:RDF></x:xmpmeta>";
+			var payload = System.Text.Encoding.ASCII.GetBytes(xmp);
+			var segment = new byte[] { 0xFF, 0xE1, (byte)((payload.Length + 2) >> 8), (byte)(payload.Length + 2) };
+			return jpeg.Take(2).Concat(segment).Concat(payload).Concat(jpeg.Skip(2)).ToArray();
+		}
+
 		[Fact]
 		public void J15ASelectedDepthPhotoBuildsTheMeshAndADroppedOneJoinsTheList()
 		{
@@ -63,8 +74,20 @@ namespace Tests
 			Assert.Equal(3, Host.FindPath("Canvas/Editing/Search/Results").transform.childCount);
 			Assert.StartsWith("photo_", Path.GetFileName(mesh.rgdbImagePath));
 
+			// a photo with its depth map embedded in its XMP
+			var colour = new Texture2D(4, 4);
+			colour.SetPixels32(Enumerable.Range(0, 16).Select(i => new Color32((byte)(i * 16), 40, 200, 255)).ToArray());
+			var grey = new Texture2D(4, 4);
+			grey.SetPixels32(Enumerable.Repeat(new Color32(128, 128, 128, 255), 16).ToArray());
+			var embedded = Path.Combine(temp, "embedded.jpg");
+			File.WriteAllBytes(embedded, WithEmbeddedDepth(colour.EncodeToJPG(90), grey.EncodeToJPG(90)));
+			Script("drop " + embedded);
+			RunUntil(() => RGBDImages.GetImageEntries().Count == 3);
+			var pair = RGBDImages.GetImageEntries().Single(e => Path.GetFileName(e.colorImageFilename).StartsWith("embedded_"));
+			Assert.True(File.Exists(pair.depthImageFilename));
+
 			Script("ui Canvas/Editing/Search/Results/Item(Clone)/Button Delete", "ui Canvas/Confirm Dialog/Button Cancel", "wait 5");
-			Assert.Single(RGBDImages.GetImageEntries());
+			Assert.Equal(2, RGBDImages.GetImageEntries().Count);
 		}
 
 		[Fact]

@@ -43,7 +43,7 @@ namespace Player
 			var script = input != null ? File.OpenText(input) : Console.IsInputRedirected ? Console.In : null;
 			if (script == null)
 			{
-				Host.Run(null);
+				Host.Run();
 				return 0;
 			}
 			RunScript(script);

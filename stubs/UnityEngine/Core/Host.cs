@@ -464,20 +464,11 @@ namespace UnityEngine
 				Frame();
 		}
 
-		/// <summary>Runs the input script to its end or to quit; with no script, runs in real time until Application.Quit.</summary>
-		public static void Run(TextReader script)
+		/// <summary>Runs frames until Application.Quit (no input script: in real time).</summary>
+		public static void Run()
 		{
-			if (script == null)
-			{
-				while (!quitRequested)
-					Frame();
-			}
-			else
-			{
-				string line;
-				while (!quitRequested && (line = script.ReadLine()) != null)
-					Execute(line);
-			}
+			while (!quitRequested)
+				Frame();
 			Quit();
 		}
 

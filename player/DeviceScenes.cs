@@ -229,6 +229,8 @@ namespace Player
 			hover.sprite = quad;
 
 			var mesh = Obj("RGBDMesh", root.transform, typeof(MeshFilter), typeof(MeshRenderer));
+			mesh.layer = PropLayer;
+			mesh.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0.05f);
 			mesh.GetComponent<MeshRenderer>().sharedMaterial = Material();
 			mesh.GetComponent<MeshRenderer>().enabled = false;
 			prop.rgbdMesh = mesh.AddComponent<RGBDMesh>();

@@ -44,8 +44,7 @@ namespace Tests
 		[Fact]
 		public void J15ASelectedDepthPhotoBuildsTheMeshAndADroppedOneJoinsTheList()
 		{
-			Open(Device);
-			Script("ui Canvas/Title/Button Templates", "wait 5", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 10");
+			OpenEmpty();
 			// The sample pair, as the first listing copies it (once a process).
 			foreach (var file in Directory.GetFiles(RGBDImages.streamingAssetsImgsDir()))
 				File.Copy(file, Path.Combine(RGBDImages.imgsDir(), Path.GetFileName(file)), true);
@@ -61,8 +60,20 @@ namespace Tests
 			Assert.Equal(focus, RGBDImages.Instance.GetFocus(), 3);
 			var prop = mesh.GetComponentInParent<PlaceableProp>();
 			Assert.Equal(Stage.RGBDPropState.guid, prop.name);
+
+			// Selected by a click, moved and scaled by a drag with the wheel; the sliders keep depth and cutoff.
+			var (p, scale) = (prop.transform.position, prop.PropScale.x);
+			Script("wait 900");
+			var at = Camera.main.WorldToScreenPoint(p);
+			Script($"mouse {at.x} {at.y - 150}", "click 0", "wait 2");
+			Assert.Equal(new[] { prop }, PropPlacer.Instance.SelectedProps);
+			Script("down 0", "wait 2", $"mouse {at.x - 100} {at.y - 200}", "wait 2", "scroll 1", "wait 2", "up 0", "wait 2");
+			Assert.True(prop.transform.position.x < p.x - 0.1f && prop.PropScale.x > scale);
+			Assert.Equal(0.8f, Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Depth").GetComponent<Slider>().value);
+			Assert.Equal(cutoff, Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Cutoff").GetComponent<Slider>().value);
 			Host.FindPath("Canvas/Editing/Search/Depth Sidebar/Slider Focus").GetComponent<Slider>().value = 0.9f;
 			Assert.Equal(0.9f, PropPlacer.Instance.GetZRatio(prop), 0.01f);
+			Assert.Equal(prop.transform.localPosition, Stage.RGBDPropState.transformState.position);
 
 			var photo = Path.Combine(temp, "photo.jpg");
 			File.Copy(mesh.rgdbImagePath, photo);

@@ -81,7 +81,9 @@ namespace Tests
 			StartGiphy();
 			Open(UIApp);
 			Assert.True(UIState.SecondScreenUI);
-			Script("ui Canvas/Editing/Button Stickers", "ui Canvas/Editing/Search/Search Bar/Input Field");
+			// The list shows results again after another tab (J27).
+			Script("ui Canvas/Editing/Button Stickers", "wait 10", "ui Canvas/Editing/Button Words", "wait 10", "ui Canvas/Editing/Button Stickers",
+				"ui Canvas/Editing/Search/Search Bar/Input Field");
 			for (int i = 0; i < 20; i++)
 				Script("key Backspace");
 			Script("type cat", "key Return");

@@ -639,6 +639,8 @@ namespace Diorama
             for (int outIndex = 0; outIndex < items.Length; ++outIndex)
             {
                 AssetListItem it = items[outIndex];
+                if ( it == null )
+                    continue;
                 if ( outIndex < resultSlots.Count)
                 {
                     ResultSlot resultSlot = resultSlots[outIndex];

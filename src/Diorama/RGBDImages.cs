@@ -128,6 +128,9 @@ namespace Diorama {
 			if (pt) {
                 var prop = pt.GetComponent<PlaceableProp>();
 				if (PropPlacer.Instance.SetZRatio(prop, ratio)) {
+                    if (updateTimeline) {
+                        TimelineStage.Instance.RGBDPropState.transformState.CopyFromTransform(pt);
+                    }
                     // success!
                     return true;
                 }

@@ -398,12 +398,15 @@ namespace Diorama
 				return;
 			}
 			var loaded = JsonUtility.FromJson<AppStates.DidLoadScene>(id);
+			Instance.focusSlider.SetValueWithoutNotify(loaded.rgbdParams.focus);
+			// A moved depth photo publishes its focus alone (TimelineStage.PropPlacerDidMoveObject).
+			if (string.IsNullOrEmpty(loaded.setDesignState.filterId))
+				return;
 			var effects = ((EffectsGUI[])Resources.FindObjectsOfTypeAll(typeof(EffectsGUI))).FirstOrDefault();
 			if (effects)
 				effects.UpdateForSetDesignState(loaded.setDesignState);
 			Instance.depthSlider.SetValueWithoutNotify(loaded.rgbdParams.depthiness);
 			Instance.cutoffSlider.SetValueWithoutNotify(loaded.rgbdParams.cutoffPoint);
-			Instance.focusSlider.SetValueWithoutNotify(loaded.rgbdParams.focus);
 		}
 	}
 }

@@ -15,7 +15,7 @@ namespace Player
 			for (int i = 0; i < 4; i++)
 			{
 				int k = i;
-				Row(editing, -385f + 110f * i, -280f, ("Keyframe " + (i + 1), () => stage.SetCurrentKeyframeCreatingNewOnes(k, TimelineStage.NewKeyframeMode.CreateCopy)));
+				Row(editing, -385f + 110f * i, -280f, ("Keyframe " + (i + 1), () => { Analytics.UsedButtonChangeKeyframe(); stage.SetCurrentKeyframeCreatingNewOnes(k, TimelineStage.NewKeyframeMode.CreateCopy); }));
 			}
 			Row(editing, 55f, -280f, ("Add Light", () =>
 			{

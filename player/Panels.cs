@@ -23,7 +23,8 @@ namespace Player
 				var title = Panel("Title", canvas, ui, UIState.State.Title);
 				Label("Label", title, Application.productName, 0f, 100f, 400f, 60f);
 				Row(title, -165f, 0f, ("Templates", GoTo(UIState.State.NewSceneMenu)), ("Browse", GoTo(UIState.State.Browsing)),
-					("Autoplay", GoTo(UIState.State.Autoplay)), ("Credits", GoTo(UIState.State.Credits)));
+					("Autoplay", () => { Analytics.UsedButtonTitleAutoplay(); ui.ChangeState(UIState.State.Autoplay); }),
+					("Credits", () => { Analytics.UsedButtonTitleCredits(); ui.ChangeState(UIState.State.Credits); }));
 				Templates(Panel("New Scene", canvas, ui, UIState.State.NewSceneMenu));
 				Browser(Panel("Browse", canvas, ui, UIState.State.Browsing), ui, GoTo(UIState.State.Title));
 				var autoplay = Panel("Autoplay", canvas, ui, UIState.State.Autoplay).gameObject.AddComponent<AutoplayScenes>();
@@ -58,7 +59,8 @@ namespace Player
 			if (stage)
 			{
 				var placer = ui.placer;
-				Row(editing, -385f, -320f, ("Flip", placer.FlipSelected), ("Lock", placer.ToggleSelectedPropsLock), ("Delete", placer.DeleteSelectedProps),
+				Row(editing, -385f, -320f, ("Flip", () => { Analytics.UsedButtonFlip(); placer.FlipSelected(); }),
+					("Lock", () => { Analytics.UsedButtonLock(); placer.ToggleSelectedPropsLock(); }), ("Delete", () => { Analytics.UsedButtonDelete(); placer.DeleteSelectedProps(); }),
 					("New", () => stage.StartNewTimeline()), ("Unlock All", stage.UnlockAll), ("Save Locally", stage.SaveLocally), ("Random Template", stage.LoadRandomTemplate));
 				Toggle("Toggle Play", editing, "Play", 385f, -320f).onValueChanged.AddListener(stage.GetComponent<TimelinePlayer>().SetPlaying);
 			}
@@ -167,7 +169,7 @@ namespace Player
 			b.SceneDetailsEditOrViewButton = Button("Button Open", details, "Open", -60f, -100f);
 			b.SceneDetailsClose = Button("Button Close", details, "Close", 60f, -100f);
 			var row = Row(panel, -385f, -280f, ("Older", b.NextOlderScene), ("Newer", b.PrevNewerScene), ("Edit", null), ("Fullscreen", null),
-				("Link", null), ("Report", null), ("Credits", null), ("Back", back));
+				("Link", null), ("Report", null), ("Credits", Analytics.UsedButtonBrowseCredits), ("Back", back));
 			(b.ButtonEdit, b.ButtonFullscreen, b.ButtonURL, b.ButtonReport, b.ButtonCredits) = (row[2], row[3], row[4], row[5], row[6]);
 			RectTransform Dialog(string name)
 			{

@@ -106,17 +106,28 @@ namespace Tests
 			try
 			{
 				// The first start asks; No keeps events out of the log.
+				string[] credits = { "ui Canvas/Title/Button Credits", "ui Canvas/Credits/Button Back" };
 				Open(Device, askConsent: true);
-				Script("ui Canvas/Confirm Dialog/Button Cancel", "ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "ui Canvas/Editing/Button Stickers", "wait 10");
-				Script("ui Canvas/Editing/Search/Search Bar/Button Search", "wait 1");
+				Script("ui Canvas/Confirm Dialog/Button Cancel", credits[0], credits[1], "ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Button Start Empty", "wait 10", "ui Canvas/Editing/Button Stickers", "wait 10");
+				Script("ui Canvas/Editing/Search/Search Bar/Button Search", "ui Canvas/Editing/Button Flip", "wait 1");
+				Host.Quit();
 				Assert.DoesNotContain("Analytics event", log.ToString());
 				// Asked again once the answer is gone; Yes lets them in, and the next start does not ask.
 				Diorama.Analytics.Clear();
 				Open(Device, askConsent: true);
-				Script("ui Canvas/Confirm Dialog/Button Yes", "ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 10");
+				Script("ui Canvas/Confirm Dialog/Button Yes", credits[0], credits[1], "ui Canvas/Title/Button Templates", "wait 10", "ui Canvas/New Scene/Templates/Template(Clone)", "wait 10", "ui Canvas/Editing/Button Flip");
+				Host.Quit();
 				Assert.Single(log.ToString().Split('\n'), l => l.Contains("Analytics event edit_used_template"));
-				Open(Device, askConsent: true);
+				Assert.Contains("Analytics event ui_used_button_titlescreen_credits", log.ToString());
+				Assert.Matches("Analytics event finished_editing \\{.*quit=True.*used_flip=True", log.ToString());
+				// A later start sends game_start; a link's scene is sent as opened from the gallery.
+				Open(Device, fromFirstScene: true, askConsent: true);
 				Assert.False(UIState.Instance.confirmDialog.gameObject.activeSelf);
+				Assert.Contains("Analytics event game_start", log.ToString());
+				Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "Scenes"));
+				File.Copy(Path.Combine(data, "StreamingAssets", "Templates", "stars.json"), Path.Combine(Application.persistentDataPath, "Scenes", "stars.json"));
+				UIState.Instance.OnLoadTimeline("stars");
+				Assert.Contains("Analytics event opened_scene_from_gallery {guid=stars}", log.ToString());
 			}
 			finally
 			{

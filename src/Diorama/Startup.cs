@@ -187,6 +187,7 @@ namespace Diorama
 
 			yield return null; // wait a frame to ensure that OnEnable has run
 
+			Analytics.Instance.OnStart();
 			LaunchSecondaryUI();
 
 			// A null guid only loads the main scene.

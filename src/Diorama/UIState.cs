@@ -181,8 +181,15 @@ namespace Diorama
 		/// </summary>
 		public void ChangeState(State newState, bool animate = true)
 		{
+			bool wasEditing = state == State.Editing || state == State.Editing_NoStickerPropSelected;
+			if (!SecondScreenUI && newState == State.Browsing && state != State.Browsing)
+				Analytics.StartedBrowseScreen();
 			state = newState;
 			bool editing = newState == State.Editing || newState == State.Editing_NoStickerPropSelected;
+			if (!SecondScreenUI && editing && !wasEditing)
+				Analytics.StartedEditing();
+			else if (!SecondScreenUI && !editing && wasEditing)
+				Analytics.FinishedEditing(false);
 			foreach (var p in panels)
 				p.panel.SetActive(p.state == newState || (editing && p.state == State.Editing));
 			if (stage)
@@ -190,6 +197,12 @@ namespace Diorama
 			if (placer)
 				placer.enabled = editing;
 			OnStateChanged?.Invoke(newState);
+		}
+
+		void OnApplicationQuit()
+		{
+			if (!SecondScreenUI && (state == State.Editing || state == State.Editing_NoStickerPropSelected))
+				Analytics.FinishedEditing(true);
 		}
 
 		public void EditNewScene()
@@ -205,7 +218,10 @@ namespace Diorama
 		{
 			var path = TimelineStage._getLocalPathRoot(guid) + ".json";
 			if (File.Exists(path))
+			{
+				Analytics.OpenedSceneFromGallery(guid);
 				StartCoroutine(LoadInBrowser(path));
+			}
 			else
 				Debug.LogWarning("no saved scene " + guid + " at " + path);
 		}
@@ -318,6 +334,7 @@ namespace Diorama
 				case Ops.SetBG b:
 					setDesign.SetBackgroundGIF(b.url);
 					stage.SetBackgroundAuthor(b.author);
+					Analytics.AddedBackground();
 					break;
 				case Ops.SetRGBDImage r:
 					if (stage.RGBDPropState == null)

@@ -230,7 +230,9 @@ namespace Player
 
 			var mesh = Obj("RGBDMesh", root.transform, typeof(MeshFilter), typeof(MeshRenderer));
 			mesh.layer = PropLayer;
-			mesh.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0.05f);
+			var box = mesh.AddComponent<BoxCollider>();
+			box.size = new Vector3(1f, 1f, 0.05f);
+			box.enabled = false;
 			mesh.GetComponent<MeshRenderer>().sharedMaterial = Material();
 			mesh.GetComponent<MeshRenderer>().enabled = false;
 			prop.rgbdMesh = mesh.AddComponent<RGBDMesh>();

@@ -333,6 +333,7 @@ public class TimelineStage : MonoBehaviour {
             RGBDMesh rgbdMesh = newGO.GetComponentInChildren<RGBDMesh>();
             rgbdMesh.enabled = true;
             rgbdMesh.gameObject.GetComponent<MeshRenderer>().enabled = true;
+            rgbdMesh.gameObject.GetComponent<Collider>().enabled = true;
             prp._propRenderer = rgbdMesh.gameObject.GetComponent<MeshRenderer>();
             prp._rgbdIcon.AddComponent<HideOnFullscreen>();
         } else if(prop.mode == Prop.Mode.Light) {

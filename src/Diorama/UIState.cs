@@ -181,15 +181,18 @@ namespace Diorama
 		/// </summary>
 		public void ChangeState(State newState, bool animate = true)
 		{
-			bool wasEditing = state == State.Editing || state == State.Editing_NoStickerPropSelected;
+			bool wasEditing = IsEditingState(state);
 			if (!SecondScreenUI && newState == State.Browsing && state != State.Browsing)
 				Analytics.StartedBrowseScreen();
 			state = newState;
-			bool editing = newState == State.Editing || newState == State.Editing_NoStickerPropSelected;
-			if (!SecondScreenUI && editing && !wasEditing)
-				Analytics.StartedEditing();
-			else if (!SecondScreenUI && !editing && wasEditing)
-				Analytics.FinishedEditing(false);
+			bool editing = IsEditingState(newState);
+			if (!SecondScreenUI && editing != wasEditing)
+			{
+				if (editing)
+					Analytics.StartedEditing();
+				else
+					Analytics.FinishedEditing(false);
+			}
 			foreach (var p in panels)
 				p.panel.SetActive(p.state == newState || (editing && p.state == State.Editing));
 			if (stage)
@@ -199,9 +202,14 @@ namespace Diorama
 			OnStateChanged?.Invoke(newState);
 		}
 
+		static bool IsEditingState(State s)
+		{
+			return s == State.Editing || s == State.Editing_NoStickerPropSelected;
+		}
+
 		void OnApplicationQuit()
 		{
-			if (!SecondScreenUI && (state == State.Editing || state == State.Editing_NoStickerPropSelected))
+			if (!SecondScreenUI && IsEditingState(state))
 				Analytics.FinishedEditing(true);
 		}
 

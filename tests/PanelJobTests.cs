@@ -70,7 +70,8 @@ namespace Tests
 		{
 			StartGiphy();
 			OpenEmptyStage();
-			Find("Stickers", "cat");
+			bool? broken = null;
+			Find("Stickers", "cat").DidEndDrag += b => broken = b;
 			Script("wait 600"); // the camera settles from the title pose
 			Script("hover " + Results + "/Item(Clone)", "down 0");
 			var start = Input.mousePosition;
@@ -92,6 +93,7 @@ namespace Tests
 			Script("mouse 900 300", "wait 2");
 			Assert.True(sticker.position.x > at.x + 0.1f);
 			Script("up 0", "wait 2", "mouse 300 300", "wait 2");
+			Assert.True(broken);
 			Assert.Single(Props);
 			Assert.Equal(sticker.position, Stage.transform.Find(prop.guid).position);
 		}

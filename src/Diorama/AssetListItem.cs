@@ -103,6 +103,7 @@ namespace Diorama
             if (UIState.SecondScreenUI) return;
 
             // A broken drag is already tweening back; otherwise the item snaps back to its start.
+            bool broken = dragBroken;
             if (dragBroken)
             {
                 dragBroken = false;
@@ -110,7 +111,7 @@ namespace Diorama
             else
                 rt.anchoredPosition = originalPos;
 
-            DidEndDrag?.Invoke(dragBroken);
+            DidEndDrag?.Invoke(broken);
         }
 
         public void SetOriginalSize(int width, int height)

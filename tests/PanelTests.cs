@@ -51,6 +51,20 @@ namespace Tests
 		public void J17ATemplateOpensFromTheTemplateMenu()
 		{
 			Open(Device);
+			// three templates that fail to parse, one at least in the four slots, and more templates than slots
+			var templates = TimelineStage.PathToTemplates();
+			File.Copy(Path.Combine(templates, "cat.json"), Path.Combine(templates, "cat2.json"));
+			for (int i = 0; i < 3; i++)
+				File.WriteAllText(Path.Combine(templates, "broken" + i + ".json"), "{");
+			Script("ui Canvas/Title/Button Templates", "wait 2", "ui Canvas/New Scene/Button Back", "ui Canvas/Title/Button Templates", "wait 2");
+			Script("hover Canvas/New Scene/Button Random");
+			for (int i = 0; i < 15; i++)
+			{
+				Script("wait 4");
+				Assert.NotEmpty(Stage.timeline.keyframes[0].propStates);
+			}
+			Script("mouse 5 5", "ui Canvas/New Scene/Button Back", "wait 2");
+			Assert.Equal(UIState.State.Title, UIState.Instance.state);
 			OpenTemplate();
 			Script("ui Canvas/Editing/Button Stickers", "wait 60");
 			Assert.Equal(UIState.State.Editing, UIState.Instance.state);

@@ -108,7 +108,7 @@ namespace Diorama
 				randomCounter++;
 				if (randomCounter > randomSkipFrame) {
 					randomCounter       = 0;
-					randomTemplateI     = Mathf.FloorToInt(Random.value * timelines.Length);
+					randomTemplateI     = ArrayUtils.Pick(Enumerable.Range(0, timelines.Length).Where(i => timelines[i] != null).ToArray());
 					ShowPreview(randomTemplateI);
 				}
 			}
@@ -134,7 +134,7 @@ namespace Diorama
 
 		void OnRandomHover() {
 			hoveringRandom  = true;
-			randomTemplateI = Mathf.FloorToInt(Random.value * timelines.Length);
+			randomTemplateI = ArrayUtils.Pick(Enumerable.Range(0, timelines.Length).Where(i => timelines[i] != null).ToArray());
 			ShowPreview(randomTemplateI);
 		}
 
@@ -193,7 +193,12 @@ namespace Diorama
 			// Templates beyond the slot count, and files that fail to parse, leave null entries in
 			// the arrays.
 			for (var i = 0; i < Mathf.Min(templates.Length, resultSlots.Count); i++) {
-				var t = TimelineSerialization.FromJSON(File.ReadAllText(templates[i]));
+				Timeline t = null;
+				try {
+					t = TimelineSerialization.FromJSON(File.ReadAllText(templates[i]));
+				} catch (System.Exception e) {
+					Debug.LogException(e);
+				}
 				timelines[i] = t;
 				if (t != null) {
 	
@@ -229,6 +234,8 @@ namespace Diorama
 				return;
 			for (int i = 0; i < items.Length; i++) {
 				var item = items[i];
+				if (item == null)
+					continue;
 				if (i < resultSlots.Count) {
 					var resultSlot = resultSlots[i];
 					item.transform.localPosition = resultSlot.pos;

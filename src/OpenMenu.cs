@@ -92,7 +92,7 @@ public class OpenMenu : MonoBehaviour
             }
         }
 
-        var animators = menu.GetComponentsInChildren<PopupAnimator>();
+        var animators = menu.GetComponentsInChildren<PopupAnimator>(true);
         Debug.Log("Toggling.." + bOpen);
         foreach (var anim in animators)
         {

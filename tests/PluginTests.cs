@@ -183,11 +183,13 @@ namespace Tests
 		public void OpenMenuOpensAndClosesOnRightClick()
 		{
 			GameObject menu = null;
+			PopupAnimator popup = null;
+			Transform item = null;
 			Host.Build(() =>
 			{
 				menu = new GameObject("Menu");
-				// laid out open; the inactive menu's popups are not found when it opens, so they stay so
-				var popup = Popup("Popup", menu.transform, out _);
+				// laid out open; opening the inactive menu still plays its popups' show from closed
+				popup = Popup("Popup", menu.transform, out item);
 				popup.startClosed = false;
 				popup.stateOpen[0].Apply();
 				new GameObject("Opener").AddComponent<OpenMenu>().menu = menu;
@@ -196,6 +198,10 @@ namespace Tests
 			Assert.False(menu.activeSelf);
 			Script("click 1", "wait 2");
 			Assert.True(menu.activeSelf);
+			Assert.True(popup.IsTweening);
+			Assert.True(item.localScale.y < 0.9f);
+			Assert.True(Host.RunUntil(() => !popup.IsTweening, 120));
+			Near(new Vector3(0, 1, 0), item.localPosition);
 			// closing waits for the popup's hide
 			Script("click 1", "wait 2");
 			Assert.True(menu.activeSelf);

@@ -68,6 +68,17 @@ namespace Tests
 			RunUntil(() => Results.childCount > 0 && Results.GetChild(0).GetComponent<AssetListItem>().webpAnimator.LoadedFirstFrame);
 			Assert.True(Shown("Button Previous"));
 			Assert.False(Shown("Search Bar/Button Suggestion 1"));
+
+			// A search that failed on the network is sent again when the user repeats it.
+			var proxy = Environment.GetEnvironmentVariable("http_proxy");
+			Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:1");
+			var failed = false;
+			UIState.Instance.searchManager.gifySearch.onNetworkError += e => failed = true;
+			Type("cat");
+			RunUntil(() => failed);
+			Environment.SetEnvironmentVariable("http_proxy", proxy);
+			Script("ui " + Panel + "Search Bar/Button Search");
+			Wait(8);
 		}
 
 		[Fact]

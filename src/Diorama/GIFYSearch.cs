@@ -156,6 +156,8 @@ namespace Diorama
 			if (searchRequest.isNetworkError || searchRequest.isHttpError)
 			{
 				Debug.LogError(searchRequest.error);
+				// A failed search is sent again when it is repeated.
+				_lastSearchTerm = null;
 				onNetworkError?.Invoke(searchRequest.error);
 				Analytics.ErrorHappened(searchRequest.error);
 			}

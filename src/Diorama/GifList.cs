@@ -508,6 +508,8 @@ namespace Diorama
                     AssignItemURL(i);
                 }
             }
+            if (createThumbnailsCoro != null)
+                StopCoroutine(createThumbnailsCoro);
             createThumbnailsCoro = null;
         }
 

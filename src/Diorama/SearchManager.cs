@@ -346,13 +346,14 @@ namespace Diorama {
 		void PaginateLocalProps() {
 			string propDataPath = Path.GetFullPath(PathToLocalProps());
 			// The folder is created on first use so users have a place to drop files. An empty
-			// folder returns before the thumbnails are rebuilt.
+			// folder clears the thumbnails and shows no results.
 			if (!Directory.Exists(propDataPath)) {
 				Directory.CreateDirectory(propDataPath);
 			}
 			string[] filenames = Directory.GetFiles(propDataPath, "*.webp");
 			if (filenames.Length == 0) {
 				Debug.LogError("No files found");
+				_UpdateLocalFiles(filenames, false);
 				return;
 			}
 			string basePath = Path.GetFullPath(Startup.streamingAssetsPath);

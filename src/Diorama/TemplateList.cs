@@ -59,7 +59,7 @@ namespace Diorama
 				}
 
 				// order the results by top-down then by left-right
-				resultSlots = resultSlots.OrderByDescending(s => s.pos.x * 10000 + s.pos.y).ToList();
+				resultSlots = resultSlots.OrderByDescending(s => s.pos.y * 10000 - s.pos.x).ToList();
 
 				if (destroyChildrenOnStart) {
 					// destroy children that were configured in the editor
@@ -166,10 +166,11 @@ namespace Diorama
 
 		void OnGIFHoverExit(int n) {
 			// An exit from an earlier item that arrives after entering a new one leaves the new
-			// one recorded.
-			if (n == lastHovered)
+			// one recorded and previewed.
+			if (n == lastHovered) {
 				lastHovered = -1;
-			ClearPreview();
+				ClearPreview();
+			}
 		}
 
 		void CreateThumbnails() {

@@ -150,7 +150,7 @@ public class PopupAnimator : MonoBehaviour
 
             if (setActiveState)
             {
-                if (!fromClosed && !Mathf.Approximately(delayAtStart, 0))
+                if (fromClosed && !Mathf.Approximately(delayAtStart, 0))
                 {
                     o.SetActive(false);
                     LeanTween.delayedCall(o, delayAtStart, delegate ()

@@ -28,7 +28,7 @@ namespace Diorama
 			// Cancels a running fade-out so its completion cannot deactivate the object after this
 			// fade-in.
 			LeanTween.cancel(gameObject);
-			LeanTween.value(0, 1, time).setOnUpdate((float v) => { canvasGroup.alpha = v; });
+			LeanTween.value(gameObject, 0, 1, time).setOnUpdate((float v) => { canvasGroup.alpha = v; });
 		}
 
 		public void FadeOutAndSetInactive()

@@ -15,6 +15,10 @@ public class DragTest : MonoBehaviour {
         OnFiles(new List<string>() {"foo"}, Vector2.one);
     }
 
+    void OnDisable() {
+        GetComponent<FileDragAndDrop>().OnFiles -= OnFiles;
+    }
+
     void OnFiles(List<string> files, Vector2 pos) {
         text.text += $"Dropped {files.Count} files at: {pos}\n{files.Aggregate((a,b) => a+"\n"+b)}\n";
     }

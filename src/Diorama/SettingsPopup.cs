@@ -89,6 +89,8 @@ namespace Diorama
             removeMeshEdgesToggle.onValueChanged.RemoveAllListeners();
             lowQualityGraphicsTogggle.onValueChanged.RemoveAllListeners();
             videoDurationInput.onValueChanged.RemoveAllListeners();
+            if (enableVerboseLogging)
+                enableVerboseLogging.onClick.RemoveAllListeners();
         }
     }
 }

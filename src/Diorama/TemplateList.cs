@@ -59,7 +59,7 @@ namespace Diorama
 				}
 
 				// order the results by top-down then by left-right
-				resultSlots = resultSlots.OrderByDescending(s => s.pos.x * 10000 + s.pos.y).ToList();
+				resultSlots = resultSlots.OrderByDescending(s => s.pos.y * 10000 - s.pos.x).ToList();
 
 				if (destroyChildrenOnStart) {
 					// destroy children that were configured in the editor
@@ -108,7 +108,7 @@ namespace Diorama
 				randomCounter++;
 				if (randomCounter > randomSkipFrame) {
 					randomCounter       = 0;
-					randomTemplateI     = Mathf.FloorToInt(Random.value * timelines.Length);
+					randomTemplateI     = ArrayUtils.Pick(Enumerable.Range(0, timelines.Length).Where(i => timelines[i] != null).ToArray());
 					ShowPreview(randomTemplateI);
 				}
 			}
@@ -134,7 +134,7 @@ namespace Diorama
 
 		void OnRandomHover() {
 			hoveringRandom  = true;
-			randomTemplateI = Mathf.FloorToInt(Random.value * timelines.Length);
+			randomTemplateI = ArrayUtils.Pick(Enumerable.Range(0, timelines.Length).Where(i => timelines[i] != null).ToArray());
 			ShowPreview(randomTemplateI);
 		}
 
@@ -166,10 +166,11 @@ namespace Diorama
 
 		void OnGIFHoverExit(int n) {
 			// An exit from an earlier item that arrives after entering a new one leaves the new
-			// one recorded.
-			if (n == lastHovered)
+			// one recorded and previewed.
+			if (n == lastHovered) {
 				lastHovered = -1;
-			ClearPreview();
+				ClearPreview();
+			}
 		}
 
 		void CreateThumbnails() {
@@ -193,7 +194,12 @@ namespace Diorama
 			// Templates beyond the slot count, and files that fail to parse, leave null entries in
 			// the arrays.
 			for (var i = 0; i < Mathf.Min(templates.Length, resultSlots.Count); i++) {
-				var t = TimelineSerialization.FromJSON(File.ReadAllText(templates[i]));
+				Timeline t = null;
+				try {
+					t = TimelineSerialization.FromJSON(File.ReadAllText(templates[i]));
+				} catch (System.Exception e) {
+					Debug.LogException(e);
+				}
 				timelines[i] = t;
 				if (t != null) {
 	
@@ -229,6 +235,8 @@ namespace Diorama
 				return;
 			for (int i = 0; i < items.Length; i++) {
 				var item = items[i];
+				if (item == null)
+					continue;
 				if (i < resultSlots.Count) {
 					var resultSlot = resultSlots[i];
 					item.transform.localPosition = resultSlot.pos;

@@ -15,7 +15,7 @@ namespace Tests
 			var json = "{\"version\":0,\"remixChain\":[\"x\"],\"props\":[{\"name\":\"cat\",\"prop\":{\"mode\":1,\"author\":\"ann\"}}],"
 				+ "\"keyframes\":[{\"backgroundAuthor\":\"bob\",\"setDesignState\":{\"filterId\":\"sepia\"}}]}";
 			var timeline = TimelineSerialization.FromJSON(json);
-			Assert.Equal(3, timeline.version);
+			Assert.Equal(2, timeline.version);
 			Assert.Empty(timeline.remixChain);
 			Assert.Equal("", timeline.GetProp("cat").author);
 			Assert.Equal("", timeline.keyframes[0].backgroundAuthor);

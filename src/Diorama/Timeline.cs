@@ -338,7 +338,7 @@ namespace Diorama
 
           keyframe.backgroundAuthor = "";
         }
-        timeline.version = 3;
+        timeline.version = 2;
       }
     }
   }

@@ -312,7 +312,9 @@ namespace Tests
 			var assets = Path.Combine(Application.dataPath, "StreamingAssets");
 			Directory.CreateDirectory(Path.Combine(assets, "Images"));
 			var json = Path.Combine(assets, "t.json");
-			File.WriteAllText(json, "{\"version\":2,\"props\":[{\"name\":\"cat\",\"prop\":{\"mode\":1,\"videoURL\":\"" + GiphyStandIn.Server.WebpUrl("cat01") + "\"}}],\"keyframes\":[]}");
+			// The second image is missing on the server: its prop keeps its URL and no file is written.
+			File.WriteAllText(json, "{\"version\":2,\"props\":[{\"name\":\"cat\",\"prop\":{\"mode\":1,\"videoURL\":\"" + GiphyStandIn.Server.WebpUrl("cat01") + "\"}},"
+				+ "{\"name\":\"gone\",\"prop\":{\"mode\":1,\"videoURL\":\"" + GiphyStandIn.Server.WebpUrl("gone01") + "\"}}],\"keyframes\":[]}");
 			Host.Build(() =>
 			{
 				var t = new GameObject("Local").AddComponent<TimelineLocal>();
@@ -320,6 +322,8 @@ namespace Tests
 			});
 			RunUntil(() => File.ReadAllText(json).Contains("streamingassets://Images/giphy_cat01.webp"));
 			Assert.Equal(giphy.Catalogue.Entries.First(e => e.Id == "cat01").Webp, File.ReadAllBytes(Path.Combine(assets, "Images", "giphy_cat01.webp")));
+			Assert.Equal(GiphyStandIn.Server.WebpUrl("gone01"), TimelineSerialization.FromJSON(File.ReadAllText(json)).GetProp("gone").videoURL);
+			Assert.False(File.Exists(Path.Combine(assets, "Images", "giphy_gone01.webp")));
 		}
 	}
 }

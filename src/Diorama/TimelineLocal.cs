@@ -41,14 +41,19 @@ namespace Diorama
 						var op = web.SendWebRequest();
 						// Downloads run one after another, one yield each.
 						yield return op;
+						// A failed download leaves the prop on its http URL.
+						if (web.isNetworkError || web.isHttpError) {
+							Debug.LogError(web.error + " " + url);
+							continue;
+						}
 						data = op.webRequest.downloadHandler.data;
 					}
 
 
 					// write the image to disk
-					// hackily use regex
+					// hackily use regex; a URL it does not match gets a name of its own
 					var matchOfGiphyFileName = giphyUrlRegex.Match(url).Groups[1];
-					var outputPath = saPathToSaveImages + "/giphy_" + matchOfGiphyFileName + ".webp";
+					var outputPath = saPathToSaveImages + "/giphy_" + (matchOfGiphyFileName.Success ? matchOfGiphyFileName.Value : GUIDUtils.New()) + ".webp";
 					var pathOnDiskImage = Startup.streamingAssetsPath + "/" + outputPath;
 					File.WriteAllBytes(pathOnDiskImage, data);
 					Debug.Log("wrote to " + pathOnDiskImage);

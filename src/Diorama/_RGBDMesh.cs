@@ -89,7 +89,7 @@ namespace Diorama {
         /// <summary>
         /// Any tracked input that differs from its last-seen value regenerates the mesh. The
         /// last-seen values are recorded even when Generate returns early for a missing color
-        /// image, so no retry happens until another input changes.
+        /// image or depth map, so no retry happens until another input changes.
         /// </summary>
         void Update() {
             bool geometryChanged = false;
@@ -206,8 +206,12 @@ namespace Diorama {
         }
 
         void Generate() {
-            if(!rgdbImage) {
+            if(!rgdbImage || !depthImage) {
                 return;
+            }
+            // The mesh made by the last Generate is released as it is replaced.
+            if(mesh) {
+                Destroy(mesh);
             }
             GetComponent<MeshFilter>().mesh = mesh = new Mesh();
             mesh.name = "Generated Mesh for RGBD";
@@ -372,7 +376,8 @@ namespace Diorama {
             }
 
             // The paths are recorded when the load starts, so repeating a request for the same
-            // pair while it loads, or after it has loaded, does nothing.
+            // pair while it loads, or after it has loaded, does nothing. A failed load puts the
+            // earlier paths back.
             if(this.rgdbImagePath != colorImagePath || this.depthImagePath != depthImagePath) {
                 bool colorExists = System.IO.File.Exists(colorImagePath);
                 bool depthExists = System.IO.File.Exists(depthImagePath);
@@ -391,8 +396,12 @@ namespace Diorama {
         }
 
         System.Collections.IEnumerator loadTexturesFromDisk(string colorPath, string depthPath) {
+            var shownColorPath = this.rgdbImagePath;
+            var shownDepthPath = this.depthImagePath;
             this.rgdbImagePath = colorPath;
             this.depthImagePath = depthPath;
+            // Textures left from an earlier load are not paired with this one's.
+            pendingColor = pendingDepth = null;
 
             UIState.Instance.StartCoroutine(loadStreamingAssetsTexture(colorPath, false));
             UIState.Instance.StartCoroutine(loadStreamingAssetsTexture(depthPath, true));
@@ -404,8 +413,20 @@ namespace Diorama {
             // Textures are swapped in together, and only when both exist, so the mesh never pairs
             // a new color image with an old depth map.
             if(pendingColor && pendingDepth) {
+                // The textures of the earlier load are released as they are replaced.
+                if(rgdbImage && rgdbImage != pendingColor) {
+                    Destroy(rgdbImage);
+                }
+                if(depthImage && depthImage != pendingDepth) {
+                    Destroy(depthImage);
+                }
                 rgdbImage = pendingColor;
                 depthImage = pendingDepth;
+            } else {
+                // A failed load puts back the paths of the images still shown, so the same pair
+                // can be requested again.
+                this.rgdbImagePath = shownColorPath;
+                this.depthImagePath = shownDepthPath;
             }
         }
 
@@ -443,6 +464,7 @@ namespace Diorama {
 
                     pendingColor.SetPixels32(tex.GetPixels32());
                     pendingColor.Apply();
+                    Destroy(tex);
                 }
             } finally {
                 loadingCount--;

@@ -118,13 +118,14 @@ namespace Tests
 		public void RespawnOnOppositeEndMirrorsTheTarget(bool rigidbody)
 		{
 			Transform target = null;
+			GameObject area = null;
 			Host.Build(() =>
 			{
 				target = new GameObject("Target").transform;
 				target.gameObject.AddComponent<BoxCollider>();
 				if (rigidbody)
 					target.gameObject.AddComponent<Rigidbody>();
-				var area = new GameObject("Area");
+				area = new GameObject("Area");
 				area.transform.localScale = new Vector3(10, 10, 10);
 				area.AddComponent<RespawnOnOppositeEnd>().target = target;
 			});
@@ -135,6 +136,14 @@ namespace Tests
 			target.position = new Vector3(6, 2, -7);
 			Script("wait 1");
 			Near(new Vector3(-5.94f, 2, 6.93f), target.position);
+			// a box twice as wide wraps at its own faces
+			area.GetComponent<BoxCollider>().size = new Vector3(2, 1, 1);
+			target.position = new Vector3(6, 2, 0);
+			Script("wait 2");
+			Near(new Vector3(6, 2, 0), target.position);
+			target.position = new Vector3(11, 2, 0);
+			Script("wait 1");
+			Near(new Vector3(-10.89f, 2, 0), target.position);
 		}
 
 		[Fact]

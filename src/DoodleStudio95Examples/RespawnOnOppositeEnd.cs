@@ -38,17 +38,17 @@ namespace DoodleStudio95Examples
 
 		/// <summary>
 		/// Each axis is handled on its own, so leaving past a corner wraps on several axes. An axis
-		/// past 0.5 is mirrored through the centre and shrunk by 1%, for example 0.6 becomes
-		/// -0.594.
+		/// past half the box's size is mirrored through the centre and shrunk by 1%, for example
+		/// 0.6 in a box of size 1 becomes -0.594.
 		/// </summary>
 		private void OnTargetExitsArea()
 		{
 			Vector3 pos = transform.InverseTransformPoint(target.position);
-			pos.Scale(boxCollider.size);
+			Vector3 half = boxCollider.size * 0.5f;
 
-			if (Mathf.Abs(pos.x) > 0.5f)	pos.x *= -0.99f;
-			if (Mathf.Abs(pos.y) > 0.5f)	pos.y *= -0.99f;
-			if (Mathf.Abs(pos.z) > 0.5f)	pos.z *= -0.99f;
+			if (Mathf.Abs(pos.x) > half.x)	pos.x *= -0.99f;
+			if (Mathf.Abs(pos.y) > half.y)	pos.y *= -0.99f;
+			if (Mathf.Abs(pos.z) > half.z)	pos.z *= -0.99f;
 			
 			target.position = transform.TransformPoint(pos);
 		}

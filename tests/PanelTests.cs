@@ -67,6 +67,8 @@ namespace Tests
 				"ui Canvas/Confirm Dialog/Button Cancel", "ui Canvas/Editing/Button New", "wait 60");
 			Assert.Empty(Stage.timeline.keyframes[0].propStates);
 			Assert.True(File.Exists(TimelineStage.GetPortraitThumbnailPath("save_slot_1")));
+			// the screenshot's render texture is released, not left as the active target
+			Assert.Null(RenderTexture.active);
 			Script("ui Canvas/Editing/Button Load");
 			var slot = Host.FindPath("Canvas/Editing/Save Load/Slots/Slot 1").GetComponent<AssetListItem>();
 			RunUntil(() => slot.thumbnail.enabled && slot.thumbnail.texture);

@@ -240,9 +240,8 @@ public class TimelineStage : MonoBehaviour {
             return;
         }
 
-        // FloorToInt of value times Length gives an index from 0 to Length - 1, except when
-        // URandom.value returns exactly 1, which yields Length.
-        var filename = templates[Mathf.FloorToInt(URandom.value * templates.Length)];
+        // Range leaves out its upper bound, so the index is from 0 to Length - 1.
+        var filename = templates[URandom.Range(0, templates.Length)];
         LoadFile(filename);
     }
 
@@ -566,7 +565,6 @@ public class TimelineStage : MonoBehaviour {
             height = Screen.height;
         }
 
-        // The temporary render texture is not released here.
         RenderTexture rt = RenderTexture.GetTemporary(width, height, 24);
         cameraManager.Take2DScreenShot(rt, false);
 
@@ -578,10 +576,13 @@ public class TimelineStage : MonoBehaviour {
         colorTexture.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0,false);
         colorTexture.Apply();
         colorTexture.name = "Color";
+        // The temporary render texture is released once read, and no longer the active target.
+        RenderTexture.active = null;
+        RenderTexture.ReleaseTemporary(rt);
 
         color = colorTexture;
-        // Depth is returned as a new blank texture of the same size.
-        depth = new Texture2D(width, height, TextureFormat.RGB24, false);
+        // Depth is returned as a new blank texture of the same size, or null when not asked for.
+        depth = captureDepth ? new Texture2D(width, height, TextureFormat.RGB24, false) : null;
     }
 
     private string localPathRoot;
@@ -677,6 +678,7 @@ public class TimelineStage : MonoBehaviour {
 
         // Store the JPG
         File.WriteAllBytes((localPathRoot + ".jpg"), colorTexture.EncodeToJPG(95));
+        Destroy(colorTexture);
 
         foui.SetFullscreen(bWasFullscreen);
     }
@@ -817,10 +819,9 @@ public class TimelineStage : MonoBehaviour {
     public void SetLocked(PlaceableProp prop, bool locked) {
         var ps = PropStateForObj(prop);
 
-        // The count only goes up, and only when SetLocked reports a change; unlocking a single
-        // prop never lowers it.
+        // The count goes up on a lock and down on an unlock, only when SetLocked reports a change.
         if(ps != null && ps.SetLocked(locked)) {
-            UpdateLockCount(lockCount + 1);
+            UpdateLockCount(lockCount + (locked ? 1 : -1));
         }
     }
 

@@ -320,6 +320,12 @@ namespace UnityEngine
 			return new RenderTexture(width, height, depthBuffer);
 		}
 
+		public static void ReleaseTemporary(RenderTexture temp)
+		{
+			if (temp != null && !pool.Contains(temp))
+				pool.Add(temp);
+		}
+
 		/// <summary>Fills the whole texture with one colour (a camera clearing it).</summary>
 		internal void Fill(Color32 c)
 		{

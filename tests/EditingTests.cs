@@ -90,6 +90,13 @@ namespace Tests
 			var trash = ((RectTransform)placer.TrashHover.transform).position;
 			Drag(0, trash.x - Input.mousePosition.x, trash.y - Input.mousePosition.y);
 			Assert.Equal(new[] { second }, Props);
+
+			// another wheel speed scales the wheel's step alone; a drag still moves the prop
+			placer.MouseWheelSpeed = 2f;
+			var from = Camera.main.WorldToScreenPoint(second.transform.position);
+			Script(At(second.transform));
+			Drag(0, 250f, -120f);
+			Assert.Equal(from + new Vector3(250f, -120f, 0f), Camera.main.WorldToScreenPoint(second.transform.position), new V(1f));
 		}
 
 		[Fact]

@@ -449,10 +449,10 @@ namespace Diorama
                     }
                 }
             } else if(state.any && IsDragging()) {
-                // With no input this equals MouseWheelSpeed. With a speed of 1 and a wheel step of
-                // 0.1, it is 1.1; the arrow keys add or subtract deltaTime per frame.
-                float scaleDelta = MouseWheelSpeed
-                    * (1 + Input.GetAxis("Mouse ScrollWheel"))
+                // With no input this is 1. With a speed of 1 and a wheel step of 0.1, it is 1.1;
+                // the arrow keys add or subtract deltaTime per frame.
+                float scaleDelta = 1
+                    + MouseWheelSpeed * Input.GetAxis("Mouse ScrollWheel")
                     + (Input.GetKey(KeyCode.UpArrow) ? 1 : 0) * Time.deltaTime
                     - (Input.GetKey(KeyCode.DownArrow) ? 1 : 0) * Time.deltaTime;
                 // Any scale change other than 1 is applied instead of following the mouse that

@@ -8,7 +8,7 @@ namespace Diorama
 		static float s;
 		static float v;
 
-		public static void SetHue(this Color color, float hue)
+		public static void SetHue(this ref Color color, float hue)
 		{
 			// Alpha is kept aside because HSVToRGB returns an opaque colour.
 			var a = color.a;

@@ -36,7 +36,7 @@ namespace Diorama
             timelinePlayer = UnityEngine.Object.FindObjectOfType<TimelinePlayer>();
 
             if (randomizeOrder)
-                currentIndex = UnityEngine.Random.Range(0, timelineResults.Count - 1);
+                currentIndex = UnityEngine.Random.Range(0, timelineResults.Count);
 
             foreach (var t in authorTexts)
             {
@@ -118,7 +118,7 @@ namespace Diorama
 
                 if (randomizeOrder)
                 {
-                    currentIndex = UnityEngine.Random.Range(0, timelineResults.Count - 1);
+                    currentIndex = UnityEngine.Random.Range(0, timelineResults.Count);
                 }
                 else
                 {

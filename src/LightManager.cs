@@ -18,9 +18,13 @@ public class LightManager : MonoBehaviour
 
 	void OnEnable()
 	{
-		_light = GetComponent<Light>();
-		// The intensity at enable is the full-on value later faded towards.
-		_intensity = _light.intensity;
+		// The intensity at the first enable is the full-on value later faded towards; a later
+		// enable may find the light faded.
+		if (!_light)
+		{
+			_light = GetComponent<Light>();
+			_intensity = _light.intensity;
+		}
 		SetEnabled(_light.enabled);
 		_lightAmount = _lightEnabled ? 1 : 0;
 	}
@@ -37,7 +41,8 @@ public class LightManager : MonoBehaviour
 			return;
 		}
 
-		_light.enabled = _lightAmount > 0;
+		// The fade only nears zero, so the light is switched off below a thousandth of its intensity.
+		_light.enabled = _lightAmount > 0.001f;
 		_light.intensity = Mathf.Lerp(0, _intensity, _lightAmount);
 	}
 

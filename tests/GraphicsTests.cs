@@ -29,6 +29,7 @@ namespace Tests
 			Assert.InRange(light.intensity, 0.01f, 1.99f);
 			Script("wait 600");
 			Assert.Equal(0f, light.intensity, 5);
+			Assert.False(light.enabled);
 
 			manager.SetEnabled(true);
 			Script("wait 1");

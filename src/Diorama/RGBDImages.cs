@@ -399,6 +399,7 @@ namespace Diorama {
                                     var depth = new Texture2D(singleWidth, tex.height);
                                     depth.SetPixels(depthColors);
                                     depth.Apply();
+                                    Destroy(tex);
 
                                     // The import is offered only if the right half looks like a
                                     // greyscale depth map.
@@ -424,6 +425,8 @@ namespace Diorama {
                                             }
                                             finally
                                             {
+                                                Destroy(color);
+                                                Destroy(depth);
                                                 // The length check refuses to delete a path that is
                                                 // null or very short.
                                                 if (tempFolder != null && tempFolder.Length > 5)
@@ -440,6 +443,8 @@ namespace Diorama {
                                             }
                                             finally
                                             {
+                                                Destroy(color);
+                                                Destroy(depth);
                                                 if (tempFolder != null && tempFolder.Length > 5)
                                                 {
                                                     System.IO.Directory.Delete(tempFolder, /*recursive:*/ true);
@@ -453,6 +458,8 @@ namespace Diorama {
                                     {
                                         Debug.LogError("failed to find depth map in " + sourceFile);
                                         ShowDepthExtractError();
+                                        Destroy(color);
+                                        Destroy(depth);
                                     }
 
 

@@ -205,7 +205,7 @@ namespace Diorama {
             // This is set before the listener is added, so it does not call SetFilterContribution
             // during setup.
             sliderEffectContribution.normalizedValue = 1f;
-            sliderEffectContribution.onValueChanged.AddListener((value) => {
+            listeners.Add(sliderEffectContribution, (value) => {
                 SetFilterContribution(value);
             });
 

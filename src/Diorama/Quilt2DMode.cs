@@ -53,6 +53,10 @@ namespace Diorama
 		{
 			yield return null;
 
+			// With no Holoplay found, OnEnable set nothing up.
+			if (!holoplay)
+				yield break;
+
 			if (force2D)
 				Set2DMode();
 			else

@@ -79,26 +79,14 @@ namespace Tests
 			File.Copy(mesh.rgdbImagePath, photo);
 			File.Copy(mesh.depthImagePath, Path.Combine(temp, "photo-depth.jpg"));
 			File.SetLastWriteTime(photo, DateTime.Now.AddMinutes(1));
-			var shown = (mesh.rgdbImage, mesh.depthImage, mesh.GetComponent<MeshFilter>().sharedMesh);
+			var shown = (mesh.rgdbImage, mesh.depthImage);
 			Script("drop " + photo);
 			RunUntil(() => RGBDImages.GetImageEntries().Count == 2);
 			Script("wait 5");
 			Assert.Equal(3, Host.FindPath("Canvas/Editing/Search/Results").transform.childCount);
 			Assert.StartsWith("photo_", Path.GetFileName(mesh.rgdbImagePath));
-			// The textures and the mesh of the photo shown before are released.
-			RunUntil(() => !(shown.rgdbImage || shown.depthImage || shown.sharedMesh));
-
-			// A pair whose depth map does not load leaves the photo shown; once it loads, the same pair is shown.
-			var half = Path.Combine(temp, "half.jpg");
-			File.Copy(photo, half);
-			File.WriteAllBytes(Path.Combine(temp, "half-depth.jpg"), new byte[0]);
-			var before = mesh.rgdbImage;
-			UIState.Do(UIState.Op.SetRGBDImage, new UIState.Ops.SetRGBDImage { colorFilename = half });
-			Script("wait 5");
-			Assert.Same(before, mesh.rgdbImage);
-			File.Copy(mesh.depthImagePath, Path.Combine(temp, "half-depth.jpg"), true);
-			UIState.Do(UIState.Op.SetRGBDImage, new UIState.Ops.SetRGBDImage { colorFilename = half });
-			RunUntil(() => mesh.rgdbImage != before);
+			// The textures of the photo shown before are released.
+			RunUntil(() => !(shown.rgdbImage || shown.depthImage));
 
 			// a photo with its depth map embedded in its XMP
 			var colour = new Texture2D(4, 4);

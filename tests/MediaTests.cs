@@ -79,11 +79,14 @@ namespace Tests
 			File.Copy(mesh.rgdbImagePath, photo);
 			File.Copy(mesh.depthImagePath, Path.Combine(temp, "photo-depth.jpg"));
 			File.SetLastWriteTime(photo, DateTime.Now.AddMinutes(1));
+			var shown = (mesh.rgdbImage, mesh.depthImage);
 			Script("drop " + photo);
 			RunUntil(() => RGBDImages.GetImageEntries().Count == 2);
 			Script("wait 5");
 			Assert.Equal(3, Host.FindPath("Canvas/Editing/Search/Results").transform.childCount);
 			Assert.StartsWith("photo_", Path.GetFileName(mesh.rgdbImagePath));
+			// The textures of the photo shown before are released.
+			RunUntil(() => !(shown.rgdbImage || shown.depthImage));
 
 			// a photo with its depth map embedded in its XMP
 			var colour = new Texture2D(4, 4);

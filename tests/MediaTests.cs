@@ -144,6 +144,22 @@ namespace Tests
 			Assert.Equal("800,450,45", Probe(Stage.GetComponent<SceneRecorder>().successfulOutputVideo));
 			Assert.StartsWith("Published by me.", Stage.timeline.GetCredits());
 
+			// With an output folder relative to the working folder, the callback gets the written file.
+			var (cwd, video) = (Environment.CurrentDirectory, (string)null);
+			Environment.CurrentDirectory = temp;
+			try
+			{
+				var ffmpeg = Stage.GetComponent<FFMPEGRunner>();
+				ffmpeg.StartCoroutine(ffmpeg.Convert(Path.ChangeExtension(json, ".jpg"), new FFMPEGRunner.Options { outputDir = "video", cb = f => video = f ?? "" }));
+				RunUntil(() => video != null);
+				Assert.True(File.Exists(video));
+			}
+			finally
+			{
+				Environment.CurrentDirectory = cwd;
+			}
+			Assert.StartsWith("Published by me.", Stage.timeline.GetCredits());
+
 			Stage.SaveTemp("temp");
 			Script("wait 2", "ui Canvas/Editing/Button New", "wait 2");
 			Stage.LoadTemp("temp");

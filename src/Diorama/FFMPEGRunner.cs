@@ -74,7 +74,7 @@ namespace Diorama
 
 			thread = null;
 
-			options.cb?.Invoke(outputFile == null ? null : Path.Combine(outputDir, outputFile));
+			options.cb?.Invoke(outputFile);
 		}
 
 		public void Cancel()

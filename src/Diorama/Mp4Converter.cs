@@ -51,7 +51,7 @@ namespace Diorama
 					dialog.Hide();
 			}
 
-			options.cb?.Invoke(outputFile == null ? null : Path.Combine(outputDir, outputFile));
+			options.cb?.Invoke(outputFile);
 		}
 
 		private static string EscapeQuotes(string value)

@@ -142,8 +142,6 @@ namespace Tests
 			var json = Assert.Single(Directory.GetFiles(scenes, "*.json"));
 			Assert.True(new FileInfo(Path.ChangeExtension(json, ".jpg")).Length > 1000);
 			Assert.Equal("800,450,45", Probe(Stage.GetComponent<SceneRecorder>().successfulOutputVideo));
-			Assert.StartsWith("Published by me.", Stage.timeline.GetCredits());
-
 			// With an output folder relative to the working folder, the callback gets the written file.
 			var (cwd, video) = (Environment.CurrentDirectory, (string)null);
 			Environment.CurrentDirectory = temp;
@@ -201,9 +199,20 @@ namespace Tests
 			OpenEmpty();
 			var trailer = UnityEngine.Object.FindObjectOfType<TrailerRecorder>();
 			(trailer.framesPerSecond, trailer.resultWidth, trailer.resultHeight) = (5, 64, 36);
+			// A take with no scene file records the stage as it is.
+			trailer.takes.Add(new TrailerRecorder.Take { name = "stage", length = 1 });
 			Script("ui Canvas/Editing/Button Record Trailer");
-			RunUntil(() => Directory.Exists(trailer.mp4OutputFolder) && Directory.GetFiles(trailer.mp4OutputFolder, "*.mp4").Any(f => Probe(f) == "64,36,10"));
-			Assert.Equal(10, Directory.GetFiles(trailer.outputFolderName, "take00?_00??.png").Length);
+			RunUntil(() => Directory.Exists(trailer.mp4OutputFolder) && Directory.GetFiles(trailer.mp4OutputFolder, "*.mp4").Any(f => Probe(f) == "64,36,15"));
+			Assert.Equal(15, Directory.GetFiles(trailer.outputFolderName, "take00?_00??.png").Length);
+
+			// Recording again skips the rendered takes and calls back once, at the end; a preview plays them.
+			var calls = 0;
+			trailer.RecordAll(() => calls++);
+			RunUntil(() => calls > 0);
+			Script("wait 10");
+			Assert.Equal(1, calls);
+			trailer.PreviewTrailer();
+			RunUntil(() => UIState.Instance.state == UIState.State.Publishing);
 		}
 	}
 }

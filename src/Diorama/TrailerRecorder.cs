@@ -48,11 +48,12 @@ namespace Diorama
             }
 
             /// <summary>
-            /// Only takes with isStreamingAssetsPath set are handed to the stage here.
+            /// Only takes with isStreamingAssetsPath set are handed to the stage here; any other
+            /// take has nothing to wait for.
             /// </summary>
             internal IEnumerator Load(TimelineStage stage, bool waitForLoad)
             {
-                bool loaded = false;
+                bool loaded = !isStreamingAssetsPath;
                 if (isStreamingAssetsPath)
                 {
                     stage.LoadFile(FullPath);
@@ -65,11 +66,11 @@ namespace Diorama
 
             /// <summary>
             /// Yields the stage's preload coroutine, so the caller resumes only once it has
-            /// finished.
+            /// finished. A take without isStreamingAssetsPath has nothing to preload.
             /// </summary>
             internal IEnumerator Preload(TimelineStage stage)
             {
-                bool loaded = false;
+                bool loaded = !isStreamingAssetsPath;
                 if (isStreamingAssetsPath)
                 {
                     yield return stage.PreloadFile(FullPath);
@@ -197,8 +198,9 @@ namespace Diorama
 
         IEnumerator RecordTakeCoro(int takeI, Action cb = null, bool saveToFile = true, bool waitForLoad = true)
         {
-            // A skipped take still invokes the callback, so chained recording carries on.
-            if (skipAlreadyRendered && IsTakeRendered(takeI))
+            // A skipped take still invokes the callback, so chained recording carries on. A
+            // preview saves nothing, so it skips nothing.
+            if (skipAlreadyRendered && saveToFile && IsTakeRendered(takeI))
             {
                 cb?.Invoke();
                 yield break;
@@ -251,7 +253,7 @@ namespace Diorama
                     var filename = GetRenderPath(takeI, i);
                     // Frames already on disk are skipped without yielding, so a partial take
                     // resumes at the first missing frame.
-                    if (skipAlreadyRendered && File.Exists(filename))
+                    if (skipAlreadyRendered && saveToFile && File.Exists(filename))
                         continue;
 
                     var t = i / (float)frames;
@@ -332,8 +334,9 @@ namespace Diorama
                 foreach (var take in takes)
                     yield return take.Preload(stage);
 
+            // cb is for the whole run, so the takes get none.
             foreach (var take in takes)
-                yield return RecordTakeCoro(takes.IndexOf(take), cb, true, waitForLoad);
+                yield return RecordTakeCoro(takes.IndexOf(take), null, true, waitForLoad);
 
             recordAllCoro = null;
             cb?.Invoke();

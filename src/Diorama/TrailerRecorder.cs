@@ -307,7 +307,7 @@ namespace Diorama
                 additionalArgs = "-pattern_type glob",
                 framerate = framesPerSecond,
                 outputDir = mp4OutputFolder,
-                outputFilename = DateTime.Now.ToString("yyyy'-'MM'-'dd'_'hh'-'mm'-'ss") + ".mp4",
+                outputFilename = DateTime.Now.ToString("yyyy'-'MM'-'dd'_'HH'-'mm'-'ss") + ".mp4",
                 constantRateFactor = compression,
                 qualityPreset = "veryslow",
                 cb = (outputFile) =>

@@ -286,6 +286,12 @@ namespace Tests
 		public void J30GifySearchTestPlacesEveryResultOnASpiral()
 		{
 			StartGiphy();
+			// Animators loading at once: each callback gets its own image's aspect, once.
+			var aspects = new System.Collections.Generic.List<(string, float)>();
+			WebPAnimator[] loaders = null;
+			Host.Build(() => loaders = new[] { new GameObject("hello01").AddComponent<WebPAnimator>(), new GameObject("star01").AddComponent<WebPAnimator>() });
+			foreach (var a in loaders)
+				a.LoadURL(GiphyStandIn.Server.WebpUrl(a.name), aspect => aspects.Add((a.name, aspect)));
 			Host.Build(() =>
 			{
 				var quad = Make.Quad("Search", null);
@@ -303,6 +309,7 @@ namespace Tests
 			RunUntil(() => (placed = UnityEngine.Object.FindObjectsOfType<GIFYSearchTest>()).Length == 2 && placed.All(p => Shows(p.GetComponent<MeshRenderer>())));
 			Assert.Equal(new[] { "/cat01/", "/catdog01/" }, placed.OrderBy(p => p.transform.position.x).Select(p => "/" + p.singleURL.Split('/')[^2] + "/"));
 			Assert.Equal(new[] { 0f, 0.05f }, placed.Select(p => p.transform.position.x).OrderBy(x => x).Select(x => (float)Math.Round(x, 4)));
+			Assert.Equal(new[] { ("hello01", 2f), ("star01", 1f) }, aspects.OrderBy(a => a.Item1));
 		}
 
 		[Fact]

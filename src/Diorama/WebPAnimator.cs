@@ -128,10 +128,12 @@ namespace Diorama
                         }
                     }
 
-                    if (cb != null)
+                    // Fires only while the loading animator still holds this callback, and clears
+                    // it there, so its cache listener does not call it a second time.
+                    if (cb != null && cb == animator.cb)
                     {
                         cb((float)tex.width / (float)tex.height);
-                        cb = null;
+                        animator.cb = null;
                     }
                 }
                 // The full array goes to the cache only after the last index is processed, so
@@ -608,8 +610,8 @@ namespace Diorama
                     keyframes = task.keyframes,
                     k = task.k,
                     imageSize = task.imageSize,
-                    cb = task.k == 0 ? cb : null,  // callback just on first one to return, to manage downloading
-                    animator = this
+                    cb = task.k == 0 ? task.animator.cb : null,  // callback just on first one to return, to manage downloading
+                    animator = task.animator
                 };
 
                 // The first-frame event needs to return quickly, as fast as possible, but it's big,
@@ -665,6 +667,7 @@ namespace Diorama
             args.bytes = data;
             args.queue = nativeDecodeQueue;
             args.url = url; 
+            args.animator = this;
 
 
             Task<WebPNative.TaskResult> task = WebPNative.DecodeAnimBGThread(args);

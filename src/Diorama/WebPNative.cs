@@ -137,12 +137,14 @@ namespace Diorama
             public WebPNative.Keyframe[] keyframes;
             public WebPNative.KeyframeBytes keyframeBytes;
             public String url;
+            public WebPAnimator animator;
         }
         
         public class DecodeAnimArgs
         {
             public byte[] bytes;
             public String url;
+            public WebPAnimator animator;
             public LockFreeQueue<NativeDecodeTask> queue;
         }
 
@@ -246,6 +248,7 @@ namespace Diorama
                             timestamp = lastTimestamp,
                         },
                         url = args.url,
+                        animator = args.animator,
                     });
 
                     tick++;

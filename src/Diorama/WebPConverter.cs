@@ -159,7 +159,7 @@ public class WebPConverter : MonoBehaviour {
 
   /// <summary>
   /// Every branch reports through onImage; mp4 and GIF finish later in a coroutine, the others call
-  /// back before returning. Failed still-image loads pass null.
+  /// back before returning. Failed conversions pass null.
   /// </summary>
   public void ConvertImage(string filename, Action<string> onImage) {
     var type = DetectImageType(filename);
@@ -170,14 +170,11 @@ public class WebPConverter : MonoBehaviour {
       StartCoroutine(GetComponent<Mp4Converter>().Convert(filename, new Mp4Converter.Options() {
         outputDir = GetLocallyConvertedImagesDir(),
         cb =delegate(string outputFile) {
-          // A null result from the video converter is dropped and onImage never fires for that
-          // case.
-          if (outputFile != null) {
-            try {
-              onImage?.Invoke(outputFile);
-            } catch (Exception e) {
-              UnityEngine.Debug.LogException(e);
-            }
+          // A null result from the video converter is forwarded to onImage too.
+          try {
+            onImage?.Invoke(outputFile);
+          } catch (Exception e) {
+            UnityEngine.Debug.LogException(e);
           }
         }
       }));
@@ -187,7 +184,7 @@ public class WebPConverter : MonoBehaviour {
         quality = 50,
         outputDir = GetLocallyConvertedImagesDir(),
         cb = delegate(string outputFile) {
-          // Unlike the mp4 branch, a null result is forwarded to onImage here.
+          // As in the mp4 branch, a null result is forwarded to onImage here.
           try {
             onImage?.Invoke(outputFile);
           } catch (Exception e) {
@@ -218,10 +215,12 @@ public class WebPConverter : MonoBehaviour {
     var bytes = System.IO.File.ReadAllBytes(filename);
     if (!texture.LoadImage(bytes)) {
       UnityEngine.Debug.LogError("couldn't load image from  " + filename);
+      Destroy(texture);
       onImage?.Invoke(null);
       return;
     }
     var webp = WebPNative.Encode(texture);
+    Destroy(texture);
     File.WriteAllBytes(outputFile2, webp);
     UnityEngine.Debug.Log("wrote " + outputFile2);
     onImage?.Invoke(outputFile2);

@@ -35,7 +35,7 @@ namespace Diorama
 				throw new System.Exception("command does not exist: " + _command);
 
 			// Passed to gif2webp as -q.
-			quality = 50;
+			quality = options.quality;
 
 			_inputFile = inputFile;
 

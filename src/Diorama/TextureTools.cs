@@ -81,10 +81,12 @@ namespace Diorama
             if ( !foundTexture )
                 yield break;
 
-            // A hidden target that won't be enabled gets nothing, and the loaded texture is
-            // neither copied nor cached.
+            // A hidden target that won't be enabled gets nothing, and a freshly loaded texture is
+            // neither copied nor cached, but destroyed.
             if ( !targetRawImage.isActiveAndEnabled && !enableOnSuccess )
             {
+                if (!didLoadFromCache)
+                    UnityEngine.Object.Destroy(foundTexture);
                 yield break;
             }
 
@@ -100,6 +102,7 @@ namespace Diorama
                 duppedTexture = new Texture2D(foundTexture.width, foundTexture.height);
                 duppedTexture.filterMode = FilterMode.Bilinear;
                 duppedTexture.SetPixels32(foundTexture.GetPixels32());
+                UnityEngine.Object.Destroy(foundTexture);
                 // Only shrinks. An image already within maxSize on both sides keeps its size.
                 if (duppedTexture.width > maxSize || duppedTexture.height > maxSize)
                 {
@@ -191,6 +194,7 @@ namespace Diorama
 
             if ( !targetRawImage.isActiveAndEnabled && !enableOnSuccess )
             {
+                UnityEngine.Object.Destroy(foundTexture);
                 if ( cb != null )
                     cb( false );
                 yield break;
@@ -200,6 +204,7 @@ namespace Diorama
             Texture2D resultTexture = new Texture2D(foundTexture.width, foundTexture.height);
             resultTexture.filterMode = FilterMode.Bilinear;
             resultTexture.SetPixels32(foundTexture.GetPixels32());
+            UnityEngine.Object.Destroy(foundTexture);
             // Full-size copy, made unreadable on the CPU like the cached path.
             resultTexture.Apply(true, true);
                 

@@ -77,6 +77,7 @@ namespace Diorama
         bool thisFrameOk;
 
         string _still_thumb;
+        Texture2D _thumbTexture;
         StringBuilder sb = new StringBuilder();
 
         // This gets set before loading a new URL, so that, if before the bg thread sends a keyframe,
@@ -447,6 +448,10 @@ namespace Diorama
                 tex.Apply();
 
                 SetTexture(tex);
+                // The thumbnail this one replaces is no longer shown.
+                if (_thumbTexture)
+                    Destroy(_thumbTexture);
+                _thumbTexture = tex;
                 // The texture has already copied the pixels, so the native buffer can be freed
                 // immediately.
                 free_gif(pixel_data);

@@ -32,7 +32,14 @@ namespace Tests
 			Script("wait 30");
 			var size = prop._propRenderer.bounds.size * 100f;
 			Assert.Equal(new Vector2(size.x, size.y), ((RectTransform)prop.transform.Find("Canvas")).sizeDelta);
-			// From the Effects tab, the sticker search opens with the results.
+			// "add an" is a prefix of whole words: "animal" is searched, and its first result is the cat.
+			Script("say add an animal");
+			RunUntil(() => stage.timeline.keyframes[stage.CurrentKeyframeIndex()].propStates.Count == 2);
+			// Speech goes on after the controller is disabled and enabled again; from the Effects tab, the sticker search opens with the results.
+			var speech = UnityEngine.Object.FindObjectOfType<SpeechController>();
+			speech.enabled = false;
+			Script("wait 2");
+			speech.enabled = true;
 			Script("ui Canvas/Editing/Button Effects", "say search for puppy");
 			var results = Host.FindPath("Canvas/Editing/Search/Results").transform;
 			RunUntil(() => UIState.Instance.searchManager.inputField.text == "puppy" && results.Cast<Transform>().Count(t => t.gameObject.activeInHierarchy) == 1);

@@ -14,13 +14,13 @@ namespace Diorama
 
         /// <summary>
         /// Only the first matching prefix is stripped, so longer phrases must be listed before
-        /// their shorter forms, "search for" before "search".
+        /// their shorter forms, "search for" before "search". A prefix matches whole words only.
         /// </summary>
         static bool StripPrefixes(ref string text, params string[] args)
         {
             foreach (var arg in args)
             {
-                if (text.StartsWith(arg))
+                if (text == arg || text.StartsWith(arg + " "))
                 {
                     text = text.Substring(arg.Length).Trim();
                     return true;
@@ -48,7 +48,7 @@ namespace Diorama
                         var search = text.Length>0 ? text : null;
                         uiState.SearchProps(search);
                     }
-                    else if (StripPrefixes(ref text, "add a random", "add random", "add a") && !string.IsNullOrEmpty(text))
+                    else if (StripPrefixes(ref text, "add a random", "add random", "add an", "add a") && !string.IsNullOrEmpty(text))
                     {
                         // Because "add a random" comes before "add a", "add a random cat" searches
                         // for "cat". The first result's webp url is placed.
@@ -91,10 +91,10 @@ namespace Diorama
         }
 
         void Update() {
-            // A stopped recognizer is restarted at most once every 2 seconds of unscaled time, so
+            // With AutoRestart, a stopped recognizer is restarted at most once every 2 seconds of unscaled time, so
             // a zero timeScale does not stall it. Because lastRestart starts at negative infinity,
             // the first restart is immediate.
-            if (dictationRecognizer.Status == SpeechSystemStatus.Stopped && (Time.unscaledTime - lastRestart) > 2) {
+            if (AutoRestart && dictationRecognizer.Status == SpeechSystemStatus.Stopped && (Time.unscaledTime - lastRestart) > 2) {
                 lastRestart = Time.unscaledTime;
                 dictationRecognizer.Start();
             }  
@@ -104,7 +104,7 @@ namespace Diorama
             dictationRecognizer.Start();
         }
 
-        void OnDisable() {
+        void OnDestroy() {
             if (dictationRecognizer != null)
             {
                 // The recognizer is stopped before Dispose, then dropped.

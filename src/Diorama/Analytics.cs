@@ -279,6 +279,10 @@ namespace Diorama
             usedLightingButton = false;
             usedBackdropButton = false;
             usedFilterButton = false;
+            usedFlipButton = false;
+            lockedObject = false;
+            unlockedObject = false;
+            usedDeleteButton = false;
         }
         public static void FinishedEditing(bool quit, bool usedLocalFiles=false)
         {

@@ -10,8 +10,8 @@ namespace Diorama
     internal static class ImageCache
     {
         /// <summary>
-        /// Running sum of each entry's _estimatedSize. Set adds to it, and eviction and Clear
-        /// subtract from it or reset it. Entries removed any other way keep their share counted.
+        /// Running sum of each entry's _estimatedSize. Set adds to it, and Cancel, eviction and
+        /// Clear subtract from it or reset it.
         /// </summary>
         internal static long totalSizeInBytes = 0;
         private static Dictionary<String, ImageCacheEntry> entries = new Dictionary<String, ImageCacheEntry>(); // url : ImageCacheEntry
@@ -82,6 +82,8 @@ namespace Diorama
         /// </summary>
         internal static void Cancel(string url)
         {
+            if (entries.TryGetValue(url, out var value))
+                totalSizeInBytes -= value._estimatedSize;
             entries.Remove(url);
         }
 
@@ -109,8 +111,8 @@ namespace Diorama
         }
 
         /// <summary>
-        /// A 256x256 texture with no mipmaps gives 256*256*4 = 262144 bytes. Each mip iteration
-        /// halves both sides with integer division.
+        /// A 256x256 texture with no mipmaps gives 256*256*4 = 262144 bytes. Each mip level after
+        /// the first halves both sides with integer division.
         /// </summary>
         private static uint _estimateSize(Texture2D t)
         {
@@ -119,7 +121,7 @@ namespace Diorama
             uint height = (uint)t.height;
             estimatedSize += width * height * 4;
 
-            for (int m = 0; m < t.mipmapCount; m++)
+            for (int m = 1; m < t.mipmapCount; m++)
             {
                 width /= 2;
                 height /= 2;
@@ -217,6 +219,8 @@ namespace Diorama
 
             if (keyframes != null)
             {
+                // A second Set replaces the entry's earlier size.
+                totalSizeInBytes -= value._estimatedSize;
                 value._estimatedSize = _estimateSize(keyframes);
                 totalSizeInBytes += value._estimatedSize;
                 // Eviction always skips url. With Count > 1 another entry with a finite

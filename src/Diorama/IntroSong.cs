@@ -93,14 +93,14 @@ namespace Diorama
 			src.clip = introClip;
 			src.volume = volume;
 			src.loop = false;
-			src.PlayOneShot(introClip, volume * masterVolume);
+			src.PlayOneShot(introClip);
 
 			// Waits the intro's full length in unscaled time, so the loop starts right as the
 			// intro ends even if Time.timeScale is changed.
 			yield return new WaitForSecondsRealtime(introClip.length);
 
 			src.clip = loopClip;
-			src.volume = volume * masterVolume;
+			src.volume = volume;
 			src.loop = true;
 			src.Play();
 		}

@@ -47,6 +47,8 @@ public static class IPC {
         }
         if (watcher != null) {
             watcher.EnableRaisingEvents = false;
+            watcher.Created -= _OnFileCreated;
+            watcher.Dispose();
             watcher = null;
         }
     }

@@ -67,7 +67,8 @@ namespace Diorama
 
 	/// <summary>
 	/// head always points to a dummy node; the first item lives in head.Next. Dequeued dummies are
-	/// recycled through trash.
+	/// not recycled through trash, since another thread may still hold one, and reusing it would
+	/// let a compare-and-swap succeed on a stale node.
 	/// </summary>
 	public class LockFreeQueue<T>
 	{
@@ -156,14 +157,14 @@ namespace Diorama
 					else
 					{
 						// The item is read before the CAS. Afterwards another dequeuer may pass
-						// this node and recycle it, clearing Item.
+						// this node.
 						item = oldHeadNext.Item;
 
 						haveAdvancedHead = SyncMethods.CAS(
 							ref head, oldHead, oldHeadNext);
 
-						// The old dummy is recycled; the dequeued node becomes the new dummy.
-						if (haveAdvancedHead) trash.Push(oldHead);
+						// The dequeued node becomes the new dummy; the old one is left to the
+						// garbage collector.
 					}
 				}
 			}

@@ -108,9 +108,10 @@ namespace Tests
 			Script("ui Canvas/Editing/Button Stickers");
 			var png = Path.Combine(temp, "a.png");
 			File.WriteAllBytes(png, Make.Blank().EncodeToPNG());
-			Script($"drop {png} {Write("b.gif", "-t 0.6")} {Write("c.mp4", "-t 0.6 -pix_fmt yuv420p")}");
-			RunUntil(() => Stage.timeline.props.Count == 3);
-			Assert.Equal(3, Directory.GetFiles(Path.Combine(Application.persistentDataPath, "LocallyConvertedImages"), "*.webp").Length);
+			// Two GIFs and two videos dropped together are converted in turn.
+			Script($"drop {png} {Write("b.gif", "-t 0.6")} {Write("d.gif", "-t 0.8")} {Write("c.mp4", "-t 0.6 -pix_fmt yuv420p")} {Write("e.mp4", "-t 0.8 -pix_fmt yuv420p")}");
+			RunUntil(() => Stage.timeline.props.Count == 5);
+			Assert.Equal(5, Directory.GetFiles(Path.Combine(Application.persistentDataPath, "LocallyConvertedImages"), "*.webp").Length);
 
 			Script("drop " + Path.Combine(data, "StreamingAssets", "Templates", "cat.json"), "wait 2");
 			Assert.False(Stage.timeline.HasProp("cat"));

@@ -22,8 +22,10 @@ namespace Diorama
 			if (!File.Exists(inputFile))
 				throw new System.Exception("file does not exist: " + inputFile);
 
-			if (running)
-				throw new System.Exception("already a background thread running.");
+			// A conversion already running is waited for, so files dropped together convert in
+			// turn.
+			while (running)
+				yield return null;
 
 			if (options == null || string.IsNullOrEmpty(options.outputDir))
 				throw new System.Exception("options must have outputDir");

@@ -32,7 +32,14 @@ namespace Tests
 			Script("wait 30");
 			var size = prop._propRenderer.bounds.size * 100f;
 			Assert.Equal(new Vector2(size.x, size.y), ((RectTransform)prop.transform.Find("Canvas")).sizeDelta);
-			// From the Effects tab, the sticker search opens with the results.
+			// "add an" is a prefix of whole words: "animal" is searched, and its first result is the cat.
+			Script("say add an animal");
+			RunUntil(() => stage.timeline.keyframes[stage.CurrentKeyframeIndex()].propStates.Count == 2);
+			// Speech goes on after the controller is disabled and enabled again; from the Effects tab, the sticker search opens with the results.
+			var speech = UnityEngine.Object.FindObjectOfType<SpeechController>();
+			speech.enabled = false;
+			Script("wait 2");
+			speech.enabled = true;
 			Script("ui Canvas/Editing/Button Effects", "say search for puppy");
 			var results = Host.FindPath("Canvas/Editing/Search/Results").transform;
 			RunUntil(() => UIState.Instance.searchManager.inputField.text == "puppy" && results.Cast<Transform>().Count(t => t.gameObject.activeInHierarchy) == 1);
@@ -286,6 +293,12 @@ namespace Tests
 		public void J30GifySearchTestPlacesEveryResultOnASpiral()
 		{
 			StartGiphy();
+			// Animators loading at once: each callback gets its own image's aspect, once.
+			var aspects = new System.Collections.Generic.List<(string, float)>();
+			WebPAnimator[] loaders = null;
+			Host.Build(() => loaders = new[] { new GameObject("hello01").AddComponent<WebPAnimator>(), new GameObject("star01").AddComponent<WebPAnimator>() });
+			foreach (var a in loaders)
+				a.LoadURL(GiphyStandIn.Server.WebpUrl(a.name), aspect => aspects.Add((a.name, aspect)));
 			Host.Build(() =>
 			{
 				var quad = Make.Quad("Search", null);
@@ -303,6 +316,7 @@ namespace Tests
 			RunUntil(() => (placed = UnityEngine.Object.FindObjectsOfType<GIFYSearchTest>()).Length == 2 && placed.All(p => Shows(p.GetComponent<MeshRenderer>())));
 			Assert.Equal(new[] { "/cat01/", "/catdog01/" }, placed.OrderBy(p => p.transform.position.x).Select(p => "/" + p.singleURL.Split('/')[^2] + "/"));
 			Assert.Equal(new[] { 0f, 0.05f }, placed.Select(p => p.transform.position.x).OrderBy(x => x).Select(x => (float)Math.Round(x, 4)));
+			Assert.Equal(new[] { ("hello01", 2f), ("star01", 1f) }, aspects.OrderBy(a => a.Item1));
 		}
 
 		[Fact]

@@ -111,9 +111,10 @@ namespace Tests
 			Script("ui Canvas/Editing/Button Stickers");
 			var png = Path.Combine(temp, "a.png");
 			File.WriteAllBytes(png, Make.Blank().EncodeToPNG());
-			Script($"drop {png} {Write("b.gif", "-t 0.6")} {Write("c.mp4", "-t 0.6 -pix_fmt yuv420p")}");
-			RunUntil(() => Stage.timeline.props.Count == 3);
-			Assert.Equal(3, Directory.GetFiles(Path.Combine(Application.persistentDataPath, "LocallyConvertedImages"), "*.webp").Length);
+			// Two GIFs and two videos dropped together are converted in turn.
+			Script($"drop {png} {Write("b.gif", "-t 0.6")} {Write("d.gif", "-t 0.8")} {Write("c.mp4", "-t 0.6 -pix_fmt yuv420p")} {Write("e.mp4", "-t 0.8 -pix_fmt yuv420p")}");
+			RunUntil(() => Stage.timeline.props.Count == 5);
+			Assert.Equal(5, Directory.GetFiles(Path.Combine(Application.persistentDataPath, "LocallyConvertedImages"), "*.webp").Length);
 
 			Script("drop " + Path.Combine(data, "StreamingAssets", "Templates", "cat.json"), "wait 2");
 			Assert.False(Stage.timeline.HasProp("cat"));
@@ -145,6 +146,20 @@ namespace Tests
 			var json = Assert.Single(Directory.GetFiles(scenes, "*.json"));
 			Assert.True(new FileInfo(Path.ChangeExtension(json, ".jpg")).Length > 1000);
 			Assert.Equal("800,450,45", Probe(Stage.GetComponent<SceneRecorder>().successfulOutputVideo));
+			// With an output folder relative to the working folder, the callback gets the written file.
+			var (cwd, video) = (Environment.CurrentDirectory, (string)null);
+			Environment.CurrentDirectory = temp;
+			try
+			{
+				var ffmpeg = Stage.GetComponent<FFMPEGRunner>();
+				ffmpeg.StartCoroutine(ffmpeg.Convert(Path.ChangeExtension(json, ".jpg"), new FFMPEGRunner.Options { outputDir = "video", cb = f => video = f ?? "" }));
+				RunUntil(() => video != null);
+				Assert.True(File.Exists(video));
+			}
+			finally
+			{
+				Environment.CurrentDirectory = cwd;
+			}
 			Assert.StartsWith("Published by me.", Stage.timeline.GetCredits());
 
 			Stage.SaveTemp("temp");
@@ -188,9 +203,20 @@ namespace Tests
 			OpenEmpty();
 			var trailer = UnityEngine.Object.FindObjectOfType<TrailerRecorder>();
 			(trailer.framesPerSecond, trailer.resultWidth, trailer.resultHeight) = (5, 64, 36);
+			// A take with no scene file records the stage as it is.
+			trailer.takes.Add(new TrailerRecorder.Take { name = "stage", length = 1 });
 			Script("ui Canvas/Editing/Button Record Trailer");
-			RunUntil(() => Directory.Exists(trailer.mp4OutputFolder) && Directory.GetFiles(trailer.mp4OutputFolder, "*.mp4").Any(f => Probe(f) == "64,36,10"));
-			Assert.Equal(10, Directory.GetFiles(trailer.outputFolderName, "take00?_00??.png").Length);
+			RunUntil(() => Directory.Exists(trailer.mp4OutputFolder) && Directory.GetFiles(trailer.mp4OutputFolder, "*.mp4").Any(f => Probe(f) == "64,36,15"));
+			Assert.Equal(15, Directory.GetFiles(trailer.outputFolderName, "take00?_00??.png").Length);
+
+			// Recording again skips the rendered takes and calls back once, at the end; a preview plays them.
+			var calls = 0;
+			trailer.RecordAll(() => calls++);
+			RunUntil(() => calls > 0);
+			Script("wait 10");
+			Assert.Equal(1, calls);
+			trailer.PreviewTrailer();
+			RunUntil(() => UIState.Instance.state == UIState.State.Publishing);
 		}
 	}
 }

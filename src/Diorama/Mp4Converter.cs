@@ -22,8 +22,10 @@ namespace Diorama
 			if (!File.Exists(inputFile))
 				throw new System.Exception("file does not exist: " + inputFile);
 
-			if (running)
-				throw new System.Exception("already a background thread running.");
+			// A conversion already running is waited for, so files dropped together convert in
+			// turn.
+			while (running)
+				yield return null;
 
 			if (options == null || string.IsNullOrEmpty(options.outputDir))
 				throw new System.Exception("options must have outputDir");
@@ -51,7 +53,7 @@ namespace Diorama
 					dialog.Hide();
 			}
 
-			options.cb?.Invoke(outputFile == null ? null : Path.Combine(outputDir, outputFile));
+			options.cb?.Invoke(outputFile);
 		}
 
 		private static string EscapeQuotes(string value)

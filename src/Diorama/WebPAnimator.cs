@@ -77,6 +77,7 @@ namespace Diorama
         bool thisFrameOk;
 
         string _still_thumb;
+        Texture2D _thumbTexture;
         StringBuilder sb = new StringBuilder();
 
         // This gets set before loading a new URL, so that, if before the bg thread sends a keyframe,
@@ -128,10 +129,12 @@ namespace Diorama
                         }
                     }
 
-                    if (cb != null)
+                    // Fires only while the loading animator still holds this callback, and clears
+                    // it there, so its cache listener does not call it a second time.
+                    if (cb != null && cb == animator.cb)
                     {
                         cb((float)tex.width / (float)tex.height);
-                        cb = null;
+                        animator.cb = null;
                     }
                 }
                 // The full array goes to the cache only after the last index is processed, so
@@ -445,6 +448,10 @@ namespace Diorama
                 tex.Apply();
 
                 SetTexture(tex);
+                // The thumbnail this one replaces is no longer shown.
+                if (_thumbTexture)
+                    Destroy(_thumbTexture);
+                _thumbTexture = tex;
                 // The texture has already copied the pixels, so the native buffer can be freed
                 // immediately.
                 free_gif(pixel_data);
@@ -608,8 +615,8 @@ namespace Diorama
                     keyframes = task.keyframes,
                     k = task.k,
                     imageSize = task.imageSize,
-                    cb = task.k == 0 ? cb : null,  // callback just on first one to return, to manage downloading
-                    animator = this
+                    cb = task.k == 0 ? task.animator.cb : null,  // callback just on first one to return, to manage downloading
+                    animator = task.animator
                 };
 
                 // The first-frame event needs to return quickly, as fast as possible, but it's big,
@@ -665,6 +672,7 @@ namespace Diorama
             args.bytes = data;
             args.queue = nativeDecodeQueue;
             args.url = url; 
+            args.animator = this;
 
 
             Task<WebPNative.TaskResult> task = WebPNative.DecodeAnimBGThread(args);

@@ -132,6 +132,7 @@ public class SceneRecorder : MonoBehaviour
 				string path = Path.Combine(folder, "render_" + imgIndex + ".png");
 				tempImgs.Add(path);
 				File.WriteAllBytes(path, img.EncodeToPNG());
+				Destroy(img);
 				yield return null;
 			}
 			Time.captureFramerate = 0;

@@ -268,6 +268,7 @@ namespace Diorama
                         {
                             stage.CaptureScreenshot(out var screenshot, resultWidth, resultHeight);
                             File.WriteAllBytes(filename, screenshot.EncodeToPNG());
+                            Destroy(screenshot);
                         }
                     }
                     // One frame per captured image, so the fixed capture clock advances by one
@@ -433,6 +434,7 @@ namespace Diorama
                     {
                         stage.CaptureScreenshot(out var screenshot, resultWidth, resultHeight);
                         File.WriteAllBytes(filename, screenshot.EncodeToPNG());
+                        Destroy(screenshot);
                     }
                     yield return null;
                 }

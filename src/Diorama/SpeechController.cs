@@ -91,9 +91,9 @@ namespace Diorama
         }
 
         void Update() {
-            // With AutoRestart, a stopped recognizer is restarted at most once every 2 seconds of unscaled time, so
-            // a zero timeScale does not stall it. Because lastRestart starts at negative infinity,
-            // the first restart is immediate.
+            // With AutoRestart, a stopped recognizer is restarted at most once every 2 seconds of
+            // unscaled time, so a zero timeScale does not stall it. Because lastRestart starts at
+            // negative infinity, the first restart is immediate.
             if (AutoRestart && dictationRecognizer.Status == SpeechSystemStatus.Stopped && (Time.unscaledTime - lastRestart) > 2) {
                 lastRestart = Time.unscaledTime;
                 dictationRecognizer.Start();

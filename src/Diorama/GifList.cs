@@ -588,7 +588,7 @@ namespace Diorama
                     bool waitAFrame = !TextureTools.hasLocalCachedTexture(url, 256);
 
                     StartCoroutine(
-                        TextureTools.loadCachedLocalTexture( url, 256, targetRawImage, false, (System.Action)delegate {
+                        TextureTools.loadCachedLocalTexture( url, 256, targetRawImage, false, delegate {
                             if ( newItem && newItem.loading )
                                 newItem.loading.SetActive( false );
                         })

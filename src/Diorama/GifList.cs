@@ -196,11 +196,11 @@ namespace Diorama
             // display a "added!" animation popup
             if (addedToScenePopup)
             {
-                var ni = items[n];
+                var item = items[n];
                 // Popup spawns 1.5 units toward the viewer, parented to the item. It rises 1 unit
                 // after a 0.5 s delay, then destroys itself.
-                var add = Instantiate(addedToScenePopup, ni.transform.position + Vector3.forward * -1.5f, Quaternion.identity, ni.transform);
-                add.LeanMoveY(add.transform.position.y + 1.0f, 1.0f).setDelay(0.5f).setEaseInCirc().setDestroyOnComplete(true);
+                var popup = Instantiate(addedToScenePopup, item.transform.position + Vector3.forward * -1.5f, Quaternion.identity, item.transform);
+                popup.LeanMoveY(popup.transform.position.y + 1.0f, 1.0f).setDelay(0.5f).setEaseInCirc().setDestroyOnComplete(true);
             }
 
 
@@ -454,14 +454,14 @@ namespace Diorama
                 RectTransform rt = newItem.GetComponent<RectTransform>();
                 rt.sizeDelta = slot.size;
 
-                var webpAnimator = items[i] = newItem.GetComponent<AssetListItem>();
+                var item = items[i] = newItem.GetComponent<AssetListItem>();
 
-                webpAnimator.button.onClick.AddListener(() =>
+                item.button.onClick.AddListener(() =>
                 {
                     OnGIFClicked(resultSlotIndex);
                 });
-                webpAnimator.DidDragGIF += url => OnGIFDragged(resultSlotIndex);
-                webpAnimator.DidEndDrag += broken => OnGIFEndDrag(resultSlotIndex, broken);
+                item.DidDragGIF += url => OnGIFDragged(resultSlotIndex);
+                item.DidEndDrag += broken => OnGIFEndDrag(resultSlotIndex, broken);
 
                 var gif = gifs[resultSlotIndex];
                 var gifo = gif.images.original;
@@ -486,14 +486,14 @@ namespace Diorama
                     Debug.Log( "zero height image for " + url );
                 aspects[resultSlotIndex] = (float)gifo.width / (float)gifo.height;
 
-                webpAnimator.SetOriginalSize( gifo.width, gifo.height );
-                webpAnimator.SetWebPURL(url, fixed_height_still);
+                item.SetOriginalSize( gifo.width, gifo.height );
+                item.SetWebPURL(url, fixed_height_still);
 
                 // Keyed by the item's GameObject so Update can map a raycast hit back to a result
                 // index.
                 hovers[newItem] = resultSlotIndex;
 
-                webpAnimator.SetDraggable( previewType == PreviewType.Prop && (!UIState.SecondScreenUI) );
+                item.SetDraggable( previewType == PreviewType.Prop && (!UIState.SecondScreenUI) );
             }
 
             // loads in delay

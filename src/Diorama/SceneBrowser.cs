@@ -224,7 +224,6 @@ namespace Diorama
 				{
 					return;
 				}
-				var item = timelineResults[currentIndex];
 				linkDialog.SetActive(true);
 			}
 
@@ -307,13 +306,11 @@ namespace Diorama
 		internal bool CanViewOlderScene()
 		{
 			// With an empty list this is 0 < -1, which is false.
-			bool returnValue = currentIndex < timelineResults.Count - 1;
-			return returnValue;
+			return currentIndex < timelineResults.Count - 1;
 		}
 		internal bool CanViewNewerScene()
 		{
-			bool returnValue = currentIndex > 0;
-			return returnValue;
+			return currentIndex > 0;
 		}
 
 		/// <summary>

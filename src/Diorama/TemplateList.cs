@@ -122,9 +122,9 @@ namespace Diorama
 						button.onClick.RemoveAllListeners();
 
 						if (button.gameObject) {
-							var phe = button.gameObject.GetComponent<PointerEvents>();
-							if (phe != null) {
-								phe.PointerDown = null;
+							var pointerEvents = button.gameObject.GetComponent<PointerEvents>();
+							if (pointerEvents != null) {
+								pointerEvents.PointerDown = null;
 							}
 						}
 					}

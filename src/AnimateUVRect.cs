@@ -20,10 +20,10 @@ public class AnimateUVRect : MonoBehaviour
     void Update()
     {
         var rect = rawImage.uvRect;
-        var mm = Time.time * speed;
+        var phase = Time.time * speed;
         // Both axes share one phase, so the window drifts diagonally; the random offset keeps
         // instances out of step.
-        rect.center = offset + new Vector2(mm % 1.0f, mm % 1.0f);
+        rect.center = offset + new Vector2(phase % 1.0f, phase % 1.0f);
         rect.size = Vector2.one * size;
         rawImage.uvRect = rect;
     }

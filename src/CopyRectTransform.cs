@@ -17,7 +17,7 @@ public class CopyRectTransform : MonoBehaviour
     /// <summary>
     /// One corner buffer shared by every instance.
     /// </summary>
-    static Vector3[] _v3;
+    static Vector3[] _corners;
 
     private void LateUpdate()
     {
@@ -39,12 +39,12 @@ public class CopyRectTransform : MonoBehaviour
 
         if (copyScale)
         {
-            if (_v3 == null) _v3 = new Vector3[0];
-            System.Array.Resize(ref _v3, 4);
-            target.GetLocalCorners(_v3);
+            if (_corners == null) _corners = new Vector3[0];
+            System.Array.Resize(ref _corners, 4);
+            target.GetLocalCorners(_corners);
             // Corners 0 and 2 are bottom-left and top-right, e.g. a 200x100 rect, no margin,
             // targetScale 0.01 gives scale (2, 1, 1).
-            transform.localScale = new Vector3((_v3[2].x - _v3[0].x + margin.x) * targetScale, (_v3[2].y - _v3[0].y + margin.y) * targetScale, 1.0f);
+            transform.localScale = new Vector3((_corners[2].x - _corners[0].x + margin.x) * targetScale, (_corners[2].y - _corners[0].y + margin.y) * targetScale, 1.0f);
         }
     }
 }

@@ -115,11 +115,11 @@ public class WebPConverter : MonoBehaviour {
   /// </summary>
   public static byte[] hashFile(string filename)
   {
-    using (var md5 = SHA1.Create())
+    using (var sha1 = SHA1.Create())
     {
       using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
       {
-        return md5.ComputeHash(stream);
+        return sha1.ComputeHash(stream);
       }
     }
   }
@@ -204,9 +204,9 @@ public class WebPConverter : MonoBehaviour {
       return;
     }
 
-    string outputFile2;
-    if (ConvertedImageAlreadyExists(filename, GetLocallyConvertedImagesDir(), out outputFile2)) {
-      onImage?.Invoke(outputFile2);
+    string webpFile;
+    if (ConvertedImageAlreadyExists(filename, GetLocallyConvertedImagesDir(), out webpFile)) {
+      onImage?.Invoke(webpFile);
       return;
     }
 
@@ -221,9 +221,9 @@ public class WebPConverter : MonoBehaviour {
     }
     var webp = WebPNative.Encode(texture);
     Destroy(texture);
-    File.WriteAllBytes(outputFile2, webp);
-    UnityEngine.Debug.Log("wrote " + outputFile2);
-    onImage?.Invoke(outputFile2);
+    File.WriteAllBytes(webpFile, webp);
+    UnityEngine.Debug.Log("wrote " + webpFile);
+    onImage?.Invoke(webpFile);
   }
 }
 

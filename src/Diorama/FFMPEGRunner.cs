@@ -120,11 +120,11 @@ namespace Diorama
 
 			// Without a frame callback no line handler is passed, and Cancel has no effect on that
 			// run.
-			System.Func<string, ProcessUtils.Operation> slow = null;
+			System.Func<string, ProcessUtils.Operation> onOutputLine = null;
 			if (frameCallback != null)
 			{
 				// Returns Exit once cancelled; otherwise reports each parsed frame number.
-				slow = (line) => {
+				onOutputLine = (line) => {
 					if (cancelled)
 						return ProcessUtils.Operation.Exit;
 
@@ -139,7 +139,7 @@ namespace Diorama
 				};
 			}
 				
-			int exitCode = ProcessUtils.Run(command, arguments, slow);
+			int exitCode = ProcessUtils.Run(command, arguments, onOutputLine);
 
 			// A failed run leaves no partial file, and the null outputFile makes the callback
 			// receive null.

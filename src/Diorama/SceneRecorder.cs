@@ -114,7 +114,7 @@ public class SceneRecorder : MonoBehaviour
 			yield return 0;
 			for (int i = 0; i < frames; i++)
 			{
-				float pct = i / (float)frames;
+				float pct = i / frames;
 				// For example, with 3 keyframes and 90 frames, frame 30 gives pct 0.333, which
 				// switches to keyframe 1.
 				int newKeyframeIndex = Mathf.FloorToInt(pct * totalKeyframes);

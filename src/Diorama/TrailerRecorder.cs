@@ -256,7 +256,7 @@ namespace Diorama
                     if (skipAlreadyRendered && saveToFile && File.Exists(filename))
                         continue;
 
-                    var t = i / (float)frames;
+                    var t = i / frames;
                     camManager.Force(swivelAmount, Mathf.Lerp(swivelStart, swivelEnd, t) * totalSwivels, 1);
                     if (saveToFile)
                     {

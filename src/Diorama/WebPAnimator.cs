@@ -232,7 +232,7 @@ namespace Diorama
         {
             if (kf.timestamp <= 0)
             {
-                return (int)(135 * (index + 1));
+                return 135 * (index + 1);
             }
 
             return kf.timestamp;

@@ -225,8 +225,7 @@ namespace Diorama
                 totalSizeInBytes += value._estimatedSize;
                 // Eviction always skips url. With Count > 1 another entry with a finite
                 // lastUseTime always exists, so each pass removes one and the loop ends.
-                while (totalSizeInBytes > 4
-                    * 1024L * 1024L * 1024L // 4 GB
+                while (totalSizeInBytes > 4 * GB
                     && entries.Count > 1)
                 {
                     EvictOldestItemExcept(url);

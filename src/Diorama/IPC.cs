@@ -108,7 +108,7 @@ public static class IPC {
         // allow multiple subscribers to our message. 
         // Mode.WELRONORDeviceScreen uses file messages and the main 2d uses file-based state published, which requires 
         // allowing multiple subscribers to our message
-        var filter = mode == Mode.WELRONORDeviceScreen ? "*.dioramaipc" : mode == Mode.MainMonitor2DUI ? "*.dioramaipc_state" : throw new Exception("unknown Mode " + mode);
+        var filter = mode == Mode.WELRONORDeviceScreen ? "*." + IPC_EXT : mode == Mode.MainMonitor2DUI ? "*." + IPC_EXT_STATE_PUBLISH : throw new Exception("unknown Mode " + mode);
         Debug.Log("watching " + filter + " in " + path);
         watcher = new FileSystemWatcher(path, filter);
 

@@ -170,7 +170,7 @@ namespace Diorama
 
 				if (!string.IsNullOrEmpty(sceneToOpenAtStartup)) {
 					Debug.Log("sending ipc open " + sceneToOpenAtStartup);
-					IPC.SendMessage("open", "scene", sceneToOpenAtStartup, false, "dioramaipc");
+					IPC.SendMessage("open", "scene", sceneToOpenAtStartup, false, IPC.IPC_EXT);
 				}
 				
 				Application.Quit();

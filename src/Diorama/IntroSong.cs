@@ -41,24 +41,24 @@ namespace Diorama
 		{
 			// Volume and filter are recomputed from scratch on every state or fullscreen change,
 			// so nothing carries over from the previous state.
-			float v = 0;
-			bool f = false;
+			float newVolume = 0;
+			bool filterEnabled = false;
 
 			switch (state)
 			{
 				case UIState.State.Title:
 					Play();
-					v = 1f;
+					newVolume = 1f;
 					break;
 				case UIState.State.Browsing:
 				case UIState.State.NewSceneMenu:
 				case UIState.State.Autoplay:
 				case UIState.State.Credits:
-					v = 0.6f;
-					f = true;
+					newVolume = 0.6f;
+					filterEnabled = true;
 					break;
 				default:
-					v = 0f;
+					newVolume = 0f;
 					break;
 			}
 			// Fullscreen mutes the music except in Autoplay, which keeps its 0.6 level.
@@ -66,11 +66,11 @@ namespace Diorama
 			{
 				if (fadeOutUI.fullscreen)
 				{
-					v = 0f;
+					newVolume = 0f;
 				}
 			}
-			filter.enabled = f;
-			SetVolume(v);
+			filter.enabled = filterEnabled;
+			SetVolume(newVolume);
 		}
 
 		public void Play()

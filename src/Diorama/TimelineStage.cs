@@ -516,19 +516,19 @@ public class TimelineStage : MonoBehaviour {
                     // scale tweens don't fight older ones.
                     LeanTween.cancel(childFabric);
 
-                    var propPlacer = childFabric.GetComponent<PlaceableProp>();
+                    var placeableProp = childFabric.GetComponent<PlaceableProp>();
 
                     // why LT? because of footgun https://easings.net/#easeInOutQuint
                     var time = 0.6f;
                     LeanTween.moveLocal(childFabric, transformState.position, time).setEaseInOutSine();
                     LeanTween.rotateLocal(childFabric, transformState.rotation.eulerAngles, time).setEaseInOutSine();
 
-                    Vector3 fromScale = propPlacer.PropScale;
+                    Vector3 fromScale = placeableProp.PropScale;
 
                     // Scale is tweened through PropScale rather than localScale, with the start
                     // value captured before the tween begins.
                     LeanTween.value(childFabric, 0f, 1f, time).setEaseInOutSine().setOnUpdate((float t) => {
-                        propPlacer.PropScale = Vector3.Lerp(fromScale, transformState.scale, t);
+                        placeableProp.PropScale = Vector3.Lerp(fromScale, transformState.scale, t);
                     });
                 } else {
                     transformState.SetOnTransform(childFabric.transform);
@@ -555,7 +555,7 @@ public class TimelineStage : MonoBehaviour {
 
     public Camera screenshotCamera;
     public void CaptureScreenshot(out Texture2D color, out Texture2D depth, bool captureDepth=true, int width=-1, int height=-1) {
-        var cameraManager = FindObjectOfType<Holoplay>();
+        var holoplay = FindObjectOfType<Holoplay>();
 
         // -1 means use the current screen size.
         if (width == -1) {
@@ -566,7 +566,7 @@ public class TimelineStage : MonoBehaviour {
         }
 
         RenderTexture rt = RenderTexture.GetTemporary(width, height, 24);
-        cameraManager.Take2DScreenShot(rt, false);
+        holoplay.Take2DScreenShot(rt, false);
 
         RenderTexture.active = rt;
 
@@ -668,8 +668,8 @@ public class TimelineStage : MonoBehaviour {
         CaptureScreenshot(out var colorTexture);
 
 		if (capturequilt) {
-            var cameraManager = FindObjectOfType<CameraManager>().capture;
-            cameraManager.TakeScreenShot(cameraManager.quiltRT, localPathRoot + ".quilt.png", true);
+            var holoplay = FindObjectOfType<CameraManager>().capture;
+            holoplay.TakeScreenShot(holoplay.quiltRT, localPathRoot + ".quilt.png", true);
 		}
         if (recordSceneVideo) {
           yield return sceneRecorder.Record();

@@ -798,18 +798,18 @@ namespace Diorama
             // Only an active RGBD mesh changes the limits. Other props use the stage bounds as
             // given.
             if(placeableProp.rgbdMesh.isActiveAndEnabled) {
-                var rgbdMesh = GetPropBounds(placeableProp);
+                var meshBounds = GetPropBounds(placeableProp);
                 
-                // rgbdMesh.min.z => placeableProp.transform.position.z due to scaling always
+                // meshBounds.min.z => placeableProp.transform.position.z due to scaling always
                 // being positive
-                var depthOffset = rgbdMesh.extents.z;
-                    depthOffset += -(rgbdMesh.center.z + rgbdMesh.extents.z)
+                var depthOffset = meshBounds.extents.z;
+                    depthOffset += -(meshBounds.center.z + meshBounds.extents.z)
                         + placeableProp.transform.position.z;
 
                 bounds.center += new Vector3(0, 0, depthOffset);
                 // Expanding by a negative size shrinks the z range by the mesh depth. For a stage
                 // 10 deep and a mesh 2 deep, the pivot may travel over 8 units.
-                bounds.Expand(new Vector3(0, 0, -rgbdMesh.size.z));
+                bounds.Expand(new Vector3(0, 0, -meshBounds.size.z));
                 return bounds;
             }
             return stageBounds;
@@ -821,16 +821,16 @@ namespace Diorama
         /// </summary>
         internal void EnsurePropInBounds(PlaceableProp placeableProp)
         {
-            Bounds rgbdMesh = GetPropBounds(placeableProp);
+            Bounds meshBounds = GetPropBounds(placeableProp);
             Bounds localPlacingBounds = placingBounds.bounds;
             // Only the front edge is corrected. A mesh that reaches past the back of the stage is
             // left where it is.
-            if(rgbdMesh.min.z < localPlacingBounds.min.z)
+            if(meshBounds.min.z < localPlacingBounds.min.z)
             {
                 Vector3 newPos = placeableProp.transform.position;
                 // If the mesh starts at z -1 and the stage front is at 0, the prop moves back by 1
                 // so its front face sits on the stage edge.
-                newPos.z += localPlacingBounds.min.z - rgbdMesh.min.z;
+                newPos.z += localPlacingBounds.min.z - meshBounds.min.z;
 
                 placeableProp.transform.position = newPos;
             }

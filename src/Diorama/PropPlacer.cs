@@ -248,8 +248,7 @@ namespace Diorama
             if(obj.rgbdMesh) {
                 return obj.rgbdMesh.GetPropBounds();
             }
-            var meshArea = obj._propRenderer as Renderer;
-            return meshArea.bounds;
+            return obj._propRenderer.bounds;
         }
 
         /// <summary>

@@ -174,7 +174,7 @@ namespace Diorama {
                 var backgroundUVs = new System.Collections.Generic.List<Vector4>();
 
                 for (int i = 0; i < objectsWithRenderers.Length; ++i) {
-                    backgroundRenderers.Add((objectsWithRenderers[i] as BackdropElement).GetComponent<Renderer>());
+                    backgroundRenderers.Add(objectsWithRenderers[i].GetComponent<Renderer>());
                     backgroundUVs.Add(objectsWithRenderers[i].useCustomUVs ? objectsWithRenderers[i].uvs : Vector4.zero);
                 }
                 backgroundAnimator.targets = backgroundRenderers.ToArray();

@@ -294,8 +294,7 @@ namespace Diorama
   {
     internal static string ToJSON(Timeline timeline)
     {
-      var content = JsonUtility.ToJson(timeline, true);
-      return content;
+      return JsonUtility.ToJson(timeline, true);
     }
 
     internal static Timeline FromJSON(string json)

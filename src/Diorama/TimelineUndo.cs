@@ -120,8 +120,7 @@ public class TimelineUndo : MonoBehaviour {
     /// </summary>
     static Timeline CloneTimeline(Timeline timeline) {
         var str = JsonUtility.ToJson(timeline);
-        var clonedTimeline = JsonUtility.FromJson<Timeline>(str);
-        return clonedTimeline;
+        return JsonUtility.FromJson<Timeline>(str);
     }
 }
 }

@@ -351,8 +351,7 @@ namespace Diorama {
                 Debug.Log("depth extract result: " + result + " for " + sourceFile);
 
                 var success = false;
-                // Zero is Depth_Was_JPEG.
-                if (result == 0) {
+                if (result == phonedepth.ExtractResult.Depth_Was_JPEG) {
                     AddNewRGBDFilenamesToCollection(sourceFile, tempColorFilename, tempDepthJPGFilename);
                     success = true;
                 } else if (result == phonedepth.ExtractResult.Depth_Was_PGM) {

@@ -93,7 +93,7 @@ namespace Diorama {
                         // Only the toggle being ticked reports, not the one the group unticks, and
                         // not while device state is applied.
                         if (ticked && !updatingFromDeviceMessage) {
-                            var type = GetType(settings);
+                            var type = GetSettingsType(settings);
                             UIState.Do(UIState.Op.ChangeSetDesign, new UIState.Ops.ChangeSetDesign { type = type, id = id });
                         }
                     });
@@ -109,7 +109,7 @@ namespace Diorama {
         /// Identifies the category by array reference, not by contents; an unknown array falls back
         /// to Effect.
         /// </summary>
-        Filters.Type GetType(Filters.DesignSetting[] settings) {
+        Filters.Type GetSettingsType(Filters.DesignSetting[] settings) {
             if (settings == Filters.Instance.filters) {
                 return Filters.Type.Effect;
             } else if (settings == Filters.Instance.backdrops) {

@@ -10,8 +10,6 @@ public class DebugInfo : MonoBehaviour {
     }
 
     string DebugText() {
-        var timeline = FindObjectOfType<TimelineStage>();
-
         return $@"
 user id: {User.GetID()}
 

@@ -498,7 +498,7 @@ public class TimelineStage : MonoBehaviour {
                     LTDescr ltd = propPlacer.BouncePropIn(
                       xform.GetComponent<PlaceableProp>(), // pp
                       xform.position,
-                      false // imDropping
+                      false // notify
                     );
                     ltd.setDelay(URandom.value * 0.25f);
                     ltd.setOnStart(() => {

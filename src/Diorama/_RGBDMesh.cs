@@ -314,7 +314,6 @@ namespace Diorama {
             bool increased = ratio > _extrusionDepth;
             _extrusionDepth = ratio;
             var scale = transform.localScale;
-            var pos = transform.position;
             // The ratio is remapped through the curve into depthRange. With the defaults, a ratio
             // of 0.5 gives a z scale of 3.
             scale.z = Mathf.Lerp(depthRange.x, depthRange.y, depthRangeCurve.Evaluate(ratio));

@@ -108,7 +108,7 @@ namespace Diorama
 				randomCounter++;
 				if (randomCounter > randomSkipFrame) {
 					randomCounter       = 0;
-					randomTemplateI     = ArrayUtils.Pick(Enumerable.Range(0, timelines.Length).Where(i => timelines[i] != null).ToArray());
+					randomTemplateI     = RandomLoadedTemplate();
 					ShowPreview(randomTemplateI);
 				}
 			}
@@ -134,8 +134,15 @@ namespace Diorama
 
 		void OnRandomHover() {
 			hoveringRandom  = true;
-			randomTemplateI = ArrayUtils.Pick(Enumerable.Range(0, timelines.Length).Where(i => timelines[i] != null).ToArray());
+			randomTemplateI = RandomLoadedTemplate();
 			ShowPreview(randomTemplateI);
+		}
+
+		/// <summary>
+		/// An index picked at random among the templates that loaded.
+		/// </summary>
+		int RandomLoadedTemplate() {
+			return ArrayUtils.Pick(Enumerable.Range(0, timelines.Length).Where(i => timelines[i] != null).ToArray());
 		}
 
 		void OnRandomHoverExit() {

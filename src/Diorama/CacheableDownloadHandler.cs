@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -39,7 +38,7 @@ namespace Diorama
 			using (var sha1 = SHA1.Create())
 			{
 				var hash = sha1.ComputeHash(Encoding.UTF8.GetBytes(url ?? ""));
-				return Path.Combine(dir, BitConverter.ToString(hash).Replace("-", ""));
+				return Path.Combine(dir, WebPConverter.ByteArrayToString(hash));
 			}
 		}
 

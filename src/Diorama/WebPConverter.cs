@@ -132,7 +132,7 @@ public class WebPConverter : MonoBehaviour {
   /// <summary>
   /// Uppercase hex without separators, so a 20-byte digest becomes a 40-character file name stem.
   /// </summary>
-  private static string ByteArrayToString(byte[] ba)
+  internal static string ByteArrayToString(byte[] ba)
   {
     return BitConverter.ToString(ba).Replace("-", "");
   }

@@ -162,6 +162,11 @@ namespace Tests
 			Assert.False(light._light.enabled || stage.PropStateForObj(light).lightState.enabled);
 			Script("click 0", "wait 2");
 			Assert.True(light._light.enabled);
+			// switched off, saved to a slot and loaded again (J18), the light stays off
+			Script("click 0", "wait 2", "ui Canvas/Editing/Button Save", "ui Canvas/Editing/Save Load/Slots/Slot 1", "ui Canvas/Confirm Dialog/Button Yes", "wait 30",
+				"ui Canvas/Confirm Dialog/Button Cancel", "ui Canvas/Editing/Button New", "wait 60",
+				"ui Canvas/Editing/Button Load", "wait 30", "ui Canvas/Editing/Save Load/Slots/Slot 1", "ui Canvas/Confirm Dialog/Button Yes", "wait 30");
+			Assert.False(Props.Single(x => x.prop.mode == Diorama.Prop.Mode.Light)._light.enabled);
 		}
 
 		class V : System.Collections.Generic.IEqualityComparer<Vector3>

@@ -482,6 +482,8 @@ public class TimelineStage : MonoBehaviour {
 
                 if (theProp.mode == Prop.Mode.RGBD) {
                     propState.rgbdState.SetOnRGBDMesh(xform.GetComponentInChildren<RGBDMesh>());
+                } else if (theProp.mode == Prop.Mode.Light) {
+                    propState.lightState.SetOnLight(xform.GetComponent<PlaceableProp>()._light);
                 }
 
                 propState.transformState.SetOnTransform(xform);
@@ -534,9 +536,11 @@ public class TimelineStage : MonoBehaviour {
                     transformState.SetOnTransform(childFabric.transform);
                 }
 
-                // RGBD parameters are applied right away, without animation.
+                // RGBD and light parameters are applied right away, without animation.
                 if (timeline.GetProp(propState.propName).mode == Prop.Mode.RGBD) {
                      propState.rgbdState.SetOnRGBDMesh(childFabric.transform.GetComponentInChildren<RGBDMesh>());
+                } else if (timeline.GetProp(propState.propName).mode == Prop.Mode.Light) {
+                     propState.lightState.SetOnLight(childFabric.GetComponent<PlaceableProp>()._light);
                 }
             }
         }
